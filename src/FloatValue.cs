@@ -1,0 +1,17 @@
+using UnityEngine;
+
+[CreateAssetMenuAttribute(menuName = "BeyondATC/Data/Float Value")]
+public class FloatValue : ScriptableObject
+{
+    public delegate void ValueChangedHandler(float value);
+    public event ValueChangedHandler OnValueChanged;
+
+    [field: SerializeField]
+    public float Value { get; private set; }
+
+    public void SetValue(float value)
+    {
+        Value = value;
+        OnValueChanged?.Invoke(value);
+    }
+}

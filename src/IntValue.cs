@@ -1,0 +1,17 @@
+using UnityEngine;
+
+[CreateAssetMenuAttribute(menuName = "BeyondATC/Data/Int Value")]
+public class IntValue : ScriptableObject
+{
+    public delegate void ValueChangedHandler(int value);
+    public event ValueChangedHandler OnValueChanged;
+
+    [field: SerializeField]
+    public int Value { get; private set; }
+
+    public void SetValue(int value)
+    {
+        Value = value;
+        OnValueChanged?.Invoke(value);
+    }
+}

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System;
 using UnityEngine;
 using Unity.Mathematics;
+using AICommunicationSystem.VFR;
 
 
 /// <summary>
@@ -261,7 +262,7 @@ public class AircraftStateFlags
     public bool isWaitingRunwayThreshold = false;
     public Pathing.RunwayPath runwayThreshold = null;    // Runway that was cleared in the takeoff instruction
     public WorldPosition runwayTakeoffPos;
-    public Frequency lastAnnouncedFrequency = null;
+    public Frequency lastAnnouncedFrequency = Frequency.None;
     public bool destroyAtRunwayTurnoff = false;
     public bool hasNoTaxiPath = false;
     public WorldPosition turnoffProjectionPointTraffic = null;

@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using ATCStructs;
 using Unity.Mathematics;
 using System.Text;
 
@@ -159,7 +158,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         if (hasWaypointMatch && matchedWaypoint.isVor)
         {
             string pron = commonData.CustomUserDataAsset
-                .ConvertWaypointPronunciation(raw, matchedWaypoint.worldPos.worldCoord);
+                .ConvertWaypointPronunciation(raw, matchedWaypoint.worldPos.worldCoord, false);
 
             // The conversion returns the raw text when it has no custom pronunciation, so an equal
             // result falls back to phonetic spelling.
@@ -2484,7 +2483,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
                     regenFlag = true;
                 }
 
-                aircraft.AircraftStateFlags.SetAssignedAltitude(int.Parse(aircraft.FlightPlan.planCruiseLevelFeet));
+                aircraft.AircraftStateFlags.SetAssignedAltitude(int.Parse(aircraft.FlightPlan.planCruiseLevelFeet), false);
 
                 if (regenFlag) Singleton<FlightPlanningUtilities>.main.TrySetAltsAcrossAllFlightSegments(aircraft.FlightPlan, aircraft.IsPlayer);
 

@@ -1,7 +1,6 @@
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using PublicParamsTuples;
 using UnityEngine;
 using static Pathing.RunwayExitDatabase;
 

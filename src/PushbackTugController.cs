@@ -46,6 +46,22 @@ public class PushbackTugController : MonoBehaviour
         tugObjectId = objectId;
     }
 
+    public bool tugSpawnedFlag;
+
+    public void SpawnTug()
+    {
+        tugSpawnedFlag = true;
+        simInjector.InjectTug(this);
+    }
+
+    public void RemoveTug()
+    {
+        if (tugObjectId > 0)
+            simInjector.RemoveObject(tugObjectId);
+        tugObjectId = -1;
+        tugSpawnedFlag = false;
+    }
+
     private void Start()
     {
         if (meshContent && !Application.isEditor)

@@ -1594,11 +1594,11 @@ public static partial class StringUtilities
         return new TextSpeakPhrase(returnText, returnSpeak);
     }
 
-    public static (string, TextSpeakPhrase) ReturnAltimeterParsed(string metarRaw, Phraseology region)
+    public static (string, TextSpeakPhrase) ReturnAltimeterParsed(string metar, Phraseology region)
     {
         // The region can flip to whichever form the METAR actually carries, and the label returned
         // follows that region.
-        var returns = GetQNHOrAltimeterFromMetar(region, metarRaw, false);
+        var returns = GetQNHOrAltimeterFromMetar(region, metar, false);
         var returnValue = returns.Item1;
         region = returns.Item2;
 

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Speech;
+using AICommunicationSystem;
 using Unity.Mathematics;
 using UnityEngine;
 using WebSocketSharp;

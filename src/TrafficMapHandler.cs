@@ -148,7 +148,7 @@ public class TrafficMapHandler : MonoBehaviour
             var ac = aircraftManager.ActiveAircraft.FirstOrDefault(a => a.FlightPlan.planCallsign == callsign);
             if (ac != null)
             {
-                aircraftManager.RemoveAircraft(ac, removeCpdlc: true, removeAmbient: true);
+                aircraftManager.RemoveAircraft(ac, true, true);
                 EventLogger.Log($"[TrafficMap] Deleted {ac.FlightPlan.planCallsign} via map button");
             }
         }

@@ -327,7 +327,7 @@ namespace AICommunicationSystem
             if (string.IsNullOrEmpty(resolved))
                 return DefaultVFRRegion;
 
-            if (airport != null && airport.region == Phraseology.Region.USA)
+            if (airport != null && airport.region == Phraseology.FAA)
                 return AIRegion.US;
 
             // These are prefix checks on the resolved code: K, C, PH, PA, PG, TJ and TI map to US.

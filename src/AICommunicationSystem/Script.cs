@@ -26,11 +26,11 @@ namespace AICommunicationSystem
             OnScriptComplete = onScriptComplete;
         }
 
-        public EvaluatorCommunication NewEvaluatorCommunication(bool evaluateCachedTranscription)
+        public EvaluatorCommunication NewEvaluatorCommunication(bool evaluateCachedTranscription = false, bool insertNext = false)
         {
             EvaluatorCommunication communication = new EvaluatorCommunication();
             communication.evaluateCachedTranscription = evaluateCachedTranscription;
-            communications.Add(communication);
+            communications.Insert(insertNext ? 0 : communications.Count, communication);
             return communication;
         }
         

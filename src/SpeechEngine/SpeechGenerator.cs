@@ -6,7 +6,7 @@ using System;
 using UI;
 using System.IO;
 using UnityEngine.Audio;
-using static ControllerVoices;
+using ControllerVoices;
 using static WordData;
 using UnityEngine.SocialPlatforms;
 
@@ -338,7 +338,7 @@ namespace SpeechEngine
             }
 
             // set speech quality
-            ISpeechEngine speechEngine = null;
+            SpeechEngine speechEngine = null;
             switch (useQuality)
             {
                 case SpeechVoiceQuality.Off:

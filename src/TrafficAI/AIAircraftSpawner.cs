@@ -1,4 +1,3 @@
-using Interfaces.Adapter;
 using Pathing;
 using System;
 using System.Collections;

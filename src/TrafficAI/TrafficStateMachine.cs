@@ -3,12 +3,9 @@ using System.Collections.Generic;
 using Debugging.Performance;
 using Object = UnityEngine.Object;
 using AICommunicationSystem.IFR;
-using AircraftLights;
-using TrafficAI.Spline;
 using UnityEngine;
 using Unity.Mathematics;
 using Unity.Profiling;
-using WindAndWeather;
 
 namespace TrafficAI
 {

@@ -7,7 +7,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/IFR/Tracon/Aircraft Approach Handler")]
     public class AircraftApproachHandler : AITaskBase
     {
-        public override (bool handled, ScriptGenerator generator, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {
@@ -618,7 +618,7 @@ namespace AICommunicationSystem.IFR
             }
 
             // Keep reference to waypoint that we're aiming for
-            Waypoint destWpt = (path.PathStarted ? path.LastWaypoint : path.CurrentWaypoint);
+            Waypoint destWpt = (path.PathHasStarted ? path.LastWaypoint : path.CurrentWaypoint);
 
             // Get destination waypoint
             if (destWpt.Equals(Waypoint.invalidWaypoint))

@@ -11,7 +11,7 @@ namespace AICommunicationSystem.IFR
         /// aircraft. For each aircraft the order is expect-STAR, then handoff, then leaving-STAR,
         /// then altitude steps. Returns (false, null, null) when nothing is due.
         /// </summary>
-        public override (bool verify, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Handle player-requested ready descent first
             for (int j = 0; j < atcAI.PendingRequests.Count; j++)

@@ -9,7 +9,7 @@ namespace AICommunicationSystem.IFR
         /// <summary>
         /// Goal: update the state of aircraft that are going around.
         /// </summary>
-        public override (bool handled, ScriptGenerator generator, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Only updates go-around state and never produces a script, so it never claims the
             // evaluation.

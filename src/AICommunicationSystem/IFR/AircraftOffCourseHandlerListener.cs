@@ -9,7 +9,7 @@ namespace AICommunicationSystem.IFR
         /// Only announced player aircraft past their first waypoint are checked. At most one
         /// warning or request answer is given per evaluation, with warnings first.
         /// </summary>
-        public override (bool verify, ScriptGenerator script, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.IFR_ControlledAircraft.Count; i++)
             {

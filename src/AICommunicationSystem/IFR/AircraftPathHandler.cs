@@ -17,7 +17,7 @@ namespace AICommunicationSystem.IFR
         // Determine if aircraft in fix / is in STAR.
         // If so, update last waypoint on arrival.
 
-        public override (bool fire, ScriptGenerator script, Aircraft aircraft)
+        public override (bool, ScriptGenerator, Aircraft)
             OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Every aircraft is processed on each evaluation; continue skips only the current one,

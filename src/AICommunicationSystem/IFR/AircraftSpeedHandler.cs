@@ -16,7 +16,7 @@ namespace AICommunicationSystem.IFR
         //
         // Handles how an aircraft will manage the speed in routine maneuvering through the flight path.
 
-        public override (bool fire, ScriptGenerator script, Aircraft aircraft)
+        public override (bool, ScriptGenerator, Aircraft)
             OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.IFR_ControlledAircraft.Count; i++)

@@ -12,7 +12,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "BeyondATC/AITasks/IFR/Tower/Aircraft Vectoring Handler")]
     public class AircraftVectoringHandler : AITaskBase
     {
-        public override (bool fire, ScriptGenerator script, Aircraft aircraft)
+        public override (bool, ScriptGenerator, Aircraft)
             OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // The sort puts the player first, so the player's instructions win when several

@@ -6,7 +6,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "TorriLio/AITasks/IFR/Tracon/Approach Departure Center Handoff")]
     public class ApproachDepartureCenterHandoff : AITaskBase
     {
-        public override (bool handled, ScriptGenerator generator, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.IFR_ControlledAircraft.Count; i++)
             {

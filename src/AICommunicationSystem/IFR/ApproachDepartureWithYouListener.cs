@@ -9,7 +9,7 @@ namespace AICommunicationSystem.IFR
         /// <summary>
         /// Goal: handle contrlolled aircraft that are within range to handle
         /// </summary>
-        public override (bool handled, ScriptGenerator generator, Aircraft aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {

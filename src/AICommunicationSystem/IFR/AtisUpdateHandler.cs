@@ -15,7 +15,7 @@ namespace AICommunicationSystem.IFR
         // See if new major Station ATIS information is out, and issue an ATIS broadcast 
         // in case pilots with the Clearance Frequency need it
 
-        public override (bool fire, ScriptGenerator script, Aircraft aircraft)
+        public override (bool, ScriptGenerator, Aircraft)
             OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
 
@@ -41,7 +41,7 @@ namespace AICommunicationSystem.IFR
 
             // This broadcasts only while the speech system is waiting, so it never cuts into
             // speech in progress.
-            if (atcAI.CommonData.SpeechState.State != SpeechWorking.VoiceState.WaitingCallback)
+            if (atcAI.CommonData.SpeechState.State != Speech.SpeechInputState.WaitingCallback)
             {
                 return (false, null, null);
             }

@@ -10,7 +10,7 @@ namespace AICommunicationSystem.IFR
     [CreateAssetMenu(menuName = "BeyondATC/AITasks/IFR/General/Flight Change Request Listener")]
     public class FlightChangeRequestListener : AITaskBase
     {
-        public override (bool fire, ScriptGenerator script, Aircraft aircraft)
+        public override (bool, ScriptGenerator, Aircraft)
             OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             // Only the first request of a known type is handled each evaluation; requests of other

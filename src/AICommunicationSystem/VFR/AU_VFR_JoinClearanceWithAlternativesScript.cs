@@ -28,7 +28,7 @@ namespace AICommunicationSystem.VFR
 
             string runwayId = TargetAircraft.AircraftStateFlags.assignedRunway;
             storedRunwayId = runwayId;
-            LLMAirTrafficControl.TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(runwayId, ControllerAI.Region);
+            TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(runwayId, ControllerAI.Region);
 
             Airport currentAirport = TargetAircraft.ReturnClosestAirport();
 
@@ -69,7 +69,7 @@ namespace AICommunicationSystem.VFR
         /// triggers its own confirm prompt.
         /// </summary>
         private void BuildDownwindClearance(Script script, CommonData commonData, Airport currentAirport,
-            LLMAirTrafficControl.TextSpeakPhrase tsRunway, string trafficInfo)
+            TextSpeakPhrase tsRunway, string trafficInfo)
         {
             string joinDirection = VFR_RequestJoinScriptBase.ResolveJoinDirection(TargetAircraft, currentAirport, storedRunwayId);
             string qnhValue = currentAirport.llmMetarData.QNH?.ToString();
@@ -123,7 +123,7 @@ namespace AICommunicationSystem.VFR
         }
 
         private void BuildStraightInClearance(Script script, CommonData commonData, Airport currentAirport,
-            LLMAirTrafficControl.TextSpeakPhrase tsRunway, string trafficInfo)
+            TextSpeakPhrase tsRunway, string trafficInfo)
         {
             string qnhValue = currentAirport.llmMetarData.QNH?.ToString();
             string qnhText = !string.IsNullOrEmpty(qnhValue) ? $", QNH {qnhValue}" : "";

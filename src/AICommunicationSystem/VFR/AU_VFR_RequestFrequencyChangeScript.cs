@@ -7,14 +7,10 @@ using static KeywordParser.EvaluatorResult;
 using Random = UnityEngine.Random;
 using System;
 using static VectorUtilities;
-using Radar;
-using Airport;
-using Ground_CommsScripts;
-using Reference_Data.RADARElements;
+using static Airport;
 
 namespace AICommunicationSystem.VFR
 {
-    using Ground_CommsScripts;
 	using COMMs.ATCScripts;
 
 	/// <summary>

@@ -7,7 +7,7 @@ namespace AICommunicationSystem.VFR
     /// </summary>
     public class AU_VFR_RequestJoinScript : VFR_RequestJoinScriptBase
     {
-        public AU_VFR_RequestJoinScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsignCheck)
+        public AU_VFR_RequestJoinScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsignCheck = false)
             : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck)
         {
         }
@@ -30,7 +30,7 @@ namespace AICommunicationSystem.VFR
             // marked as having received runway information.
             if (!string.IsNullOrEmpty(runwayId))
             {
-                LLMAirTrafficControl.TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(runwayId, ControllerAI.Region);
+                TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(runwayId, ControllerAI.Region);
                 runwayTextPart = $", runway {tsRunway.text} in use";
                 runwaySpokenPart = $", runway {tsRunway.speak} in use";
                 TargetAircraft.AircraftStateFlags.hasReceivedRunwayInfo = true;

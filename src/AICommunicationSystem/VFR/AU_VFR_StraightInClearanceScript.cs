@@ -1,7 +1,5 @@
 using UnityEngine;
 using AICommunicationSystem;
-using LLMAirTrafficControl;
-using ProviderManagement;
 
 namespace AICommunicationSystem.VFR
 {

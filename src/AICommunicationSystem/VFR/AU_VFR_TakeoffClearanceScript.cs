@@ -5,14 +5,11 @@ using TMPro;
 using static KeywordParser.EvaluatorResult;
 using Random = UnityEngine.Random;
 using System;
-using Radar;
-using Airport;
+using static Airport;
 using static VectorUtilities;
-using Ground_CommsScripts;
 
 namespace AICommunicationSystem.VFR
 {
-    using Ground_CommsScripts;
 	using COMMs.ATCScripts;
 
 	/// <summary>

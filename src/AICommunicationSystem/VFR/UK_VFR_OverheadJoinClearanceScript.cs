@@ -114,7 +114,7 @@ namespace AICommunicationSystem.VFR {
 
     public class UK_VFR_RequestJoinScript : VFR_RequestJoinScriptBase {
         public UK_VFR_RequestJoinScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy,
-            bool skipCallsignCheck) : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck) {}
+            bool skipCallsignCheck = false) : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck) {}
 
         protected override TextSpeakPhrase GetCallsignVerificationPhrase() {
             return new TextSpeakPhrase("Aircraft calling, say callsign.");
@@ -392,7 +392,7 @@ namespace AICommunicationSystem.VFR {
             // Returns at once if circuits or a landing intention is already set, so an earlier
             // classification is never overwritten by cached words.
             if (aircraft.AircraftStateFlags.lookingForVFRCircuits ||
-                aircraft.AircraftStateFlags.vfrLandingIntention != AircraftStateFlags.VFRLandingIntention.Unknown) {
+                aircraft.AircraftStateFlags.vfrLandingIntention != AircraftStateFlags.VFRLandingIntention.None) {
                 return; // already classified
             }
 

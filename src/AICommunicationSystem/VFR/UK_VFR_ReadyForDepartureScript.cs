@@ -7,7 +7,6 @@ using static KeywordParser.EvaluatorResult;
 using Random = UnityEngine.Random;
 using System;
 using static VectorUtilities;
-using Ground_CommsScripts;
 
 namespace AICommunicationSystem.VFR
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using AICommunicationSystem;
-using LLMAirTrafficControl;
 
 namespace AICommunicationSystem.VFR
 {
@@ -11,7 +10,7 @@ namespace AICommunicationSystem.VFR
     /// </summary>
     public class UK_VFR_ReportFinalScript : VFR_ReportFinalScriptBase
     {
-        public UK_VFR_ReportFinalScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsignCheck, bool hasReportedIntentions = false)
+        public UK_VFR_ReportFinalScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsignCheck = false, bool hasReportedIntentions = false)
             : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck, hasReportedIntentions)
         {
         }

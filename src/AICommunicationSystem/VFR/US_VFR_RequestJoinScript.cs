@@ -7,7 +7,7 @@ namespace AICommunicationSystem.VFR;
 public class US_VFR_RequestJoinScript : VFR_RequestJoinScriptBase
 {
     public US_VFR_RequestJoinScript(Aircraft targetAircraft, ControllerAI controllerAI, 
-        bool isProxy, bool skipCallsignCheck) 
+        bool isProxy, bool skipCallsignCheck = false) 
         : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck) { }
 
     protected override TextSpeakPhrase GetCallsignVerificationPhrase()

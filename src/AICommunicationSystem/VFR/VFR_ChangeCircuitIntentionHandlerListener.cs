@@ -11,7 +11,7 @@ namespace AICommunicationSystem.VFR
         /// Serves only the first pending change-intention request per pass. It is marked handled
         /// before returning, so the next one is served on a later pass.
         /// </summary>
-        public override (bool createScript, ScriptGenerator scriptGenerator, Aircraft aircraftGenerator) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {

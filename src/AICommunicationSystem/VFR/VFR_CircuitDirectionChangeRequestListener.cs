@@ -10,7 +10,7 @@ namespace AICommunicationSystem.VFR
         /// Handles one direction-change request per pass. A request from an unknown region is
         /// consumed and skipped, so it cannot stall the queue.
         /// </summary>
-        public override (bool createScript, ScriptGenerator scriptGenerator, Aircraft aircraftGenerator) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.PendingRequests.Count; i++)
             {

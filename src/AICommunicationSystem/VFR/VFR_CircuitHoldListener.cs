@@ -53,7 +53,7 @@ namespace AICommunicationSystem.VFR
                     // Unknown is treated like Downwind, so a missing leg report does not cancel
                     // the extension early.
                     if (flags.lastKnownCircuitLeg != CircuitLeg.Downwind &&
-                        flags.lastKnownCircuitLeg != CircuitLeg.Unknown)
+                        flags.lastKnownCircuitLeg != CircuitLeg.None)
                     {
                         // Aircraft turned to base — clear the extend flag
                         Debug.Log($"[VFR - Debug] CircuitHold PassA: {aircraft.AircraftData.CallsignText} extend auto-cleared (turned to {flags.lastKnownCircuitLeg})");

@@ -69,7 +69,7 @@ namespace AICommunicationSystem.VFR
             // none is stored, and none has been reported. The script then stops without
             // sequencing.
             if (!ValidateIntention(TargetAircraft, words)
-                && TargetAircraft.AircraftStateFlags.vfrLandingIntention == VFRLandingIntention.None
+                && TargetAircraft.AircraftStateFlags.vfrLandingIntention == AircraftStateFlags.VFRLandingIntention.None
                 && !hasReportedIntentions)
             {
                 var evalComm = script.NewEvaluatorCommunication(false);

@@ -12,7 +12,7 @@ namespace AICommunicationSystem.VFR
         /// one. Aircraft that need nothing this pass are skipped with continue, so their state
         /// moves forward over later passes.
         /// </summary>
-        public override (bool createScript, ScriptGenerator scriptGenerator, Aircraft aircraftGenerator) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
         {
             for (int i = 0; i < atcAI.VFR_ControlledAircraft.Count; i++)
             {
@@ -57,14 +57,14 @@ namespace AICommunicationSystem.VFR
                     switch (atcAI.VFRAIRegion)
                     {
                         case ControllerAI.AIRegion.US:
-                            clearanceScript = new US_VFR_ReportFinalScript(aircraft, atcAI, isProxy, deferredClearance: true);
+                            clearanceScript = new US_VFR_ReportFinalScript(aircraft, atcAI, isProxy, skipCallsignCheck: true);
                             break;
                         case ControllerAI.AIRegion.AU:
-                            clearanceScript = new AU_VFR_ReportFinalScript(aircraft, atcAI, isProxy, deferredClearance: true);
+                            clearanceScript = new AU_VFR_ReportFinalScript(aircraft, atcAI, isProxy, skipCallsignCheck: true);
                             break;
                         // Any region other than US or AU gets the UK phrasing.
                         default:
-                            clearanceScript = new UK_VFR_ReportFinalScript(aircraft, atcAI, isProxy, deferredClearance: true);
+                            clearanceScript = new UK_VFR_ReportFinalScript(aircraft, atcAI, isProxy, skipCallsignCheck: true);
                             break;
                     }
                     return (true, clearanceScript, aircraft);

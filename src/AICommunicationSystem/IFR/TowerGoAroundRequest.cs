@@ -1,0 +1,12 @@
+namespace AICommunicationSystem.IFR
+{
+    /// <summary>
+    /// The pilot reports going around.
+    /// </summary>
+    public class TowerGoAroundRequest : AtcRequestBase
+    {
+        public TowerGoAroundRequest(Aircraft aircraft) : base(aircraft)
+        {
+        }
+    }
+}

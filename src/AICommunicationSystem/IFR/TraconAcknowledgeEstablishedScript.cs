@@ -1,0 +1,16 @@
+using System;
+
+namespace AICommunicationSystem.IFR
+{
+    /// <summary>
+    /// Acknowledges an aircraft reporting established on the approach.
+    /// </summary>
+    public class TraconAcknowledgeEstablishedScript : ScriptGenerator
+    {
+        public TraconAcknowledgeEstablishedScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy) : base(targetAircraft, controllerAI, isProxy)
+        {
+        }
+
+        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+    }
+}

@@ -1,0 +1,12 @@
+namespace AICommunicationSystem
+{
+    public enum KeywordParseRule
+    {
+        Exact,
+        NumericExact,
+        RunwayExact,
+        TaxiExact,
+        RadioExact,
+        CallsignExactAlphabetic
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace AICommunicationSystem.VFR
+{
+    public class AU_VFR_PlayerGoAroundScript : ScriptGenerator
+    {
+        public AU_VFR_PlayerGoAroundScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, string circuitDirection, string runwayId)
+            : base(targetAircraft, controllerAI, isProxy)
+        {
+        }
+
+        public override Script GenerateScript()
+        {
+            throw new NotImplementedException("issue 10");
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace AICommunicationSystem.VFR
+{
+    public class AU_VFR_TrafficInSightScript : VFR_TrafficInSightScriptBase
+    {
+        public AU_VFR_TrafficInSightScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)
+            : base(targetAircraft, controllerAI, isProxy)
+        {
+        }
+
+        protected override void BuildTrafficInSightCommunication(Script script)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+    }
+}

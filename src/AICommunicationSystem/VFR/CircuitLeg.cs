@@ -1,0 +1,12 @@
+namespace AICommunicationSystem.VFR
+{
+    public enum CircuitLeg
+    {
+        None,
+        Upwind,
+        Crosswind,
+        Downwind,
+        Base,
+        Final
+    }
+}

@@ -1,0 +1,34 @@
+namespace AICommunicationSystem.VFR
+{
+    public class UK_VFR_ReportIntentionAction : VFRPlayerAction
+    {
+        private AircraftStateFlags.VFRLandingIntention intention;
+
+        public UK_VFR_ReportIntentionAction(Aircraft aircraft, CommonData commonData, AircraftStateFlags.VFRLandingIntention intention, string actionName, int priority) : base(aircraft, commonData)
+        {
+            this.intention = intention;
+            this.actionName = actionName;
+            this.priority = priority;
+            RegenerateAction();
+        }
+
+        public override void RegenerateAction()
+        {
+            transmission = new Transmission();
+            string intent = US_VFR_ReportDownwindIntentionAction.IntentionWords(intention);
+            transmission.NewPhrase($"{aircraft.AircraftData.CallsignText}, downwind, {intent}.", $"{aircraft.AircraftData.CallsignSpoken}, downwind, {intent}.");
+
+            ParseEvaluator mainEvaluator = new ParseEvaluator();
+            mainEvaluator.keywords.Add(new ParseKeyword(intent, KeywordParseRule.Exact, "", ""));
+            parseEntry.parseEvaluators.Add(mainEvaluator);
+        }
+
+        public override AtcRequestBase ReturnRequest()
+        {
+            aircraft.AircraftStateFlags.showCircuitIntentionSubMenu = false;
+            aircraft.AircraftStateFlags.vfrLandingIntention = intention;
+            aircraft.AircraftStateFlags.lastVfrLandingIntention = intention;
+            return new UK_VFR_ReportIntentionsRequest(aircraft);
+        }
+    }
+}

@@ -1,0 +1,17 @@
+using System;
+
+namespace AICommunicationSystem.VFR
+{
+    public class US_VFR_GoAroundScript : VFR_GoAroundScriptBase
+    {
+        public US_VFR_GoAroundScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, string circuitDirection, string trafficInfo = "")
+            : base(targetAircraft, controllerAI, isProxy, circuitDirection, trafficInfo)
+        {
+        }
+
+        protected override void BuildGoAroundCommunication(Script script)
+        {
+            throw new NotImplementedException("issue 10");
+        }
+    }
+}

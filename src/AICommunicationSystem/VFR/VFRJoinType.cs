@@ -1,0 +1,9 @@
+namespace AICommunicationSystem.VFR
+{
+    public enum VFRJoinType
+    {
+        Downwind,
+        StraightIn,
+        Overhead
+    }
+}

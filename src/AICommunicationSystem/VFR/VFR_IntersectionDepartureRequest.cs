@@ -1,0 +1,9 @@
+namespace AICommunicationSystem.VFR
+{
+    public class VFR_IntersectionDepartureRequest : AtcRequestBase
+    {
+        public VFR_IntersectionDepartureRequest(Aircraft aircraft) : base(aircraft)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AICommunicationSystem.VFR
+{
+    public class VFR_ReportDeadsideRequest : AtcRequestBase
+    {
+        public VFR_ReportDeadsideRequest(Aircraft aircraft) : base(aircraft)
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace AICommunicationSystem.VFR
+{
+    public class VFR_ReportDownwindRequest : AtcRequestBase
+    {
+        public VFR_ReportDownwindRequest(Aircraft aircraft) : base(aircraft)
+        {
+        }
+    }
+}

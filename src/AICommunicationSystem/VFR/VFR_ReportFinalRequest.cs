@@ -1,0 +1,9 @@
+namespace AICommunicationSystem.VFR
+{
+    public class VFR_ReportFinalRequest : AtcRequestBase
+    {
+        public VFR_ReportFinalRequest(Aircraft aircraft) : base(aircraft)
+        {
+        }
+    }
+}

@@ -1,0 +1,62 @@
+using System.Collections.Generic;
+
+namespace AICommunicationSystem.VFR
+{
+    /// <summary>
+    /// Base of the region scripts that answer a VFR taxi request made without an intention. On
+    /// completion the taxi intention menu is shown.
+    /// </summary>
+    public abstract class VFR_RequestTaxiScriptBase : ScriptGenerator
+    {
+        protected VFR_RequestTaxiScriptBase(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)
+            : base(targetAircraft, controllerAI, isProxy)
+        {
+        }
+
+        public override void OnScriptComplete()
+        {
+            TargetAircraft.AircraftStateFlags.showTaxiIntentionSubMenu = true;
+            ControllerAI.TryRefreshActions(TargetAircraft);
+        }
+
+        /// <summary>
+        /// Reads an intersection request from the pilot's words. "full length" clears it; a named
+        /// intersection of the departure runway is taken; "intersection" alone leaves "PENDING" so
+        /// the choice is offered. Words without either leave the flags as they are.
+        /// </summary>
+        public static void TryParseIntersectionRequest(Aircraft aircraft, ControllerAI controllerAI, List<string> words)
+        {
+            AircraftStateFlags flags = aircraft.AircraftStateFlags;
+            string joined = " " + string.Join(" ", words).ToLower() + " ";
+
+            if (joined.Contains("full length"))
+            {
+                flags.ResetIntersectionDepartureState();
+                flags.requestedIntersectionIcao = null;
+                return;
+            }
+            if (!joined.Contains("intersection"))
+                return;
+
+            List<IntersectionDeparturePoint> points = controllerAI.Airport.airportInstance?.IntersectionManager
+                ?.GetIntersectionsForAircraft(aircraft.FlightPlan.planDepartRunway, aircraft);
+            if (points != null)
+            {
+                foreach (IntersectionDeparturePoint point in points)
+                {
+                    string icao = point.taxiwayIcao.ToLower();
+                    string phonetic = WordConverter.ConvertLettersToPhonetic(point.taxiwayIcao).ToLower();
+                    if (joined.Contains(" " + icao + " ") || joined.Contains(" " + phonetic + " "))
+                    {
+                        flags.isIntersectionDeparture = true;
+                        flags.intersectionTaxiwayIcao = point.taxiwayIcao;
+                        flags.intersectionToraFeet = point.remainingFeet;
+                        flags.requestedIntersectionIcao = point.taxiwayIcao;
+                        return;
+                    }
+                }
+            }
+            flags.requestedIntersectionIcao = "PENDING";
+        }
+    }
+}

@@ -1,0 +1,6 @@
+using UnityEngine;
+
+[CreateAssetMenu(menuName = "Runtime Sets/Active Aircraft")]
+public class ActiveAircraftRuntimeSet : RuntimeSet<Aircraft>
+{
+}

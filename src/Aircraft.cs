@@ -1,0 +1,310 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.Splines;
+using VectorInstructions;
+
+/// <summary>
+/// An aircraft in the world, player or AI traffic: its data, flight plan, active path, state
+/// flags and the controller it is tuned to.
+/// </summary>
+public class Aircraft : MonoBehaviour
+{
+    public enum AircraftBackgroundType
+    {
+        LightProp,
+        TurboProp,
+        Jet
+    }
+
+    [SerializeField] protected CommonData commonData;
+    [SerializeField] private WindEstimatorParameters windEstimatorParameters;
+    [SerializeField] protected GameObject debugModel;
+    [SerializeField] protected bool drawLivePath;
+    [SerializeField] protected bool drawTod;
+
+    private WorldPosition worldPosition;
+    private AircraftData aircraftData;
+    private AircraftStateFlags aircraftStateFlags;
+    private WindEstimator windEstimator;
+    private readonly List<VectorInstructionIssued> debugIssuedVectorInstructions = new List<VectorInstructionIssued>();
+
+    public CommonData CommonData => commonData;
+    public bool IsPlayer => this is PlayerAircraft;
+    public FlightPlan FlightPlan { get; private set; } = new FlightPlan();
+    public WaypointPath WaypointPath { get; private set; } = new WaypointPath();
+    public AircraftPerformance.AircraftPerformanceData AircraftPerformanceData { get; private set; }
+    public TaxiReadback TaxiReadback { get; private set; }
+    public Vector3 ValidatedRunwayEntryPoint { get; private set; }
+    public AircraftVectorInstructionData VectorInstructionData { get; private set; } = new AircraftVectorInstructionData();
+    public TrafficAI.TrafficLogicController AILogicController { get; private set; }
+    public bool HasLogicController => AILogicController != null;
+    public SplineContainerPool SplinePool { get; private set; }
+    public AICommunicationSystem.ControllerAI TunedControllerAI { get; set; }
+    public int CharacterLocalIndex { get; private set; }
+    public bool SpeaksTree { get; protected set; }
+    public WorldCoordinate MidPointPosition { get; private set; } = WorldCoordinate.invalidCoord;
+    public List<string> RunwayIdCrossingsIssued { get; } = new List<string>();
+
+    // The local world is anchored at the player's coordinate.
+    public WorldCoordinate AnchorCoord => commonData.PlayerData.PlayerWorldCoord;
+
+    public virtual WorldPosition WorldPosition
+    {
+        get { return worldPosition ??= new WorldPosition(WorldCoordinate.invalidCoord, commonData.PlayerData); }
+    }
+
+    public virtual AircraftData AircraftData
+    {
+        get { return aircraftData ??= new AircraftData(); }
+    }
+
+    public AircraftStateFlags AircraftStateFlags
+    {
+        get { return aircraftStateFlags ??= new AircraftStateFlags(commonData.PlayerData); }
+    }
+
+    public WindEstimator WindEstimator
+    {
+        get { return windEstimator ??= new WindEstimator(windEstimatorParameters); }
+    }
+
+    // Nose-wheel and tail points along the heading, half the aircraft length from the centre.
+    public Vector3 FrontWheelPosition => transform.position + PositionUtilities.ReturnVectorFromHeading(AircraftData.HeadingTrue) * HalfLengthUnits;
+    public Vector3 TailPosition => transform.position - PositionUtilities.ReturnVectorFromHeading(AircraftData.HeadingTrue) * HalfLengthUnits;
+    private float HalfLengthUnits => AircraftData.AircraftLengthMeters * 0.5f * TransformUtilities.UnitsPerMeter;
+
+    public bool HasRegisteredAirport => commonData.AirportData.Airports.Any(a => a.airportInstance != null && a.airportInstance.AircraftAtAirport.Contains(this));
+
+    public WorldPosition TopOfDescent
+    {
+        get { throw new NotImplementedException("issue 6"); }
+    }
+
+    protected virtual void Start()
+    {
+    }
+
+    protected virtual void OnEnable()
+    {
+    }
+
+    protected virtual void OnDisable()
+    {
+    }
+
+    protected virtual void Update()
+    {
+        if (windEstimatorParameters != null)
+        {
+            WindEstimator.OnTick(AircraftData, WorldPosition.worldCoord, Time.time);
+        }
+    }
+
+    public virtual ControllerVoices.ControllerCharacter ReturnCharacter()
+    {
+        throw new NotImplementedException("issue 12");
+    }
+
+    public void SetCharacterLocalIndex(int index)
+    {
+        CharacterLocalIndex = index;
+    }
+
+    public virtual void SetControllerAI(AICommunicationSystem.ControllerAI controllerAI)
+    {
+        if (TunedControllerAI && TunedControllerAI != controllerAI)
+        {
+            TunedControllerAI.UnregisterAircraft(this);
+        }
+        TunedControllerAI = controllerAI;
+        if (controllerAI)
+        {
+            controllerAI.RegisterAircraft(this);
+        }
+    }
+
+    public virtual void SetDesiredSpeed(float speed)
+    {
+        throw new NotImplementedException("issue 11");
+    }
+
+    public virtual float ReturnSpeedMetersPerSecond()
+    {
+        return AircraftData.GroundSpeedKnots * TransformUtilities.KnotsToMeterPerSecond;
+    }
+
+    public virtual float ReturnBaseSpeedMetersPerSecond()
+    {
+        throw new NotImplementedException("issue 11");
+    }
+
+    public virtual float ReturnMinSpeedMetersPerSecond()
+    {
+        throw new NotImplementedException("issue 11");
+    }
+
+    public AircraftBackgroundType ReturnBackgroundSfxType()
+    {
+        return AircraftPerformanceData.isGA ? AircraftBackgroundType.LightProp : AircraftBackgroundType.Jet;
+    }
+
+    public void SetAircraftPerformanceData(AircraftPerformance.AircraftPerformanceData performanceData)
+    {
+        AircraftPerformanceData = performanceData;
+    }
+
+    public void SetTaxiReadback(TaxiReadback taxiReadback)
+    {
+        TaxiReadback = taxiReadback;
+    }
+
+    public void SetValidatedRunwayEntryPoint(Vector3 entryPoint)
+    {
+        ValidatedRunwayEntryPoint = entryPoint;
+    }
+
+    public void AddRunwayClearanceIssued(string runwayId)
+    {
+        if (!RunwayIdCrossingsIssued.Contains(runwayId)) { RunwayIdCrossingsIssued.Add(runwayId); }
+    }
+
+    public void ResetVectorInstructionData()
+    {
+        VectorInstructionData = new AircraftVectorInstructionData();
+    }
+
+    public void AddDebugIssuedVectorInstruction(VectorInstructionIssued instruction)
+    {
+        debugIssuedVectorInstructions.Add(instruction);
+    }
+
+    public void CopyFlightPlan(FlightPlan flightPlan)
+    {
+        FlightPlan = FlightPlan.CopyProceduresFromFlightPlan(flightPlan, commonData);
+    }
+
+    public void SetMidPointPosition(WorldCoordinate coord)
+    {
+        MidPointPosition = coord;
+    }
+
+    public float ReturnMagneticDeclination()
+    {
+        Airport closest = ReturnClosestAirport();
+        return closest != null ? closest.magneticDeclination : 0f;
+    }
+
+    public Airport ReturnClosestAirport()
+    {
+        WorldCoordinate coord = WorldPosition.worldCoord;
+        Airport closest = null;
+        float closestDistance = float.MaxValue;
+        foreach (Airport airport in commonData.AirportData.Airports)
+        {
+            float distance = TransformUtilities.WorldCoordDistanceComparison(coord, airport.WorldCoord);
+            if (distance < closestDistance)
+            {
+                closestDistance = distance;
+                closest = airport;
+            }
+        }
+        return closest;
+    }
+
+    public Airport ReturnOriginAirport()
+    {
+        return commonData.AirportData.ReturnAirportByIcao(FlightPlan.planDepartureIcao);
+    }
+
+    public Airport ReturnDestinationAirport()
+    {
+        return commonData.AirportData.ReturnAirportByIcao(FlightPlan.planDestinationIcao);
+    }
+
+    public Airport ReturnDestAirport()
+    {
+        return ReturnDestinationAirport();
+    }
+
+    // True bearing from the departure to the destination airport.
+    public float ReturnRouteBearing()
+    {
+        Airport origin = ReturnOriginAirport();
+        Airport destination = ReturnDestinationAirport();
+        if (origin == null || destination == null) { return -1f; }
+        return TransformUtilities.WorldCoordBearingBetween(origin.WorldCoord, destination.WorldCoord);
+    }
+
+    public float DistanceToDestinationNm()
+    {
+        Airport destination = ReturnDestinationAirport();
+        return destination == null ? float.MaxValue : TransformUtilities.WorldCoordDistanceMilesFloat(WorldPosition.worldCoord, destination.WorldCoord);
+    }
+
+    public Airport.ApproachType ReturnApproachType(Airport airport, string runwayId)
+    {
+        if (FlightPlan.forceVisualArrival || (FlightPlan.hasSelectedApproach && FlightPlan.selectedApproach != null && FlightPlan.selectedApproach.isVisual))
+        {
+            return Airport.ApproachType.Visual;
+        }
+        return airport.QueryApproachTypeFromMetar(runwayId, commonData).Item1;
+    }
+
+    public float ReturnTodDistance(Phraseology region)
+    {
+        throw new NotImplementedException("issue 8");
+    }
+
+    // The aircraft's position projected onto the segment it is flying.
+    public WorldCoordinate ReturnAircraftPointAlongPath()
+    {
+        if (!WaypointPath.PathHasStarted || WaypointPath.PathComplete) { return WorldPosition.worldCoord; }
+        Vector3 point = TransformUtilities.PointAlongPath(WaypointPath.LastWaypoint.worldPos.Position, WaypointPath.CurrentWaypoint.worldPos.Position, WorldPosition.Position);
+        return TransformUtilities.InverseTransformCoord(point, commonData.PlayerData);
+    }
+
+    public SplineContainer GetNewSpline()
+    {
+        if (SplinePool != null) { return SplinePool.Get(); }
+        return new GameObject(name + "_FlightSpline").AddComponent<SplineContainer>();
+    }
+
+    public void InitializeTraffic(Transform splineHolder, SplineContainerPool splineContainerPool)
+    {
+        throw new NotImplementedException("issue 11");
+    }
+
+    public void ResetAircraftState()
+    {
+        throw new NotImplementedException("issue 11");
+    }
+
+    public void ScaleDebugModelToAircraftLength()
+    {
+        throw new NotImplementedException("issue 11");
+    }
+
+    public void UnRegisterWithAirport()
+    {
+        foreach (Airport airport in commonData.AirportData.Airports)
+        {
+            if (airport.airportInstance != null) { airport.airportInstance.UnregisterAircraft(this); }
+        }
+    }
+
+    // Takes the aircraft out of the world: off frequency, off its airport and gate, out of the
+    // simulator when asked, then destroyed.
+    public void Remove(bool removeFromSim)
+    {
+        if (TunedControllerAI) { TunedControllerAI.UnregisterAircraft(this); }
+        UnRegisterWithAirport();
+        AircraftData.TrySetGateUnoccupied();
+        if (removeFromSim && AircraftData.InSim && AircraftData.TrafficInjector != null)
+        {
+            AircraftData.TrafficInjector.RemoveAircraft(AircraftData.SimObjectId);
+        }
+        Destroy(gameObject);
+    }
+}

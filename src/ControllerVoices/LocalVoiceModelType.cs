@@ -1,0 +1,10 @@
+namespace ControllerVoices
+{
+	public enum LocalVoiceModelType
+	{
+		US,
+		GB,
+		Accents,
+		None
+	}
+}

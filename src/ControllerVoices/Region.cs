@@ -1,0 +1,11 @@
+namespace ControllerVoices
+{
+	public enum Region
+	{
+		USA,
+		UK,
+		Europe,
+		Australia,
+		Other
+	}
+}

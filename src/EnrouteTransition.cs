@@ -1,0 +1,9 @@
+using System;
+using System.Collections.Generic;
+
+[Serializable]
+public class EnrouteTransition
+{
+    public string name;
+    public List<ApproachLeg> legs = new List<ApproachLeg>();
+}

@@ -1,0 +1,4 @@
+public interface IAircraftFlightSpline
+{
+    FlightSpline FlightSpline { get; }
+}

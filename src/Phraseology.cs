@@ -1,0 +1,8 @@
+/// <summary>
+/// Phraseology family of a region.
+/// </summary>
+public enum Phraseology
+{
+    ICAO,
+    FAA
+}

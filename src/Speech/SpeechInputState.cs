@@ -1,0 +1,13 @@
+namespace Speech
+{
+    public enum SpeechInputState
+    {
+        None,
+        Idle,
+        AwaitingSpeech,
+        AwaitingTranscription,
+        WaitingCallback,
+        RequestSubmitted,
+        NonPlayerSpeaking
+    }
+}

@@ -1,0 +1,7 @@
+public enum TimeOfDay
+{
+    Morning,
+    Day,
+    Afternoon,
+    Evening
+}

@@ -1,0 +1,7 @@
+namespace TrafficAI
+{
+    public interface IStateMachine
+    {
+        void PushSubstate<T>() where T : TrafficLogicStateBase;
+    }
+}

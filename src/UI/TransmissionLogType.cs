@@ -1,0 +1,9 @@
+namespace UI
+{
+    public enum TransmissionLogType
+    {
+        ATC,
+        Traffic,
+        Player
+    }
+}

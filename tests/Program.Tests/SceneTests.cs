@@ -1,0 +1,8 @@
+using Xunit;
+
+namespace Program.Tests
+{
+    public class SceneTests
+    {
+    }
+}

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 
 namespace Host
 {
@@ -18,25 +19,34 @@ namespace Host
         public bool Handle(string line)
         {
             line = line.Trim();
-            if (line.Length == 0 || !line.StartsWith("/"))
+            if (!line.StartsWith("/"))
             {
-                Console.WriteLine("(no receiver for transmissions yet)");
+                if (scene.OnTransmission == null)
+                    Console.WriteLine("(no receiver for transmissions yet)");
+                else
+                    scene.OnTransmission(line);
                 return true;
             }
 
             string[] parts = line.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
             string argument = parts.Length > 1 ? parts[1].Trim() : "";
-            switch (parts[0])
+            if (parts[0] == "/quit")
+                return false;
+            if (parts[0] == "/help")
             {
-                case "/quit":
-                    return false;
-                case "/help":
-                    Console.WriteLine("/quit  end the program");
-                    return true;
-                default:
-                    Console.WriteLine($"Unknown command {parts[0]}; /help lists them.");
-                    return true;
+                foreach (var command in scene.Commands.OrderBy(c => c.Key))
+                    Console.WriteLine($"{command.Key,-12} {command.Value.help}");
+                Console.WriteLine($"{"/quit",-12} end the program");
             }
+            else if (scene.Commands.TryGetValue(parts[0], out var found))
+            {
+                found.run(argument);
+            }
+            else
+            {
+                Console.WriteLine($"Unknown command {parts[0]}; /help lists them.");
+            }
+            return true;
         }
     }
 }

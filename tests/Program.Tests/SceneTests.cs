@@ -1,8 +1,0 @@
-using Xunit;
-
-namespace Program.Tests
-{
-    public class SceneTests
-    {
-    }
-}

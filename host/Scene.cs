@@ -19,6 +19,10 @@ namespace Host
         /// <summary>The '/' commands: name, help line, action taking the rest of the line.</summary>
         public readonly Dictionary<string, (string help, Action<string> run)> Commands = new Dictionary<string, (string, Action<string>)>();
 
+        /// <summary>Base address of the web services' stand-in (stubs/WebServices), started once per process on 127.0.0.1.</summary>
+        public static string WebServicesUrl => webServices.Value;
+        static readonly Lazy<string> webServices = new Lazy<string>(WebServices.WebServicesHost.Start);
+
         /// <summary>Where a typed line that is not a command goes: the pilot's transmission.</summary>
         public Action<string> OnTransmission;
 
@@ -28,8 +32,8 @@ namespace Host
             scene.Input = new ConsoleInput(scene);
             scene.BuildAssets();
             scene.BuildFlight();
-            scene.BuildComms();
             scene.BuildSpeech();
+            scene.BuildComms();
             scene.BuildTraffic();
             scene.BuildServers();
             scene.BuildExtras();

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using UnityEngine;
 
 namespace Host
 {
@@ -24,7 +25,7 @@ namespace Host
                 if (scene.OnTransmission == null)
                     Console.WriteLine("(no receiver for transmissions yet)");
                 else
-                    scene.OnTransmission(line);
+                    EngineHost.RunOnLoop(() => scene.OnTransmission(line));
                 return true;
             }
 

@@ -24,6 +24,8 @@ namespace Host
                 inputEnded = true;
             }) { IsBackground = true };
 
+            // --editor: the program runs as it does in the editor (Application.isEditor).
+            EngineHost.IsEditor = Array.IndexOf(args, "--editor") >= 0;
             var scene = Scene.Build();
             Console.WriteLine("Ready. Type /help for the commands, /quit to end.");
             reader.Start();

@@ -31,9 +31,12 @@ namespace Host
             var scene = new Scene();
             scene.Input = new ConsoleInput(scene);
             scene.BuildAssets();
+            NavDatabase.Build();
             scene.BuildFlight();
+            scene.BuildPlanning();
             scene.BuildSpeech();
             scene.BuildComms();
+            scene.BuildLLM();
             scene.BuildTraffic();
             scene.BuildServers();
             scene.BuildExtras();
@@ -41,6 +44,7 @@ namespace Host
         }
 
         partial void BuildFlight();
+        partial void BuildPlanning();
         partial void BuildComms();
         partial void BuildSpeech();
         partial void BuildTraffic();

@@ -77,9 +77,26 @@ public class Aircraft : MonoBehaviour
 
     public bool HasRegisteredAirport => commonData.AirportData.Airports.Any(a => a.airportInstance != null && a.airportInstance.AircraftAtAirport.Contains(this));
 
+    // Where the planned profile leaves cruise: on the last leg that starts at cruise, 3 nm per
+    // 1000 ft before the fix that ends it; else the first fix below cruise or the path's end.
     public WorldPosition TopOfDescent
     {
-        get { throw new NotImplementedException("issue 6"); }
+        get
+        {
+            List<Waypoint> path = FlightPlan.ReturnCompletePath().Waypoints;
+            if (path.Count == 0) { return null; }
+            int cruise = int.Parse(FlightPlan.planCruiseLevelFeet);
+            for (int i = path.Count - 2; i >= 0; i--)
+            {
+                if (path[i].plannedAlt < cruise || path[i + 1].plannedAlt >= cruise) { continue; }
+                Vector3 from = path[i + 1].worldPos.Position;
+                Vector3 to = path[i].worldPos.Position;
+                float back = TransformUtilities.NauticalMilesToMeters(AltitudeUtilities.ReturnMilesForDescent(cruise - path[i + 1].plannedAlt, 3f));
+                return new WorldPosition(Vector3.MoveTowards(from, to, back), commonData.PlayerData);
+            }
+            Waypoint firstBelow = path.Find(w => w.plannedAlt > 0 && w.plannedAlt < cruise);
+            return firstBelow.worldPos ?? path[^1].worldPos;
+        }
     }
 
     protected virtual void Start()
@@ -102,9 +119,18 @@ public class Aircraft : MonoBehaviour
         }
     }
 
+    /// <summary>
+    /// The pilot's voice: the airline's voices for a listed airline, else those of the registration's prefix, else the default set.
+    /// </summary>
     public virtual ControllerVoices.ControllerCharacter ReturnCharacter()
     {
-        throw new NotImplementedException("issue 12");
+        ControllerVoices.AirlineCharacterMaster airlines = commonData.AirlineCharacterMaster;
+        string airline = FlightPlan.planAirlineIcao;
+        ControllerVoices.ControllerCharacter character = !string.IsNullOrEmpty(airline) && airlines.AllAccentSets.ContainsKey(airline)
+            ? airlines.ReturnCharacterFromCallsign(airline)
+            : commonData.RegistrationPrefixVoiceMap.ReturnCharacterFromTailNumber(AircraftData.TailNumber) ?? airlines.ReturnCharacterFromCallsign(airline);
+        SetCharacterLocalIndex(UnityEngine.Random.Range(character.LocalVoiceIndexMinMax.x, character.LocalVoiceIndexMinMax.y));
+        return character;
     }
 
     public void SetCharacterLocalIndex(int index)

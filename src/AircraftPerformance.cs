@@ -30,6 +30,19 @@ public class AircraftPerformance : ScriptableObject
         public float simRadius;
         public TakeoffData takeoff;
         public ArrivalLegs arrivalLegs;
+        // Indicated speeds (kt) and rates (ft/min) by phase; distances in metres, braking in m/s².
+        public float climbSpeedKnots;
+        public float cruiseSpeedKnots;
+        public float descentSpeedKnots;
+        public float approachSpeedKnots;
+        public float landingSpeedKnots;
+        public float climbRateFpm;
+        public float descentRateFpm;
+        public float approachRateFpm;
+        public float maxBankDegrees;
+        public float maxPitchDegrees;
+        public float takeoffDistanceMeters;
+        public float brakingDeceleration;
     }
 
     public List<AircraftPerformanceData> AircraftPerformanceList = new List<AircraftPerformanceData>();

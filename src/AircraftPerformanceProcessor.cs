@@ -36,6 +36,10 @@ public class AircraftPerformanceProcessor
     private readonly float cruiseAltitude;
     private readonly float destinationAltitude;
 
+    private const float lineUpKnots = 10f;
+    private const float speedLimitKnots = 250f;
+    private const float speedLimitAltitudeFeet = 10000f;
+
     public float brakingForceUnityUnits;
     public float takeoffDistanceUnityUnits;
 
@@ -44,35 +48,61 @@ public class AircraftPerformanceProcessor
         this.performanceData = performanceData;
         this.cruiseAltitude = cruiseAltitude;
         this.destinationAltitude = destinationAltitude;
+        brakingForceUnityUnits = performanceData.brakingDeceleration * TransformUtilities.UnitsPerMeter;
+        takeoffDistanceUnityUnits = performanceData.takeoffDistanceMeters * TransformUtilities.UnitsPerMeter;
     }
 
     public Performance GetPerformance(State state, float altitude)
     {
-        throw new NotImplementedException("issue 6");
+        float feet = (float)TransformUtilities.MetersToFeet(altitude);
+        switch (state)
+        {
+            case State.Climb:
+                return Create(GetClimbKnots(feet), performanceData.climbRateFpm, performanceData.maxBankDegrees);
+            case State.Cruise:
+                return Create(performanceData.cruiseSpeedKnots, -performanceData.descentRateFpm, performanceData.maxBankDegrees);
+            case State.Descend:
+                return Create(GetDescentKnots(feet), -performanceData.descentRateFpm, performanceData.maxBankDegrees);
+            default:
+                return Create(performanceData.approachSpeedKnots, -performanceData.approachRateFpm, performanceData.maxBankDegrees);
+        }
     }
 
+    // Start of the takeoff roll: line-up speed.
     public Performance GetStart()
     {
-        throw new NotImplementedException("issue 6");
+        return Create(lineUpKnots, 0f, 0f);
     }
 
     public Performance GetTakeoff()
     {
-        throw new NotImplementedException("issue 6");
+        return Create(performanceData.takeoff.speed, performanceData.climbRateFpm, 0f);
     }
 
     public Performance GetLanding()
     {
-        throw new NotImplementedException("issue 6");
+        return Create(performanceData.landingSpeedKnots, -performanceData.approachRateFpm, 0f);
     }
 
+    // Climb speed, held to 250 kt below 10000 ft.
     public float GetClimbKnots(float altitudeFeet)
     {
-        throw new NotImplementedException("issue 6");
+        return altitudeFeet < speedLimitAltitudeFeet ? Mathf.Min(performanceData.climbSpeedKnots, speedLimitKnots) : performanceData.climbSpeedKnots;
     }
 
     public float GetDescentKnots(float altitudeFeet)
     {
-        throw new NotImplementedException("issue 6");
+        return altitudeFeet < speedLimitAltitudeFeet ? Mathf.Min(performanceData.descentSpeedKnots, speedLimitKnots) : performanceData.descentSpeedKnots;
+    }
+
+    private Performance Create(float knots, float feetPerMinute, float maxBank)
+    {
+        return new Performance
+        {
+            horizontalSpeed = knots * TransformUtilities.KnotsToMeterPerSecond,
+            verticalSpeed = (float)TransformUtilities.FeetToMeters(feetPerMinute) / 60f,
+            maxBank = maxBank,
+            maxPitch = performanceData.maxPitchDegrees
+        };
     }
 }

@@ -4,7 +4,7 @@ using UnityEngine;
 /// <summary>
 /// The airports loaded in this session, by list and by ICAO identifier.
 /// </summary>
-[CreateAssetMenu(menuName = "BeyondATC/Data/Airport Data")]
+[CreateAssetMenu(menuName = "Data/Airport Data")]
 public class AirportData : ScriptableObject
 {
     public List<Airport> Airports { get; private set; } = new List<Airport>();
@@ -27,13 +27,13 @@ public class AirportData : ScriptableObject
     }
 
     /// <summary>
-    /// Clears the player-airport flag of every airport not listed in keepIcaos.
+    /// Clears the player-airport flag of the listed airports.
     /// </summary>
-    public void RemovePlayerAirports(List<string> keepIcaos)
+    public void RemovePlayerAirports(List<string> icaos)
     {
         foreach (Airport airport in Airports)
         {
-            if (!keepIcaos.Contains(airport.icaoId))
+            if (icaos.Contains(airport.icaoId))
             {
                 airport.isPlayerAirport = false;
             }

@@ -1040,6 +1040,8 @@ public class AirportGateController : MonoBehaviour, IAirportController
 		yield return StartCoroutine(LoadParkingDataPlayerAsync(playerData, forDestination));
 	}
 
+	public static string ParkingServiceUrl = "https://parking.example/ds/api/v2/parking";
+
 	private IEnumerator LoadParkingDataPlayerAsync(PlayerData playerData, bool forDestination = true)
 	{
 		string sessionId = sessionAsset.SessionId;
@@ -1057,7 +1059,7 @@ public class AirportGateController : MonoBehaviour, IAirportController
 		highLevel.Append(",\"day_num\":" + playerData.simDayOfWeekNum);
 		highLevel.Append("}");
 
-		string url = "https://parking.example/ds/api/v2/parking";
+		string url = ParkingServiceUrl;
 
 		// Create the request with POST method, etc
 		UnityWebRequest request = UnityWebRequest.Post(url, highLevel.ToString(), "application/json");

@@ -6,24 +6,18 @@ using UnityEngine;
 /// Local operations data per airport: runway flows by wind, time and day, low-wind runways,
 /// primary runways and per-runway frequencies.
 /// </summary>
-[CreateAssetMenu(menuName = "BeyondATC/Airport Operations")]
+[CreateAssetMenu(menuName = "Airport Operations")]
 public class AirportOps : ScriptableObject
 {
     [field: SerializeField]
     public List<AirportOperations> AirportOperationsList { get; private set; } = new List<AirportOperations>();
 
     /// <summary>
-    /// Null when the airport has no operations data.
+    /// An empty entry (icao null) when the airport has no operations data: callers read Value unchecked.
     /// </summary>
     public AirportOperations? ReturnOpsByIcao(string icao)
     {
-        int index = AirportOperationsList.FindIndex(x => x.icao == icao);
-        if (index < 0)
-        {
-            return null;
-        }
-
-        return AirportOperationsList[index];
+        return AirportOperationsList.Find(x => x.icao == icao);
     }
 
     [Serializable]

@@ -88,9 +88,16 @@ public class AirportRunwayController
 
     public int ReturnAircraftAssignedToRunwayCount(string runwayId) => ReturnList(assigned, runwayId).Count;
 
+    // Each aircraft assigned to the runway counts by how near it is: 1 at the airport, 0 from 40 nm out.
     public float ReturnAircraftAssignedToRunwayWeightedScore(string runwayId, WorldCoordinate airportCoord)
     {
-        throw new NotImplementedException("issue 4");
+        float score = 0f;
+        foreach (Aircraft aircraft in ReturnList(assigned, runwayId))
+        {
+            score += Mathf.Clamp01(1f - TransformUtilities.WorldCoordDistanceMilesFloat(aircraft.WorldPosition.worldCoord, airportCoord) / 40f);
+        }
+
+        return score;
     }
 
     /// <summary>

@@ -12,4 +12,6 @@ public class Approach
     public string approachSuffix;
     public bool isVisual;
     public List<EnrouteTransition> approachTransitions = new List<EnrouteTransition>();
+    // The final approach legs, from the first common fix to the runway, missed approach excluded.
+    public List<ApproachLeg> legs = new List<ApproachLeg>();
 }

@@ -25,6 +25,8 @@ public class CommonData : ScriptableObject
     [field: SerializeField] public ActiveAircraftRuntimeSet ActiveAircraftRuntimeSet { get; private set; }
     [field: SerializeField] public PlayerActionStack ActionStack { get; private set; }
     [field: SerializeField] public ControllerVoices.AutoRespondCharacterSet AutoRespondCharacterSet { get; private set; }
+    [field: SerializeField] public ControllerVoices.AirlineCharacterMaster AirlineCharacterMaster { get; private set; }
+    [field: SerializeField] public ControllerVoices.RegistrationPrefixVoiceMap RegistrationPrefixVoiceMap { get; private set; }
     [field: SerializeField] public BatcLLM.LLMControllerPersonalityPromptPool LLMControllerPersonalityPromptPool { get; private set; }
 
     [field: SerializeField] public SpeechState SpeechState { get; private set; }

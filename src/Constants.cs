@@ -18,5 +18,5 @@ public static class Constants
     public static string pronunciationTablePath => Path.Combine(Application.streamingAssetsPath, "PronunciationTable.csv");
     public static string topAltsTablePath => Path.Combine(Application.streamingAssetsPath, "TopAltitudes.csv");
     public static string navDatabasePath => Path.Combine(Application.streamingAssetsPath, "NavData.sqlite");
-    public static string generatedSpeechPath => Path.Combine(Application.persistentDataPath, "GeneratedSpeech.wav");
+    public static string generatedSpeechPath => Path.Combine(Application.persistentDataPath, "GeneratedSpeech.mp3");
 }

@@ -62,7 +62,7 @@ public class FlightPlan
     public string simbriefPlannedStar;
     public string plannedApproachX;
     public int plannedApproachTransitionCount;
-    public TextSpeakPhrase approachName;
+    public TextSpeakPhrase approachName = new TextSpeakPhrase();
     public string approachNameRaw;
     public int shelfAltitide;
     public bool forceVisualArrival;
@@ -127,7 +127,7 @@ public class FlightPlan
 
         plannedSid = plannedSidX = plannedStar = plannedStarX = simbriefPlannedStar = plannedApproachX = string.Empty;
         plannedApproachTransitionCount = 0;
-        approachName = default;
+        approachName = new TextSpeakPhrase();
         approachNameRaw = string.Empty;
         shelfAltitide = 0;
         forceVisualArrival = false;
@@ -197,19 +197,63 @@ public class FlightPlan
         completePath = null;
     }
 
+    /// <summary>
+    /// SID, route, STAR and approach as one path, a joint fix only once. fromArrival starts at the
+    /// STAR (with the SID still when includeSid); includeGoAround appends the go-around. The
+    /// whole-plan path is kept until invalidated or forceRebuild.
+    /// </summary>
     public WaypointPath ReturnCompletePath(bool forceRebuild = false, bool fromArrival = false, bool includeSid = false, bool includeGoAround = false)
     {
-        throw new NotImplementedException("issue 6");
+        bool wholePlan = !fromArrival && !includeGoAround;
+        if (wholePlan && completePath != null && !forceRebuild) { return completePath; }
+
+        List<Waypoint> waypoints = new List<Waypoint>();
+        if (!fromArrival || includeSid) { AppendPath(waypoints, assignedSid.Path); }
+        if (!fromArrival) { AppendPath(waypoints, route); }
+        AppendPath(waypoints, assignedStar.Path);
+        AppendPath(waypoints, assignedApproach);
+        if (includeGoAround) { AppendPath(waypoints, goAround); }
+
+        WaypointPath path = new WaypointPath();
+        path.PopulatePath(waypoints, true);
+        if (wholePlan) { completePath = path; }
+        return path;
     }
 
+    private static void AppendPath(List<Waypoint> waypoints, WaypointPath path)
+    {
+        foreach (Waypoint w in path.Waypoints)
+        {
+            if (waypoints.Count > 0 && SameFix(waypoints[^1], w)) { continue; }
+            waypoints.Add(w);
+        }
+    }
+
+    // Planned altitude of the first procedure fix of the approach (its shelf), 0 when none.
     public int ReturnShelfAltFromApproach()
     {
-        throw new NotImplementedException("issue 6");
+        Waypoint first = assignedApproach.Waypoints.Find(w => w.isProcedure && w.plannedAlt > 0);
+        return first.plannedAlt;
     }
 
+    // Keeps the destination runway while it is active for arrivals, else takes the airport's choice for the aircraft.
     public string GetAndValidateDestRunway(Aircraft aircraft, CommonData commonData, out bool runwayChanged)
     {
-        throw new NotImplementedException("issue 4");
+        runwayChanged = false;
+        Airport destination = commonData.AirportData.ReturnAirportByIcao(planDestinationIcao);
+        if (destination == null || destination.runways.Exists(r => r.runwayIdentifier == planDestRunway && r.isActiveArrival))
+        {
+            return planDestRunway;
+        }
+
+        string chosen = destination.GetArrivalRunwayForAircraft(aircraft);
+        if (!string.IsNullOrEmpty(chosen) && chosen != planDestRunway)
+        {
+            planDestRunway = chosen;
+            runwayChanged = true;
+        }
+
+        return planDestRunway;
     }
 
     // Copy whose procedure segments can be rebuilt without touching this plan.

@@ -18,6 +18,7 @@ public class FlightSpline
     public WorldCoordinate AnchorCoord { get; private set; }
     public bool ContainsArrival { get; private set; }
     public IReadOnlyList<string> WaypointIDs { get; private set; } = new string[0];
+    public Spline Spline => container?.Spline;
 
     public FlightSpline()
     {

@@ -40,10 +40,10 @@ public class PlayerAircraftFlightSpline : MonoBehaviour, IAircraftFlightSpline
 
             if (playerAircraft.AircraftStateFlags.hasTakeoffClearance)
             {
-                // A rebuild happens when the aircraft is more than 200 units from its spline
-                // point, when a forced regeneration is flagged, or when the path is reported
-                // stale.
-                if (distToSplinePoint > 200 || playerAircraft.AircraftStateFlags.forceSplineRegeneration || FlightSplineGenerator.IsPathStale(flightSpline, playerAircraft))
+                // A rebuild happens when no spline is built yet, when the aircraft is more than
+                // 200 units from its spline point, when a forced regeneration is flagged, or when
+                // the path is reported stale.
+                if (flightSpline.IsEmpty || distToSplinePoint > 200 || playerAircraft.AircraftStateFlags.forceSplineRegeneration || FlightSplineGenerator.IsPathStale(flightSpline, playerAircraft))
                 {
                     EventLogger.Log($"Rebuilding Player Spline", false);
                     if (!flightSpline.IsEmpty)

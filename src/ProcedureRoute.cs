@@ -15,7 +15,7 @@ public class ProcedureRoute
     }
 
     public ProcedureType Type;
-    public TextSpeakPhrase ProcedureName;
+    public TextSpeakPhrase ProcedureName = new TextSpeakPhrase();
     public WaypointPath Path = new WaypointPath();
     public bool HasTopAltitude;
 
@@ -62,7 +62,7 @@ public class ProcedureRoute
     public void Clear()
     {
         Path.ClearPath();
-        ProcedureName = default;
+        ProcedureName = new TextSpeakPhrase();
         HasTopAltitude = false;
     }
 }

@@ -36,6 +36,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     
     public static List<ATCLogMessage> messages = new List<ATCLogMessage>();
     
+    public static int Port = 41716;
     public bool IsToolbarServerRunning { get; private set; }
     private WebSocketServer wss;
     private Thread serverThread;
@@ -271,7 +272,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
     {
         try
         {
-            wss = new WebSocketServer(41716);
+            wss = new WebSocketServer(Port);
             wss.AddWebSocketService<Echo>("/"); // Updated method to mount the service.
             wss.Start();
             // Other senders check this flag, so messages are only broadcast once the listener is

@@ -27,7 +27,7 @@ public class TrafficMapHandler : MonoBehaviour
     private bool socketAvailable;
 
     // WebSocket server state — Unity acts as the server, browser is the client
-    private const int TrafficMapPort = 41717;
+    public static int TrafficMapPort = 41717;
     private WebSocketSharp.Server.WebSocketServer wsServer;
     private static readonly object clientsLock = new();
     private static readonly List<TrafficMapClient> wsClients = new();
@@ -37,7 +37,7 @@ public class TrafficMapHandler : MonoBehaviour
     private const string SimlinkNamespace = "/v1/source";
 
     // Fallback ports to ping when mDNS has not discovered an instance yet.
-    private static readonly int[] SimlinkFallbackPorts = { 5917, 5918, 5919 };
+    public static int[] SimlinkFallbackPorts = { 5917, 5918, 5919 };
 
     // Simlink v2 socket connection
     private SocketIO client;

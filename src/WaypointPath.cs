@@ -10,6 +10,8 @@ public class WaypointPath
 {
     // Distance (nm) at which the current waypoint counts as reached.
     private const float waypointReachedMiles = 0.5f;
+    // Descent gradient of planned profiles: 3 nm per 1000 ft.
+    private const float descentMilesPerThousand = 3f;
 
     public List<Waypoint> Waypoints = new List<Waypoint>();
     public int WaypointIndex { get; private set; }
@@ -178,33 +180,140 @@ public class WaypointPath
         }
     }
 
+    // Highest planned altitude, at most altitudeCap when it is above 0; isFix keeps to flight-plan fixes.
     public int ReturnHighestPlannedAltInPath(int altitudeCap, bool isFix = true)
     {
-        throw new NotImplementedException("issue 6");
+        int highest = 0;
+        foreach (Waypoint w in Waypoints)
+        {
+            if (isFix && !w.isInFlightPlan) { continue; }
+            if (altitudeCap > 0 && w.plannedAlt > altitudeCap) { continue; }
+            highest = Mathf.Max(highest, w.plannedAlt);
+        }
+        return highest;
     }
 
+    // Lowest planned altitude, 0 when there is none.
     public int ReturnLowestPlannedAltInPath(bool ignoreZero, bool isFix)
     {
-        throw new NotImplementedException("issue 6");
+        int lowest = int.MaxValue;
+        foreach (Waypoint w in Waypoints)
+        {
+            if (isFix && !w.isInFlightPlan) { continue; }
+            if (ignoreZero && w.plannedAlt <= 0) { continue; }
+            lowest = Mathf.Min(lowest, w.plannedAlt);
+        }
+        return lowest == int.MaxValue ? 0 : lowest;
     }
 
+    // Next restricted waypoint from the current index (only the current one unless maxAhead); an
+    // altitude of 0 or more keeps those below it (above) or at or below it.
     public Waypoint ReturnNextWaypointWithRestriction(int altitude, bool above, bool starOnly, bool maxAhead)
     {
-        throw new NotImplementedException("issue 6");
+        int last = maxAhead ? Waypoints.Count - 1 : Mathf.Min(WaypointIndex, Waypoints.Count - 1);
+        for (int i = WaypointIndex; i <= last; i++)
+        {
+            Waypoint w = Waypoints[i];
+            if (w.HasAltRestriction && (!starOnly || w.isStar) && BelowAltitude(w, altitude, above)) { return w; }
+        }
+        return Waypoint.invalidWaypoint;
     }
 
     public Waypoint ReturnNextWaypointWithPlannedAlt(int altitude, bool above, bool starOnly)
     {
-        throw new NotImplementedException("issue 6");
+        for (int i = WaypointIndex; i < Waypoints.Count; i++)
+        {
+            Waypoint w = Waypoints[i];
+            if (w.plannedAlt > 0 && (!starOnly || w.isStar) && BelowAltitude(w, altitude, above)) { return w; }
+        }
+        return Waypoint.invalidWaypoint;
     }
 
+    private static bool BelowAltitude(Waypoint w, int altitude, bool strictly)
+    {
+        return altitude < 0 || (strictly ? w.plannedAlt < altitude : w.plannedAlt <= altitude);
+    }
+
+    /// <summary>
+    /// Descent profile worked back from the end of the path: the last waypoint sits at startAlt
+    /// (finalAlt when given), each earlier one at most 1000 ft higher per 3 nm and never above
+    /// maxAlt, and restrictions override. Procedure approach fixes keep their altitude unless
+    /// andApproach.
+    /// </summary>
     public void CalculateAltitudesOnPath(int startAlt, int maxAlt, int finalAlt = -1, bool andApproach = false)
     {
-        throw new NotImplementedException("issue 6");
+        if (Waypoints.Count == 0) { return; }
+
+        int nextAlt = startAlt;
+        for (int i = Waypoints.Count - 1; i >= 0; i--)
+        {
+            Waypoint w = Waypoints[i];
+            int alt;
+            if (i == Waypoints.Count - 1)
+            {
+                alt = finalAlt >= 0 ? finalAlt : startAlt;
+            }
+            else
+            {
+                float miles = TransformUtilities.WorldCoordDistanceMilesFloat(w.worldPos.worldCoord, Waypoints[i + 1].worldPos.worldCoord);
+                alt = Mathf.Min(nextAlt + (int)AltitudeUtilities.ReturnAltitudeDeltaForDescentMiles(miles, descentMilesPerThousand), Mathf.Max(maxAlt, nextAlt));
+            }
+
+            if (w.isApproach && w.isProcedure && w.plannedAlt > 0 && !andApproach && i != Waypoints.Count - 1)
+            {
+                alt = w.plannedAlt;
+            }
+            else if (i != Waypoints.Count - 1 || finalAlt < 0)
+            {
+                alt = ApplyRestriction(w, alt);
+            }
+
+            w.plannedAlt = alt.RoundToNearestHundred();
+            Waypoints[i] = w;
+            nextAlt = w.plannedAlt;
+        }
     }
 
+    /// <summary>
+    /// Climb profile worked forward from the departure point: startAlt there, then the climb
+    /// gradient of the aircraft over the track miles, never above maxAlt nor below the previous
+    /// fix, restrictions overriding.
+    /// </summary>
     public void CalculateClimbAltitudesOnPath(int startAlt, int maxAlt, AircraftPerformance.AircraftPerformanceData performanceData, WorldCoordinate departureRunwayCoord)
     {
-        throw new NotImplementedException("issue 6");
+        WorldCoordinate previousCoord = departureRunwayCoord;
+        int previousAlt = startAlt;
+        for (int i = 0; i < Waypoints.Count; i++)
+        {
+            Waypoint w = Waypoints[i];
+            float miles = TransformUtilities.WorldCoordDistanceMilesFloat(previousCoord, w.worldPos.worldCoord);
+            int alt = Mathf.Clamp((int)AltitudeUtilities.ReturnAltForClimbMiles(previousAlt, miles, performanceData), previousAlt, Mathf.Max(maxAlt, previousAlt));
+            w.plannedAlt = ApplyRestriction(w, alt).RoundToNearestHundred();
+            Waypoints[i] = w;
+            previousCoord = w.worldPos.worldCoord;
+            previousAlt = w.plannedAlt;
+        }
+    }
+
+    // Altitude moved into the waypoint's restriction.
+    private static int ApplyRestriction(Waypoint w, int altitude)
+    {
+        switch (w.altitudeRestrictionType)
+        {
+            case Waypoint.AltitudeRestriction.at:
+                return w.altRestrictionLower > 0 ? w.altRestrictionLower : w.altRestrictionUpper;
+            case Waypoint.AltitudeRestriction.AtLower:
+                return w.altRestrictionLower;
+            case Waypoint.AltitudeRestriction.AboveUpper:
+                return Mathf.Max(altitude, w.altRestrictionUpper);
+            case Waypoint.AltitudeRestriction.AboveLower:
+                return Mathf.Max(altitude, w.altRestrictionLower);
+            case Waypoint.AltitudeRestriction.BelowLower:
+                return Mathf.Min(altitude, w.altRestrictionLower);
+            case Waypoint.AltitudeRestriction.WithinUpperLower:
+                return Mathf.Clamp(altitude, Mathf.Min(w.altRestrictionLower, w.altRestrictionUpper), Mathf.Max(w.altRestrictionLower, w.altRestrictionUpper));
+            default:
+                return altitude;
+        }
     }
 }

@@ -1,5 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Text.RegularExpressions;
+using KeywordParser;
 
 namespace AICommunicationSystem
 {
@@ -33,6 +36,69 @@ namespace AICommunicationSystem
                 strings.Add(parseKeyword.keyword);
             }
             return strings;
+        }
+
+        /// <summary>
+        /// Passes when the transcription holds any of the keywords by its rule, or any words at all
+        /// when passOnAnyResponse is set; an evaluator without keywords passes.
+        /// </summary>
+        public EvaluatorResult Evaluate(string transcription, PhoneticAlphabet alphabet)
+        {
+            transcription ??= string.Empty;
+            if (keywords.Count == 0 || (passOnAnyResponse && transcription.Trim().Length > 0)) return EvaluatorResult.Pass;
+
+            return keywords.Any(k => Matches(k, transcription, alphabet)) ? EvaluatorResult.Pass : EvaluatorResult.Fail;
+        }
+
+        private static bool Matches(ParseKeyword keyword, string text, PhoneticAlphabet alphabet)
+        {
+            if (string.IsNullOrWhiteSpace(keyword.keyword)) return false;
+
+            switch (keyword.parseRule)
+            {
+                case KeywordParseRule.NumericExact:
+                    string number = StringUtilities.ReturnNumbersInString(StringUtilities.WordsToNumbers(keyword.keyword));
+                    return number.Length > 0 && Numbers(text).Contains(number);
+                case KeywordParseRule.RadioExact:
+                    string frequency = Digits(keyword.keyword).TrimEnd('0');
+                    return frequency.Length > 0 && Digits(text).Contains(frequency);
+                case KeywordParseRule.RunwayExact:
+                    List<(string, string)> said = Runways(text);
+                    return Runways(keyword.keyword).Any(r => said.Any(s => s.Item1 == r.Item1 && (r.Item2 == "" || s.Item2 == r.Item2)));
+                case KeywordParseRule.CallsignExactAlphabetic:
+                    string letters = Squash(Spell(text, alphabet));
+                    return letters.Contains(Squash(keyword.keyword))
+                        || (!string.IsNullOrEmpty(keyword.keywordValue) && letters.Contains(Squash(keyword.keywordValue)));
+                default:
+                    return Squash(text).Contains(Squash(keyword.keyword));
+            }
+        }
+
+        // Lower case, numbers as digits, no punctuation or spaces.
+        private static string Squash(string input) => StringUtilities.RemovePunctuationAndSpaces(StringUtilities.WordsToNumbers(input));
+
+        private static string Digits(string input) => StringUtilities.ReturnNumbersInString(StringUtilities.WordsToNumbers(input));
+
+        private static List<string> Numbers(string input) =>
+            Regex.Matches(StringUtilities.RemoveSpacesBetweenNumbers(StringUtilities.WordsToNumbers(input)), @"\d+").Select(m => m.Value).ToList();
+
+        // Runway number without leading zero, and side letter (or empty).
+        private static List<(string, string)> Runways(string input) =>
+            Regex.Matches(StringUtilities.WordsToNumbers(input).ToLower(), @"\b(\d)\s*(\d)?\s*(left|right|center|centre|l|r|c)?\b")
+                .Select(m => ((m.Groups[1].Value + m.Groups[2].Value).TrimStart('0'), m.Groups[3].Success ? m.Groups[3].Value.Substring(0, 1) : ""))
+                .ToList();
+
+        // Phonetic words as their letters: "golf bravo" becomes "g b".
+        private static string Spell(string input, PhoneticAlphabet alphabet)
+        {
+            if (alphabet == null) return input;
+            return string.Join(" ", input.Split(' ').Select(w =>
+            {
+                string bare = StringUtilities.RemovePunctuationAndSpaces(w);
+                foreach (PhoneticAlphabet.AlphabetPairs pair in alphabet.AlphabetData)
+                    if (StringUtilities.RemovePunctuationAndSpaces(pair.code) == bare) return pair.letter;
+                return w;
+            }));
         }
     }
 }

@@ -5,7 +5,7 @@ namespace Pathing
     /// <summary>
     /// Cost weights for taxi path and departure runway selection.
     /// </summary>
-    [CreateAssetMenu(menuName = "BeyondATC/Taxi Path Cost")]
+    [CreateAssetMenu(menuName = "Taxi Path Cost")]
     public class TaxiPathCostAsset : ScriptableObject
     {
         [field: SerializeField]

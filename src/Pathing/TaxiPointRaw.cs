@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 namespace Pathing
 {
@@ -8,5 +9,20 @@ namespace Pathing
     [Serializable]
     public class TaxiPointRaw
     {
+        public string id;
+        public double latitude;
+        public double longitude;
+        public int pointType;
+        public int orientation;
+        public List<Connection> connections = new List<Connection>();
+
+        [Serializable]
+        public class Connection
+        {
+            public string endId;
+            public string name;
+            public int pathType;
+            public float widthFeet;
+        }
     }
 }

@@ -7,6 +7,11 @@ public class SpeechTranscription : ScriptableObject
     public List<string> Words { get; private set; } = new List<string>();
     public List<string> LastWords { get; private set; } = new List<string>();
 
+    public void SetTranscription(string transcription)
+    {
+        Words = StringUtilities.ReturnWordsInStringAsList(transcription);
+    }
+
     public void ClearTranscription()
     {
         Words.Clear();

@@ -664,6 +664,7 @@ namespace SpeechEngine
     /// </summary>
     public class SpeechEnginePremium : SpeechEngine
     {
+        public static string RelayUrl = "https://workerv3.speech-relay.example/";
         private string voiceKey;
         private float clarity, stability, style, speed;
         private ElevenLabsModel model;
@@ -704,7 +705,7 @@ namespace SpeechEngine
             string json = JsonConvert.SerializeObject(container);
 
             // Send off the message to the server. Failure is met with an error plaque.
-            string url = $"https://workerv3.speech-relay.example/";
+            string url = RelayUrl;
             var request = new UnityWebRequest(url, "POST");
             request.SetRequestHeader("Content-Type", "application/json");
             request.SetRequestHeader("X-Auth", MetarHandler.GetToken());

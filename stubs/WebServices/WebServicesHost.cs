@@ -23,6 +23,11 @@ namespace WebServices
             builder.WebHost.UseUrls("http://127.0.0.1:0");
             WebApplication app = builder.Build();
             // Each service maps its routes here.
+            LLMService.Map(app);
+            MetarService.Map(app);
+            ParkingService.Map(app);
+            ReadAloudService.Map(app);
+            SpeechRelayService.Map(app);
             app.StartAsync().GetAwaiter().GetResult();
             return app.Urls.First();
         }

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -14,6 +12,17 @@ namespace AICommunicationSystem.IFR
             this.frequencyName = frequencyName;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, no {frequencyName} frequency available, remain this frequency.",
+                $"{callsignSpoken}, no {frequencyName} frequency available, remain this frequency.");
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, ScriptCommon.acknowledgeInstruction, true,
+                $"Remain this frequency, {callsignText}.", $"Remain this frequency, {callsignSpoken}.");
+            return script;
+        }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -11,6 +9,14 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 7");
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, {ControllerAI.CommDetails.commName}, I have no flight plan on file for you, file a flight plan and call again.",
+                $"{callsignSpoken}, {ControllerAI.CommDetails.commName}, I have no flight plan on file for you, file a flight plan and call again.");
+            return script;
+        }
     }
 }

@@ -175,7 +175,7 @@ namespace UnityEngine.Networking
     {
     }
 
-    /// <summary>Makes a clip from the downloaded file: 16-bit PCM WAV is decoded; other formats give a clip without samples.</summary>
+    /// <summary>Makes a clip from the downloaded file: 16-bit PCM WAV is decoded; MPEG gives a silent clip of the audio's length; other formats a clip without samples.</summary>
     public sealed class DownloadHandlerAudioClip : DownloadHandler
     {
         private readonly AudioType audioType;
@@ -189,7 +189,33 @@ namespace UnityEngine.Networking
         internal override void Receive(byte[] bytes)
         {
             base.Receive(bytes);
-            audioClip = audioType == AudioType.WAV ? DecodeWav(bytes) : AudioClip.Create("", 0, 1, 44100, false);
+            audioClip = audioType == AudioType.WAV ? DecodeWav(bytes) : audioType == AudioType.MPEG ? ReadMpeg(bytes) : AudioClip.Create("", 0, 1, 44100, false);
+        }
+
+        private static readonly int[] mpeg1Layer3Kbps = { 0, 32, 40, 48, 56, 64, 80, 96, 112, 128, 160, 192, 224, 256, 320 };
+        private static readonly int[] mpeg2Layer3Kbps = { 0, 8, 16, 24, 32, 40, 48, 56, 64, 80, 96, 112, 128, 144, 160 };
+
+        /// <summary>MPEG layer III: walks the frame headers for the sample count and rate; the samples stay silent.</summary>
+        private static AudioClip ReadMpeg(byte[] bytes)
+        {
+            int pos = bytes.Length > 10 && Encoding.ASCII.GetString(bytes, 0, 3) == "ID3" ? 10 + (bytes[6] << 21 | bytes[7] << 14 | bytes[8] << 7 | bytes[9]) : 0;
+            int samples = 0, rate = 0, channels = 1;
+            while (pos + 4 <= bytes.Length)
+            {
+                int version = (bytes[pos + 1] >> 3) & 3, bitrate = bytes[pos + 2] >> 4, rateIndex = (bytes[pos + 2] >> 2) & 3;
+                if (bytes[pos] != 0xFF || (bytes[pos + 1] & 0xE0) != 0xE0 || ((bytes[pos + 1] >> 1) & 3) != 1 || version == 1 || bitrate == 0 || bitrate == 15 || rateIndex == 3)
+                {
+                    pos++;
+                    continue;
+                }
+                rate = new[] { 11025, 12000, 8000 }[rateIndex] * (version == 3 ? 4 : version == 2 ? 2 : 1);
+                int frameSamples = version == 3 ? 1152 : 576;
+                int kbps = (version == 3 ? mpeg1Layer3Kbps : mpeg2Layer3Kbps)[bitrate];
+                channels = (bytes[pos + 3] >> 6) == 3 ? 1 : 2;
+                samples += frameSamples;
+                pos += frameSamples / 8 * kbps * 1000 / rate + ((bytes[pos + 2] >> 1) & 1);
+            }
+            return rate == 0 ? null : AudioClip.Create("", samples, channels, rate, false);
         }
 
         private static AudioClip DecodeWav(byte[] bytes)

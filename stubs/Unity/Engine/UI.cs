@@ -44,6 +44,7 @@ namespace UnityEngine.UI
     public class Graphic : MonoBehaviour
     {
         public Color color = Color.white;
+        public bool raycastTarget = true;
     }
 
     public class Image : Graphic

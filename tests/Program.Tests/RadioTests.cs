@@ -1,0 +1,158 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using AICommunicationSystem;
+using Host;
+using KeywordParser;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>Issue 5: tuning, the pilot's calls through the keyword parser, the controllers' scripts and readback checks.</summary>
+    public class RadioTests : IDisposable
+    {
+        readonly Scene scene = Scene.Build();
+        readonly List<string> said = new List<string>();
+        readonly StringWriter log = new StringWriter();
+        readonly TextWriter console = Console.Out;
+
+        // The sample VFR flight, parked at Bournemouth, COM1 on the ground frequency.
+        public RadioTests()
+        {
+            Console.SetOut(log);
+            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
+            for (int i = 0; i < 600 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++)
+            {
+                EngineHost.Step(0.1f);
+                Thread.Sleep(2);
+            }
+            Run(1f);
+            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add($"{t.transmissionType}: {t.textSpeakPhrase.text}");
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(console);
+            EngineHost.Reset();
+        }
+
+        static void Run(float seconds)
+        {
+            for (float t = 0; t < seconds; t += 0.1f)
+            {
+                EngineHost.Step(0.1f);
+                Thread.Sleep(2);
+            }
+        }
+
+        void Call(string line, float seconds = 6f)
+        {
+            scene.Input.Handle(line);
+            Run(seconds);
+        }
+
+        ControllerAI Tuned => scene.PlayerAircraft.TunedControllerAI;
+
+        [Fact]
+        public void Com1GivesTheAirportsControllerCreatedOnceAndGuardHasNone()
+        {
+            ControllerAI ground = Tuned;
+            Assert.Equal("ControllerAI_EGHH_Ground_121.960", ground.name);
+            Assert.True(ground.IsPlayerRegistered);
+
+            Call("/com1 121.5", 0.5f);
+            Assert.Null(Tuned);
+            Assert.False(ground.IsPlayerRegistered);
+
+            Call("/com1 121.96", 0.5f);
+            Assert.Same(ground, Tuned);
+            Assert.Contains(scene.PlayerAircraft.ReturnActionsToolbar(), a => a.actionName == "Request Taxi");
+        }
+
+        [Fact]
+        public void TaxiCallIsMatchedToTheMenuAndHandedToTheController()
+        {
+            scene.Input.Handle("Bournemouth ground, G-BXYZ, request taxi");
+            Assert.Equal("Request Taxi", scene.RequestSubmitted.Value);
+            Assert.IsType<AICommunicationSystem.VFR.VFR_TaxiRequest>(Tuned.PendingRequests.Single());
+        }
+
+        [Fact]
+        public void ACallWithoutCallsignIsAskedForItAndAWrongAnswerCorrected()
+        {
+            scene.CommonData.SpeechTranscription.SetTranscription("Bournemouth ground request taxi");
+            var reply = new AICommunicationSystem.IFR.NoFlightPlanScript(scene.PlayerAircraft, Tuned, false);
+            Tuned.GenerateAndRunScript(new GenericVerifyCallsignEvaluatorScript(scene.PlayerAircraft, Tuned, false, reply,
+                new TextSpeakPhrase("Aircraft calling for taxi instruction, say callsign.")), scene.PlayerAircraft);
+            Run(3f);
+            Assert.Equal("ATC: Aircraft calling for taxi instruction, say callsign.", said.Last());
+            Assert.Equal("Callsign", scene.CommonData.ActionStack.ResponseActions.Single().actionName);
+
+            Call("Cessna");
+            Assert.Equal("ATC: Say again callsign.", said.Last());
+
+            Call("golf bravo x-ray yankee zulu");
+            Assert.StartsWith("ATC: G-BXYZ, Bournemouth Ground, I have no flight plan", said.Last());
+            Assert.Empty(scene.CommonData.ActionStack.ResponseActions);
+            Assert.Equal(ControllerAI.AIState.Evaluating, Tuned.State);
+        }
+
+        [Fact]
+        public void UnmatchedCallIsAskedToSayAgainAndAnEmptyOneIsDropped()
+        {
+            Call("");
+            Assert.Empty(said);
+            Assert.Empty(scene.CommonData.SpeechTranscription.Words);
+
+            scene.Input.Handle("Bournemouth ground, G-BXYZ, what lovely weather");
+            for (int i = 0; i < 100 && said.Count == 0; i++)
+                Run(0.1f);
+            Run(2f);
+            Assert.Equal("ATC: G-BXYZ, say again.", said.Single());
+        }
+
+        [Fact]
+        public void AMenuPickIsSaidForThePilotAndHeardAsTheirCall()
+        {
+            Call("/menu Request Taxi", 3f);
+            Assert.Equal("Player: G-BXYZ, request taxi.", said.First());
+            Assert.Equal("Request Taxi", scene.RequestSubmitted.Value);
+        }
+
+        [Theory]
+        [InlineData(KeywordParseRule.Exact, "hold short", "taxi via alpha, hold short runway 26", true)]
+        [InlineData(KeywordParseRule.Exact, "hold short", "taxi via alpha", false)]
+        [InlineData(KeywordParseRule.NumericExact, "4521", "squawk 4 5 2 1", true)]
+        [InlineData(KeywordParseRule.NumericExact, "2000", "not above 20000", false)]
+        [InlineData(KeywordParseRule.RunwayExact, "2 7 Left", "runway 27 left cleared for takeoff", true)]
+        [InlineData(KeywordParseRule.RunwayExact, "2 7 Left", "runway 27 right", false)]
+        [InlineData(KeywordParseRule.RunwayExact, "9", "runway 09", true)]
+        [InlineData(KeywordParseRule.RadioExact, "1 2 1 point 7 5 0", "contact tower 121.75", true)]
+        [InlineData(KeywordParseRule.TaxiExact, "Alpha, Bravo", "taxi via alpha bravo", true)]
+        [InlineData(KeywordParseRule.CallsignExactAlphabetic, "G-BXYZ", "golf bravo x-ray yankee zulu", true)]
+        [InlineData(KeywordParseRule.CallsignExactAlphabetic, "G-BXYZ", "golf bravo x-ray", false)]
+        public void ReadbackKeywordRules(KeywordParseRule rule, string keyword, string readback, bool passes)
+        {
+            var evaluator = new ParseEvaluator();
+            evaluator.NewKeyword(keyword, rule);
+            string parsed = StringUtilities.ParseSpeechTranscription(readback, ScriptableObject.CreateInstance<SpeechConversionTable>());
+            Assert.Equal(passes ? EvaluatorResult.Pass : EvaluatorResult.Fail, evaluator.Evaluate(parsed, scene.CommonData.PhoneticAlphabet));
+        }
+
+        [Fact]
+        public void BestFitNeedsEveryRequiredGroupAndPrefersTheFullerMatch()
+        {
+            var parser = new BestFitParser();
+            parser.AddKeywordAlternatives("Request Taxi", new List<string> { "request taxi", "taxi" }, true);
+            parser.AddKeywordAlternatives("Intersection", new List<string> { "taxi" }, true);
+            parser.AddKeywordAlternatives("Intersection", new List<string> { "intersection" }, true);
+
+            Assert.Equal("Request Taxi", parser.GetBestFitForText("g-bxyz request taxi").ParserName);
+            Assert.Equal("Intersection", parser.GetBestFitForText("request taxi intersection departure").ParserName);
+            Assert.Null(parser.GetBestFitForText("ready for departure"));
+        }
+    }
+}

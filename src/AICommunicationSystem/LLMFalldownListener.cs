@@ -6,7 +6,7 @@ namespace AICommunicationSystem
     /// Answers a transmission no action matched: with the language model's reply when there is one,
     /// otherwise with a "say again".
     /// </summary>
-    [CreateAssetMenu(menuName = "BeyondATC/AITasks/General/LLM Falldown Listener")]
+    [CreateAssetMenu(menuName = "AITasks/General/LLM Falldown Listener")]
     public class LLMFalldownListener : AITaskBase
     {
         public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)

@@ -46,16 +46,16 @@ namespace Host
             var withYou = Task<ApproachDepartureWithYouListener>();
             var centerHandoff = Task<ApproachDepartureCenterHandoff>();
             var clearanceTasks = new List<AITaskBase> { falldown, atisUpdate, flightChange, pushback };
-            var groundTasks = new List<AITaskBase> { falldown, atisUpdate, flightChange, pushback, crossing,
+            var groundTasks = new List<AITaskBase> { falldown, atisUpdate, flightChange, pushback, crossing, Task<GroundTaxiRequestListener>(),
                 Task<VFR_TaxiRequestListener>(), Task<VFR_ArrivalTaxiRequestListener>(), Task<VFR_IntersectionDepartureRequestListener>(), Task<VFR_GroundToTowerHandoff>() };
-            var towerTasks = new List<AITaskBase> { falldown, atisUpdate, crossing, vectoring,
+            var towerTasks = new List<AITaskBase> { falldown, atisUpdate, crossing, vectoring, Task<TowerDepartureRequestListener>(),
                 Task<VFR_DepartureRequestListener>(), Task<VFR_RequestJoinRequestListener>(), Task<VFR_ReportCircuitIntentionsHandlerListener>(),
                 Task<VFR_ChangeCircuitIntentionHandlerListener>(), Task<VFR_CircuitDirectionChangeRequestListener>(), Task<VFR_CircuitHoldListener>(),
                 Task<VFR_ReportOverheadRequestListener>(), Task<VFR_ReportDeadsideRequestListener>(), Task<VFR_ReportFinalRequestListener>(),
                 Task<VFR_ReportTrafficInSightListener>(), Task<VFR_TowerLandingHandlerListener>(), Task<VFR_GoAroundRequestListener>(),
                 Task<VFR_FrequencyChangeHandlerListener>() };
             var traconTasks = new List<AITaskBase> { falldown, atisUpdate, flightChange, withYou, centerHandoff, approach, goAround, vectoring, path, speed, offCourse, descent };
-            var centerTasks = new List<AITaskBase> { falldown, flightChange, path, speed, offCourse, descent, vectoring };
+            var centerTasks = new List<AITaskBase> { falldown, flightChange, withYou, path, speed, offCourse, descent, vectoring };
 
             // Where the airport lacks a frequency, the next one down takes its tasks.
             var proxyGround = new ProxyGroup { frequency = Frequency.Ground, proxyTasks = groundTasks.Except(towerTasks).ToList() };
@@ -139,7 +139,15 @@ namespace Host
             {
                 if (arg.Length > 0)
                 {
-                    PlayerAircraft.SubmitPlayerActionString(arg, false);
+                    // A sub-menu expander opens as a toolbar click does.
+                    PlayerAction expander = PlayerAircraft.ReturnActionsToolbar().Find(a => a.actionName == arg && a.isSubMenuExpander);
+                    if (expander == null)
+                        PlayerAircraft.SubmitPlayerActionString(arg, false);
+                    else
+                    {
+                        expander.OnSubMenuExpand();
+                        PlayerAircraft.RefreshRequestActions(PlayerAircraft.TunedControllerAI);
+                    }
                     return;
                 }
                 ControllerAI tuned = PlayerAircraft.TunedControllerAI;

@@ -82,6 +82,25 @@ namespace Host
             plan.planDestRunway = destination.GetArrivalRunwayForAircraft(aircraft);
             RunwayDetails runway = departure.runwaysById[plan.planDepartRunway];
             aircraft.transform.position = aircraft.WorldPosition.SetPositionToWorldCoord(runway.ReturnStartCoord(false));
+            PlanIfrRoute(aircraft, departure, destination);
+
+            yield return FlightSplineGenerator.GenerateFlightSplineCoroutine(aircraft, departure.elevationFeet, false, data =>
+            {
+                var spline = new FlightSpline(data);
+                FlightSplineDB.AddSpline(spline);
+                IfrSplines[aircraft] = spline;
+            });
+            onBuilt(aircraft);
+        }
+
+        /// <summary>
+        /// For the plan's runways: the SID and STAR, the approach, the traffic route markers, the join
+        /// to the approach and the altitude passes.
+        /// </summary>
+        public void PlanIfrRoute(Aircraft aircraft, Airport departure, Airport destination)
+        {
+            FlightPlan plan = aircraft.FlightPlan;
+            string departureIcao = departure.icaoId, destinationIcao = destination.icaoId;
 
             Sid sid = departure.sids.Find(s => s.runwayTransitions.Exists(t => t.runwayIdentifier == plan.planDepartRunway));
             if (sid != null)
@@ -108,14 +127,6 @@ namespace Host
             utilities.CalculateSidAltitudes(plan, departure, aircraft.AircraftPerformanceData);
             utilities.AdjustTODWaypointRouteWaypoints(plan, aircraft.TopOfDescent);
             plan.InitializeFlightPlan(departureIcao, destinationIcao, departure.region, destination.region, departure);
-
-            yield return FlightSplineGenerator.GenerateFlightSplineCoroutine(aircraft, departure.elevationFeet, false, data =>
-            {
-                var spline = new FlightSpline(data);
-                FlightSplineDB.AddSpline(spline);
-                IfrSplines[aircraft] = spline;
-            });
-            onBuilt(aircraft);
         }
 
         /// <summary>The splines built by /ifrplan, by aircraft.</summary>

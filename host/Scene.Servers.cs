@@ -1,3 +1,4 @@
+using System.Linq;
 using System.Reflection;
 using TrafficAI;
 using UnityEngine;
@@ -36,26 +37,12 @@ namespace Host
             OnLogCommunication.OnEvent += (text, logType, toPlayer) => ToolbarServer.AddLogMessage(logType.ToString(), text, toPlayer);
             ToolbarServer.StartServer();
 
+            // The Simlink search by mDNS stays on this machine.
+            TrafficMapHandler.MdnsInterfaces = nics => nics.Where(n => n.NetworkInterfaceType == System.Net.NetworkInformation.NetworkInterfaceType.Loopback);
             var mapObject = new GameObject("TrafficMapHandler");
             mapObject.SetActive(false);
             TrafficMap = mapObject.AddComponent<TrafficMapHandler>();
             AircraftManager = Object.FindObjectOfType<AIAircraftManager>();
-            if (AircraftManager == null)
-            {
-                // Until the traffic scene (issue 11) lays out the manager: the parts the map's calls reach.
-                var managerObject = new GameObject("AIAircraftManager");
-                managerObject.SetActive(false);
-                AircraftManager = managerObject.AddComponent<AIAircraftManager>();
-                var spawner = managerObject.AddComponent<AIAircraftSpawner>();
-                EngineHost.SetField(spawner, "aircraftManager", AircraftManager);
-                EngineHost.SetField(spawner, "commonData", CommonData);
-                EngineHost.SetField(AircraftManager, "commonData", CommonData);
-                EngineHost.SetField(AircraftManager, "aiAircraftSpawner", spawner);
-                EngineHost.SetField(AircraftManager, "simInjector", managerObject.AddComponent<SimInjector>());
-                EngineHost.SetField(AircraftManager, "activeAircraftRuntimeSet", CommonData.ActiveAircraftRuntimeSet);
-                FillAssets(AircraftManager);
-                managerObject.SetActive(true);
-            }
             EngineHost.SetField(AircraftManager, "trafficMapHandler", TrafficMap);
             EngineHost.SetField(TrafficMap, "commonData", CommonData);
             EngineHost.SetField(TrafficMap, "aircraftManager", AircraftManager);

@@ -38,6 +38,9 @@ namespace Host
             scene.BuildComms();
             scene.BuildLLM();
             scene.BuildTraffic();
+            scene.BuildIfrGround();
+            scene.BuildIfrAir();
+            scene.BuildCircuits();
             scene.BuildServers();
             scene.BuildExtras();
             return scene;

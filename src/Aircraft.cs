@@ -19,7 +19,6 @@ public class Aircraft : MonoBehaviour
     }
 
     [SerializeField] protected CommonData commonData;
-    [SerializeField] private WindEstimatorParameters windEstimatorParameters;
     [SerializeField] protected GameObject debugModel;
     [SerializeField] protected bool drawLivePath;
     [SerializeField] protected bool drawTod;
@@ -35,10 +34,10 @@ public class Aircraft : MonoBehaviour
     public FlightPlan FlightPlan { get; private set; } = new FlightPlan();
     public WaypointPath WaypointPath { get; private set; } = new WaypointPath();
     public AircraftPerformance.AircraftPerformanceData AircraftPerformanceData { get; private set; }
-    public TaxiReadback TaxiReadback { get; private set; }
+    public TaxiReadback TaxiReadback { get; private set; } = new TaxiReadback();
     public Vector3 ValidatedRunwayEntryPoint { get; private set; }
     public AircraftVectorInstructionData VectorInstructionData { get; private set; } = new AircraftVectorInstructionData();
-    public TrafficAI.TrafficLogicController AILogicController { get; private set; }
+    [field: SerializeField] public TrafficAI.TrafficLogicController AILogicController { get; private set; }
     public bool HasLogicController => AILogicController != null;
     public SplineContainerPool SplinePool { get; private set; }
     public AICommunicationSystem.ControllerAI TunedControllerAI { get; set; }
@@ -62,12 +61,23 @@ public class Aircraft : MonoBehaviour
 
     public AircraftStateFlags AircraftStateFlags
     {
-        get { return aircraftStateFlags ??= new AircraftStateFlags(commonData.PlayerData); }
+        get
+        {
+            if (aircraftStateFlags == null)
+            {
+                aircraftStateFlags = new AircraftStateFlags(commonData.PlayerData);
+                // The vector in force, the last one spoken, and one worked out for a given leg.
+                aircraftStateFlags.currentVectorInstruction = new VectorInstruction(this, commonData.VectorCalculatorParemeters, commonData);
+                aircraftStateFlags.lastVectorInstruction = new VectorInstruction(this, commonData.VectorCalculatorParemeters, commonData);
+                aircraftStateFlags.customVectorInstruction = new VectorInstruction(this, commonData.VectorCalculatorParemeters, commonData);
+            }
+            return aircraftStateFlags;
+        }
     }
 
     public WindEstimator WindEstimator
     {
-        get { return windEstimator ??= new WindEstimator(windEstimatorParameters); }
+        get { return windEstimator ??= new WindEstimator(commonData.WindEstimatorParameters); }
     }
 
     // Nose-wheel and tail points along the heading, half the aircraft length from the centre.
@@ -113,7 +123,7 @@ public class Aircraft : MonoBehaviour
 
     protected virtual void Update()
     {
-        if (windEstimatorParameters != null)
+        if (commonData.WindEstimatorParameters != null)
         {
             WindEstimator.OnTick(AircraftData, WorldPosition.worldCoord, Time.time);
         }
@@ -151,9 +161,12 @@ public class Aircraft : MonoBehaviour
         }
     }
 
+    // A speed (m/s) a controller asks traffic to keep; 0 flies the planned speeds.
+    public float DesiredSpeed { get; private set; }
+
     public virtual void SetDesiredSpeed(float speed)
     {
-        throw new NotImplementedException("issue 11");
+        DesiredSpeed = speed;
     }
 
     public virtual float ReturnSpeedMetersPerSecond()
@@ -163,12 +176,13 @@ public class Aircraft : MonoBehaviour
 
     public virtual float ReturnBaseSpeedMetersPerSecond()
     {
-        throw new NotImplementedException("issue 11");
+        return HasLogicController && !AILogicController.FlightSpline.IsEmpty
+            ? TrafficAI.FlightController.ReturnSplineSpeed(AILogicController.FlightSpline) : ReturnSpeedMetersPerSecond();
     }
 
     public virtual float ReturnMinSpeedMetersPerSecond()
     {
-        throw new NotImplementedException("issue 11");
+        return AircraftPerformanceData.landingSpeedKnots * TransformUtilities.KnotsToMeterPerSecond;
     }
 
     public AircraftBackgroundType ReturnBackgroundSfxType()
@@ -278,9 +292,10 @@ public class Aircraft : MonoBehaviour
         return airport.QueryApproachTypeFromMetar(runwayId, commonData).Item1;
     }
 
+    // The track miles of the descent from cruise to the destination, at three miles per thousand feet.
     public float ReturnTodDistance(Phraseology region)
     {
-        throw new NotImplementedException("issue 8");
+        return AltitudeUtilities.ReturnMilesForDescent(int.Parse(FlightPlan.planCruiseLevelFeet) - FlightPlan.planDestinationAirportAltitude, 3f);
     }
 
     // The aircraft's position projected onto the segment it is flying.
@@ -299,17 +314,24 @@ public class Aircraft : MonoBehaviour
 
     public void InitializeTraffic(Transform splineHolder, SplineContainerPool splineContainerPool)
     {
-        throw new NotImplementedException("issue 11");
+        SplinePool = splineContainerPool;
     }
 
+    // A fresh start for the next leg: new state flags, no path, taxi route, crossings or vectors.
     public void ResetAircraftState()
     {
-        throw new NotImplementedException("issue 11");
+        aircraftStateFlags = null;
+        WaypointPath = new WaypointPath();
+        TaxiReadback = null;
+        ValidatedRunwayEntryPoint = Vector3.zero;
+        RunwayIdCrossingsIssued.Clear();
+        ResetVectorInstructionData();
+        DesiredSpeed = 0f;
     }
 
     public void ScaleDebugModelToAircraftLength()
     {
-        throw new NotImplementedException("issue 11");
+        if (debugModel) { debugModel.transform.localScale = Vector3.one * AircraftData.AircraftLengthMeters * TransformUtilities.UnitsPerMeter; }
     }
 
     public void UnRegisterWithAirport()

@@ -27,13 +27,13 @@ public class AirportData : ScriptableObject
     }
 
     /// <summary>
-    /// Clears the player-airport flag of the listed airports.
+    /// Clears the player-airport flag of every airport but the listed ones (the flight's own).
     /// </summary>
     public void RemovePlayerAirports(List<string> icaos)
     {
         foreach (Airport airport in Airports)
         {
-            if (icaos.Contains(airport.icaoId))
+            if (!icaos.Contains(airport.icaoId))
             {
                 airport.isPlayerAirport = false;
             }

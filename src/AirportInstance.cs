@@ -50,6 +50,14 @@ public class AirportInstance : MonoBehaviour
         }
     }
 
+    private void Update()
+    {
+        if (Airport != null)
+        {
+            CircuitManager.UpdateLegs(Airport);
+        }
+    }
+
     public void RegisterAircraft(Aircraft aircraft)
     {
         if (!aircraftAtAirport.Contains(aircraft))
@@ -68,13 +76,42 @@ public class AirportInstance : MonoBehaviour
         NewAtisReady = false;
     }
 
-    public bool ReturnAtisRelevant()
+    /// <summary>
+    /// A new ATIS cycle: the next information letter is current.
+    /// </summary>
+    public void NewAtisCycle()
     {
-        throw new NotImplementedException("issue 8");
+        List<PhoneticAlphabet.AlphabetPairs> alphabet = CommonData.PhoneticAlphabet.AlphabetData;
+        Airport.atisInformationIndex = (Airport.atisInformationIndex + 1) % alphabet.Count;
+        Airport.atisInformationLetter = alphabet[Airport.atisInformationIndex].letter;
+        Airport.atisInformationPhonetic = alphabet[Airport.atisInformationIndex].code;
+        Airport.atisInformationTime = TimeSpan.FromSeconds(CommonData.PlayerData.simZuluSecondsOfDay).ToString(@"hh\:mm");
+        NewAtisReady = true;
     }
 
+    // The player needs the update when it departs from or flies to this airport.
+    public bool ReturnAtisRelevant()
+    {
+        FlightPlan plan = CommonData.PlayerData.playerAircraft?.FlightPlan;
+        return plan != null && (plan.planDepartureIcao == Airport.icaoId || plan.planDestinationIcao == Airport.icaoId);
+    }
+
+    /// <summary>
+    /// Aircraft waiting to cross the runway (either end) within distance metres of their hold short.
+    /// </summary>
     public List<Aircraft> ReturnAircraftWaitingToCrossTargetRunway(string runwayId, float distance)
     {
-        throw new NotImplementedException("issue 7");
+        Airport.runwaysById.TryGetValue(runwayId, out RunwayDetails runway);
+        return aircraftAtAirport.FindAll(aircraft =>
+        {
+            if (!aircraft.AircraftStateFlags.isWaitingRunwayCrossing || aircraft.TaxiReadback == null || aircraft.TaxiReadback.runwayHoldShorts.Count == 0)
+            {
+                return false;
+            }
+
+            RunwayHoldShort holdShort = aircraft.TaxiReadback.runwayHoldShorts[0];
+            bool sameRunway = holdShort.RunwayIdentifier == runwayId || (runway != null && holdShort.RunwayIdentifier == runway.reverseRunwayIdentifier);
+            return sameRunway && PositionUtilities.DistanceWithinMeters(distance, aircraft.WorldPosition.Position, holdShort.HoldShortPos);
+        });
     }
 }

@@ -17,6 +17,9 @@ public class AirportRunwayController
     private readonly Dictionary<string, List<Aircraft>> onRunway = new Dictionary<string, List<Aircraft>>();
     private readonly Dictionary<string, List<Aircraft>> takeoffLandings = new Dictionary<string, List<Aircraft>>();
     private readonly Dictionary<string, List<AircraftData.WakeDesignation>> wakes = new Dictionary<string, List<AircraftData.WakeDesignation>>();
+    private readonly Dictionary<string, float> wakeTimes = new Dictionary<string, float>();
+    private const float wakeSeparationSeconds = 120f;
+    private const float crossingArrivalMiles = 4f;
 
     public AirportRunwayController(Airport airport)
     {
@@ -166,23 +169,46 @@ public class AirportRunwayController
         return index >= 0 && otherIndex >= 0 && index < otherIndex;
     }
 
+    /// <summary>
+    /// The player goes ahead of queued traffic that is not yet waiting at the hold short.
+    /// </summary>
     public void NormalizePlayerDepartureQueuePosition(string runwayId, Aircraft aircraft)
     {
-        throw new NotImplementedException("issue 7");
-    }
-
-    public bool TryPromoteReadyAtHoldShort(string runwayId, Aircraft aircraft)
-    {
-        throw new NotImplementedException("issue 7");
+        MoveAheadOfTrafficNotAtHoldShort(runwayId, aircraft);
     }
 
     /// <summary>
-    /// Aircraft on the runway that have not been added to the takeoffs and landings.
+    /// An aircraft waiting at the hold short goes ahead of queued traffic that is not.
+    /// </summary>
+    public bool TryPromoteReadyAtHoldShort(string runwayId, Aircraft aircraft)
+    {
+        return aircraft.AircraftStateFlags.isWaitingRunwayHoldShort && MoveAheadOfTrafficNotAtHoldShort(runwayId, aircraft);
+    }
+
+    private bool MoveAheadOfTrafficNotAtHoldShort(string runwayId, Aircraft aircraft)
+    {
+        List<Aircraft> queue = ReturnList(departureQueue, runwayId);
+        int index = queue.IndexOf(aircraft);
+        int first = queue.FindIndex(other => other != aircraft && !other.IsPlayer && !other.AircraftStateFlags.isWaitingRunwayHoldShort);
+        if (index <= 0 || first < 0 || first > index)
+        {
+            return false;
+        }
+
+        queue.RemoveAt(index);
+        queue.Insert(first, aircraft);
+        return true;
+    }
+
+    /// <summary>
+    /// Aircraft lined up or backtracking on the runway that have not been added to the takeoffs
+    /// and landings (aircraft crossing it are not departing).
     /// </summary>
     public int ReturnDepartingNotYetRollingCount(string runwayId)
     {
         List<Aircraft> rolling = ReturnList(takeoffLandings, runwayId);
-        return ReturnList(onRunway, runwayId).Count(aircraft => !rolling.Contains(aircraft));
+        return ReturnList(onRunway, runwayId).Count(aircraft => !rolling.Contains(aircraft)
+            && (aircraft.AircraftStateFlags.lineupAndWaitInstruction || aircraft.AircraftStateFlags.hasBacktrackInstruction));
     }
 
     public bool AddAircraftOnRunwayById(string runwayId, Aircraft aircraft) => TryAdd(onRunway, runwayId, aircraft);
@@ -231,6 +257,7 @@ public class AirportRunwayController
     public void AddWakeToRunwayById(string runwayId, AircraftData.WakeDesignation wake)
     {
         ReturnList(wakes, runwayId).Add(wake);
+        wakeTimes[runwayId ?? string.Empty] = Time.time;
     }
 
     public bool ReturnWakeOnRunwayById(string runwayId) => ReturnList(wakes, runwayId).Count > 0;
@@ -241,24 +268,72 @@ public class AirportRunwayController
         return list.Count > 0 ? list[list.Count - 1] : default;
     }
 
+    /// <summary>
+    /// A lighter departure waits two minutes behind the wake of a heavier class.
+    /// </summary>
     public bool ReturnWakeBlocksDepartureById(string runwayId, AircraftData.WakeDesignation wake)
     {
-        throw new NotImplementedException("issue 7");
+        return ReturnWakeOnRunwayById(runwayId) && ReturnLastWakeOnRunwayById(runwayId) > wake
+            && wakeTimes.TryGetValue(runwayId ?? string.Empty, out float time) && Time.time - time < wakeSeparationSeconds;
     }
 
+    /// <summary>
+    /// Either end of the runway has another aircraft on the ground on it (lined-up aircraft are
+    /// judged by the caller) or landing within 3 nm, or an arrival within 4 nm.
+    /// </summary>
     public bool ReturnRunwayBlockedForCrossing(string runwayId, Aircraft aircraft)
     {
-        throw new NotImplementedException("issue 7");
+        foreach (string id in ReturnBothEnds(runwayId))
+        {
+            if (ReturnAircraftWithinRunwayBounds(ReturnList(onRunway, id).Concat(ReturnList(takeoffLandings, id)), id, aircraft)
+                    .Any(other => !other.AircraftStateFlags.lineupAndWaitInstruction)
+                || ReturnClosestAircraftLandingDistance(id, aircraft) <= 3f
+                || ReturnClosestToThreshold(ReturnList(approaching, id), id, aircraft).Item2 <= crossingArrivalMiles)
+            {
+                return true;
+            }
+        }
+
+        return false;
     }
 
+    /// <summary>
+    /// Other aircraft holding a line-up-and-wait instruction on the runway.
+    /// </summary>
     public int ReturnAircraftWithinRunwayBoundsLineupAndWait(string runwayId, Aircraft aircraft)
     {
-        throw new NotImplementedException("issue 7");
+        return ReturnList(onRunway, runwayId).Count(other => other != aircraft && other.AircraftStateFlags.lineupAndWaitInstruction && !other.AircraftStateFlags.hasTakeoffClearance);
     }
 
+    /// <summary>
+    /// Other aircraft taking off or landing that are still on the ground within the runway.
+    /// </summary>
     public int ReturnAircraftWithinRunwayBoundsTakeoffLanding(string runwayId, Aircraft aircraft)
     {
-        throw new NotImplementedException("issue 7");
+        return ReturnAircraftWithinRunwayBounds(ReturnList(takeoffLandings, runwayId), runwayId, aircraft).Count();
+    }
+
+    // Other aircraft of the list on the ground within the runway's width.
+    private IEnumerable<Aircraft> ReturnAircraftWithinRunwayBounds(IEnumerable<Aircraft> list, string runwayId, Aircraft aircraft)
+    {
+        if (!airport.runwaysById.TryGetValue(runwayId, out RunwayDetails runway))
+        {
+            return Enumerable.Empty<Aircraft>();
+        }
+
+        PlayerData playerData = airport.airportInstance.CommonData.PlayerData;
+        float halfWidthMeters = (float)TransformUtilities.FeetToMeters(runway.widthFeet) * 0.5f;
+        return list.Where(other => other != null && other != aircraft && other.AircraftData.IsOnGround
+            && ReturnIsAircraftOnRunway(other, runway, playerData, halfWidthMeters)).Distinct();
+    }
+
+    private IEnumerable<string> ReturnBothEnds(string runwayId)
+    {
+        yield return runwayId;
+        if (airport.runwaysById.TryGetValue(runwayId, out RunwayDetails runway) && !string.IsNullOrEmpty(runway.reverseRunwayIdentifier))
+        {
+            yield return runway.reverseRunwayIdentifier;
+        }
     }
 
     /// <summary>

@@ -22,6 +22,8 @@ public class CommonData : ScriptableObject
     [field: SerializeField] public VersionMaster VersionMaster { get; private set; }
     [field: SerializeField] public TrafficLandingProfile LandingProfile { get; private set; }
     [field: SerializeField] public VectorInstructions.TargetHeadingParameters TargetHeadingParameters { get; private set; }
+    [field: SerializeField] public VectorInstructions.AircraftVectorCalculatorParemeters VectorCalculatorParemeters { get; private set; }
+    [field: SerializeField] public VectorInstructions.WindEstimatorParameters WindEstimatorParameters { get; private set; }
     [field: SerializeField] public ActiveAircraftRuntimeSet ActiveAircraftRuntimeSet { get; private set; }
     [field: SerializeField] public PlayerActionStack ActionStack { get; private set; }
     [field: SerializeField] public ControllerVoices.AutoRespondCharacterSet AutoRespondCharacterSet { get; private set; }

@@ -79,6 +79,11 @@ public class FlightSpline
         return (Vector3)nearest - offset;
     }
 
+    public void SetSplineT(float t)
+    {
+        SplineT = Mathf.Clamp01(t);
+    }
+
     // Position, tangent and up at SplineT, in the frame anchored at anchor.
     public void EvaluatePosition(WorldCoordinate anchor, out Vector3 position, out Vector3 tangent, out Vector3 up)
     {

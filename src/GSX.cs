@@ -1,12 +1,15 @@
-using System;
+using GroundServices;
 
 /// <summary>
 /// The simulator's ground-services add-on (GSX), which runs the pushback.
 /// </summary>
 public class GSX : Singleton<GSX>
 {
+    /// <summary>
+    /// Asks the add-on for the user aircraft's pushback; nothing happens when it is not installed.
+    /// </summary>
     public void ExecutePushbackFlow()
     {
-        throw new NotImplementedException("issue 7");
+        GroundServicesAddon.Running?.RequestPushback();
     }
 }

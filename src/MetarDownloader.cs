@@ -29,10 +29,16 @@ public class MetarDownloader : MonoBehaviour
     private IEnumerator DownloadMetarAsync(Airport airport)
     {
         airport.metarUpdating = true;
+        string previous = airport.metar;
         using (UnityWebRequest request = UnityWebRequest.Get(MetarServiceUrl + airport.icaoId))
         {
             yield return request.SendWebRequest();
             airport.metar = request.result == UnityWebRequest.Result.Success ? request.downloadHandler.text.Trim() : "FAILED";
+        }
+        // A changed observation starts a new ATIS cycle.
+        if (!string.IsNullOrEmpty(previous) && previous != "FAILED" && airport.metar != "FAILED" && previous != airport.metar && airport.airportInstance != null)
+        {
+            airport.airportInstance.NewAtisCycle();
         }
         EventLogger.Log("[METAR] " + airport.icaoId + ": " + airport.metar, true);
         airport.metarUpdating = false;

@@ -528,8 +528,8 @@ public class MsfsFlightPlanImporter : MonoBehaviour
 
         // Validate departure runway exists
         Airport departureAirport = commonData.AirportData.ReturnAirportByIcao(departIcao);
-        // Marked as a player airport before runways and ATIS are built. The flag is cleared again
-        // for both airports through RemovePlayerAirports after both ATIS are generated.
+        // Marked as a player airport before runways and ATIS are built. Airports of an earlier
+        // flight lose the flag through RemovePlayerAirports after both ATIS are generated.
         departureAirport.isPlayerAirport = true;
 
         if (!string.IsNullOrEmpty(flightPlan.planDepartRunway))
@@ -734,8 +734,8 @@ public class MsfsFlightPlanImporter : MonoBehaviour
             flightPlan.planDestinationTransitionAltitude = destinationAirport.transitionLevel.ToString();
         flightPlan.planDestinationAirportAltitude = destinationAirport.elevationFeet;
 
-        // Both airports stop being flagged as player airports once their runways and ATIS are
-        // built.
+        // Every other airport stops being flagged as a player airport once these runways and
+        // ATIS are built.
         commonData.AirportData.RemovePlayerAirports(new System.Collections.Generic.List<string> { departIcao, destIcao });
 
         // ===== Step 8: Set VFR flight rules =====

@@ -1223,7 +1223,7 @@ public static partial class StringUtilities
         textSb.Append("Enter taxiway ");
         speakSb.Append("Enter taxiway ");
 
-        string toParseText = ParseTaxiCrossings(taxiReadback).text;
+        string toParseText = string.Join(" ", taxiReadback.taxiIcao.Where(name => !name.StartsWith("XRW")));
 
         //Account for N532, N030, etc bugging out with the phonetics
         bool hasReplacedPhonetics = false;
@@ -1324,7 +1324,7 @@ public static partial class StringUtilities
         }
 
         // Speak conversion
-        string speakInterpret = ParseTaxiCrossings(taxiReadback).speak;
+        string speakInterpret = string.Join(" ", taxiReadback.taxiIcao.Where(name => !name.StartsWith("XRW")));
 
         //Account for N532, N030, etc bugging out with the phonetics
         if (!hasReplacedPhonetics)
@@ -1384,7 +1384,7 @@ public static partial class StringUtilities
         speakSb.Append(speakInterpret);
         speakSb.Append(" ");
 
-        return new TextSpeakPhrase(textSb.ToString(), speakSb.ToString());
+        return new TextSpeakPhrase(textSb.ToString().TrimEnd(' ', ','), speakSb.ToString().TrimEnd());
     }
 
     public static TextSpeakPhrase ParseTaxiCrossings(TaxiReadback taxiReadback)

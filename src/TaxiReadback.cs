@@ -1,6 +1,6 @@
-using System;
 using System.Collections.Generic;
 using Pathing;
+using UnityEngine;
 
 /// <summary>
 /// A computed taxi route: its points, taxiway names, runway hold-shorts and A* cost.
@@ -22,8 +22,26 @@ public class TaxiReadback
         return taxiPointPath.FindLast(point => point != null && point.IsRunwayHoldShort && point.RunwayHoldShortTarget != null && point.RunwayHoldShortTarget.RunwayPathContainsIdentifier(runwayId));
     }
 
+    /// <summary>
+    /// True when the route reaches the runway more than 100 m past its threshold area, so the
+    /// aircraft must backtrack for a full-length departure.
+    /// </summary>
     public bool ReturnRunwayBacktrack(RunwayDetails runway, PlayerData playerData)
     {
-        throw new NotImplementedException("issue 7");
+        if (taxiPointPath.Count == 0)
+        {
+            return false;
+        }
+
+        Vector3 start = runway.ReturnStartPos(playerData);
+        Vector3 axis = runway.ReturnEndPos(playerData) - start;
+        if (axis.sqrMagnitude <= 0f)
+        {
+            return false;
+        }
+
+        float alongMeters = Vector3.Dot(taxiPointPath[taxiPointPath.Count - 1].Position - start, axis.normalized) / TransformUtilities.UnitsPerMeter;
+        // thresholdLength is stored in decimetres.
+        return alongMeters > runway.thresholdLength * 0.1f + 100f;
     }
 }

@@ -38,6 +38,8 @@ public class TrafficMapHandler : MonoBehaviour
 
     // Fallback ports to ping when mDNS has not discovered an instance yet.
     public static int[] SimlinkFallbackPorts = { 5917, 5918, 5919 };
+    // Network interfaces the mDNS search uses (null: all of them).
+    public static Func<IEnumerable<NetworkInterface>, IEnumerable<NetworkInterface>> MdnsInterfaces;
 
     // Simlink v2 socket connection
     private SocketIO client;
@@ -202,7 +204,7 @@ public class TrafficMapHandler : MonoBehaviour
         StopMdnsListener();
         try
         {
-            mdns = new MulticastService();
+            mdns = new MulticastService(MdnsInterfaces);
             serviceDiscovery = new ServiceDiscovery(mdns);
             serviceDiscovery.ServiceInstanceDiscovered += OnSimlinkInstanceDiscovered;
             mdns.Start();

@@ -36,14 +36,22 @@ namespace AICommunicationSystem
         private string readbackTranscription;
         private PlayerAction readbackAction;
         private string playerRequestTranscription;
+        private readonly List<System.Action> replacedCompletions = new List<System.Action>();
 
         public void Initialize(Script script, Aircraft aircraft, CommunicationType communicationType, bool doNotGenerateSpeech)
         {
             if (routine != null) StopCoroutine(routine);
             this.script = script;
+            replacedCompletions.Clear();
             this.communicationType = communicationType;
             this.doNotGenerateSpeech = doNotGenerateSpeech;
             CommunicatingAircraft = aircraft;
+            // Traffic follows its exchanges through its flags: started now, complete at the end.
+            if (aircraft && !aircraft.IsPlayer)
+            {
+                aircraft.AircraftStateFlags.trafficCommunicationStarted = true;
+                aircraft.AircraftStateFlags.trafficCommunicationComplete = false;
+            }
             routine = StartCoroutine(RunScript());
         }
 
@@ -158,19 +166,34 @@ namespace AICommunicationSystem
             Complete(true);
         }
 
-        // A pushed script takes the place of the rest of the running one.
+        // A pushed script takes the place of the rest of the running one; the replaced script still
+        // completes, once, before it (a script pushed again by its own generator is the same one).
         private void PushScript(ScriptGenerator generator)
         {
+            if (script?.OnScriptComplete != null && !replacedCompletions.Contains(script.OnScriptComplete))
+                replacedCompletions.Add(script.OnScriptComplete);
             script = generator.GenerateScript() ?? new Script(null);
         }
 
         private void Complete(bool pushScriptComplete)
         {
             Script finished = script;
+            if (pushScriptComplete && replacedCompletions.Count > 0)
+            {
+                List<System.Action> completions = replacedCompletions.Where(c => !c.Equals(finished.OnScriptComplete)).ToList();
+                System.Action own = finished.OnScriptComplete;
+                finished.SetOnScriptComplete(() =>
+                {
+                    foreach (System.Action completion in completions) completion();
+                    own?.Invoke();
+                });
+            }
+            replacedCompletions.Clear();
             string heard = playerRequestTranscription;
             routine = null;
             script = null;
             playerRequestTranscription = null;
+            if (CommunicatingAircraft && !CommunicatingAircraft.IsPlayer) CommunicatingAircraft.AircraftStateFlags.trafficCommunicationComplete = true;
             controllerAI.CommunicationComplete(finished, pushScriptComplete);
 
             if (heard == null) return;

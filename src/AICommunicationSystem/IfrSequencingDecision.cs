@@ -5,6 +5,9 @@ namespace AICommunicationSystem
     /// </summary>
     public enum IfrSequencingDecision
     {
-        NoThreat
+        NoThreat,
+        VfrPriority,
+        FollowIfr,
+        RunwayOccupied
     }
 }

@@ -69,6 +69,10 @@ namespace AICommunicationSystem
                     string letters = Squash(Spell(text, alphabet));
                     return letters.Contains(Squash(keyword.keyword))
                         || (!string.IsNullOrEmpty(keyword.keywordValue) && letters.Contains(Squash(keyword.keywordValue)));
+                case KeywordParseRule.TaxiExact:
+                    // The route's taxiway letters ("B, A1" or "Bravo, Alpha" gives "ba") in order among the spelled words.
+                    string route = string.Concat(Regex.Matches(Spell(keyword.keyword, alphabet), @"\b[A-Z]{1,2}\d*\b").Select(m => StringUtilities.ExtractTaxiwayPrefix(m.Value))).ToLower();
+                    return route.Length > 0 && Squash(Spell(text, alphabet)).Contains(route);
                 default:
                     return Squash(text).Contains(Squash(keyword.keyword));
             }

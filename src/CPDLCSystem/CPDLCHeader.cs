@@ -7,7 +7,8 @@ namespace CPDLCSystem
     {
         public enum ResponseRequired
         {
-            NE
+            NE,
+            WU
         }
 
         public string messageReference;

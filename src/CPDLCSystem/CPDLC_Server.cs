@@ -1,4 +1,5 @@
-using System;
+using System.Collections.Generic;
+using UnityEngine;
 
 namespace CPDLCSystem
 {
@@ -9,16 +10,72 @@ namespace CPDLCSystem
     {
         public static bool PlayerLoggedIntoCPDLC { get; private set; }
 
+        [SerializeField] private CommonData commonData;
+
+        // Datalink is used en route only, at and above this altitude.
+        [SerializeField] private int minimumAltitudeFeet = 10000;
+
+        private readonly List<(CPDLCMessage.Message message, AICommunicationSystem.ScriptGenerator generator)> openMessages = new List<(CPDLCMessage.Message, AICommunicationSystem.ScriptGenerator)>();
+
+        public IReadOnlyList<(CPDLCMessage.Message message, AICommunicationSystem.ScriptGenerator generator)> OpenMessages => openMessages;
+
         /// <summary>
-        /// False until the datalink is written (issue 8), so scripts are spoken.
+        /// Logs the player on to the live center whose logon code is given; false when none has it.
         /// </summary>
-        public bool IsAltitudeAppropriateForCPDLCMessage() => false;
+        public bool Logon(string logonCode)
+        {
+            foreach (AICommunicationSystem.ControllerAI center in FindObjectsOfType<AICommunicationSystem.ControllerAI>())
+            {
+                if (center.IsCenter && !string.IsNullOrEmpty(logonCode) && center.CPDLCLogonCode == logonCode)
+                {
+                    PlayerLoggedIntoCPDLC = true;
+                    return true;
+                }
+            }
+            return false;
+        }
+
+        public void Logoff()
+        {
+            PlayerLoggedIntoCPDLC = false;
+            openMessages.Clear();
+        }
+
+        public bool IsAltitudeAppropriateForCPDLCMessage()
+        {
+            PlayerAircraft player = commonData.PlayerData.playerAircraft;
+            return player != null && !player.AircraftData.IsOnGround && player.AircraftData.Altitude >= minimumAltitudeFeet;
+        }
 
         public bool PendingCPDLCRequestInSystem() => false;
 
         public void SendNewCPDLCInstruction(CPDLCMessage.Message message, AICommunicationSystem.ScriptGenerator generator)
         {
-            throw new NotImplementedException("issue 8");
+            Debug.Log($"[CPDLC] {message.fromCallsign} -> {message.toCallsign}: {message.text}" + (message.header.responseRequired == CPDLCHeader.ResponseRequired.WU ? " (WILCO/UNABLE)" : string.Empty));
+            if (message.header.responseRequired == CPDLCHeader.ResponseRequired.WU)
+            {
+                openMessages.Add((message, generator));
+            }
+        }
+
+        /// <summary>
+        /// The pilot answers the oldest open message; a WILCO to the last open message of a script completes it.
+        /// </summary>
+        public void Respond(bool wilco)
+        {
+            if (openMessages.Count == 0) return;
+            (CPDLCMessage.Message message, AICommunicationSystem.ScriptGenerator generator) = openMessages[0];
+            openMessages.RemoveAt(0);
+            Debug.Log($"[CPDLC] {message.toCallsign} -> {message.fromCallsign}: {(wilco ? "WILCO" : "UNABLE")}");
+            if (!wilco)
+            {
+                openMessages.RemoveAll(m => m.generator == generator);
+                return;
+            }
+            if (!openMessages.Exists(m => m.generator == generator))
+            {
+                generator.OnScriptComplete();
+            }
         }
     }
 }

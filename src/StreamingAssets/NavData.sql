@@ -1,4 +1,4 @@
--- Nav database for two nearby airports (EGHH Bournemouth, EGHI Southampton); the host builds
+-- Nav database for EGHH Bournemouth, EGHI Southampton, KCRQ Palomar and YSCN Camden; the host builds
 -- StreamingAssets/NavData.sqlite from this script when the database is missing or older.
 --
 -- airport      ident, name, laty, lonx, altitude (ft), mag_var (deg, east +), transition_level (ft)
@@ -126,6 +126,80 @@ INSERT INTO com VALUES ('EGHI', 'ATIS', '136.105', 'Southampton Information');
 INSERT INTO com VALUES ('EGHI', 'Ground', '121.780', 'Southampton Ground');
 INSERT INTO com VALUES ('EGHI', 'Tower', '118.205', 'Southampton Tower');
 INSERT INTO com VALUES ('EGHI', 'Approach', '120.230', 'Solent Radar');
+
+INSERT INTO airport VALUES ('KCRQ', 'Palomar', 33.128300, -117.280300, 331, 12.0, 18000);
+INSERT INTO runway VALUES ('KCRQ', '06', '24', 60, 4897, 150, 'ASPHALT', 33.126228, -117.287914, 33.128300, -117.280300, 331);
+INSERT INTO runway VALUES ('KCRQ', '24', '06', 240, 4897, 150, 'ASPHALT', 33.130372, -117.272686, 33.128300, -117.280300, 331);
+INSERT INTO taxi_point VALUES ('KCRQ', 'R0', 33.126228, -117.287914, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'R2', 33.128300, -117.280300, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'R4', 33.130372, -117.272686, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'H0', 33.126741, -117.288112, 2, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'H2', 33.128813, -117.280499, 2, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'H4', 33.130884, -117.272885, 2, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'A0', 33.127254, -117.288311, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'A2', 33.129325, -117.280698, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'A3', 33.130361, -117.276891, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'A4', 33.131397, -117.273084, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'P0', 33.130874, -117.277090, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'S1', 33.131146, -117.277478, 0, 0);
+INSERT INTO taxi_point VALUES ('KCRQ', 'S2', 33.131285, -117.276967, 0, 0);
+INSERT INTO taxi_path VALUES ('KCRQ', 'R0', 'R2', '06/24', 2, 75);
+INSERT INTO taxi_path VALUES ('KCRQ', 'R2', 'R4', '06/24', 2, 75);
+INSERT INTO taxi_path VALUES ('KCRQ', 'R0', 'H0', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'H0', 'A0', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'R2', 'H2', 'B', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'H2', 'A2', 'B', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'R4', 'H4', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'H4', 'A4', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'A0', 'A2', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'A2', 'A3', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'A3', 'A4', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'A3', 'P0', 'C', 1, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'P0', 'S1', '', 3, 50);
+INSERT INTO taxi_path VALUES ('KCRQ', 'P0', 'S2', '', 3, 50);
+INSERT INTO parking VALUES ('KCRQ', 'GA', 1, '', 'RAMP', 10, 162, 33.131146, -117.277478, '');
+INSERT INTO parking VALUES ('KCRQ', 'GA', 2, '', 'RAMP', 10, 162, 33.131285, -117.276967, '');
+INSERT INTO com VALUES ('KCRQ', 'ATIS', '120.950', 'Palomar Information');
+INSERT INTO com VALUES ('KCRQ', 'Ground', '121.800', 'Palomar Ground');
+INSERT INTO com VALUES ('KCRQ', 'Tower', '118.600', 'Palomar Tower');
+INSERT INTO com VALUES ('KCRQ', 'Approach', '127.300', 'SoCal Approach');
+
+INSERT INTO airport VALUES ('YSCN', 'Camden', -34.040300, 150.687200, 230, 12.5, 11000);
+INSERT INTO runway VALUES ('YSCN', '06', '24', 60, 4593, 98, 'ASPHALT', -34.042191, 150.679963, -34.040300, 150.687200, 230);
+INSERT INTO runway VALUES ('YSCN', '24', '06', 240, 4593, 98, 'ASPHALT', -34.038409, 150.694437, -34.040300, 150.687200, 230);
+INSERT INTO taxi_point VALUES ('YSCN', 'R0', -34.042191, 150.679963, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'R2', -34.040300, 150.687200, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'R4', -34.038409, 150.694437, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'H0', -34.041677, 150.679767, 2, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'H2', -34.039786, 150.687004, 2, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'H4', -34.037895, 150.694241, 2, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'A0', -34.041163, 150.679572, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'A2', -34.039272, 150.686809, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'A3', -34.038327, 150.690427, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'A4', -34.037381, 150.694046, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'P0', -34.037812, 150.690232, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'S1', -34.037537, 150.689843, 0, 0);
+INSERT INTO taxi_point VALUES ('YSCN', 'S2', -34.037402, 150.690360, 0, 0);
+INSERT INTO taxi_path VALUES ('YSCN', 'R0', 'R2', '06/24', 2, 75);
+INSERT INTO taxi_path VALUES ('YSCN', 'R2', 'R4', '06/24', 2, 75);
+INSERT INTO taxi_path VALUES ('YSCN', 'R0', 'H0', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'H0', 'A0', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'R2', 'H2', 'B', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'H2', 'A2', 'B', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'R4', 'H4', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'H4', 'A4', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'A0', 'A2', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'A2', 'A3', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'A3', 'A4', 'A', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'A3', 'P0', 'C', 1, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'P0', 'S1', '', 3, 50);
+INSERT INTO taxi_path VALUES ('YSCN', 'P0', 'S2', '', 3, 50);
+INSERT INTO parking VALUES ('YSCN', 'GA', 1, '', 'RAMP', 10, 162, -34.037537, 150.689843, '');
+INSERT INTO parking VALUES ('YSCN', 'GA', 2, '', 'RAMP', 10, 162, -34.037402, 150.690360, '');
+INSERT INTO com VALUES ('YSCN', 'ATIS', '125.100', 'Camden Information');
+INSERT INTO com VALUES ('YSCN', 'Ground', '121.900', 'Camden Ground');
+INSERT INTO com VALUES ('YSCN', 'Tower', '120.100', 'Camden Tower');
+INSERT INTO com VALUES ('YSCN', 'Approach', '124.400', 'Sydney Approach');
 
 INSERT INTO waypoint VALUES ('HHD26', 50.768733, -1.936076);
 INSERT INTO waypoint VALUES ('HHD08', 50.790667, -1.748925);

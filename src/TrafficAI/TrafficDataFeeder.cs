@@ -54,6 +54,9 @@ namespace TrafficAI
 
         private const int midTaxiInjectionWindowSeconds = 960;
 
+        /// <summary>Base address of the traffic-data service.</summary>
+        public static string TrafficDataUrl = "https://traffic-data.example";
+
         private static readonly System.Net.Http.HttpClient s_httpClient;
 
         private static readonly int[] queueAllocationPerDensityBlockGround = { 0, 5, 10, 20, 30, 40, 55, 70, 85, 105, 200 };
@@ -669,7 +672,7 @@ namespace TrafficAI
 
         private IEnumerator LoadAirportExclusionsAsync()
         {
-            var trafficExclusionsUrl = "https://traffic-data.example/ds/api/v2/exclusions";
+            var trafficExclusionsUrl = TrafficDataUrl + "/ds/api/v2/exclusions";
             var www = new UnityEngine.Networking.UnityWebRequest(trafficExclusionsUrl, "GET");
             www.downloadHandler = new UnityEngine.Networking.DownloadHandlerBuffer();
             www.SendWebRequest();
@@ -837,7 +840,7 @@ namespace TrafficAI
                     break;
             }
 
-            string dsUrl = "https://traffic-data.example/ds/api/v3/range" + (isWinter ? "/winter" : "/summer");
+            string dsUrl = TrafficDataUrl + "/ds/api/v3/range" + (isWinter ? "/winter" : "/summer");
 
             EventLogger.Log($"[Traffic] Data load Player Airports - {lowerSimZuluSecondsPlayer} to {upperSimZuluSecondsPlayer} {(isWinter ? $"(Winter data)" : $"(Summer Data)")}");
             EventLogger.Log($"[Traffic] Data load Non-Player Airports - {lowerSimZuluSeconds} to {upperSimZuluSeconds} {(isWinter ? $"(Winter data)" : $"(Summer Data)")}");

@@ -1,4 +1,4 @@
-using System;
+using Debugging.Performance;
 
 namespace TrafficAI
 {
@@ -11,16 +11,35 @@ namespace TrafficAI
 
         public TrafficFlightState(TrafficLogicController logicController) : base(logicController)
         {
+            subStates.Add(new CruiseFlightState(this, logicController));
+            subStates.Add(new DescendFlightState(this, logicController));
+            subStates.Add(new LandFlightState(this, logicController));
         }
 
+        // An aircraft spawned on its arrival joins the spline where it is and starts in the phase its distance calls for.
         public override void OnEnter()
         {
-            throw new NotImplementedException("issue 11");
+            FlightSpline spline = logicController.FlightSpline;
+            if (spline.IsEmpty) return;
+            if (spline.SplineT <= 0f) spline.SetSplineTFromPosition(aircraft.AnchorCoord, transform.position, out _);
+            aircraft.AircraftData.SetIsOnGround(false);
+            if (DescendFlightState.IsWithinFinal(aircraft)) PushSubstate<LandFlightState>();
+            else if (DescendFlightState.IsPastTopOfDescent(aircraft)) PushSubstate<DescendFlightState>();
+            else PushSubstate<CruiseFlightState>();
         }
 
         public override void OnTick()
         {
-            throw new NotImplementedException("issue 11");
+            if (currentSubstate == null) return;
+            using (InjectionTelemetry.MarkerSubstateOnTick.Auto())
+            {
+                currentSubstate.OnTick();
+            }
+        }
+
+        public override void OnExit()
+        {
+            currentSubstate?.OnExit();
         }
     }
 }

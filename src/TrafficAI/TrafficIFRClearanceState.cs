@@ -1,5 +1,3 @@
-using System;
-
 namespace TrafficAI
 {
     /// <summary>
@@ -13,9 +11,17 @@ namespace TrafficAI
         {
         }
 
+        public override void OnEnter()
+        {
+            Flags.SetHasIFRClearance(true);
+            logicController.TrySetTransponder();
+        }
+
+        // Once on the ground frequency the departure asks for pushback, or taxis straight out when it has none.
         public override void OnTick()
         {
-            throw new NotImplementedException("issue 11");
+            if (!logicController.DebugIgnoreComms && !logicController.TryTuneGround()) return;
+            logicController.PushFlightState(Flags.skipPushback ? FlightState.Taxi : FlightState.Pushback);
         }
     }
 }

@@ -35,6 +35,7 @@ namespace TrafficAI
         public bool DebugHoldAircraft => debugHoldAircraft;
 
         public FlightState CurrentFlightState { get; private set; } = FlightState.WaitingForSpawn;
+        public FlightState PreviousFlightState { get; private set; } = FlightState.WaitingForSpawn;
         public TrafficLogicTopStateBase CurrentLogicState { get; private set; }
         public string Substate => (CurrentLogicState as StateMachineStateBase)?.SubstateName;
 
@@ -58,6 +59,7 @@ namespace TrafficAI
                 CurrentLogicState.OnExit();
                 (CurrentLogicState as StateMachineStateBase)?.ClearSubstate();
             }
+            PreviousFlightState = CurrentFlightState;
             CurrentFlightState = flightState;
             CurrentLogicState = states[flightState];
             CurrentLogicState.OnEnter();
@@ -80,39 +82,76 @@ namespace TrafficAI
             return true;
         }
 
+        /// <summary>
+        /// Says the aircraft's request on its tuned frequency and hands the request to that controller; false while the frequency is busy.
+        /// </summary>
         public bool TrySubmitRequestAction<T>()
         {
-            throw new NotImplementedException("issue 11");
+            AICommunicationSystem.ControllerAI controller = aircraft.TunedControllerAI;
+            if (!controller || !controller.RadioCommsReady || controller.State != AICommunicationSystem.ControllerAI.AIState.Evaluating) return false;
+            var action = (AICommunicationSystem.PlayerAction)Activator.CreateInstance(typeof(T), aircraft, commonData);
+            AICommunicationSystem.AtcRequestBase request = action.ReturnRequest();
+            controller.SubmitTrafficCommunication(aircraft, new AICommunicationSystem.GenericPlayerAutoScript(aircraft, controller, false, action.transmission.ReturnRandomPhrase()));
+            controller.AddRequest(request);
+            return true;
         }
 
         public bool GenerateTaxiPathToRunway(string runwayId, bool isTaxiNextState, bool useExtendedThreshold)
         {
-            throw new NotImplementedException("issue 11");
+            AirportInstance instance = CurrentAirport?.airportInstance;
+            if (instance == null || !CurrentAirport.runwaysById.ContainsKey(runwayId)) return false;
+            Pathing.RunwayPath runwayPath = instance.Pathing.ReturnRunwayPathById(runwayId);
+            Vector3 position = aircraft.transform.position;
+            Vector3 entry = aircraft.ValidatedRunwayEntryPoint;
+            if (entry == Vector3.zero || useExtendedThreshold)
+            {
+                List<Vector3> entries = runwayPath.ReturnAllTaxiEntryPoints(runwayId, position);
+                entry = useExtendedThreshold || entries.Count == 0 ? runwayPath.ReturnClosestTaxiPointWithinExtendedRunwayToOrigin(runwayId, position) : entries[0];
+            }
+            TaxiReadback readback = instance.Pathing.PathCalculator.ReturnTaxiReadback(position, entry, runwayId, aircraft.RunwayIdCrossingsIssued, Pathing.TaxiDirection.Outgoing,
+                Vector3.zero, false, false, true, true, Pathing.TaxiPathCalculator.PathingSearchType.DirectionAndAngle, false);
+            if (readback == null || readback.taxiPointPath.Count == 0) return false;
+            aircraft.SetTaxiReadback(readback);
+            aircraft.AircraftStateFlags.assignedRunway = runwayId;
+            aircraft.AircraftStateFlags.finalTaxiPoint = readback.ReturnFinalHoldShortInPath(runwayId) ?? readback.taxiPointPath[^1];
+            splineController.SetTaxiPath(readback, runwayId);
+            return true;
         }
 
         public void GeneratePathToGate(GateDetails gate)
         {
-            throw new NotImplementedException("issue 11");
+            AirportInstance instance = CurrentAirport.airportInstance;
+            TaxiReadback readback = instance.Pathing.PathCalculator.ReturnTaxiReadback(aircraft.transform.position, gate.Position, "", aircraft.RunwayIdCrossingsIssued,
+                Pathing.TaxiDirection.Incoming);
+            if (readback == null) return;
+            aircraft.SetTaxiReadback(readback);
+            aircraft.AircraftStateFlags.finalTaxiPoint = readback.taxiPointPath.Count > 0 ? readback.taxiPointPath[^1] : null;
+            splineController.SetTaxiPath(readback, null);
         }
 
-        public bool TryTuneGround()
-        {
-            throw new NotImplementedException("issue 11");
-        }
+        public bool TryTuneGround() => TryTune(Frequency.Ground) || TryTune(Frequency.Tower);
 
-        public bool TryTuneTower()
+        public bool TryTuneTower() => TryTune(Frequency.Tower);
+
+        private bool TryTune(Frequency frequency)
         {
-            throw new NotImplementedException("issue 11");
+            CommDetails comm = CurrentAirport?.ReturnCommDetailsByFrequency(frequency, aircraft.FlightPlan.planDepartRunway);
+            if (comm == null) return false;
+            if (aircraft.TunedControllerAI && aircraft.TunedControllerAI.CommDetails.commValue == comm.commValue) return true;
+            TryTuneFrequency(comm.commValue);
+            return aircraft.TunedControllerAI;
         }
 
         public void TryTuneFrequency(string comm)
         {
-            throw new NotImplementedException("issue 11");
+            if (string.IsNullOrEmpty(comm)) return;
+            AICommunicationSystem.ControllerAI controller = commonData.OnFrequencyRequestByComm.Invoke(aircraft, comm);
+            if (controller) aircraft.SetControllerAI(controller);
         }
 
         public void TrySetTransponder()
         {
-            throw new NotImplementedException("issue 11");
+            aircraft.AircraftData.SetTransponderValue(aircraft.FlightPlan.squawkCode);
         }
 
         public void UpdateFlightSpline(FlightSplineGenerator.FlightSplineData splineData)

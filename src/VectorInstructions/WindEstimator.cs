@@ -147,7 +147,7 @@ namespace VectorInstructions
                     (smoothedWindKnots.x * Mathf.Cos(trackRad) - smoothedWindKnots.y * Mathf.Sin(trackRad)) / tasKnots,
                     -1f, 1f));
 
-            float requiredHeading = NormalizeAngle(desiredTrackTrue + (crabAngleRad * Mathf.Rad2Deg));
+            float requiredHeading = NormalizeAngle(desiredTrackTrue - (crabAngleRad * Mathf.Rad2Deg));
 
             // Required TAS accounting for wind component along track
             float windAlong = -(smoothedWindKnots.x * Mathf.Sin(trackRad) + smoothedWindKnots.y * Mathf.Cos(trackRad));

@@ -50,5 +50,25 @@ namespace Simulator
         public void SetCom1Hz(int hz) => Com1Hz = hz;
 
         public void SetCom1Mhz(string mhz) => Com1Hz = (int)Math.Round(double.Parse(mhz, CultureInfo.InvariantCulture) * 1000000.0);
+
+        /// <summary>The AI objects the program created (traffic and tugs), by object id, as last given.</summary>
+        public readonly System.Collections.Generic.Dictionary<int, SimObject> Objects = new System.Collections.Generic.Dictionary<int, SimObject>();
+        private int nextObjectId = 100;
+
+        /// <summary>The installed AI models and liveries (Data/traffic-models.txt), as the simulator enumerates them.</summary>
+        public System.Collections.Generic.List<SimObject.Model> Models => models ??= SimObject.Model.Load();
+        private System.Collections.Generic.List<SimObject.Model> models;
+
+        /// <summary>AICreateNonATCAircraft / AICreateSimulatedObject: answers the new object's id, or -1 for a title not installed.</summary>
+        public int CreateObject(string title, string livery, double latitude, double longitude, float altitudeFeet, float heading, bool onGround)
+        {
+            if (!title.StartsWith("Tug") && !Models.Exists(m => m.Title == title)) return -1;
+            var created = new SimObject { Id = nextObjectId++, Title = title, Livery = livery };
+            created.SetPosition(latitude, longitude, altitudeFeet, heading, onGround);
+            Objects[created.Id] = created;
+            return created.Id;
+        }
+
+        public bool RemoveObject(int id) => Objects.Remove(id);
     }
 }

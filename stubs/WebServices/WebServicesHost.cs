@@ -24,6 +24,7 @@ namespace WebServices
             WebApplication app = builder.Build();
             // Each service maps its routes here.
             LLMService.Map(app);
+            TrafficService.Map(app);
             MetarService.Map(app);
             ParkingService.Map(app);
             ReadAloudService.Map(app);

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -11,6 +9,17 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 7");
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
+            string holdPoint = ControllerAI.Region == Phraseology.FAA ? "holding short runway" : "at the holding point runway";
+
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, {ControllerAI.CommDetails.commName}, you are not at runway {tsRunway.text}, report ready when {holdPoint} {tsRunway.text}.",
+                $"{callsignSpoken}, {ControllerAI.CommDetails.commName}, you are not at runway {tsRunway.speak}, report ready when {holdPoint} {tsRunway.speak}.");
+            return script;
+        }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -11,6 +9,20 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 7");
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, stop, you are not cleared to push back, hold position.",
+                $"{callsignSpoken}, stop, you are not cleared to push back, hold position.");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Hold Position", "No Pushback Clearance");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, ScriptCommon.acknowledgeInstruction, true);
+            action.transmission.NewPhrase($"Holding position, {callsignText}.", $"Holding position, {callsignSpoken}.");
+            action.parseEntry.NewEvaluator().passOnAnyResponse = true;
+            return script;
+        }
     }
 }

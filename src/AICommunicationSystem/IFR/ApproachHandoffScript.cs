@@ -16,6 +16,16 @@ namespace AICommunicationSystem.IFR
             this.isCommand = isCommand;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            string runway = TargetAircraft.AircraftStateFlags.assignedRunway;
+            CommDetails approach = destAirport.ReturnCommDetailsByFrequency(Frequency.Approach, runway);
+            TextSpeakPhrase frequency = StringUtilities.ReturnTextSpeakFrequencyByAirport(destAirport.icaoId, Frequency.Approach, ControllerAI.Region, ControllerAI.CommonData, runway);
+            Script script = NewInstruction(new TextSpeakPhrase($"contact {approach.commName} {frequency.text}", $"contact {approach.commName} {frequency.speak}"),
+                new TextSpeakPhrase($"{approach.commName} {frequency.text}", $"{approach.commName} {frequency.speak}"), frequency.text, KeywordParseRule.RadioExact);
+            atcComm.infoBoxItemData.NewInfoBoxItem(approach.commNameTitle, frequency.text);
+            script.SetOnScriptComplete(() => ControllerAI.TryAutoTuneRadio(TargetAircraft, approach.commValue));
+            return script;
+        }
     }
 }

@@ -41,7 +41,7 @@ namespace AICommunicationSystem.IFR
 
             // This broadcasts only while the speech system is waiting, so it never cuts into
             // speech in progress.
-            if (atcAI.CommonData.SpeechState.State != Speech.SpeechInputState.WaitingCallback)
+            if (atcAI.CommonData.SpeechState.State != Speech.SpeechInputState.Idle)
             {
                 return (false, null, null);
             }

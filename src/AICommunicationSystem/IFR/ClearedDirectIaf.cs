@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -18,6 +17,19 @@ namespace AICommunicationSystem.IFR
             this.lastInFpIsFirstInApproach = lastInFpIsFirstInApproach;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(clearedAltitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
+            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = clearedAltitude;
+            TextSpeakPhrase alt = ReturnAltitudePhrase(clearedAltitude);
+            TextSpeakPhrase approach = ReturnApproachPhrase();
+            TextSpeakPhrase runway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
+            TextSpeakPhrase clearance = new TextSpeakPhrase($"direct {currentWaypoint.nameId}, cross {currentWaypoint.nameId} at {alt.text}, cleared {approach.text}",
+                $"direct {currentWaypoint.nameSpoken}, cross {currentWaypoint.nameSpoken} at {alt.speak}, cleared {approach.speak}");
+            Script script = NewInstruction(new TextSpeakPhrase("proceed " + clearance.text, "proceed " + clearance.speak), new TextSpeakPhrase(StringUtilities.CapitalizeFirstInSentence(clearance.text), clearance.speak), runway.speak, KeywordParseRule.RunwayExact);
+            atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Direct", currentWaypoint.nameId);
+            atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Approach", approach.text);
+            return script;
+        }
     }
 }

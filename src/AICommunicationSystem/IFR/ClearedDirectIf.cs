@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -22,6 +21,20 @@ namespace AICommunicationSystem.IFR
             this.isProcedureIfRangeCheck = isProcedureIfRangeCheck;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            Waypoint fix = clearedToWaypoint.Equals(Waypoint.invalidWaypoint) ? currentWaypoint : clearedToWaypoint;
+            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(clearedAltitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
+            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = clearedAltitude;
+            TextSpeakPhrase alt = ReturnAltitudePhrase(clearedAltitude);
+            TextSpeakPhrase approach = ReturnApproachPhrase();
+            TextSpeakPhrase runway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
+            TextSpeakPhrase clearance = new TextSpeakPhrase($"direct {fix.nameId}, maintain {alt.text} until established, cleared {approach.text}",
+                $"direct {fix.nameSpoken}, maintain {alt.speak} until established, cleared {approach.speak}");
+            Script script = NewInstruction(new TextSpeakPhrase("proceed " + clearance.text, "proceed " + clearance.speak), new TextSpeakPhrase(StringUtilities.CapitalizeFirstInSentence(clearance.text), clearance.speak), runway.speak, KeywordParseRule.RunwayExact);
+            atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Direct", fix.nameId);
+            atcComm.infoBoxItemData.NewInfoBoxItem("Cleared Approach", approach.text);
+            return script;
+        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -18,6 +17,25 @@ namespace AICommunicationSystem.IFR
             this.dumpFlightPlan = dumpFlightPlan;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            string restriction = string.IsNullOrEmpty(constraint.text) ? string.Empty : ", " + constraint.text;
+            string restrictionSpoken = string.IsNullOrEmpty(constraint.speak) ? string.Empty : ", " + constraint.speak;
+            return NewInstruction(new TextSpeakPhrase($"proceed direct {fixName.text}{restriction}", $"proceed direct {fixName.speak}{restrictionSpoken}"),
+                new TextSpeakPhrase($"Direct {fixName.text}{restriction}", $"direct {fixName.speak}{restrictionSpoken}"), fixName.text);
+        }
+
+        public override CPDLCSystem.CPDLCScript GenerateCpdlcScript()
+        {
+            CPDLCSystem.CPDLCScript script = new CPDLCSystem.CPDLCScript();
+            script.CPDLCMessagesInScript.Add(new CPDLCSystem.CPDLCMessage.Message(string.Empty, string.Empty, CPDLCSystem.CPDLCMessage.MESSAGE_TYPE.CPDLC,
+                $"PROCEED DIRECT TO {fixName.text}", new CPDLCSystem.CPDLCHeader(string.Empty, CPDLCSystem.CPDLCHeader.ResponseRequired.WU)));
+            return script;
+        }
+
+        public override void OnScriptComplete()
+        {
+            ControllerAI.TryRefreshActions(TargetAircraft);
+        }
     }
 }

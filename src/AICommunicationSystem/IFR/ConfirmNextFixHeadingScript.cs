@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -14,6 +13,12 @@ namespace AICommunicationSystem.IFR
             this.isCommand = isCommand;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            Waypoint fix = TargetAircraft.WaypointPath.CurrentWaypoint;
+            TextSpeakPhrase heading = ReturnHeadingPhrase(OffCourseScript.ReturnBearingTo(TargetAircraft, fix));
+            return NewInstruction(new TextSpeakPhrase($"your next fix is {fix.nameId}, {heading.text}", $"your next fix is {fix.nameSpoken}, {heading.speak}"),
+                new TextSpeakPhrase($"Next fix {fix.nameId}, {heading.text}", $"next fix {fix.nameSpoken}, {heading.speak}"));
+        }
     }
 }

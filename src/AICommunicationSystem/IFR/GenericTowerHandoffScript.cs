@@ -14,6 +14,21 @@ namespace AICommunicationSystem.IFR
             this.isArrival = isArrival;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            Airport airport = isArrival ? TargetAircraft.ReturnDestAirport() : ControllerAI.Airport;
+            string runway = TargetAircraft.AircraftStateFlags.assignedRunway;
+            CommDetails tower = airport.ReturnCommDetailsByFrequency(Frequency.Tower, runway);
+            TextSpeakPhrase frequency = StringUtilities.ReturnTextSpeakFrequencyByAirport(airport.icaoId, Frequency.Tower, ControllerAI.Region, ControllerAI.CommonData, runway);
+            Script script = NewInstruction(new TextSpeakPhrase($"contact {tower.commName} {frequency.text}", $"contact {tower.commName} {frequency.speak}"),
+                new TextSpeakPhrase($"{tower.commName} {frequency.text}", $"{tower.commName} {frequency.speak}"), frequency.text, KeywordParseRule.RadioExact);
+            atcComm.infoBoxItemData.NewInfoBoxItem(tower.commNameTitle, frequency.text);
+            script.SetOnScriptComplete(() =>
+            {
+                TargetAircraft.AircraftStateFlags.handedOffTower = true;
+                ControllerAI.TryAutoTuneRadio(TargetAircraft, tower.commValue);
+            });
+            return script;
+        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -16,6 +15,18 @@ namespace AICommunicationSystem.IFR
             this.setGoAroundState = setGoAroundState;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            if (setGoAroundState && !TargetAircraft.AircraftStateFlags.isGoingAround) TargetAircraft.AircraftStateFlags.SetToGoAroundState();
+            int altitude = ScriptCommon.ReturnGoAroundAltitude(TargetAircraft);
+            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(altitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
+            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = altitude;
+            TextSpeakPhrase alt = ReturnAltitudePhrase(altitude);
+            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+            TextSpeakPhrase approach = ReturnApproachPhrase();
+            string ack = isCommand ? "roger" : "go around";
+            return NewInstruction(new TextSpeakPhrase($"{ack}, {climb} {alt.text}, expect vectors for the {approach.text}", $"{ack}, {climb} {alt.speak}, expect vectors for the {approach.speak}"),
+                new TextSpeakPhrase($"{StringUtilities.CapitalizeFirstInSentence(climb)} {alt.text}", $"{climb} {alt.speak}"), alt.text, KeywordParseRule.NumericExact);
+        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -14,6 +13,12 @@ namespace AICommunicationSystem.IFR
             this.isCommand = isCommand;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            Waypoint fix = TargetAircraft.WaypointPath.CurrentWaypoint;
+            TextSpeakPhrase heading = ReturnHeadingPhrase(OffCourseScript.ReturnBearingTo(TargetAircraft, fix));
+            return NewInstruction(new TextSpeakPhrase($"fly {heading.text} to {fix.nameId}", $"fly {heading.speak} to {fix.nameSpoken}"),
+                new TextSpeakPhrase($"{StringUtilities.CapitalizeFirstInSentence(heading.text)} to {fix.nameId}", $"{heading.speak} to {fix.nameSpoken}"));
+        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -11,6 +10,12 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            Waypoint fix = TargetAircraft.WaypointPath.CurrentWaypoint;
+            TextSpeakPhrase h = ReturnHeadingPhrase(fix.leavingHeading);
+            return NewInstruction(new TextSpeakPhrase($"after {fix.nameId} fly {h.text}, expect vectors", $"after {fix.nameSpoken} fly {h.speak}, expect vectors"),
+                new TextSpeakPhrase($"After {fix.nameId} {h.text}", $"after {fix.nameSpoken} {h.speak}"), fix.leavingHeading.ToString("000"), KeywordParseRule.NumericExact);
+        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -11,6 +10,14 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            VectorInstructions.VectorInstruction vector = TargetAircraft.AircraftStateFlags.customVectorInstruction;
+            Waypoint lastStar = TargetAircraft.FlightPlan.assignedStar.ReturnLastWaypointInProcedure();
+            string turn = vector.VectorLR == PositionUtilities.LeftRight.Left ? "turn left " : vector.VectorLR == PositionUtilities.LeftRight.Right ? "turn right " : "fly ";
+            TextSpeakPhrase h = ReturnHeadingPhrase(vector.VectorHeading);
+            TextSpeakPhrase instruction = new TextSpeakPhrase($"after {lastStar.nameId} {turn}{h.text}, vectors for the approach", $"after {lastStar.nameSpoken} {turn}{h.speak}, vectors for the approach");
+            return NewInstruction(instruction, new TextSpeakPhrase($"After {lastStar.nameId} {turn}{h.text}", $"after {lastStar.nameSpoken} {turn}{h.speak}"), vector.VectorHeadingFormatted, KeywordParseRule.NumericExact);
+        }
     }
 }

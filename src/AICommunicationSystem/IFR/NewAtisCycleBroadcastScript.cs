@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -11,6 +10,17 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            Airport airport = ControllerAI.Airport;
+            (_, TextSpeakPhrase altimeter) = StringUtilities.ReturnAltimeterParsed(airport.metar, ControllerAI.Region);
+            string name = WordConverter.FormatAirportName(airport.name);
+            Script script = new Script(OnScriptComplete);
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase($"All stations, {name} information {airport.atisInformationLetter} is now current, {altimeter.text}.",
+                $"All stations, {name} information {airport.atisInformationPhonetic} is now current, {altimeter.speak}.");
+            atcComm.infoBoxItemData.NewInfoBoxItem("ATIS", airport.atisInformationLetter);
+            return script;
+        }
     }
 }

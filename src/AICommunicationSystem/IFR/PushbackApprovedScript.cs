@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -14,6 +12,21 @@ namespace AICommunicationSystem.IFR
             this.buildingUpPushback = buildingUpPushback;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 7");
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            // FAA leaves the push to the pilot's discretion; ICAO approves it.
+            string approval = ControllerAI.Region == Phraseology.FAA ? "push back at your discretion" : "pushback approved";
+
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase($"{callsignText}, {approval}.", $"{callsignSpoken}, {approval}.");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Pushback", "Approved");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, ScriptCommon.acknowledgeInstruction, true);
+            action.transmission.NewPhrase($"Pushing back, {callsignText}.", $"Pushing back, {callsignSpoken}.");
+            action.parseEntry.NewEvaluator().passOnAnyResponse = true;
+            return script;
+        }
     }
 }

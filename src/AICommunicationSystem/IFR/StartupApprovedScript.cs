@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -14,6 +12,20 @@ namespace AICommunicationSystem.IFR
             this.buildingUpPushback = buildingUpPushback;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 7");
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            string approval = ControllerAI.Region == Phraseology.FAA ? "start at your discretion" : "start up approved";
+
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase($"{callsignText}, {approval}.", $"{callsignSpoken}, {approval}.");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Startup", "Approved");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, ScriptCommon.acknowledgeInstruction, true);
+            action.transmission.NewPhrase($"Starting up, {callsignText}.", $"Starting up, {callsignSpoken}.");
+            action.parseEntry.NewEvaluator().passOnAnyResponse = true;
+            return script;
+        }
     }
 }

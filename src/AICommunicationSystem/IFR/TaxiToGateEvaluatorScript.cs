@@ -1,4 +1,4 @@
-using System;
+using System.Linq;
 
 namespace AICommunicationSystem.IFR
 {
@@ -16,6 +16,18 @@ namespace AICommunicationSystem.IFR
             this.verifyCallsign = verifyCallsign;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 7");
+        /// <summary>
+        /// Assigns the free gate closest to the aircraft, then gives the route to it.
+        /// </summary>
+        public override Script GenerateScript()
+        {
+            AircraftStateFlags flags = TargetAircraft.AircraftStateFlags;
+            UnityEngine.Vector3 position = TargetAircraft.WorldPosition.Position;
+            flags.assignedGate = ControllerAI.Airport.airportInstance.GateController.ReturnAllAvailableGates()
+                .OrderBy(gate => UnityEngine.Vector3.Distance(gate.Position, position)).FirstOrDefault();
+            flags.gateAssignmentComplete = flags.assignedGate != null;
+
+            return new TaxiToGateInstructionFinal(TargetAircraft, ControllerAI, IsProxy, isCommand || !verifyCallsign).GenerateScript();
+        }
     }
 }

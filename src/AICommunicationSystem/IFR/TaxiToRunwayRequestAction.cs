@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -22,6 +20,6 @@ namespace AICommunicationSystem.IFR
             parseEntry.NewEvaluator().NewKeyword("request taxi", KeywordParseRule.Exact);
         }
 
-        public override AtcRequestBase ReturnRequest() => throw new NotImplementedException("issue 7");
+        public override AtcRequestBase ReturnRequest() => new TaxiToRunwayRequest(aircraft);
     }
 }

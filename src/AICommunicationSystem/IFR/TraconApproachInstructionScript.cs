@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -16,6 +15,30 @@ namespace AICommunicationSystem.IFR
             this.atisRecognized = atisRecognized;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            AircraftStateFlags af = TargetAircraft.AircraftStateFlags;
+            Airport destAirport = TargetAircraft.ReturnDestAirport();
+            Phraseology region = ControllerAI.Region;
+            TextSpeakPhrase runway = ScriptCommon.ReturnTextSpeakRunway(af.assignedRunway, region);
+            TextSpeakPhrase approach = ReturnApproachPhrase();
+            (string altimeterTitle, TextSpeakPhrase altimeter) = StringUtilities.ReturnAltimeterParsed(destAirport.metar, region);
+            string atisText = atisRecognized == false ? $", information {destAirport.atisInformationLetter} is current" : string.Empty;
+            string atisSpeak = atisRecognized == false ? $", information {destAirport.atisInformationPhonetic} is current" : string.Empty;
+            string contact = isCommand ? string.Empty : $"{ControllerAI.CommDetails.commName}, ";
+            Script script = NewInstruction(
+                new TextSpeakPhrase($"{contact}expect {approach.text}, {altimeter.text}{atisText}", $"{contact}expect {approach.speak}, {altimeter.speak}{atisSpeak}"),
+                new TextSpeakPhrase($"Expect {approach.text}, {altimeter.text}", $"expect {approach.speak}, {altimeter.speak}"),
+                runway.speak, KeywordParseRule.RunwayExact);
+            atcComm.infoBoxItemData.NewInfoBoxItem("Approach", approach.text);
+            atcComm.infoBoxItemData.NewInfoBoxItem(altimeterTitle, altimeter.text);
+            return script;
+        }
+
+        public override void OnScriptComplete()
+        {
+            TargetAircraft.AircraftStateFlags.hasSpokenRadarContact = true;
+            ControllerAI.TryRefreshActions(TargetAircraft);
+        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -11,6 +10,11 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            TextSpeakPhrase runway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
+            TextSpeakPhrase clearance = new TextSpeakPhrase($"cleared visual approach runway {runway.text}", $"cleared visual approach runway {runway.speak}");
+            return NewInstruction(clearance, new TextSpeakPhrase(StringUtilities.CapitalizeFirstInSentence(clearance.text), clearance.speak), runway.speak, KeywordParseRule.RunwayExact);
+        }
     }
 }

@@ -1,3 +1,4 @@
+using UnityEngine;
 using System;
 
 namespace AICommunicationSystem.IFR
@@ -14,6 +15,24 @@ namespace AICommunicationSystem.IFR
             this.isCallIn = isCallIn;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            AircraftStateFlags af = TargetAircraft.AircraftStateFlags;
+            af.SetAssignedAltitude(Mathf.Max(int.Parse(TargetAircraft.FlightPlan.planCruiseLevelFeet), af.assignedAltitude), useMetricAltitude, TargetAircraft.ReturnRouteBearing());
+            af.lastSpokenAltitude = af.assignedAltitude;
+            TextSpeakPhrase alt = ReturnAltitudePhrase(af.assignedAltitude);
+            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+            string contact = isCallIn ? $"{ControllerAI.CommDetails.commName}, radar contact" : "radar contact";
+            Script script = NewInstruction(new TextSpeakPhrase($"{contact}, {climb} {alt.text}", $"{contact}, {climb} {alt.speak}"),
+                new TextSpeakPhrase($"{StringUtilities.CapitalizeFirstInSentence(climb)} {alt.text}", $"{climb} {alt.speak}"), alt.text, KeywordParseRule.NumericExact);
+            atcComm.infoBoxItemData.NewInfoBoxItem(StringUtilities.CapitalizeFirstInSentence(climb), alt.text);
+            return script;
+        }
+
+        public override void OnScriptComplete()
+        {
+            TargetAircraft.AircraftStateFlags.hasSpokenRadarContact = true;
+            ControllerAI.TryRefreshActions(TargetAircraft);
+        }
     }
 }

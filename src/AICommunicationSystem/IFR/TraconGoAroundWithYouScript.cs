@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -14,6 +13,17 @@ namespace AICommunicationSystem.IFR
             this.isCommand = isCommand;
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            int altitude = ScriptCommon.ReturnGoAroundAltitude(TargetAircraft);
+            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(altitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
+            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = altitude;
+            TextSpeakPhrase alt = ReturnAltitudePhrase(altitude);
+            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+            TextSpeakPhrase approach = ReturnApproachPhrase();
+            string contact = isCommand ? "radar contact" : $"{ControllerAI.CommDetails.commName}, radar contact";
+            return NewInstruction(new TextSpeakPhrase($"{contact}, {climb} {alt.text}, expect vectors for the {approach.text}", $"{contact}, {climb} {alt.speak}, expect vectors for the {approach.speak}"),
+                new TextSpeakPhrase($"{StringUtilities.CapitalizeFirstInSentence(climb)} {alt.text}", $"{climb} {alt.speak}"), alt.text, KeywordParseRule.NumericExact);
+        }
     }
 }

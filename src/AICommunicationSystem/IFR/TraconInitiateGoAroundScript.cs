@@ -1,4 +1,3 @@
-using System;
 
 namespace AICommunicationSystem.IFR
 {
@@ -11,6 +10,16 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            int altitude = ScriptCommon.ReturnGoAroundAltitude(TargetAircraft);
+            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(altitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
+            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = altitude;
+            TextSpeakPhrase alt = ReturnAltitudePhrase(altitude);
+            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+            TextSpeakPhrase approach = ReturnApproachPhrase();
+            return NewInstruction(new TextSpeakPhrase($"field not reported in sight, go around, {climb} {alt.text}, expect vectors for another approach", $"field not reported in sight, go around, {climb} {alt.speak}, expect vectors for another approach"),
+                new TextSpeakPhrase($"Going around, {climb} {alt.text}", $"going around, {climb} {alt.speak}"), "go", KeywordParseRule.Exact);
+        }
     }
 }

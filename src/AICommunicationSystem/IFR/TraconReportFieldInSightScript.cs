@@ -1,4 +1,4 @@
-using System;
+using UnityEngine;
 
 namespace AICommunicationSystem.IFR
 {
@@ -11,6 +11,14 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 8");
+        public override Script GenerateScript()
+        {
+            TargetAircraft.AircraftStateFlags.waitingCallFieldInSight = true;
+            Airport destAirport = TargetAircraft.ReturnDestAirport();
+            int miles = Mathf.RoundToInt(TransformUtilities.WorldCoordDistanceMilesFloat(TargetAircraft.WorldPosition.worldCoord, destAirport.WorldCoord));
+            string cardinal = StringUtilities.GetCompassDirectionCardinal(PositionUtilities.ReturnBearingToPosition(destAirport.runwaysById[TargetAircraft.AircraftStateFlags.assignedRunway].ReturnStartPos(ControllerAI.CommonData.PlayerData, false), TargetAircraft.WorldPosition.Position));
+            return NewInstruction(new TextSpeakPhrase($"airport is {cardinal} of you, {miles} miles, report the field in sight", $"airport is {cardinal} of you, {StringUtilities.NumberToWords(miles)} miles, report the field in sight"),
+                new TextSpeakPhrase("Wilco"));
+        }
     }
 }

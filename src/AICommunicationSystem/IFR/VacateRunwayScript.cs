@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
@@ -11,6 +9,20 @@ namespace AICommunicationSystem.IFR
         {
         }
 
-        public override Script GenerateScript() => throw new NotImplementedException("issue 7");
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
+
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase($"{callsignText}, vacate runway {tsRunway.text} when able.", $"{callsignSpoken}, vacate runway {tsRunway.speak} when able.");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Vacate Runway", tsRunway.text);
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, ControllerAI.CommonData, ScriptCommon.acknowledgeInstruction, true);
+            action.transmission.NewPhrase($"Vacating, {callsignText}.", $"Vacating, {callsignSpoken}.");
+            action.parseEntry.NewEvaluator().passOnAnyResponse = true;
+            return script;
+        }
     }
 }

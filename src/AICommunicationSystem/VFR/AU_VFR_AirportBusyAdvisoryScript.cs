@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class AU_VFR_AirportBusyAdvisoryScript : VFR_AirportBusyAdvisoryScriptBase
@@ -11,7 +9,15 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildAdvisoryCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, continue orbit, expect delay, traffic is heavy.",
+                $"{callsignSpoken}, continue orbit, expect delay, traffic is heavy.");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"Roger, {callsignText}.", $"Roger, {callsignSpoken}.");
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
         }
     }
 }

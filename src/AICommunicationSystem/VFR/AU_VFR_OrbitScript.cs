@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class AU_VFR_OrbitScript : VFR_OrbitScriptBase
@@ -11,7 +9,20 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildOrbitCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, make one {orbitDirection} hand orbit{trafficClause}.{reportTraffic}",
+                $"{callsignSpoken}, make one {orbitDirection} hand orbit{trafficClause}.{reportTraffic}");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Circuit Hold", $"One {orbitDirection} orbit");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"One {orbitDirection} hand orbit, {callsignText}.",
+                $"One {orbitDirection} hand orbit, {callsignSpoken}.");
+            action.cacheTranscription = true;
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
+            evaluator.NewKeyword(orbitDirection, KeywordParseRule.Exact);
+            evaluator.atcResponse.NewPhrase($"one {orbitDirection} hand orbit", $"one {orbitDirection} hand orbit");
         }
     }
 }

@@ -21,7 +21,7 @@ namespace AICommunicationSystem.VFR
             string clearanceText = ScriptCommon.GetVFRIntentionClearanceText(TargetAircraft.AircraftStateFlags.vfrLandingIntention);
 
             string wind = ScriptCommon.ReturnWindAtAirport(ControllerAI.Airport, commonData);
-            wind = string.IsNullOrEmpty(wind) ? string.Empty : $"wind {wind}, ";
+            wind = string.IsNullOrEmpty(wind) ? string.Empty : $"{wind}, ";
             if (wind.Contains("000"))
                 wind = wind.Replace("000", "360");
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class UK_VFR_ExtendDownwindScript : VFR_ExtendDownwindScriptBase
@@ -11,7 +9,19 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildExtendDownwindCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, extend downwind{trafficClause}, I will call your base.{reportTraffic}",
+                $"{callsignSpoken}, extend downwind{trafficClause}, I will call your base.{reportTraffic}");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Circuit Hold", "Extend downwind");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"Extend downwind, {callsignText}.", $"Extend downwind, {callsignSpoken}.");
+            action.cacheTranscription = true;
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
+            evaluator.NewKeyword("extend", KeywordParseRule.Exact);
+            evaluator.atcResponse.NewPhrase("extend downwind", "extend downwind");
         }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class UK_VFR_OrbitScript : VFR_OrbitScriptBase
@@ -11,7 +9,20 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildOrbitCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, orbit {orbitDirection}{trafficClause}, report complete.{reportTraffic}",
+                $"{callsignSpoken}, orbit {orbitDirection}{trafficClause}, report complete.{reportTraffic}");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Circuit Hold", $"Orbit {orbitDirection}");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"Orbit {orbitDirection}, wilco, {callsignText}.",
+                $"Orbit {orbitDirection}, wilco, {callsignSpoken}.");
+            action.cacheTranscription = true;
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
+            evaluator.NewKeyword(orbitDirection, KeywordParseRule.Exact);
+            evaluator.atcResponse.NewPhrase($"orbit {orbitDirection}", $"orbit {orbitDirection}");
         }
     }
 }

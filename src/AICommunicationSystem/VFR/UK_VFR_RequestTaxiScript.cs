@@ -1,7 +1,8 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
+    /// <summary>
+    /// UK reply to a taxi request without an intention: the full callsign, the greeting, "report your intentions".
+    /// </summary>
     public class UK_VFR_RequestTaxiScript : VFR_RequestTaxiScriptBase
     {
         public UK_VFR_RequestTaxiScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)
@@ -11,7 +12,18 @@ namespace AICommunicationSystem.VFR
 
         public override Script GenerateScript()
         {
-            throw new NotImplementedException("issue 9");
+            Script script = new Script(OnScriptComplete);
+            string greeting = ScriptCommon.Greeting(ControllerAI.CommonData);
+            string greetSuffix = !string.IsNullOrEmpty(greeting) ? " " + greeting : "";
+            string unit = ControllerAI.CommDetails.commName;
+            atcComm = script.NewAtcCommunication(false);
+            atcComm.transmission.NewPhrase(
+                $"{callsignTextFull},{greetSuffix} {unit}, report your intentions.",
+                $"{callsignSpokenFull},{greetSuffix} {unit}, report your intentions.");
+            atcComm.transmission.NewPhrase(
+                $"{callsignTextFull}, {unit}, say intentions, circuits or departure.",
+                $"{callsignSpokenFull}, {unit}, say intentions, circuits or departure.");
+            return script;
         }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class US_VFR_AirportBusyAdvisoryScript : VFR_AirportBusyAdvisoryScriptBase
@@ -11,7 +9,15 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildAdvisoryCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, continue your three-sixties, expect delay, we are busy with traffic.",
+                $"{callsignSpoken}, continue your three sixties, expect delay, we are busy with traffic.");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"Roger, {callsignText}.", $"Roger, {callsignSpoken}.");
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
         }
     }
 }

@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class US_VFR_CallBaseTurnScript : VFR_CallBaseTurnScriptBase
@@ -11,7 +9,15 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildBaseTurnCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, turn base now{trafficClause}.",
+                $"{callsignSpoken}, turn base now{trafficClause}.");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"Turning base, {callsignText}.", $"Turning base, {callsignSpoken}.");
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
         }
     }
 }

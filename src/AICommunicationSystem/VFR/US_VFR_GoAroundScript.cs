@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class US_VFR_GoAroundScript : VFR_GoAroundScriptBase
@@ -11,7 +9,20 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildGoAroundCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, go around{trafficClause}, make {circuitDirection} closed traffic, report downwind.{reportTraffic}",
+                $"{callsignSpoken}, go around{trafficClause}, make {circuitDirection} closed traffic, report downwind.{reportTraffic}");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Go Around", circuitDirection + " circuit");
+            atcComm.infoBoxItemData.additive = false;
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"Going around, {circuitDirection} closed traffic, {callsignText}.", $"Going around, {circuitDirection} closed traffic, {callsignSpoken}.");
+            action.cacheTranscription = true;
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
+            evaluator.NewKeyword("going around", KeywordParseRule.Exact);
+            evaluator.atcResponse.NewPhrase("go around", "go around");
         }
     }
 }

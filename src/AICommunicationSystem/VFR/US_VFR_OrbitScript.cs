@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class US_VFR_OrbitScript : VFR_OrbitScriptBase
@@ -11,7 +9,20 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildOrbitCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, make {orbitDirection} three-sixty{trafficClause}.{reportTraffic}",
+                $"{callsignSpoken}, make {orbitDirection} three sixty{trafficClause}.{reportTraffic}");
+            atcComm.infoBoxItemData.NewInfoBoxItem("Pattern Hold", $"{orbitDirection} 360");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"{StringUtilities.CapitalizeFirstInSentence(orbitDirection)} three-sixty, {callsignText}.",
+                $"{orbitDirection} three sixty, {callsignSpoken}.");
+            action.cacheTranscription = true;
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
+            evaluator.NewKeyword(orbitDirection, KeywordParseRule.Exact);
+            evaluator.atcResponse.NewPhrase($"make {orbitDirection} three-sixty", $"make {orbitDirection} three sixty");
         }
     }
 }

@@ -1,7 +1,8 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
+    /// <summary>
+    /// US reply to a taxi request without an intention: closed traffic or departing the area.
+    /// </summary>
     public class US_VFR_RequestTaxiScript : VFR_RequestTaxiScriptBase
     {
         public US_VFR_RequestTaxiScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)
@@ -11,7 +12,16 @@ namespace AICommunicationSystem.VFR
 
         public override Script GenerateScript()
         {
-            throw new NotImplementedException("issue 9");
+            Script script = new Script(OnScriptComplete);
+            string unit = ControllerAI.CommDetails.commName;
+            atcComm = script.NewAtcCommunication(false);
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, {unit}, say intentions.",
+                $"{callsignSpoken}, {unit}, say intentions.");
+            atcComm.transmission.NewPhrase(
+                $"{callsignText}, {unit}, verify closed traffic or departing the area.",
+                $"{callsignSpoken}, {unit}, verify closed traffic or departing the area.");
+            return script;
         }
     }
 }

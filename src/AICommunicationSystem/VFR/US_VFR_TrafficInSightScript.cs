@@ -1,5 +1,3 @@
-using System;
-
 namespace AICommunicationSystem.VFR
 {
     public class US_VFR_TrafficInSightScript : VFR_TrafficInSightScriptBase
@@ -11,7 +9,14 @@ namespace AICommunicationSystem.VFR
 
         protected override void BuildTrafficInSightCommunication(Script script)
         {
-            throw new NotImplementedException("issue 10");
+            CommonData commonData = ControllerAI.CommonData;
+            atcComm = script.NewAtcCommunication();
+            atcComm.transmission.NewPhrase($"{callsignText}, roger, follow that traffic.", $"{callsignSpoken}, roger, follow that traffic.");
+
+            pilotComm = script.NewPilotCommunication();
+            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
+                $"Wilco, {callsignText}.", $"Wilco, {callsignSpoken}.");
+            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
         }
     }
 }

@@ -27,7 +27,7 @@ namespace AICommunicationSystem.VFR
             transmission.NewPhrase($"{aircraft.AircraftData.CallsignText}, request intersection departure {intent}.", $"{aircraft.AircraftData.CallsignSpoken}, request intersection departure {intent}.");
 
             ParseEvaluator mainEvaluator = new ParseEvaluator();
-            mainEvaluator.keywords.Add(new ParseKeyword(intention == IntersectionIntention.Circuits ? "circuits" : "departure", KeywordParseRule.Exact, "", ""));
+            mainEvaluator.keywords.Add(new ParseKeyword(intention == IntersectionIntention.Circuits ? readback.Replace("for ", "") : "departure", KeywordParseRule.Exact, "", ""));
             parseEntry.parseEvaluators.Add(mainEvaluator);
         }
 

@@ -27,7 +27,7 @@ namespace AICommunicationSystem.VFR
             transmission.NewPhrase($"{aircraft.AircraftData.CallsignText}, request taxi {intent}.", $"{aircraft.AircraftData.CallsignSpoken}, request taxi {intent}.");
 
             ParseEvaluator mainEvaluator = new ParseEvaluator();
-            mainEvaluator.keywords.Add(new ParseKeyword(intention == TaxiIntention.Circuits ? "circuits" : "departure", KeywordParseRule.Exact, "", ""));
+            mainEvaluator.keywords.Add(new ParseKeyword(intention == TaxiIntention.Circuits ? readback.Replace("for ", "") : "departure", KeywordParseRule.Exact, "", ""));
             parseEntry.parseEvaluators.Add(mainEvaluator);
         }
 

@@ -204,6 +204,7 @@ namespace AICommunicationSystem.VFR
                                 // This clears the final and landing flags, so on later passes the
                                 // aircraft fails the early filters until it reports final again.
                                 flags.ResetForCircuitReEntry();
+                                atcAI.TryRefreshActions(aircraft);
                             }
                         }
                     }

@@ -202,7 +202,7 @@ namespace UnityEngine
             set => localRot = Quaternion.Euler(value);
         }
 
-        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
 
         public Vector3 right => rotation * Vector3.right;
 

@@ -1,0 +1,53 @@
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace AICommunicationSystem.IFR
+{
+    /// <summary>
+    /// Ground task: answers an IFR aircraft's taxi request with its taxi clearance to the
+    /// departure runway.
+    /// </summary>
+    [CreateAssetMenu(menuName = "AITasks/IFR/Ground/Taxi Request Listener")]
+    public class GroundTaxiRequestListener : AITaskBase
+    {
+        public override (bool, ScriptGenerator, Aircraft) OnEvaluate(ControllerAI atcAI, bool isProxy)
+        {
+            foreach (AtcRequestBase request in atcAI.PendingRequests)
+            {
+                if (request is not TaxiToRunwayRequest) continue;
+
+                Aircraft aircraft = request.Aircraft;
+                ScriptGenerator script;
+                if (!aircraft.AircraftStateFlags.hasFlightPlan || string.IsNullOrEmpty(aircraft.FlightPlan.planDepartRunway))
+                {
+                    script = new NoFlightPlanScript(aircraft, atcAI, isProxy);
+                }
+                else
+                {
+                    aircraft.AircraftStateFlags.hasTaxiInstructions = true;
+                    script = new TaxiToRunwayInstructionScript(aircraft, atcAI, isProxy, false);
+                }
+
+                atcAI.AnnounceAircraft(aircraft);
+                atcAI.HandleRequest(request);
+                return (true, script, aircraft);
+            }
+
+            return (false, null, null);
+        }
+
+        /// <summary>
+        /// Offered on the ground at this airport before any taxi clearance; an aircraft that is not
+        /// GA needs its pushback or startup first.
+        /// </summary>
+        public override List<PlayerAction> ReturnRequestActions(Aircraft aircraft, ControllerAI atcAI, CommonData commonData)
+        {
+            AircraftStateFlags flags = aircraft.AircraftStateFlags;
+            if (flags.hasDescentInstruction || flags.isLandingPhase || flags.hasTaxiInstructions) return null;
+            if (!aircraft.AircraftData.IsOnGround || !atcAI.ReturnIsAircraftAtThisAirport(aircraft)) return null;
+            if (!aircraft.AircraftPerformanceData.isGA && !flags.hasPushbackClearance) return null;
+
+            return new List<PlayerAction> { new TaxiToRunwayRequestAction(aircraft, commonData) };
+        }
+    }
+}

@@ -1,0 +1,192 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using AICommunicationSystem;
+using AICommunicationSystem.IFR;
+using Host;
+using UnityEngine;
+using VectorInstructions;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>Issue 8: IFR flights in the air: departure, center, descent, approach, go-around, ATIS cycles, datalink, vectors.</summary>
+    public class IfrAirTests : IDisposable
+    {
+        readonly Scene scene = Scene.Build();
+        readonly List<string> said = new List<string>();
+        readonly StringWriter log = new StringWriter();
+        readonly TextWriter console = Console.Out;
+
+        public IfrAirTests()
+        {
+            Console.SetOut(log);
+            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add(t.textSpeakPhrase.text);
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(console);
+            EngineHost.Reset();
+            WebServices.MetarService.DataFile = Path.Combine(WebServices.WebServicesHost.DataPath, "metar.txt");
+        }
+
+        static void Run(float seconds)
+        {
+            for (float t = 0; t < seconds; t += 0.1f)
+            {
+                EngineHost.Step(0.1f);
+                Thread.Sleep(2);
+            }
+        }
+
+        void Call(string line, float seconds = 6f)
+        {
+            scene.Input.Handle(line);
+            Run(seconds);
+        }
+
+        // BAW12 just airborne from Bournemouth for Southampton, checked in with the departure radar.
+        Aircraft Departure()
+        {
+            scene.Input.Handle("/ifrflight BAW12 EGHH EGHI 9000");
+            for (int i = 0; i < 600 && !scene.IfrTraffic.ContainsKey("BAW12"); i++) Run(0.1f);
+            Run(1f);
+            Call("/call BAW12 withyou");
+            return scene.IfrTraffic["BAW12"];
+        }
+
+        // BAW12 descending, handed to Solent Radar and given its approach.
+        Aircraft Arrival()
+        {
+            Aircraft aircraft = Departure();
+            Call("/fix BAW12 TOC 7000 250");
+            Call("/call BAW12 withyou");
+            Call("/call BAW12 descent");
+            Call("/fix BAW12 TOD 7000 250", 8f);
+            Call("/call BAW12 withyou");
+            return aircraft;
+        }
+
+        [Fact]
+        public void DepartureIsGivenRadarContactAndTheClimbThenHandedToTheCenter()
+        {
+            Aircraft aircraft = Departure();
+            Assert.Contains("BAW12, Bournemouth Radar, radar contact, climb to 9,000.", said);
+            Assert.Equal(9000, aircraft.AircraftStateFlags.assignedAltitude);
+
+            Call("/fix BAW12 TOC 7000 250");
+            Assert.Contains("BAW12, contact London Control 132.605.", said);
+            Assert.True(aircraft.TunedControllerAI.IsCenter);
+        }
+
+        [Fact]
+        public void ArrivalIsGivenTheDescentHandedToApproachAndTheAtisLetterIsHeard()
+        {
+            Aircraft aircraft = Arrival();
+            Assert.Contains("BAW12, descend to 4,000, QNH 1015.", said);
+            Assert.Contains("BAW12, contact Solent Radar 120.23.", said);
+            // "with you, information A" names the current letter: no reminder of it.
+            Assert.Contains("BAW12, Southampton Solent Radar, expect ILS approach runway 02, QNH 1015.", said);
+            Assert.True(aircraft.AircraftStateFlags.isOnApproach);
+        }
+
+        [Fact]
+        public void GoAroundOnTheApproachFrequencyGetsTheMissedApproachAndVectorsToCome()
+        {
+            Aircraft aircraft = Arrival();
+            Call("/fix BAW12 SOLNT 3000 200");
+            Call("/call BAW12 goaround");
+            Assert.Contains("BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
+            Assert.True(aircraft.AircraftStateFlags.isGoingAround);
+        }
+
+        [Fact]
+        public void AltitudeRequestIsAnsweredFromTheCallAndAnUnknownOneIsRefused()
+        {
+            Aircraft aircraft = Departure();
+            ControllerAI radar = aircraft.TunedControllerAI;
+            scene.CommonData.SpeechTranscription.SetTranscription("BAW12 request flight level 80");
+            radar.AddRequest(new AltitudeChangeRequest(aircraft));
+            Run(6f);
+            Assert.Contains("BAW12, climb to 8,000.", said);
+            Assert.Equal(8000, aircraft.AircraftStateFlags.assignedAltitude);
+
+            scene.CommonData.SpeechTranscription.SetTranscription("BAW12 request a different altitude");
+            radar.AddRequest(new AltitudeChangeRequest(aircraft));
+            Run(6f);
+            Assert.Contains("BAW12, unable, maintain 8,000.", said);
+        }
+
+        [Fact]
+        public void NewMetarStartsTheNextAtisLetterBroadcastToThePlayer()
+        {
+            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
+            for (int i = 0; i < 600 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++) Run(0.1f);
+            Call("/com1 120.23", 3f);
+            Call("/metar EGHI EGHI 141150Z 21014KT 9999 BKN025 12/08 Q1013", 8f);
+            Assert.Equal("B", scene.CommonData.AirportData.ReturnAirportByIcao("EGHI").atisInformationLetter);
+            Assert.Contains(said, s => s.StartsWith("All stations, Southampton information B is now current, QNH 1013"));
+        }
+
+        [Fact]
+        public void DatalinkInstructionCompletesOnWilcoAndNotOnUnable()
+        {
+            Aircraft aircraft = Departure();
+            AircraftStateFlags flags = aircraft.AircraftStateFlags;
+            void Send(int feet)
+            {
+                flags.SetAssignedAltitude(feet, false);
+                var climb = new VectorInstructionScript(aircraft, aircraft.TunedControllerAI, false, false, true, false, false, false);
+                foreach (var message in climb.GenerateCpdlcScript().CPDLCMessagesInScript) scene.Cpdlc.SendNewCPDLCInstruction(message, climb);
+            }
+            Send(8000);
+            Assert.Equal("CLIMB TO 8,000", Assert.Single(scene.Cpdlc.OpenMessages).message.text);
+            scene.Cpdlc.Respond(true);
+            Assert.Equal(8000, flags.lastSpokenAltitude);
+
+            Send(7000);
+            scene.Cpdlc.Respond(false);
+            Assert.Empty(scene.Cpdlc.OpenMessages);
+            Assert.Equal(8000, flags.lastSpokenAltitude);
+            Assert.False(scene.Cpdlc.Logon("XXXX"));
+        }
+
+        [Fact]
+        public void VectorCalculatorFiresOnEntryThenHoldsThroughItsCooldown()
+        {
+            Aircraft aircraft = Departure();
+            VectorInstruction vector = aircraft.AircraftStateFlags.currentVectorInstruction;
+            VectorInstructionIssued first = vector.VectorCalculator.QueryIssueInstruction(aircraft, scene.CommonData.VectorCalculatorParemeters);
+            Assert.Equal("Initial", first.issueReason);
+            Assert.InRange(first.heading, 1, 360);
+
+            aircraft.AircraftStateFlags.wasInVectorInstruction = true;
+            Assert.Null(vector.VectorCalculator.QueryIssueInstruction(aircraft, scene.CommonData.VectorCalculatorParemeters));
+        }
+
+        [Fact]
+        public void WindCorrectionCrabsIntoTheWind()
+        {
+            // Flying north at 200 kt through the air, drifting east at 20 kt: a west wind.
+            var estimator = new WindEstimator(scene.CommonData.WindEstimatorParameters);
+            var data = new AircraftData();
+            data.SetHeadingTrue(360f);
+            data.SetAirSpeedKnots(200f);
+            data.SetGroundSpeedKnots(201f);
+            for (int i = 0; i < 20; i++)
+            {
+                double hours = i * 10 / 3600.0;
+                estimator.OnTick(data, new WorldCoordinate(50 + 200 * hours / 60, -1.5 + 20 * hours / 60 / Math.Cos(50 * Math.PI / 180)), i * 10f);
+            }
+            Assert.True(estimator.HasValidEstimate);
+            Assert.InRange(estimator.WindDirectionFrom, 265f, 275f);
+
+            // To hold a northbound track the heading is turned left, into the wind, by about asin(20/200).
+            (float heading, _) = estimator.ComputeWindCorrectedHeading(360f, 200f);
+            Assert.InRange(heading, 352f, 356f);
+        }
+    }
+}

@@ -1,0 +1,103 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Host;
+using TrafficAI;
+using UnityEngine;
+using Xunit;
+
+namespace Program.Tests
+{
+    /// <summary>Issue 11: AI traffic from the schedule: spawned at the player's airports, injected into the simulator, moved through its states.</summary>
+    public class TrafficTests : IDisposable
+    {
+        readonly Scene scene = Scene.Build();
+        readonly List<string> said = new List<string>();
+        readonly TextWriter console = Console.Out;
+
+        public TrafficTests()
+        {
+            Console.SetOut(TextWriter.Null);
+            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add($"{t.transmissionType}: {t.textSpeakPhrase.text}");
+            // Monday 10:03 UTC: the schedule's EZY45RT leaves Bournemouth at 10:05, EZY81KA is on its way to Southampton.
+            DateTime now = DateTime.UtcNow.Date;
+            scene.Simulator.ZuluTime = now.AddDays(1 - (int)now.DayOfWeek).AddHours(10).AddMinutes(3);
+        }
+
+        public void Dispose()
+        {
+            Console.SetOut(console);
+            EngineHost.Reset();
+        }
+
+        static Aircraft Find(string callsign) => UnityEngine.Object.FindObjectsOfType<Aircraft>().FirstOrDefault(a => a.HasLogicController && a.FlightPlan.planCallsign == callsign);
+
+        void ImportAndRun(float seconds, Func<bool> until = null)
+        {
+            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
+            for (float t = 0; t < seconds && (until == null || !until()); t += 0.25f)
+                Step();
+        }
+
+        [Fact]
+        public void ScheduleWindowSpawnsParkedTrafficAndArrivalWithLiveries()
+        {
+            ImportAndRun(60f, () => Find("EZY45RT") && Find("LOG72K") && Find("EZY81KA") && scene.Simulator.Objects.Count >= 2);
+
+            Aircraft departure = Find("EZY45RT");
+            Assert.Equal(FlightState.Parked, departure.AILogicController.CurrentFlightState);
+            Assert.NotNull(departure.AircraftData.AtGate);
+            Assert.Equal("FSLTL A320 EZY easyJet", departure.AircraftData.TrafficTitle);
+            Assert.NotNull(Find("LOG72K"));
+            Assert.NotNull(Find("EZY81KA"));
+            // BEE3WA flies 05:00-05:30: outside the player's window (now -3 h to +18 h).
+            Assert.Null(Find("BEE3WA"));
+            Assert.Contains(scene.Simulator.Objects.Values, o => o.Title == "FSLTL A320 EZY easyJet" && o.OnGround);
+        }
+
+        [Fact]
+        public void DensityZeroKeepsThatQueueEmpty()
+        {
+            scene.TrafficDensity[2].SetValue(0);
+            ImportAndRun(60f, () => Find("EZY45RT") && Find("LOG72K"));
+            Run(10f);
+
+            Assert.NotNull(Find("EZY45RT"));
+            Assert.Null(Find("EZY81KA"));
+        }
+
+        [Fact]
+        public void DepartureTalksPushesBackTaxisAndTakesOff()
+        {
+            var states = new List<FlightState>();
+            ImportAndRun(60f, () => Find("EZY45RT"));
+            Aircraft departure = Find("EZY45RT");
+            for (float t = 0; t < 900f && departure && departure.AILogicController.CurrentFlightState != FlightState.Flight; t += 0.25f)
+            {
+                Step();
+                if (departure && (states.Count == 0 || states[^1] != departure.AILogicController.CurrentFlightState))
+                    states.Add(departure.AILogicController.CurrentFlightState);
+            }
+
+            Assert.Equal(new[] { FlightState.Parked, FlightState.IFRClearance, FlightState.Pushback, FlightState.Taxi, FlightState.Takeoff, FlightState.Flight }, states);
+            Assert.Contains(said, s => s.Contains("pushback approved"));
+            Assert.Contains(said, s => s.Contains("request taxi"));
+            Assert.False(departure.AircraftData.IsOnGround);
+            Assert.Contains(scene.Simulator.Objects.Values, o => o.Title == "FSLTL A320 EZY easyJet" && !o.OnGround && o.Lights["strobe"]);
+        }
+
+        static void Run(float seconds)
+        {
+            for (float t = 0; t < seconds; t += 0.25f)
+                Step();
+        }
+
+        // One frame; web requests answer between frames.
+        static void Step()
+        {
+            EngineHost.Step(0.25f);
+            System.Threading.Thread.Sleep(2);
+        }
+    }
+}

@@ -22,6 +22,8 @@ namespace Host
 
         partial void BuildIfrAir()
         {
+            // Each scene starts from the shipped METARs (an earlier scene's /metar may have pointed elsewhere).
+            WebServices.MetarService.DataFile = Path.Combine(WebServices.WebServicesHost.DataPath, "metar.txt");
             var cpdlc = new GameObject("CPDLC_Server");
             cpdlc.SetActive(false);
             Cpdlc = cpdlc.AddComponent<CPDLCSystem.CPDLC_Server>();
@@ -33,13 +35,15 @@ namespace Host
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 FlightPlanningUtilities.StartCoroutine(BuildIfrPlan(p[1], p[2], p.Length > 3 ? p[3] : "9000", p.Length > 4 ? p[4] : "JET_NARROW", aircraft =>
                 {
-                    foreach (string icao in new[] { p[1], p[2] })
-                    {
-                        Airport airport = CommonData.AirportData.ReturnAirportByIcao(icao);
+                    Airport[] airports = new[] { p[1], p[2] }.Select(CommonData.AirportData.ReturnAirportByIcao).ToArray();
+                    foreach (Airport airport in airports)
                         if (string.IsNullOrEmpty(airport.metar)) OnDownloadMetarForAirport.Invoke(airport);
-                    }
-                    TakeOffIfr(aircraft, p[0]);
-                    Console.WriteLine($"[Traffic] {p[0]} airborne from {p[1]} runway {aircraft.FlightPlan.planDepartRunway}, on {aircraft.TunedControllerAI?.CommDetails.commNameTitle}; path {string.Join(" ", aircraft.WaypointPath.Waypoints.Select(w => w.nameId))}");
+                    // Airborne once the weather is in, as the flight import waits for it.
+                    FlightPlanningUtilities.StartCoroutine(AfterMetars(airports, () =>
+                    {
+                        TakeOffIfr(aircraft, p[0]);
+                        Console.WriteLine($"[Traffic] {p[0]} airborne from {p[1]} runway {aircraft.FlightPlan.planDepartRunway}, on {aircraft.TunedControllerAI?.CommDetails.commNameTitle}; path {string.Join(" ", aircraft.WaypointPath.Waypoints.Select(w => w.nameId))}");
+                    }));
                 }));
             });
             Commands["/fix"] = ("CALLSIGN FIX [alt_ft [kt]]: an airborne IFR aircraft over a fix of its path, flying on from it", arg =>
@@ -78,6 +82,12 @@ namespace Host
                 }
                 OnDownloadMetarForAirport.Invoke(CommonData.AirportData.ReturnAirportByIcao(icao));
             });
+        }
+
+        static System.Collections.IEnumerator AfterMetars(Airport[] airports, Action then)
+        {
+            while (airports.Any(a => string.IsNullOrEmpty(a.metar) || a.metarUpdating)) yield return null;
+            then();
         }
 
         /// <summary>

@@ -305,14 +305,14 @@ public class ToolbarServer : Singleton<ToolbarServer>
 
     /// <summary>
     /// The retry fires on a thread-pool task and starts again only if the server is still not
-    /// running, so a start that already succeeded is not doubled.
+    /// running and was not stopped meanwhile, so a start that already succeeded is not doubled.
     /// </summary>
     private void RestartServerWithDelay()
     {
         EventLogger.Log("Restarting WebSocket server in 5 seconds...", false);
         Task.Delay(5000).ContinueWith(_ =>
         {
-            if (!IsToolbarServerRunning) StartServer();
+            if (!IsToolbarServerRunning && !cancellationTokenSource.IsCancellationRequested) StartServer();
         });
     }
 

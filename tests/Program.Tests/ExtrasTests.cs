@@ -80,6 +80,7 @@ namespace Program.Tests
             listener.Stop();
             Scene scene = Scene.Build();
             EngineHost.Step(0.1f);
+            ServersTests.WaitUntilListening(scene.ToolbarServer);
             using var toolbar = new ClientWebSocket();
             toolbar.ConnectAsync(new Uri($"ws://127.0.0.1:{ToolbarServer.Port}/"), CancellationToken.None).Wait(5000);
             ConcurrentQueue<string> received = Listen(toolbar);

@@ -52,7 +52,7 @@ namespace Program.Tests
         Aircraft Departure()
         {
             scene.Input.Handle("/ifrflight BAW12 EGHH EGHI 9000");
-            for (int i = 0; i < 600 && !scene.IfrTraffic.ContainsKey("BAW12"); i++) Run(0.1f);
+            for (int i = 0; i < 6000 && !scene.IfrTraffic.ContainsKey("BAW12"); i++) Run(0.1f);
             Run(1f);
             Call("/call BAW12 withyou");
             return scene.IfrTraffic["BAW12"];
@@ -124,7 +124,7 @@ namespace Program.Tests
         public void NewMetarStartsTheNextAtisLetterBroadcastToThePlayer()
         {
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
-            for (int i = 0; i < 600 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++) Run(0.1f);
+            for (int i = 0; i < 6000 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++) Run(0.1f);
             Call("/com1 120.23", 3f);
             Call("/metar EGHI EGHI 141150Z 21014KT 9999 BKN025 12/08 Q1013", 8f);
             Assert.Equal("B", scene.CommonData.AirportData.ReturnAirportByIcao("EGHI").atisInformationLetter);

@@ -25,6 +25,9 @@ namespace Program.Tests
         public LLMTests()
         {
             Console.SetOut(log);
+            // No scheduled traffic: what spawns would depend on the time of day.
+            foreach (IntValue density in scene.TrafficDensity)
+                density.SetValue(0);
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
             Run(() => log.ToString().Contains("FLIGHT INFORMATION END"));
             Run(() => false, 10);
@@ -37,13 +40,14 @@ namespace Program.Tests
             EngineHost.Reset();
         }
 
-        // Steps the loop (the service answers between frames) until done, at most frames.
+        // Steps the loop (the service answers between frames) until done, at most frames; after 50 quick
+        // frames each waits longer, so a slow machine's service gets some 10 s before the frames run out.
         static void Run(Func<bool> done, int frames = 600)
         {
             for (int i = 0; i < frames && !done(); i++)
             {
                 EngineHost.Step(0.1f);
-                Thread.Sleep(2);
+                Thread.Sleep(i < 50 ? 2 : 20);
             }
         }
 

@@ -31,6 +31,15 @@ namespace Program.Tests
             ToolbarServer.messages.Clear();
             scene = Scene.Build();
             EngineHost.Step(0.1f);
+            WaitUntilListening(scene.ToolbarServer);
+        }
+
+        // The server binds on its own thread; clients connect once it listens.
+        internal static void WaitUntilListening(ToolbarServer server)
+        {
+            var clock = Stopwatch.StartNew();
+            while (!server.IsToolbarServerRunning && clock.Elapsed < TimeSpan.FromSeconds(10))
+                Thread.Sleep(10);
         }
 
         public void Dispose() => EngineHost.Reset();

@@ -105,6 +105,7 @@ namespace Program.Tests
         [Fact]
         public void VoiceSetPicksOnlyTheQualitysVoicesWithoutRepeating()
         {
+            UnityEngine.Random.InitState(1); // the weighted pick rolls the dice
             string[] Picks() => Enumerable.Range(0, 4).Select(_ => scene.OnControllerVoiceRequest.Invoke("EGHH", new WorldCoordinate(50.78, -1.84), "EGHH").name).ToArray();
 
             Assert.Equal(new[] { "UK Controller 1", "UK Controller 2" }, Picks().Distinct().OrderBy(n => n));

@@ -36,8 +36,13 @@ namespace Program.Tests
         void ImportAndRun(float seconds, Func<bool> until = null)
         {
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
-            for (float t = 0; t < seconds && (until == null || !until()); t += 0.25f)
+            for (int i = 0; i * 0.25f < seconds && (until == null || !until()); i++)
+            {
                 Step();
+                // After 50 quick frames each waits longer, so a slow machine's services get some 4 s to answer.
+                if (i >= 50)
+                    System.Threading.Thread.Sleep(18);
+            }
         }
 
         [Fact]

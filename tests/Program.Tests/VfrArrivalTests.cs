@@ -56,7 +56,7 @@ namespace Program.Tests
         void Fly(string plan, string tower, float milesOut = 10f)
         {
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, plan));
-            for (int i = 0; i < 600 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++)
+            for (int i = 0; i < 6000 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++)
                 Run(0.1f);
             Run(1f);
             airport = scene.CommonData.AirportData.ReturnAirportByIcao(scene.PlayerAircraft.FlightPlan.planDestinationIcao);

@@ -42,6 +42,16 @@ namespace Program.Tests
             }
         }
 
+        // Steps until the phrase has been said, at most maxSeconds of game time.
+        void RunUntilSaid(string phrase, float maxSeconds)
+        {
+            for (float t = 0; t < maxSeconds && !said.Contains(phrase); t += 0.1f)
+            {
+                EngineHost.Step(0.1f);
+                Thread.Sleep(2);
+            }
+        }
+
         void Call(string line, float seconds = 6f)
         {
             scene.Input.Handle(line);
@@ -65,7 +75,9 @@ namespace Program.Tests
             Call("/fix BAW12 TOC 7000 250");
             Call("/call BAW12 withyou");
             Call("/call BAW12 descent");
+            RunUntilSaid("BAW12, descend to 4,000, QNH 1015.", 60f);
             Call("/fix BAW12 TOD 7000 250", 8f);
+            RunUntilSaid("BAW12, contact Solent Radar 120.23.", 60f);
             Call("/call BAW12 withyou");
             return aircraft;
         }

@@ -1,47 +1,10 @@
-using System.Collections.Generic;
-
 namespace AICommunicationSystem.VFR
 {
-    public class AU_VFR_ArrivalRequestTaxiScript : ScriptGenerator
+    public class AU_VFR_ArrivalRequestTaxiScript : VFR_ArrivalRequestTaxiScriptBase
     {
-        private bool skipCallsignCheck;
-
         public AU_VFR_ArrivalRequestTaxiScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsignCheck)
-            : base(targetAircraft, controllerAI, isProxy)
+            : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck, "confirm parking or further circuits?", "for circuits")
         {
-            this.skipCallsignCheck = skipCallsignCheck;
-        }
-
-        public override Script GenerateScript()
-        {
-            CommonData commonData = ControllerAI.CommonData;
-            Script script = new Script(OnScriptComplete);
-
-            if (TargetAircraft.IsPlayer && !skipCallsignCheck)
-            {
-                skipCallsignCheck = true;
-                script.NewEvaluatorCommunication(true).pushScriptOnStart = new GenericVerifyCallsignEvaluatorScript(
-                    TargetAircraft, ControllerAI, IsProxy, this, new TextSpeakPhrase("Aircraft requesting taxi, say callsign."));
-            }
-
-            atcComm = script.NewAtcCommunication();
-            atcComm.transmission.NewPhrase($"{callsignText}, confirm parking or further circuits?", $"{callsignSpoken}, confirm parking or further circuits?");
-
-            pilotComm = script.NewPilotCommunication();
-            pilotComm.suppressAutoRespond = true;
-            foreach (string intent in new[] { "to parking", "for circuits", "for VFR departure" })
-            {
-                action = pilotComm.NewAction(TargetAircraft, commonData, "Taxi " + intent, true,
-                    $"Request taxi {intent}, {callsignText}.", $"Request taxi {intent}, {callsignSpoken}.");
-                action.cacheTranscription = true;
-                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
-            }
-            return script;
-        }
-
-        public override void OnScriptComplete()
-        {
-            UK_VFR_ArrivalRequestTaxiScript.ApplyArrivalIntention(TargetAircraft, ControllerAI, ControllerAI.CommonData);
         }
     }
 }

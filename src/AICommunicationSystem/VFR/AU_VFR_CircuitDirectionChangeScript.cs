@@ -1,37 +1,10 @@
 namespace AICommunicationSystem.VFR
 {
-    public class AU_VFR_CircuitDirectionChangeScript : ScriptGenerator
+    public class AU_VFR_CircuitDirectionChangeScript : VFR_CircuitDirectionChangeScriptBase
     {
-        private readonly string newDirection;
-
         public AU_VFR_CircuitDirectionChangeScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, string newDirection)
-            : base(targetAircraft, controllerAI, isProxy)
+            : base(targetAircraft, controllerAI, isProxy, newDirection, $"make {newDirection} circuit", "circuit")
         {
-            this.newDirection = newDirection;
-        }
-
-        public override Script GenerateScript()
-        {
-            CommonData commonData = ControllerAI.CommonData;
-            Script script = new Script(OnScriptComplete);
-            TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
-            string dir = StringUtilities.CapitalizeFirstInSentence(newDirection);
-
-            atcComm = script.NewAtcCommunication();
-            atcComm.transmission.NewPhrase($"{callsignText}, make {newDirection} circuit, runway {tsRunway.text}.", $"{callsignSpoken}, make {newDirection} circuit, runway {tsRunway.speak}.");
-            atcComm.infoBoxItemData.NewInfoBoxItem("Circuit Direction", newDirection);
-
-            pilotComm = script.NewPilotCommunication();
-            action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true, $"{dir} circuit, {callsignText}.", $"{dir} circuit, {callsignSpoken}.");
-            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
-            evaluator.NewKeyword(newDirection, KeywordParseRule.Exact);
-            evaluator.atcResponse.NewPhrase("make " + newDirection + " traffic", "make " + newDirection + " traffic");
-            return script;
-        }
-
-        public override void OnScriptComplete()
-        {
-            ControllerAI.TryRefreshActions(TargetAircraft);
         }
     }
 }

@@ -1,48 +1,15 @@
 namespace AICommunicationSystem.VFR
 {
-    public class UK_VFR_ChangeIntentionScript : ScriptGenerator
+    public class UK_VFR_ChangeIntentionScript : VFR_ChangeIntentionScriptBase
     {
         public UK_VFR_ChangeIntentionScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)
-            : base(targetAircraft, controllerAI, isProxy)
+            : base(targetAircraft, controllerAI, isProxy, "roger, report final")
         {
         }
 
-        public override Script GenerateScript()
+        protected override string ClearanceText()
         {
-            CommonData commonData = ControllerAI.CommonData;
-            Script script = new Script(OnScriptComplete);
-            AircraftStateFlags flags = TargetAircraft.AircraftStateFlags;
-            string intention = US_VFR_ReportDownwindIntentionAction.IntentionWords(flags.vfrLandingIntention);
-
-            atcComm = script.NewAtcCommunication();
-            pilotComm = script.NewPilotCommunication();
-            if (flags.hasLandingClearance)
-            {
-                // A clearance already given is replaced by one for the new intention.
-                string clearance = "cleared " + TargetAircraft.AircraftStateFlags.vfrLandingClearanceText;
-                TextSpeakPhrase tsRunway = ScriptCommon.ReturnTextSpeakRunway(flags.assignedRunway, ControllerAI.Region);
-                atcComm.transmission.NewPhrase($"{callsignText}, runway {tsRunway.text}, {clearance}.", $"{callsignSpoken}, runway {tsRunway.speak}, {clearance}.");
-                atcComm.infoBoxItemData.NewInfoBoxItem("Clearance", StringUtilities.CapitalizeFirstInSentence(clearance));
-                action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
-                    $"Runway {tsRunway.text}, {clearance}, {callsignText}.", $"Runway {tsRunway.speak}, {clearance}, {callsignSpoken}.");
-                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
-                evaluator.NewKeyword(tsRunway.speak ?? "", KeywordParseRule.RunwayExact);
-                evaluator.atcResponse.NewPhrase("confirm runway " + tsRunway.text, "confirm runway " + tsRunway.speak);
-            }
-            else
-            {
-                atcComm.transmission.NewPhrase($"{callsignText}, {"roger, report final"}, {intention}.", $"{callsignSpoken}, {"roger, report final"}, {intention}.");
-                action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
-                    $"Wilco, {callsignText}.", $"Wilco, {callsignSpoken}.");
-                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
-            }
-            atcComm.infoBoxItemData.NewInfoBoxItem("Intention", flags.vfrLandingIntentionText);
-            return script;
-        }
-
-        public override void OnScriptComplete()
-        {
-            ControllerAI.TryRefreshActions(TargetAircraft);
+            return "cleared " + TargetAircraft.AircraftStateFlags.vfrLandingClearanceText;
         }
     }
 }

@@ -6,24 +6,8 @@ namespace AICommunicationSystem.VFR
     public class UK_VFR_RequestTaxiScript : VFR_RequestTaxiScriptBase
     {
         public UK_VFR_RequestTaxiScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)
-            : base(targetAircraft, controllerAI, isProxy)
+            : base(targetAircraft, controllerAI, isProxy, true, true, "report your intentions", "say intentions, circuits or departure")
         {
-        }
-
-        public override Script GenerateScript()
-        {
-            Script script = new Script(OnScriptComplete);
-            string greeting = ScriptCommon.Greeting(ControllerAI.CommonData);
-            string greetSuffix = !string.IsNullOrEmpty(greeting) ? " " + greeting : "";
-            string unit = ControllerAI.CommDetails.commName;
-            atcComm = script.NewAtcCommunication(false);
-            atcComm.transmission.NewPhrase(
-                $"{callsignTextFull},{greetSuffix} {unit}, report your intentions.",
-                $"{callsignSpokenFull},{greetSuffix} {unit}, report your intentions.");
-            atcComm.transmission.NewPhrase(
-                $"{callsignTextFull}, {unit}, say intentions, circuits or departure.",
-                $"{callsignSpokenFull}, {unit}, say intentions, circuits or departure.");
-            return script;
         }
     }
 }

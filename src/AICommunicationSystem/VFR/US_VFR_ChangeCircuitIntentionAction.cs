@@ -1,26 +1,13 @@
 namespace AICommunicationSystem.VFR
 {
-    public class US_VFR_ChangeCircuitIntentionAction : VFRPlayerAction
+    public class US_VFR_ChangeCircuitIntentionAction : VFR_IntentionActionBase
     {
         private AircraftStateFlags.VFRLandingIntention intention;
 
-        public US_VFR_ChangeCircuitIntentionAction(Aircraft aircraft, CommonData commonData, AircraftStateFlags.VFRLandingIntention intention, string actionName, int priority) : base(aircraft, commonData)
+        public US_VFR_ChangeCircuitIntentionAction(Aircraft aircraft, CommonData commonData, AircraftStateFlags.VFRLandingIntention intention, string actionName, int priority)
+            : base(aircraft, commonData, actionName, priority, "request", US_VFR_ReportDownwindIntentionAction.IntentionWords(intention))
         {
             this.intention = intention;
-            this.actionName = actionName;
-            this.priority = priority;
-            RegenerateAction();
-        }
-
-        public override void RegenerateAction()
-        {
-            transmission = new Transmission();
-            string intent = US_VFR_ReportDownwindIntentionAction.IntentionWords(intention);
-            transmission.NewPhrase($"{aircraft.AircraftData.CallsignText}, request {intent}.", $"{aircraft.AircraftData.CallsignSpoken}, request {intent}.");
-
-            ParseEvaluator mainEvaluator = new ParseEvaluator();
-            mainEvaluator.keywords.Add(new ParseKeyword(intent, KeywordParseRule.Exact, "", ""));
-            parseEntry.parseEvaluators.Add(mainEvaluator);
         }
 
         public override AtcRequestBase ReturnRequest()

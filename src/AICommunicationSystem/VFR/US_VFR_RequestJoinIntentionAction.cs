@@ -1,6 +1,6 @@
 namespace AICommunicationSystem.VFR
 {
-    public class US_VFR_RequestJoinIntentionAction : VFRPlayerAction
+    public class US_VFR_RequestJoinIntentionAction : VFR_IntentionActionBase
     {
         public enum JoinIntention
         {
@@ -10,23 +10,10 @@ namespace AICommunicationSystem.VFR
 
         private JoinIntention intention;
 
-        public US_VFR_RequestJoinIntentionAction(Aircraft aircraft, CommonData commonData, JoinIntention intention, string actionName, int priority) : base(aircraft, commonData)
+        public US_VFR_RequestJoinIntentionAction(Aircraft aircraft, CommonData commonData, JoinIntention intention, string actionName, int priority)
+            : base(aircraft, commonData, actionName, priority, "inbound for", intention == JoinIntention.PatternWork ? "pattern work" : "landing")
         {
             this.intention = intention;
-            this.actionName = actionName;
-            this.priority = priority;
-            RegenerateAction();
-        }
-
-        public override void RegenerateAction()
-        {
-            transmission = new Transmission();
-            string intent = intention == JoinIntention.PatternWork ? "pattern work" : "landing";
-            transmission.NewPhrase($"{aircraft.AircraftData.CallsignText}, inbound for {intent}.", $"{aircraft.AircraftData.CallsignSpoken}, inbound for {intent}.");
-
-            ParseEvaluator mainEvaluator = new ParseEvaluator();
-            mainEvaluator.keywords.Add(new ParseKeyword(intent, KeywordParseRule.Exact, "", ""));
-            parseEntry.parseEvaluators.Add(mainEvaluator);
         }
 
         public override AtcRequestBase ReturnRequest()

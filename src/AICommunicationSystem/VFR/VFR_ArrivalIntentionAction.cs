@@ -1,6 +1,6 @@
 namespace AICommunicationSystem.VFR
 {
-    public class VFR_ArrivalIntentionAction : VFRPlayerAction
+    public class VFR_ArrivalIntentionAction : VFR_IntentionActionBase
     {
         public enum ArrivalIntention
         {
@@ -10,26 +10,13 @@ namespace AICommunicationSystem.VFR
         }
 
         private ArrivalIntention intention;
-        private string readback;
 
-        public VFR_ArrivalIntentionAction(Aircraft aircraft, CommonData commonData, ArrivalIntention intention, string actionName, int priority, string readback) : base(aircraft, commonData)
+        public VFR_ArrivalIntentionAction(Aircraft aircraft, CommonData commonData, ArrivalIntention intention, string actionName, int priority, string readback)
+            : base(aircraft, commonData, actionName, priority, "request taxi",
+                intention == ArrivalIntention.Parking ? "to parking" : intention == ArrivalIntention.Circuits ? readback : "for VFR departure",
+                intention == ArrivalIntention.Parking ? "parking" : intention == ArrivalIntention.Circuits ? "circuits" : "departure")
         {
             this.intention = intention;
-            this.actionName = actionName;
-            this.priority = priority;
-            this.readback = readback;
-            RegenerateAction();
-        }
-
-        public override void RegenerateAction()
-        {
-            transmission = new Transmission();
-            string intent = intention == ArrivalIntention.Parking ? "to parking" : intention == ArrivalIntention.Circuits ? readback : "for VFR departure";
-            transmission.NewPhrase($"{aircraft.AircraftData.CallsignText}, request taxi {intent}.", $"{aircraft.AircraftData.CallsignSpoken}, request taxi {intent}.");
-
-            ParseEvaluator mainEvaluator = new ParseEvaluator();
-            mainEvaluator.keywords.Add(new ParseKeyword(intention == ArrivalIntention.Parking ? "parking" : intention == ArrivalIntention.Circuits ? "circuits" : "departure", KeywordParseRule.Exact, "", ""));
-            parseEntry.parseEvaluators.Add(mainEvaluator);
         }
 
         public override AtcRequestBase ReturnRequest()

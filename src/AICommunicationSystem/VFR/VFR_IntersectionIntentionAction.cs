@@ -1,6 +1,6 @@
 namespace AICommunicationSystem.VFR
 {
-    public class VFR_IntersectionIntentionAction : VFRPlayerAction
+    public class VFR_IntersectionIntentionAction : VFR_IntentionActionBase
     {
         public enum IntersectionIntention
         {
@@ -9,26 +9,13 @@ namespace AICommunicationSystem.VFR
         }
 
         private IntersectionIntention intention;
-        private string readback;
 
-        public VFR_IntersectionIntentionAction(Aircraft aircraft, CommonData commonData, IntersectionIntention intention, string actionName, int priority, string readback) : base(aircraft, commonData)
+        public VFR_IntersectionIntentionAction(Aircraft aircraft, CommonData commonData, IntersectionIntention intention, string actionName, int priority, string readback)
+            : base(aircraft, commonData, actionName, priority, "request intersection departure",
+                intention == IntersectionIntention.Circuits ? readback : "for VFR departure",
+                intention == IntersectionIntention.Circuits ? readback.Replace("for ", "") : "departure")
         {
             this.intention = intention;
-            this.actionName = actionName;
-            this.priority = priority;
-            this.readback = readback;
-            RegenerateAction();
-        }
-
-        public override void RegenerateAction()
-        {
-            transmission = new Transmission();
-            string intent = intention == IntersectionIntention.Circuits ? readback : "for VFR departure";
-            transmission.NewPhrase($"{aircraft.AircraftData.CallsignText}, request intersection departure {intent}.", $"{aircraft.AircraftData.CallsignSpoken}, request intersection departure {intent}.");
-
-            ParseEvaluator mainEvaluator = new ParseEvaluator();
-            mainEvaluator.keywords.Add(new ParseKeyword(intention == IntersectionIntention.Circuits ? readback.Replace("for ", "") : "departure", KeywordParseRule.Exact, "", ""));
-            parseEntry.parseEvaluators.Add(mainEvaluator);
         }
 
         public override AtcRequestBase ReturnRequest()

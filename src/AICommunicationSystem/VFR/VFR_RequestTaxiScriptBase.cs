@@ -8,9 +8,36 @@ namespace AICommunicationSystem.VFR
     /// </summary>
     public abstract class VFR_RequestTaxiScriptBase : ScriptGenerator
     {
-        protected VFR_RequestTaxiScriptBase(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy)
+        private readonly bool fullCallsign;
+        private readonly bool greet;
+        private readonly string intentionsRequest;
+        private readonly string choiceRequest;
+
+        protected VFR_RequestTaxiScriptBase(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool fullCallsign, bool greet, string intentionsRequest, string choiceRequest)
             : base(targetAircraft, controllerAI, isProxy)
         {
+            this.fullCallsign = fullCallsign;
+            this.greet = greet;
+            this.intentionsRequest = intentionsRequest;
+            this.choiceRequest = choiceRequest;
+        }
+
+        public override Script GenerateScript()
+        {
+            Script script = new Script(OnScriptComplete);
+            string greeting = greet ? ScriptCommon.Greeting(ControllerAI.CommonData) : "";
+            string greetSuffix = !string.IsNullOrEmpty(greeting) ? " " + greeting : "";
+            string unit = ControllerAI.CommDetails.commName;
+            string text = fullCallsign ? callsignTextFull : callsignText;
+            string spoken = fullCallsign ? callsignSpokenFull : callsignSpoken;
+            atcComm = script.NewAtcCommunication(false);
+            atcComm.transmission.NewPhrase(
+                $"{text},{greetSuffix} {unit}, {intentionsRequest}.",
+                $"{spoken},{greetSuffix} {unit}, {intentionsRequest}.");
+            atcComm.transmission.NewPhrase(
+                $"{text}, {unit}, {choiceRequest}.",
+                $"{spoken}, {unit}, {choiceRequest}.");
+            return script;
         }
 
         public override void OnScriptComplete()

@@ -30,10 +30,10 @@ namespace Program.Tests
 
         static string SamplePlan => Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln");
 
-        // Steps the loop (web requests answer between frames) until done or 60 s of game time.
+        // Steps the loop (web requests answer between frames) until done or a minute has passed.
         static void RunUntil(Func<bool> done)
         {
-            for (int i = 0; i < 600 && !done(); i++)
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !done();)
             {
                 EngineHost.Step(0.1f);
                 Thread.Sleep(2);

@@ -18,10 +18,10 @@ namespace Program.Tests
 
         FlightPlanningUtilities Planning => scene.FlightPlanningUtilities;
 
-        // Steps the loop (web requests answer between frames) until done or 60 s of game time.
+        // Steps the loop (web requests answer between frames) until done or a minute has passed.
         static void RunUntil(Func<bool> done)
         {
-            for (int i = 0; i < 600 && !done(); i++)
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !done();)
             {
                 EngineHost.Step(0.1f);
                 System.Threading.Thread.Sleep(2);

@@ -24,7 +24,7 @@ namespace Program.Tests
         {
             Console.SetOut(log);
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
-            for (int i = 0; i < 600 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++)
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !log.ToString().Contains("FLIGHT INFORMATION END");)
             {
                 EngineHost.Step(0.1f);
                 Thread.Sleep(2);
@@ -108,7 +108,7 @@ namespace Program.Tests
             Assert.Empty(scene.CommonData.SpeechTranscription.Words);
 
             scene.Input.Handle("Bournemouth ground, G-BXYZ, what lovely weather");
-            for (int i = 0; i < 100 && said.Count == 0; i++)
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && said.Count == 0;)
                 Run(0.1f);
             Run(2f);
             Assert.Equal("ATC: G-BXYZ, say again.", said.Single());

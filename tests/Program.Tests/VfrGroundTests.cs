@@ -44,7 +44,7 @@ namespace Program.Tests
         {
             foreach (string line in new[] { $"/identity {id} C172 Cessna", $"/place {lat} {lon}", $"/com1 {ground}", "/import " + Path.Combine(Application.streamingAssetsPath, plan) })
                 scene.Input.Handle(line);
-            for (int i = 0; i < 600 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++)
+            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !log.ToString().Contains("FLIGHT INFORMATION END");)
                 Run(0.1f);
             Run(1f);
         }

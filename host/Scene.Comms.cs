@@ -46,9 +46,9 @@ namespace Host
             var withYou = Task<ApproachDepartureWithYouListener>();
             var centerHandoff = Task<ApproachDepartureCenterHandoff>();
             var clearanceTasks = new List<AITaskBase> { falldown, atisUpdate, flightChange, pushback };
-            var groundTasks = new List<AITaskBase> { falldown, atisUpdate, flightChange, pushback, crossing, Task<GroundTaxiRequestListener>(),
+            var groundTasks = new List<AITaskBase> { falldown, atisUpdate, flightChange, pushback, crossing, Task<GroundTaxiRequestListener>(), Task<GroundToTowerHandoff>(),
                 Task<VFR_TaxiRequestListener>(), Task<VFR_ArrivalTaxiRequestListener>(), Task<VFR_IntersectionDepartureRequestListener>(), Task<VFR_GroundToTowerHandoff>() };
-            var towerTasks = new List<AITaskBase> { falldown, atisUpdate, crossing, vectoring, Task<TowerDepartureRequestListener>(),
+            var towerTasks = new List<AITaskBase> { falldown, atisUpdate, crossing, vectoring, Task<TowerDepartureRequestListener>(), Task<TowerLandingHandlerListener>(),
                 Task<VFR_DepartureRequestListener>(), Task<VFR_RequestJoinRequestListener>(), Task<VFR_ReportCircuitIntentionsHandlerListener>(),
                 Task<VFR_ChangeCircuitIntentionHandlerListener>(), Task<VFR_CircuitDirectionChangeRequestListener>(), Task<VFR_CircuitHoldListener>(),
                 Task<VFR_ReportOverheadRequestListener>(), Task<VFR_ReportDeadsideRequestListener>(), Task<VFR_ReportFinalRequestListener>(),
@@ -86,7 +86,8 @@ namespace Host
                 EngineHost.SetField(controller, "OnSpeechRecognized", onSpeechRecognized);
                 EngineHost.SetField(controller, "OnAutoTuneRadio", onAutoTuneRadio);
                 EngineHost.SetField(controller, "OnTuneRadioAnimation", onTuneRadioAnimation);
-                EngineHost.SetField(controller, "AtisSpeechEngine", AtisSpeechEngine);
+                // A center has no airport, so no ATIS.
+                if (frequency != Frequency.Center) EngineHost.SetField(controller, "AtisSpeechEngine", AtisSpeechEngine);
                 EngineHost.SetField(controller, "OnControllerVoiceRequest", OnControllerVoiceRequest);
                 prefabs.Add(new FrequencyManager.ControllerFrequency(frequency, controller));
             }

@@ -59,11 +59,12 @@ namespace Host
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 SubmitIfrAirCall(IfrTraffic[p[0]], p[1]);
             });
-            Commands["/cpdlc"] = ("logon CODE|wilco|unable|logoff: the player's datalink", arg =>
+            Commands["/cpdlc"] = ("logon CODE|request TEXT|wilco|unable|logoff: the player's datalink (request: an altitude, e.g. CLIMB TO FL140)", arg =>
             {
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 switch (p[0])
                 {
+                    case "request": Cpdlc.SendRequest(string.Join(" ", p.Skip(1))); break;
                     case "logon": Console.WriteLine(Cpdlc.Logon(p.Length > 1 ? p[1] : "") ? "[CPDLC] logged on" : "[CPDLC] no center with that logon code"); break;
                     case "logoff": Cpdlc.Logoff(); break;
                     default: Cpdlc.Respond(p[0] == "wilco"); break;
@@ -134,7 +135,8 @@ namespace Host
         public void FlyToFix(Aircraft aircraft, string fix, float altitudeFeet, float knots)
         {
             WaypointPath path = aircraft.WaypointPath;
-            bool Named(Waypoint w) => string.Equals(w.nameId, fix, StringComparison.OrdinalIgnoreCase);
+            // Spaces in a fix name may be left out ("GoAround2" for "Go Around 2").
+            bool Named(Waypoint w) => string.Equals(w.nameId?.Replace(" ", ""), fix, StringComparison.OrdinalIgnoreCase);
             // The fix ahead on the loaded path, else on the complete path; a fix named twice (the SID's last and the STAR's first) is the later.
             int index = path.Waypoints.FindLastIndex(Named);
             if (index < 0 || index < path.WaypointIndex - 1)

@@ -69,6 +69,7 @@ public class AirportInstance : MonoBehaviour
     public void UnregisterAircraft(Aircraft aircraft)
     {
         aircraftAtAirport.Remove(aircraft);
+        RunwayController?.CleanupOnAircraftRemoval(aircraft);
     }
 
     public void ConsumeAtisReady()

@@ -463,7 +463,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             Waypoint waypointExtension = new Waypoint(new WorldPosition(extensionPos, commonData.PlayerData), true);
             waypointExtension.isInFlightPlan = true;
             waypointExtension.isRoute = true;
-            waypointTod.plannedAlt = (int)(int.Parse(flightPlan.planCruiseLevelFeet)).RoundToNearestThousand();
+            waypointExtension.plannedAlt = (int)(int.Parse(flightPlan.planCruiseLevelFeet)).RoundToNearestThousand();
             waypointExtension.SetName("EXT", "Extension for Traffic", commonData);
             waypointExtension.isTrafficTrackingWaypoint = true;
             flightPlan.route.Waypoints.Add(waypointExtension);

@@ -47,10 +47,25 @@ namespace CPDLCSystem
             return player != null && !player.AircraftData.IsOnGround && player.AircraftData.Altitude >= minimumAltitudeFeet;
         }
 
-        public bool PendingCPDLCRequestInSystem() => false;
+        private bool pendingRequest;
+
+        public bool PendingCPDLCRequestInSystem() => pendingRequest;
+
+        /// <summary>
+        /// The pilot's downlink request for an altitude ("REQUEST CLIMB TO FL140"), put to the controller the player is tuned to.
+        /// </summary>
+        public void SendRequest(string text)
+        {
+            PlayerAircraft player = commonData.PlayerData.playerAircraft;
+            Debug.Log($"[CPDLC] {player.FlightPlan.planCallsign}: {text}");
+            commonData.SpeechTranscription.SetTranscription(text);
+            pendingRequest = true;
+            player.TunedControllerAI.AddRequest(new AICommunicationSystem.IFR.AltitudeChangeRequest(player));
+        }
 
         public void SendNewCPDLCInstruction(CPDLCMessage.Message message, AICommunicationSystem.ScriptGenerator generator)
         {
+            pendingRequest = false;
             Debug.Log($"[CPDLC] {message.fromCallsign} -> {message.toCallsign}: {message.text}" + (message.header.responseRequired == CPDLCHeader.ResponseRequired.WU ? " (WILCO/UNABLE)" : string.Empty));
             if (message.header.responseRequired == CPDLCHeader.ResponseRequired.WU)
             {

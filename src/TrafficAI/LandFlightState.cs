@@ -1,3 +1,4 @@
+using AICommunicationSystem.IFR;
 using UnityEngine;
 
 namespace TrafficAI
@@ -13,6 +14,7 @@ namespace TrafficAI
         private readonly IStateMachine parentStateMachine;
         private Vector3 rollDirection;
         private float rollSpeed;
+        private bool checkedIn;
 
         public LandFlightState(IStateMachine parentStateMachine, TrafficLogicController logicController) : base(logicController)
         {
@@ -24,6 +26,7 @@ namespace TrafficAI
             Flags.isOnApproach = true;
             Flags.isLandingPhase = true;
             rollSpeed = -1f;
+            checkedIn = false;
             Airport destination = aircraft.ReturnDestinationAirport();
             CommDetails tower = destination?.ReturnCommDetailsByFrequency(Frequency.Tower, aircraft.FlightPlan.planDestRunway);
             if (tower != null) logicController.TryTuneFrequency(tower.commValue);
@@ -38,6 +41,7 @@ namespace TrafficAI
             if (rollSpeed < 0f)
             {
                 FlightController.Fly(aircraft, spline);
+                if (!checkedIn) checkedIn = logicController.TrySubmitRequestAction<GenericWithYouAction>(true);
                 if (spline.SplineT < 1f && aircraft.AircraftData.Altitude > destination.elevationFeet + 5f) return;
                 // Touchdown: on the ground, spoilers out, rolling out along the runway.
                 rollSpeed = aircraft.AircraftData.AirSpeedKnots * TransformUtilities.KnotsToMeterPerSecond;
@@ -59,6 +63,9 @@ namespace TrafficAI
             aircraft.AircraftData.SetAirSpeedKnots(rollSpeed / TransformUtilities.KnotsToMeterPerSecond);
             aircraft.AircraftData.SetGroundSpeedKnots(rollSpeed / TransformUtilities.KnotsToMeterPerSecond);
             if (rollSpeed > vacateSpeed) return;
+            // A cleared arrival waits on the runway for the tower to hand it to ground.
+            AICommunicationSystem.ControllerAI tuned = aircraft.TunedControllerAI;
+            if (Flags.hasLandingClearance && destination.hasGroundFrequency && tuned && tuned.CommDetails.frequency == Frequency.Tower) return;
 
             if (Flags.assignedGate == null)
                 Flags.assignedGate = destination.airportInstance.GateController.AssignGateByPositionTraffic(aircraft, logicController.CommonData, false, false,

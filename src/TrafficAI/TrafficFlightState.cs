@@ -19,6 +19,9 @@ namespace TrafficAI
         // An aircraft spawned on its arrival joins the spline where it is and starts in the phase its distance calls for.
         public override void OnEnter()
         {
+            // A departure leaves its runway's lists once airborne, as a landed aircraft does when it taxis in.
+            if (logicController.PreviousFlightState == FlightState.Takeoff)
+                CurrentAirport?.airportInstance?.RunwayController.CleanupOnAircraftRemoval(aircraft);
             FlightSpline spline = logicController.FlightSpline;
             if (spline.IsEmpty) return;
             if (spline.SplineT <= 0f) spline.SetSplineTFromPosition(aircraft.AnchorCoord, transform.position, out _);

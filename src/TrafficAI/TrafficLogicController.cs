@@ -83,13 +83,17 @@ namespace TrafficAI
         }
 
         /// <summary>
-        /// Says the aircraft's request on its tuned frequency and hands the request to that controller; false while the frequency is busy.
+        /// Says the aircraft's request on its tuned frequency and hands the request to that controller; false while the frequency is busy
+        /// (or, with offeredOnly, while the controller does not offer the call).
         /// </summary>
-        public bool TrySubmitRequestAction<T>()
+        public bool TrySubmitRequestAction<T>(bool offeredOnly = false) where T : AICommunicationSystem.PlayerAction
         {
             AICommunicationSystem.ControllerAI controller = aircraft.TunedControllerAI;
             if (!controller || !controller.RadioCommsReady || controller.State != AICommunicationSystem.ControllerAI.AIState.Evaluating) return false;
-            var action = (AICommunicationSystem.PlayerAction)Activator.CreateInstance(typeof(T), aircraft, commonData);
+            // The action as the controller offers it (with its arguments), else the plain request unless only an offered one will do.
+            AICommunicationSystem.PlayerAction action = controller.TryReturnAction<T>(aircraft);
+            if (action == null && offeredOnly) return false;
+            action ??= (AICommunicationSystem.PlayerAction)Activator.CreateInstance(typeof(T), aircraft, commonData);
             AICommunicationSystem.AtcRequestBase request = action.ReturnRequest();
             controller.SubmitTrafficCommunication(aircraft, new AICommunicationSystem.GenericPlayerAutoScript(aircraft, controller, false, action.transmission.ReturnRandomPhrase()));
             controller.AddRequest(request);
@@ -132,6 +136,8 @@ namespace TrafficAI
         public bool TryTuneGround() => TryTune(Frequency.Ground) || TryTune(Frequency.Tower);
 
         public bool TryTuneTower() => TryTune(Frequency.Tower);
+
+        public bool TryTuneDeparture() => CurrentAirport != null && TryTune(CurrentAirport.GetDepartureFrequencyType());
 
         private bool TryTune(Frequency frequency)
         {

@@ -39,7 +39,9 @@ namespace Simulator
         public string Transponder = "7000";
         public float WindDirection;
         public float WindVelocity;
-        public DateTime ZuluTime = DateTime.UtcNow;
+        /// <summary>The clock a new simulator starts at; null for now (tests pin it, so the greetings don't follow the wall clock).</summary>
+        public static DateTime? StartZuluTime;
+        public DateTime ZuluTime = StartZuluTime ?? DateTime.UtcNow;
         public int LocalOffsetHours;
 
         public float MagneticHeading => (TrueHeading - MagneticVariation + 360f) % 360f;

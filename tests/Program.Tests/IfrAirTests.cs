@@ -29,6 +29,7 @@ namespace Program.Tests
         public void Dispose()
         {
             Console.SetOut(console);
+            scene.Cpdlc.Logoff();
             EngineHost.Reset();
             WebServices.MetarService.DataFile = Path.Combine(WebServices.WebServicesHost.DataPath, "metar.txt");
         }
@@ -106,13 +107,29 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void GoAroundOnTheApproachFrequencyGetsTheMissedApproachAndVectorsToCome()
+        public void GoAroundOnTheApproachFrequencyGetsTheMissedApproachThenAHeading()
         {
             Aircraft aircraft = Arrival();
             Call("/fix BAW12 SOLNT 3000 200");
-            Call("/call BAW12 goaround");
+            Call("/call BAW12 goaround", 12f);
             Assert.Contains("BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
             Assert.True(aircraft.AircraftStateFlags.isGoingAround);
+
+            // Past the second go-around fix the leg to the third is flown on the controller's heading.
+            Call("/fix BAW12 GoAround2 3000 180", 8f);
+            Assert.Contains(said, s => s.StartsWith("BAW12, turn left heading "));
+        }
+
+        [Fact]
+        public void GoAroundOnTheTowerIsAnsweredAndHandedBackToApproach()
+        {
+            Aircraft aircraft = Arrival();
+            Call("/fix BAW12 FI02 1700 160");
+            RunUntilSaid("BAW12, contact Southampton Tower 118.205.", 30f);
+            Call("/call BAW12 goaround", 12f);
+            Assert.Contains("BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
+            Assert.Equal(2, said.Count(s => s == "BAW12, contact Solent Radar 120.23."));
+            Assert.Equal(Frequency.Approach, aircraft.TunedControllerAI.CommDetails.frequency);
         }
 
         [Fact]
@@ -144,26 +161,28 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void DatalinkInstructionCompletesOnWilcoAndNotOnUnable()
+        public void CenterAnswersTheDatalinkRequestByDatalinkUntilWilco()
         {
-            Aircraft aircraft = Departure();
-            AircraftStateFlags flags = aircraft.AircraftStateFlags;
-            void Send(int feet)
-            {
-                flags.SetAssignedAltitude(feet, false);
-                var climb = new VectorInstructionScript(aircraft, aircraft.TunedControllerAI, false, false, true, false, false, false);
-                foreach (var message in climb.GenerateCpdlcScript().CPDLCMessagesInScript) scene.Cpdlc.SendNewCPDLCInstruction(message, climb);
-            }
-            Send(8000);
-            Assert.Equal("CLIMB TO 8,000", Assert.Single(scene.Cpdlc.OpenMessages).message.text);
-            scene.Cpdlc.Respond(true);
-            Assert.Equal(8000, flags.lastSpokenAltitude);
+            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
+            for (int i = 0; i < 6000 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++) Run(0.1f);
+            scene.SetPlayerIfr();
+            Call("/place 50.85 -1.65 12000 60", 1f);
+            Call("/com1 132.605", 3f);
+            Assert.False(scene.Cpdlc.Logon("XXXX"));
+            Assert.True(scene.Cpdlc.Logon("EGTT"));
+            AircraftStateFlags flags = scene.PlayerAircraft.AircraftStateFlags;
 
-            Send(7000);
+            scene.Cpdlc.SendRequest("CLIMB TO FL140");
+            Run(3f);
+            Assert.Equal("CLIMB TO FL140", Assert.Single(scene.Cpdlc.OpenMessages).message.text);
+            scene.Cpdlc.Respond(true);
+            Assert.Equal(14000, flags.assignedAltitude);
+
+            scene.Cpdlc.SendRequest("CLIMB TO FL160");
+            Run(3f);
             scene.Cpdlc.Respond(false);
             Assert.Empty(scene.Cpdlc.OpenMessages);
-            Assert.Equal(8000, flags.lastSpokenAltitude);
-            Assert.False(scene.Cpdlc.Logon("XXXX"));
+            Assert.Equal(14000, flags.assignedAltitude);
         }
 
         [Fact]

@@ -258,6 +258,18 @@ namespace Program.Tests
             Assert.IsType<AircraftNotNearDepartureRunwayScript>(Evaluate2(player).Script);
         }
 
+        [Fact]
+        public void RemovedDepartureNoLongerHoldsTheNext()
+        {
+            Aircraft first = ReadyAtHoldingPoint("EZY12");
+            DepartureEvaluationService.ApplyTakeoffClearanceFlags(first, first.TunedControllerAI, "20", Vector3.zero);
+            Aircraft second = ReadyAtHoldingPoint("EZY13");
+            Assert.Equal(DepartureEvaluationService.DepartureAction.HoldShort, Evaluate(second).RecommendedAction);
+
+            first.Remove(true);
+            Assert.Equal(DepartureEvaluationService.DepartureAction.ClearedForTakeoff, Evaluate(second).RecommendedAction);
+        }
+
         DepartureEvaluationService.DepartureEvaluationResult Evaluate2(Aircraft aircraft) =>
             DepartureEvaluationService.EvaluateDeparture(aircraft, scene.CommonData.OnFrequencyRequestByComm.Invoke(scene.IfrTraffic["EZY12"], "118.205"), false);
     }

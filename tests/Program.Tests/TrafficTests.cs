@@ -92,6 +92,46 @@ namespace Program.Tests
             Assert.Contains(scene.Simulator.Objects.Values, o => o.Title == "FSLTL A320 EZY easyJet" && !o.OnGround && o.Lights["strobe"]);
         }
 
+        [Fact]
+        public void DepartureHandedToTowerIsClearedBeforeRollingThenChecksInWithDeparture()
+        {
+            var atHold = new List<string>();
+            ImportAndRun(60f, () => Find("EZY45RT"));
+            Aircraft departure = Find("EZY45RT");
+            // Where the aircraft is when it calls ready and when the tower clears it.
+            scene.OnGenerateSpeechRequest.OnEvent += t =>
+            {
+                if (t.textSpeakPhrase.text.Contains("ready for departure") || t.textSpeakPhrase.text.Contains("cleared for takeoff"))
+                    atHold.Add($"{departure.AILogicController.CurrentFlightState} {departure.AircraftStateFlags.isWaitingRunwayHoldShort}");
+            };
+            for (float t = 0; t < 1200f && !said.Any(s => s.Contains("London Control, radar contact")); t += 0.25f)
+                Step();
+
+            string[] calls = { "contact Bournemouth Tower", "ready for departure", "cleared for takeoff", "with you", "radar contact, climb to 6,000", "contact London Control" };
+            int[] order = calls.Select(c => said.FindIndex(s => s.Contains(c))).ToArray();
+            Assert.True(order.All(i => i >= 0) && order.SequenceEqual(order.OrderBy(i => i)), string.Join(" | ", said.Where(s => s.Contains("45RT"))));
+            Assert.All(atHold.Take(3), a => Assert.Equal("Taxi True", a));
+            Assert.Contains(said, s => s.Contains("London Control, radar contact"));
+            Assert.Null(departure.ReturnClosestAirport().airportInstance.RunwayController.ReturnHasAircraftTakingOffOrLanding("26"));
+        }
+
+        [Fact]
+        public void ArrivalCallsInLandsTaxisToItsGateAndTurnsAround()
+        {
+            ImportAndRun(60f, () => Find("EZY81KA") && Find("EZY81KA").AILogicController.CurrentFlightState == FlightState.Flight);
+            Assert.True(Find("EZY81KA").AircraftData.Altitude > 3000f);
+            for (float t = 0; t < 1500f && !Find("EZY82KA"); t += 0.25f)
+                Step();
+
+            foreach (string call in new[] { "ready for", "with you", "visual approach runway 20", "cleared to land", "vacate runway 20", "contact ground", "taxi to stand" })
+                Assert.True(said.Any(s => s.Contains(call)), call + " not said: " + string.Join(" | ", said.Where(s => s.Contains("81KA"))));
+            // Parked at its gate, it turns around onto the registration's next leg.
+            Aircraft next = Find("EZY82KA");
+            Assert.Equal(FlightState.Parked, next.AILogicController.CurrentFlightState);
+            Assert.Equal("EGHI", next.FlightPlan.planDepartureIcao);
+            Assert.NotNull(next.AircraftData.AtGate);
+        }
+
         static void Run(float seconds)
         {
             for (float t = 0; t < seconds; t += 0.25f)

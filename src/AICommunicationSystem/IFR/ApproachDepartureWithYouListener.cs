@@ -156,7 +156,7 @@ namespace AICommunicationSystem.IFR
             }
 
             // ATIS is offered in the check-in only for arrivals that are not going around.
-            bool hasAtis = atcAI.Airport.hasAtisFrequency
+            bool hasAtis = atcAI.Airport != null && atcAI.Airport.hasAtisFrequency
                 && aircraft.AircraftStateFlags.hasDescentInstruction
                 && !aircraft.AircraftStateFlags.isGoingAround;
             string atisInformationLetter = hasAtis

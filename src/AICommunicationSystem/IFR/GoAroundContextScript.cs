@@ -2,7 +2,7 @@
 namespace AICommunicationSystem.IFR
 {
     /// <summary>
-    /// Answers a go-around on the approach frequency with the missed-approach instructions.
+    /// Answers a go-around (on the approach or tower frequency) with the missed-approach instructions.
     /// </summary>
     public class GoAroundContextScript : ScriptGenerator
     {

@@ -5,7 +5,7 @@ namespace AICommunicationSystem.IFR
 {
     /// <summary>
     /// Ground task: answers an IFR aircraft's taxi request with its taxi clearance to the
-    /// departure runway.
+    /// departure runway, or a landed arrival's with its route to the gate.
     /// </summary>
     [CreateAssetMenu(menuName = "AITasks/IFR/Ground/Taxi Request Listener")]
     public class GroundTaxiRequestListener : AITaskBase
@@ -18,7 +18,15 @@ namespace AICommunicationSystem.IFR
 
                 Aircraft aircraft = request.Aircraft;
                 ScriptGenerator script;
-                if (!aircraft.AircraftStateFlags.hasFlightPlan || string.IsNullOrEmpty(aircraft.FlightPlan.planDepartRunway))
+                if (aircraft.AircraftStateFlags.isLandingPhase)
+                {
+                    // A landed arrival asks for its gate, as VFR_ArrivalTaxiRequestListener answers.
+                    aircraft.AircraftStateFlags.hasTaxiInstructions = true;
+                    script = aircraft.AircraftStateFlags.assignedGate != null
+                        ? new TaxiToGateInstructionFinal(aircraft, atcAI, isProxy, false)
+                        : new TaxiToGateEvaluatorScript(aircraft, atcAI, isProxy, true, true);
+                }
+                else if (!aircraft.AircraftStateFlags.hasFlightPlan || string.IsNullOrEmpty(aircraft.FlightPlan.planDepartRunway))
                 {
                     script = new NoFlightPlanScript(aircraft, atcAI, isProxy);
                 }

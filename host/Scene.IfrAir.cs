@@ -50,7 +50,7 @@ namespace Host
             {
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
                 Aircraft aircraft = IfrTraffic[p[0]];
-                FlyToFix(aircraft, p[1], p.Length > 2 ? float.Parse(p[2], CultureInfo.InvariantCulture) : -1f, p.Length > 3 ? float.Parse(p[3], CultureInfo.InvariantCulture) : -1f);
+                if (!FlyToFix(aircraft, p[1], p.Length > 2 ? float.Parse(p[2], CultureInfo.InvariantCulture) : -1f, p.Length > 3 ? float.Parse(p[3], CultureInfo.InvariantCulture) : -1f)) return;
                 AircraftData data = aircraft.AircraftData;
                 Console.WriteLine($"[Traffic] {p[0]} over {p[1]} at {data.Altitude:F0} ft, heading {data.HeadingTrue:F0}, next {aircraft.WaypointPath.CurrentWaypoint.nameId}, on {aircraft.TunedControllerAI?.CommDetails.commNameTitle}; assigned {aircraft.AircraftStateFlags.assignedAltitude} ft, runway {aircraft.AircraftStateFlags.assignedRunway}");
             });
@@ -130,9 +130,9 @@ namespace Host
         }
 
         /// <summary>
-        /// The aircraft over a fix of its path, heading for the next one; altitude and speed unchanged when negative.
+        /// The aircraft over a fix of its path, heading for the next one; altitude and speed unchanged when negative; false when the path has no such fix.
         /// </summary>
-        public void FlyToFix(Aircraft aircraft, string fix, float altitudeFeet, float knots)
+        public bool FlyToFix(Aircraft aircraft, string fix, float altitudeFeet, float knots)
         {
             WaypointPath path = aircraft.WaypointPath;
             // Spaces in a fix name may be left out ("GoAround2" for "Go Around 2").
@@ -143,6 +143,11 @@ namespace Host
             {
                 path.PopulatePath(aircraft.FlightPlan.ReturnCompletePath().Waypoints, true);
                 index = path.Waypoints.FindLastIndex(Named);
+            }
+            if (index < 0)
+            {
+                Console.WriteLine($"[Traffic] no fix {fix} on the path of {aircraft.FlightPlan.planCallsign}");
+                return false;
             }
             Waypoint over = path.Waypoints[index];
             aircraft.transform.position = aircraft.WorldPosition.SetPositionToWorldCoord(over.worldPos.worldCoord);
@@ -156,6 +161,7 @@ namespace Host
                 aircraft.AircraftData.SetGroundSpeedKnots(knots);
                 aircraft.AircraftData.SetAirSpeedKnots(knots);
             }
+            return true;
         }
 
         /// <summary>

@@ -55,6 +55,7 @@ public class AirportInstance : MonoBehaviour
         if (Airport != null)
         {
             CircuitManager.UpdateLegs(Airport);
+            RunwayController.ReleaseCrossedAircraft();
         }
     }
 

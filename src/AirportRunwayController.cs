@@ -18,6 +18,7 @@ public class AirportRunwayController
     private readonly Dictionary<string, List<Aircraft>> takeoffLandings = new Dictionary<string, List<Aircraft>>();
     private readonly Dictionary<string, List<AircraftData.WakeDesignation>> wakes = new Dictionary<string, List<AircraftData.WakeDesignation>>();
     private readonly Dictionary<string, float> wakeTimes = new Dictionary<string, float>();
+    private readonly HashSet<Aircraft> crossersSeenOnRunway = new HashSet<Aircraft>();
     private const float wakeSeparationSeconds = 120f;
     private const float crossingArrivalMiles = 4f;
 
@@ -360,10 +361,39 @@ public class AirportRunwayController
     }
 
     /// <summary>
+    /// An aircraft cleared to cross leaves the runway's list once it is clear of the runway after being seen on it.
+    /// </summary>
+    public void ReleaseCrossedAircraft()
+    {
+        PlayerData playerData = airport.airportInstance.CommonData.PlayerData;
+        foreach (KeyValuePair<string, List<Aircraft>> pair in onRunway)
+        {
+            if (!airport.runwaysById.TryGetValue(pair.Key, out RunwayDetails runway))
+            {
+                continue;
+            }
+
+            float halfWidthMeters = (float)TransformUtilities.FeetToMeters(runway.widthFeet) * 0.5f;
+            foreach (Aircraft aircraft in pair.Value.FindAll(other => other.RunwayIdCrossingsIssued.Contains(pair.Key)))
+            {
+                if (ReturnIsAircraftOnRunway(aircraft, runway, playerData, halfWidthMeters))
+                {
+                    crossersSeenOnRunway.Add(aircraft);
+                }
+                else if (crossersSeenOnRunway.Remove(aircraft))
+                {
+                    pair.Value.Remove(aircraft);
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Removes the aircraft from every runway list.
     /// </summary>
     public void CleanupOnAircraftRemoval(Aircraft aircraft)
     {
+        crossersSeenOnRunway.Remove(aircraft);
         foreach (Dictionary<string, List<Aircraft>> lists in new[] { departing, assigned, approaching, departureQueue, onRunway, takeoffLandings })
         {
             foreach (List<Aircraft> list in lists.Values)

@@ -22,6 +22,7 @@ namespace Program.Tests
         const double Stand1Lat = 50.951780, Stand1Lon = -1.350670, Stand2Lat = 50.952458, Stand2Lon = -1.350288;
         const double RampLat = 50.950609, RampLon = -1.359958, CrossLat = 50.950512, CrossLon = -1.357817;
         const double Hold20Lat = 50.957378, Hold20Lon = -1.351687, Runway20Lat = 50.954680, Runway20Lon = -1.354338;
+        const double OnCrossLat = 50.950287, OnCrossLon = -1.356808, PastCrossLat = 50.950062, PastCrossLon = -1.355799;
 
         public IfrGroundTests()
         {
@@ -157,6 +158,24 @@ namespace Program.Tests
             Assert.Equal("ATC: GBABC, cross runway 20.", Atc("GBABC"));
             Assert.Empty(ga.TaxiReadback.runwayHoldShorts);
             Assert.Contains("20", ga.RunwayIdCrossingsIssued);
+        }
+
+        [Fact]
+        public void CrossedAircraftLeavesTheRunwayListOnceAcross()
+        {
+            AirportRunwayController runways = eghi.airportInstance.RunwayController;
+            Aircraft ga = Traffic("GBABC", RampLat, RampLon, "GA_PISTON");
+            Request(ga, "taxi");
+            scene.MoveIfrTraffic(ga, CrossLat, CrossLon, 0f);
+            Request(ga, "cross");
+            Assert.Contains(ga, runways.ReturnAllAircraftOnRunwayById("20", null));
+
+            scene.MoveIfrTraffic(ga, OnCrossLat, OnCrossLon, 10f);
+            Run(1f);
+            Assert.Contains(ga, runways.ReturnAllAircraftOnRunwayById("20", null));
+            scene.MoveIfrTraffic(ga, PastCrossLat, PastCrossLon, 10f);
+            Run(1f);
+            Assert.Empty(runways.ReturnAllAircraftOnRunwayById("20", null));
         }
 
         [Fact]

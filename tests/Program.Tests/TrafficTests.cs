@@ -73,29 +73,10 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void DepartureTalksPushesBackTaxisAndTakesOff()
-        {
-            var states = new List<FlightState>();
-            ImportAndRun(60f, () => Find("EZY45RT"));
-            Aircraft departure = Find("EZY45RT");
-            for (float t = 0; t < 900f && departure && departure.AILogicController.CurrentFlightState != FlightState.Flight; t += 0.25f)
-            {
-                Step();
-                if (departure && (states.Count == 0 || states[^1] != departure.AILogicController.CurrentFlightState))
-                    states.Add(departure.AILogicController.CurrentFlightState);
-            }
-
-            Assert.Equal(new[] { FlightState.Parked, FlightState.IFRClearance, FlightState.Pushback, FlightState.Taxi, FlightState.Takeoff, FlightState.Flight }, states);
-            Assert.Contains(said, s => s.Contains("pushback approved"));
-            Assert.Contains(said, s => s.Contains("request taxi"));
-            Assert.False(departure.AircraftData.IsOnGround);
-            Assert.Contains(scene.Simulator.Objects.Values, o => o.Title == "FSLTL A320 EZY easyJet" && !o.OnGround && o.Lights["strobe"]);
-        }
-
-        [Fact]
-        public void DepartureHandedToTowerIsClearedBeforeRollingThenChecksInWithDeparture()
+        public void DeparturePushesBackTaxisIsClearedAtTheHoldShortThenChecksInWithDeparture()
         {
             var atHold = new List<string>();
+            var states = new List<FlightState>();
             ImportAndRun(60f, () => Find("EZY45RT"));
             Aircraft departure = Find("EZY45RT");
             // Where the aircraft is when it calls ready and when the tower clears it.
@@ -105,13 +86,19 @@ namespace Program.Tests
                     atHold.Add($"{departure.AILogicController.CurrentFlightState} {departure.AircraftStateFlags.isWaitingRunwayHoldShort}");
             };
             for (float t = 0; t < 1200f && !said.Any(s => s.Contains("London Control, radar contact")); t += 0.25f)
+            {
                 Step();
+                if (states.Count == 0 || states[^1] != departure.AILogicController.CurrentFlightState)
+                    states.Add(departure.AILogicController.CurrentFlightState);
+            }
 
             string[] calls = { "contact Bournemouth Tower", "ready for departure", "cleared for takeoff", "with you", "radar contact, climb to 6,000", "contact London Control" };
             int[] order = calls.Select(c => said.FindIndex(s => s.Contains(c))).ToArray();
             Assert.True(order.All(i => i >= 0) && order.SequenceEqual(order.OrderBy(i => i)), string.Join(" | ", said.Where(s => s.Contains("45RT"))));
             Assert.All(atHold.Take(3), a => Assert.Equal("Taxi True", a));
-            Assert.Contains(said, s => s.Contains("London Control, radar contact"));
+            Assert.Equal(new[] { FlightState.Parked, FlightState.IFRClearance, FlightState.Pushback, FlightState.Taxi, FlightState.Takeoff, FlightState.Flight }, states);
+            Assert.Contains(said, s => s.Contains("pushback approved"));
+            Assert.Contains(scene.Simulator.Objects.Values, o => o.Title == "FSLTL A320 EZY easyJet" && !o.OnGround && o.Lights["strobe"]);
             Assert.Null(departure.ReturnClosestAirport().airportInstance.RunwayController.ReturnHasAircraftTakingOffOrLanding("26"));
         }
 

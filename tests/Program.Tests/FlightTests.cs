@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using Host;
 using Models;
 using UnityEngine;
@@ -10,35 +9,11 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 4: the .PLN import through the simulator stand-in, the airports' active runways, ATIS and gates.</summary>
-    public class FlightTests : IDisposable
+    public class FlightTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-        readonly StringWriter log = new StringWriter();
-        readonly TextWriter console = Console.Out;
-
-        public FlightTests()
-        {
-            Console.SetOut(log);
-            EngineHost.Step(0.1f);
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
-            EngineHost.Reset();
-        }
+        public FlightTests() => EngineHost.Step(0.1f);
 
         static string SamplePlan => Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln");
-
-        // Steps the loop (web requests answer between frames) until done or a minute has passed.
-        static void RunUntil(Func<bool> done)
-        {
-            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !done();)
-            {
-                EngineHost.Step(0.1f);
-                Thread.Sleep(2);
-            }
-        }
 
         Airport Load(string icao)
         {
@@ -50,7 +25,7 @@ namespace Program.Tests
         public void ImportLoadsBothAirportsPicksRunwaysBuildsAtisAndTakesTheGate()
         {
             scene.ImportFlightPlan(SamplePlan);
-            RunUntil(() => log.ToString().Contains("FLIGHT INFORMATION END"));
+            RunUntilImported();
 
             FlightPlan plan = scene.PlayerAircraft.FlightPlan;
             Assert.Equal("C172", plan.planAircraftType);

@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using AICommunicationSystem;
 using AICommunicationSystem.IFR;
 using Host;
@@ -13,50 +11,20 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 8: IFR flights in the air: departure, center, descent, approach, go-around, ATIS cycles, datalink, vectors.</summary>
-    public class IfrAirTests : IDisposable
+    public class IfrAirTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-        readonly List<string> said = new List<string>();
-        readonly StringWriter log = new StringWriter();
-        readonly TextWriter console = Console.Out;
-
-        public IfrAirTests()
+        public override void Dispose()
         {
-            Console.SetOut(log);
-            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add(t.textSpeakPhrase.text);
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
             scene.Cpdlc.Logoff();
-            EngineHost.Reset();
+            base.Dispose();
             WebServices.MetarService.DataFile = Path.Combine(WebServices.WebServicesHost.DataPath, "metar.txt");
-        }
-
-        static void Run(float seconds)
-        {
-            for (float t = 0; t < seconds; t += 0.1f)
-            {
-                EngineHost.Step(0.1f);
-                Thread.Sleep(2);
-            }
         }
 
         // Steps until the phrase has been said, at most maxSeconds of game time.
         void RunUntilSaid(string phrase, float maxSeconds)
         {
-            for (float t = 0; t < maxSeconds && !said.Contains(phrase); t += 0.1f)
-            {
-                EngineHost.Step(0.1f);
-                Thread.Sleep(2);
-            }
-        }
-
-        void Call(string line, float seconds = 6f)
-        {
-            scene.Input.Handle(line);
-            Run(seconds);
+            for (float t = 0; t < maxSeconds && !said.Contains("ATC: " + phrase); t += 0.1f)
+                Run(0.1f);
         }
 
         // BAW12 just airborne from Bournemouth for Southampton, checked in with the departure radar.
@@ -87,11 +55,11 @@ namespace Program.Tests
         public void DepartureIsGivenRadarContactAndTheClimbThenHandedToTheCenter()
         {
             Aircraft aircraft = Departure();
-            Assert.Contains("BAW12, Bournemouth Radar, radar contact, climb to 9,000.", said);
+            Assert.Contains("ATC: BAW12, Bournemouth Radar, radar contact, climb to 9,000.", said);
             Assert.Equal(9000, aircraft.AircraftStateFlags.assignedAltitude);
 
             Call("/fix BAW12 TOC 7000 250");
-            Assert.Contains("BAW12, contact London Control 132.605.", said);
+            Assert.Contains("ATC: BAW12, contact London Control 132.605.", said);
             Assert.True(aircraft.TunedControllerAI.IsCenter);
         }
 
@@ -99,10 +67,10 @@ namespace Program.Tests
         public void ArrivalIsGivenTheDescentHandedToApproachAndTheAtisLetterIsHeard()
         {
             Aircraft aircraft = Arrival();
-            Assert.Contains("BAW12, descend to 4,000, QNH 1015.", said);
-            Assert.Contains("BAW12, contact Solent Radar 120.23.", said);
+            Assert.Contains("ATC: BAW12, descend to 4,000, QNH 1015.", said);
+            Assert.Contains("ATC: BAW12, contact Solent Radar 120.23.", said);
             // "with you, information A" names the current letter: no reminder of it.
-            Assert.Contains("BAW12, Southampton Solent Radar, expect ILS approach runway 02, QNH 1015.", said);
+            Assert.Contains("ATC: BAW12, Southampton Solent Radar, expect ILS approach runway 02, QNH 1015.", said);
             Assert.True(aircraft.AircraftStateFlags.isOnApproach);
         }
 
@@ -112,12 +80,12 @@ namespace Program.Tests
             Aircraft aircraft = Arrival();
             Call("/fix BAW12 SOLNT 3000 200");
             Call("/call BAW12 goaround", 12f);
-            Assert.Contains("BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
+            Assert.Contains("ATC: BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
             Assert.True(aircraft.AircraftStateFlags.isGoingAround);
 
             // Past the second go-around fix the leg to the third is flown on the controller's heading.
             Call("/fix BAW12 GoAround2 3000 180", 8f);
-            Assert.Contains(said, s => s.StartsWith("BAW12, turn left heading "));
+            Assert.Contains(said, s => s.StartsWith("ATC: BAW12, turn left heading "));
         }
 
         [Fact]
@@ -127,8 +95,8 @@ namespace Program.Tests
             Call("/fix BAW12 FI02 1700 160");
             RunUntilSaid("BAW12, contact Southampton Tower 118.205.", 30f);
             Call("/call BAW12 goaround", 12f);
-            Assert.Contains("BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
-            Assert.Equal(2, said.Count(s => s == "BAW12, contact Solent Radar 120.23."));
+            Assert.Contains("ATC: BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
+            Assert.Equal(2, said.Count(s => s == "ATC: BAW12, contact Solent Radar 120.23."));
             Assert.Equal(Frequency.Approach, aircraft.TunedControllerAI.CommDetails.frequency);
         }
 
@@ -140,13 +108,13 @@ namespace Program.Tests
             scene.CommonData.SpeechTranscription.SetTranscription("BAW12 request flight level 80");
             radar.AddRequest(new AltitudeChangeRequest(aircraft));
             Run(6f);
-            Assert.Contains("BAW12, climb to 8,000.", said);
+            Assert.Contains("ATC: BAW12, climb to 8,000.", said);
             Assert.Equal(8000, aircraft.AircraftStateFlags.assignedAltitude);
 
             scene.CommonData.SpeechTranscription.SetTranscription("BAW12 request a different altitude");
             radar.AddRequest(new AltitudeChangeRequest(aircraft));
             Run(6f);
-            Assert.Contains("BAW12, unable, maintain 8,000.", said);
+            Assert.Contains("ATC: BAW12, unable, maintain 8,000.", said);
         }
 
         [Fact]
@@ -157,7 +125,7 @@ namespace Program.Tests
             Call("/com1 120.23", 3f);
             Call("/metar EGHI EGHI 141150Z 21014KT 9999 BKN025 12/08 Q1013", 8f);
             Assert.Equal("B", scene.CommonData.AirportData.ReturnAirportByIcao("EGHI").atisInformationLetter);
-            Assert.Contains(said, s => s.StartsWith("All stations, Southampton information B is now current, QNH 1013"));
+            Assert.Contains(said, s => s.StartsWith("ATC: All stations, Southampton information B is now current, QNH 1013"));
         }
 
         [Fact]

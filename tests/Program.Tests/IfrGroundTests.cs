@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using AICommunicationSystem;
 using AICommunicationSystem.IFR;
@@ -11,11 +9,8 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 7: IFR startup and pushback, taxi clearance, runway crossing and the tower's departure decisions.</summary>
-    public class IfrGroundTests : IDisposable
+    public class IfrGroundTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-        readonly List<string> said = new List<string>();
-        readonly TextWriter console = Console.Out;
         readonly Airport eghi;
 
         // EGHI: stands 1 and 2 off taxiway B, the GA ramp west of runway 02/20 (taxiway C crosses it).
@@ -26,30 +21,7 @@ namespace Program.Tests
 
         public IfrGroundTests()
         {
-            Console.SetOut(TextWriter.Null);
             eghi = Load("EGHI");
-            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add($"{t.transmissionType}: {t.textSpeakPhrase.text}");
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
-            EngineHost.Reset();
-        }
-
-        Airport Load(string icao)
-        {
-            scene.OnLoadAirport.Invoke(icao, false, "", false, false);
-            Airport airport = scene.CommonData.AirportData.ReturnAirportByIcao(icao);
-            scene.CommonData.PlayerData.playerLatitude = airport.latitude;
-            scene.CommonData.PlayerData.playerLongitude = airport.longitude;
-            return airport;
-        }
-
-        static void Run(float seconds)
-        {
-            for (float t = 0; t < seconds; t += 0.1f)
-                EngineHost.Step(0.1f);
         }
 
         // An IFR departure; at EGHI from runway 20, the one the wind favours.

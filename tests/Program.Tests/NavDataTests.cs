@@ -9,20 +9,8 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 4: airports from the nav database, their taxi graph and taxi routes.</summary>
-    public class NavDataTests : IDisposable
+    public class NavDataTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-
-        public void Dispose() => EngineHost.Reset();
-
-        Airport Load(string icao)
-        {
-            scene.OnLoadAirport.Invoke(icao, false, "", false, false);
-            Airport airport = scene.CommonData.AirportData.ReturnAirportByIcao(icao);
-            scene.CommonData.PlayerData.playerLatitude = airport.latitude;
-            scene.CommonData.PlayerData.playerLongitude = airport.longitude;
-            return airport;
-        }
 
         static TaxiReadback Route(Airport airport, Vector3 from, string runwayId)
         {

@@ -8,25 +8,11 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 6: flight planning over the shipped nav data (EGHH -> EGHI) and the flight path splines.</summary>
-    public class PlanningTests : IDisposable
+    public class PlanningTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-
         public PlanningTests() => EngineHost.Step(0.1f);
 
-        public void Dispose() => EngineHost.Reset();
-
         FlightPlanningUtilities Planning => scene.FlightPlanningUtilities;
-
-        // Steps the loop (web requests answer between frames) until done or a minute has passed.
-        static void RunUntil(Func<bool> done)
-        {
-            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !done();)
-            {
-                EngineHost.Step(0.1f);
-                System.Threading.Thread.Sleep(2);
-            }
-        }
 
         Aircraft IfrPlan(string cruise = "6000", string profile = "JET_NARROW", string from = "EGHH", string to = "EGHI")
         {

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using AICommunicationSystem;
 using Host;
 using KeywordParser;
@@ -12,46 +11,16 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 5: tuning, the pilot's calls through the keyword parser, the controllers' scripts and readback checks.</summary>
-    public class RadioTests : IDisposable
+    public class RadioTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-        readonly List<string> said = new List<string>();
-        readonly StringWriter log = new StringWriter();
-        readonly TextWriter console = Console.Out;
 
         // The sample VFR flight, parked at Bournemouth, COM1 on the ground frequency.
         public RadioTests()
         {
-            Console.SetOut(log);
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
-            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !log.ToString().Contains("FLIGHT INFORMATION END");)
-            {
-                EngineHost.Step(0.1f);
-                Thread.Sleep(2);
-            }
+            RunUntilImported();
             Run(1f);
-            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add($"{t.transmissionType}: {t.textSpeakPhrase.text}");
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
-            EngineHost.Reset();
-        }
-
-        static void Run(float seconds)
-        {
-            for (float t = 0; t < seconds; t += 0.1f)
-            {
-                EngineHost.Step(0.1f);
-                Thread.Sleep(2);
-            }
-        }
-
-        void Call(string line, float seconds = 6f)
-        {
-            scene.Input.Handle(line);
-            Run(seconds);
+            said.Clear();
         }
 
         ControllerAI Tuned => scene.PlayerAircraft.TunedControllerAI;
@@ -108,8 +77,7 @@ namespace Program.Tests
             Assert.Empty(scene.CommonData.SpeechTranscription.Words);
 
             scene.Input.Handle("Bournemouth ground, G-BXYZ, what lovely weather");
-            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && said.Count == 0;)
-                Run(0.1f);
+            RunUntil(() => said.Count > 0);
             Run(2f);
             Assert.Equal("ATC: G-BXYZ, say again.", said.Single());
         }

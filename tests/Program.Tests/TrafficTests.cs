@@ -10,25 +10,13 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 11: AI traffic from the schedule: spawned at the player's airports, injected into the simulator, moved through its states.</summary>
-    public class TrafficTests : IDisposable
+    public class TrafficTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-        readonly List<string> said = new List<string>();
-        readonly TextWriter console = Console.Out;
-
         public TrafficTests()
         {
-            Console.SetOut(TextWriter.Null);
-            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add($"{t.transmissionType}: {t.textSpeakPhrase.text}");
             // Monday 10:03 UTC: the schedule's EZY45RT leaves Bournemouth at 10:05, EZY81KA is on its way to Southampton.
             DateTime now = DateTime.UtcNow.Date;
             scene.Simulator.ZuluTime = now.AddDays(1 - (int)now.DayOfWeek).AddHours(10).AddMinutes(3);
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
-            EngineHost.Reset();
         }
 
         static Aircraft Find(string callsign) => UnityEngine.Object.FindObjectsOfType<Aircraft>().FirstOrDefault(a => a.HasLogicController && a.FlightPlan.planCallsign == callsign);
@@ -117,12 +105,6 @@ namespace Program.Tests
             Assert.Equal(FlightState.Parked, next.AILogicController.CurrentFlightState);
             Assert.Equal("EGHI", next.FlightPlan.planDepartureIcao);
             Assert.NotNull(next.AircraftData.AtGate);
-        }
-
-        static void Run(float seconds)
-        {
-            for (float t = 0; t < seconds; t += 0.25f)
-                Step();
         }
 
         // One frame; web requests answer between frames.

@@ -1,9 +1,7 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using AICommunicationSystem;
 using AICommunicationSystem.VFR;
 using Host;
@@ -13,40 +11,9 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 10: VFR arrivals and circuits at EGHI (UK), KCRQ (US) and YSCN (AU), through the tower's tasks.</summary>
-    public class VfrArrivalTests : IDisposable
+    public class VfrArrivalTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-        readonly List<string> said = new List<string>();
-        readonly StringWriter log = new StringWriter();
-        readonly TextWriter console = Console.Out;
         Airport airport;
-
-        public VfrArrivalTests()
-        {
-            Console.SetOut(log);
-            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add($"{t.transmissionType}: {t.textSpeakPhrase.text}");
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
-            EngineHost.Reset();
-        }
-
-        static void Run(float seconds)
-        {
-            for (float t = 0; t < seconds; t += 0.1f)
-            {
-                EngineHost.Step(0.1f);
-                Thread.Sleep(2);
-            }
-        }
-
-        void Call(string line, float seconds = 6f)
-        {
-            scene.Input.Handle(line);
-            Run(seconds);
-        }
 
         ControllerAI Tower => scene.PlayerAircraft.TunedControllerAI;
         AircraftStateFlags Flags => scene.PlayerAircraft.AircraftStateFlags;

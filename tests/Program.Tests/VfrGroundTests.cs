@@ -1,8 +1,6 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using AICommunicationSystem;
 using Host;
 using UnityEngine;
@@ -11,41 +9,15 @@ using Xunit;
 namespace Program.Tests
 {
     /// <summary>Issue 9: VFR taxi, ground to tower, ready for departure, takeoff and frequency change, per region.</summary>
-    public class VfrGroundTests : IDisposable
+    public class VfrGroundTests : SceneTest
     {
-        readonly Scene scene = Scene.Build();
-        readonly List<string> said = new List<string>();
-        readonly StringWriter log = new StringWriter();
-        readonly TextWriter console = Console.Out;
-
-        public VfrGroundTests()
-        {
-            Console.SetOut(log);
-            scene.OnGenerateSpeechRequest.OnEvent += t => said.Add($"{t.transmissionType}: {t.textSpeakPhrase.text}");
-        }
-
-        public void Dispose()
-        {
-            Console.SetOut(console);
-            EngineHost.Reset();
-        }
-
-        static void Run(float seconds)
-        {
-            for (float t = 0; t < seconds; t += 0.1f)
-            {
-                EngineHost.Step(0.1f);
-                Thread.Sleep(1);
-            }
-        }
 
         // The player on the GA ramp with the region's sample plan imported, COM1 on ground.
         void Fly(string plan, string id, double lat, double lon, string ground)
         {
             foreach (string line in new[] { $"/identity {id} C172 Cessna", $"/place {lat} {lon}", $"/com1 {ground}", "/import " + Path.Combine(Application.streamingAssetsPath, plan) })
                 scene.Input.Handle(line);
-            for (var clock = System.Diagnostics.Stopwatch.StartNew(); clock.Elapsed < TimeSpan.FromMinutes(1) && !log.ToString().Contains("FLIGHT INFORMATION END");)
-                Run(0.1f);
+            RunUntilImported();
             Run(1f);
         }
 

@@ -88,6 +88,21 @@ namespace AICommunicationSystem
         }
 
         /// <summary>
+        /// Assigns the altitude, as the one last spoken too, and returns it as the region says it.
+        /// </summary>
+        protected TextSpeakPhrase AssignAltitude(int feet)
+        {
+            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(feet, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
+            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = feet;
+            return ReturnAltitudePhrase(feet);
+        }
+
+        /// <summary>
+        /// "climb and maintain" (FAA) or "climb to".
+        /// </summary>
+        protected string ClimbWords => ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+
+        /// <summary>
         /// "ILS approach runway 02" or "visual approach runway 02": the approach the aircraft flies to its assigned runway.
         /// </summary>
         protected TextSpeakPhrase ReturnApproachPhrase()

@@ -19,9 +19,7 @@ namespace AICommunicationSystem.IFR
 
         public override Script GenerateScript()
         {
-            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(clearedAltitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
-            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = clearedAltitude;
-            TextSpeakPhrase alt = ReturnAltitudePhrase(clearedAltitude);
+            TextSpeakPhrase alt = AssignAltitude(clearedAltitude);
             TextSpeakPhrase approach = ReturnApproachPhrase();
             TextSpeakPhrase runway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
             TextSpeakPhrase clearance = new TextSpeakPhrase($"direct {currentWaypoint.nameId}, cross {currentWaypoint.nameId} at {alt.text}, cleared {approach.text}",

@@ -24,9 +24,7 @@ namespace AICommunicationSystem.IFR
         public override Script GenerateScript()
         {
             Waypoint fix = clearedToWaypoint.Equals(Waypoint.invalidWaypoint) ? currentWaypoint : clearedToWaypoint;
-            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(clearedAltitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
-            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = clearedAltitude;
-            TextSpeakPhrase alt = ReturnAltitudePhrase(clearedAltitude);
+            TextSpeakPhrase alt = AssignAltitude(clearedAltitude);
             TextSpeakPhrase approach = ReturnApproachPhrase();
             TextSpeakPhrase runway = ScriptCommon.ReturnTextSpeakRunway(TargetAircraft.AircraftStateFlags.assignedRunway, ControllerAI.Region);
             TextSpeakPhrase clearance = new TextSpeakPhrase($"direct {fix.nameId}, maintain {alt.text} until established, cleared {approach.text}",

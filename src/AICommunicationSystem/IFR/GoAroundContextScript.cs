@@ -18,11 +18,8 @@ namespace AICommunicationSystem.IFR
         public override Script GenerateScript()
         {
             if (setGoAroundState && !TargetAircraft.AircraftStateFlags.isGoingAround) TargetAircraft.AircraftStateFlags.SetToGoAroundState();
-            int altitude = ScriptCommon.ReturnGoAroundAltitude(TargetAircraft);
-            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(altitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
-            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = altitude;
-            TextSpeakPhrase alt = ReturnAltitudePhrase(altitude);
-            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+            TextSpeakPhrase alt = AssignAltitude(ScriptCommon.ReturnGoAroundAltitude(TargetAircraft));
+            string climb = ClimbWords;
             TextSpeakPhrase approach = ReturnApproachPhrase();
             string ack = isCommand ? "roger" : "go around";
             return NewInstruction(new TextSpeakPhrase($"{ack}, {climb} {alt.text}, expect vectors for the {approach.text}", $"{ack}, {climb} {alt.speak}, expect vectors for the {approach.speak}"),

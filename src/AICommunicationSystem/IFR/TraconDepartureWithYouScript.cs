@@ -21,7 +21,7 @@ namespace AICommunicationSystem.IFR
             af.SetAssignedAltitude(Mathf.Max(int.Parse(TargetAircraft.FlightPlan.planCruiseLevelFeet), af.assignedAltitude), useMetricAltitude, TargetAircraft.ReturnRouteBearing());
             af.lastSpokenAltitude = af.assignedAltitude;
             TextSpeakPhrase alt = ReturnAltitudePhrase(af.assignedAltitude);
-            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+            string climb = ClimbWords;
             string contact = isCallIn ? $"{ControllerAI.CommDetails.commName}, radar contact" : "radar contact";
             Script script = NewInstruction(new TextSpeakPhrase($"{contact}, {climb} {alt.text}", $"{contact}, {climb} {alt.speak}"),
                 new TextSpeakPhrase($"{StringUtilities.CapitalizeFirstInSentence(climb)} {alt.text}", $"{climb} {alt.speak}"), alt.text, KeywordParseRule.NumericExact);

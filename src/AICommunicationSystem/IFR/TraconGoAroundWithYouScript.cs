@@ -15,11 +15,8 @@ namespace AICommunicationSystem.IFR
 
         public override Script GenerateScript()
         {
-            int altitude = ScriptCommon.ReturnGoAroundAltitude(TargetAircraft);
-            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(altitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
-            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = altitude;
-            TextSpeakPhrase alt = ReturnAltitudePhrase(altitude);
-            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
+            TextSpeakPhrase alt = AssignAltitude(ScriptCommon.ReturnGoAroundAltitude(TargetAircraft));
+            string climb = ClimbWords;
             TextSpeakPhrase approach = ReturnApproachPhrase();
             string contact = isCommand ? "radar contact" : $"{ControllerAI.CommDetails.commName}, radar contact";
             return NewInstruction(new TextSpeakPhrase($"{contact}, {climb} {alt.text}, expect vectors for the {approach.text}", $"{contact}, {climb} {alt.speak}, expect vectors for the {approach.speak}"),

@@ -12,12 +12,8 @@ namespace AICommunicationSystem.IFR
 
         public override Script GenerateScript()
         {
-            int altitude = ScriptCommon.ReturnGoAroundAltitude(TargetAircraft);
-            TargetAircraft.AircraftStateFlags.SetAssignedAltitude(altitude, useMetricAltitude, TargetAircraft.ReturnRouteBearing());
-            TargetAircraft.AircraftStateFlags.lastSpokenAltitude = altitude;
-            TextSpeakPhrase alt = ReturnAltitudePhrase(altitude);
-            string climb = ControllerAI.Region == Phraseology.FAA ? "climb and maintain" : "climb to";
-            TextSpeakPhrase approach = ReturnApproachPhrase();
+            TextSpeakPhrase alt = AssignAltitude(ScriptCommon.ReturnGoAroundAltitude(TargetAircraft));
+            string climb = ClimbWords;
             return NewInstruction(new TextSpeakPhrase($"field not reported in sight, go around, {climb} {alt.text}, expect vectors for another approach", $"field not reported in sight, go around, {climb} {alt.speak}, expect vectors for another approach"),
                 new TextSpeakPhrase($"Going around, {climb} {alt.text}", $"going around, {climb} {alt.speak}"), "go", KeywordParseRule.Exact);
         }

@@ -368,21 +368,28 @@ public class AirportRunwayController
         PlayerData playerData = airport.airportInstance.CommonData.PlayerData;
         foreach (KeyValuePair<string, List<Aircraft>> pair in onRunway)
         {
-            if (!airport.runwaysById.TryGetValue(pair.Key, out RunwayDetails runway))
+            List<Aircraft> list = pair.Value;
+            if (list.Count == 0 || !airport.runwaysById.TryGetValue(pair.Key, out RunwayDetails runway))
             {
                 continue;
             }
 
             float halfWidthMeters = (float)TransformUtilities.FeetToMeters(runway.widthFeet) * 0.5f;
-            foreach (Aircraft aircraft in pair.Value.FindAll(other => other.RunwayIdCrossingsIssued.Contains(pair.Key)))
+            for (int i = list.Count - 1; i >= 0; i--)
             {
+                Aircraft aircraft = list[i];
+                if (!aircraft.RunwayIdCrossingsIssued.Contains(pair.Key))
+                {
+                    continue;
+                }
+
                 if (ReturnIsAircraftOnRunway(aircraft, runway, playerData, halfWidthMeters))
                 {
                     crossersSeenOnRunway.Add(aircraft);
                 }
                 else if (crossersSeenOnRunway.Remove(aircraft))
                 {
-                    pair.Value.Remove(aircraft);
+                    list.RemoveAt(i);
                 }
             }
         }

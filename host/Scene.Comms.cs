@@ -131,6 +131,8 @@ namespace Host
             // A typed line stands in for the speech recogniser's transcription.
             OnTransmission = line =>
             {
+                // What the pilot said is logged as the recogniser's transcription is, before anything answers it.
+                OnLogCommunication.Invoke(line, UI.TransmissionLogType.Player, true);
                 string parsed = StringUtilities.ParseSpeechTranscription(line, transcriptionErrors);
                 CommonData.SpeechTranscription.SetTranscription(parsed);
                 OnNewSpeechTranscription.Invoke(parsed);

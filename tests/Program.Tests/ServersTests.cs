@@ -110,6 +110,32 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ToolbarFollowsTheTunedFacilityTheOfferedCallsAndThePilotsTypedCalls()
+        {
+            using var client = new Client($"ws://127.0.0.1:{ToolbarServer.Port}/", Step);
+            client.WaitFor(m => m == "QueuedAction: ");
+            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
+            client.WaitFor(m => m == "Facility: Bournemouth Ground");
+            client.WaitFor(m => m == "Actions: [Request Taxi,Request Intersection Departure]");
+
+            // The typed call is logged before the controller's reply, which changes the offered calls.
+            scene.Input.Handle("Bournemouth ground, G-BXYZ, request taxi");
+            client.WaitFor(m => m == "Player: Bournemouth ground, G-BXYZ, request taxi");
+            client.WaitFor(m => m.StartsWith("ATC: G-BXYZ,"));
+            client.WaitFor(m => m.StartsWith("Actions: [") && m.Contains("Taxi: Departure"));
+            client.Send("atc_log");
+            client.WaitFor(m => m == "Player: Bournemouth ground, G-BXYZ, request taxi");
+            client.WaitFor(m => m.StartsWith("ATC: G-BXYZ,"));
+
+            // The taxi clearance offers its readback, and the tower its own calls.
+            scene.Input.Handle("G-BXYZ, request taxi for VFR departure");
+            client.WaitFor(m => m == "Actions: [Taxi Readback]");
+            client.Send("set_frequency: 125.605");
+            client.WaitFor(m => m == "Facility: Bournemouth Tower");
+            client.WaitFor(m => m == "Actions: [Ready for Departure]");
+        }
+
+        [Fact]
         public void TrafficMapServesAircraftAndRemovesThemOnRequest()
         {
             PlaceTraffic("BAW12");

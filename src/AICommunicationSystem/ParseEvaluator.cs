@@ -39,15 +39,16 @@ namespace AICommunicationSystem
         }
 
         /// <summary>
-        /// Passes when the transcription holds any of the keywords by its rule, or any words at all
-        /// when passOnAnyResponse is set; an evaluator without keywords passes.
+        /// Passes when the transcription holds, for each rule among the keywords, one of that rule's
+        /// keywords (keywords of one rule are alternatives; a runway and a circuit direction are both
+        /// needed), or any words at all when passOnAnyResponse is set; an evaluator without keywords passes.
         /// </summary>
         public EvaluatorResult Evaluate(string transcription, PhoneticAlphabet alphabet)
         {
             transcription ??= string.Empty;
             if (keywords.Count == 0 || (passOnAnyResponse && transcription.Trim().Length > 0)) return EvaluatorResult.Pass;
 
-            return keywords.Any(k => Matches(k, transcription, alphabet)) ? EvaluatorResult.Pass : EvaluatorResult.Fail;
+            return keywords.GroupBy(k => k.parseRule).All(rule => rule.Any(k => Matches(k, transcription, alphabet))) ? EvaluatorResult.Pass : EvaluatorResult.Fail;
         }
 
         private static bool Matches(ParseKeyword keyword, string text, PhoneticAlphabet alphabet)
@@ -70,9 +71,13 @@ namespace AICommunicationSystem
                     return letters.Contains(Squash(keyword.keyword))
                         || (!string.IsNullOrEmpty(keyword.keywordValue) && letters.Contains(Squash(keyword.keywordValue)));
                 case KeywordParseRule.TaxiExact:
-                    // The route's taxiway letters ("B, A1" or "Bravo, Alpha" gives "ba") in order among the spelled words.
+                    // The route's taxiway letters ("B, A1" or "Bravo, Alpha" gives "ba") said in order as taxiway names,
+                    // right after "via" when the readback says it, so a holding point's name is not taken for the route.
                     string route = string.Concat(Regex.Matches(Spell(keyword.keyword, alphabet), @"\b[A-Z]{1,2}\d*\b").Select(m => StringUtilities.ExtractTaxiwayPrefix(m.Value))).ToLower();
-                    return route.Length > 0 && Squash(Spell(text, alphabet)).Contains(route);
+                    List<string> words = Regex.Split(Spell(text, alphabet).Trim(), @"[\s,.]+").ToList();
+                    int via = words.FindIndex(w => w.Equals("via", StringComparison.OrdinalIgnoreCase));
+                    IEnumerable<int> starts = via >= 0 ? new[] { via + 1 } : Enumerable.Range(0, words.Count);
+                    return route.Length > 0 && starts.Any(start => TaxiwayLetters(words.Skip(start)).StartsWith(route, StringComparison.Ordinal));
                 default:
                     return Squash(text).Contains(Squash(keyword.keyword));
             }
@@ -91,6 +96,11 @@ namespace AICommunicationSystem
             Regex.Matches(StringUtilities.WordsToNumbers(input).ToLower(), @"\b(\d)\s*(\d)?\s*(left|right|center|centre|l|r|c)?\b")
                 .Select(m => ((m.Groups[1].Value + m.Groups[2].Value).TrimStart('0'), m.Groups[3].Success ? m.Groups[3].Value.Substring(0, 1) : ""))
                 .ToList();
+
+        // The letters of the taxiway names ("c", "a1", "a 1") that the words begin with.
+        private static string TaxiwayLetters(IEnumerable<string> words) => string.Concat(words
+            .TakeWhile(w => Regex.IsMatch(w, @"^([a-z]\d*|[a-z]{2}\d+|\d+)$", RegexOptions.IgnoreCase))
+            .Select(StringUtilities.ExtractTaxiwayPrefix)).ToLower();
 
         // Phonetic words as their letters: "golf bravo" becomes "g b".
         private static string Spell(string input, PhoneticAlphabet alphabet)

@@ -100,12 +100,30 @@ namespace Program.Tests
         [InlineData(KeywordParseRule.RunwayExact, "9", "runway 09", true)]
         [InlineData(KeywordParseRule.RadioExact, "1 2 1 point 7 5 0", "contact tower 121.75", true)]
         [InlineData(KeywordParseRule.TaxiExact, "Alpha, Bravo", "taxi via alpha bravo", true)]
+        [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway C A1", "runway 24 taxi via C A N123AB", true)]
+        [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway A", "runway two six via bravo", false)]
+        [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway A", "runway two six, hotel", false)]
+        [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway A", "holding point A, runway 26, via B", false)]
         [InlineData(KeywordParseRule.CallsignExactAlphabetic, "G-BXYZ", "golf bravo x-ray yankee zulu", true)]
         [InlineData(KeywordParseRule.CallsignExactAlphabetic, "G-BXYZ", "golf bravo x-ray", false)]
         public void ReadbackKeywordRules(KeywordParseRule rule, string keyword, string readback, bool passes)
         {
             var evaluator = new ParseEvaluator();
             evaluator.NewKeyword(keyword, rule);
+            string parsed = StringUtilities.ParseSpeechTranscription(readback, ScriptableObject.CreateInstance<SpeechConversionTable>());
+            Assert.Equal(passes ? EvaluatorResult.Pass : EvaluatorResult.Fail, evaluator.Evaluate(parsed, scene.CommonData.PhoneticAlphabet));
+        }
+
+        // One evaluator as the takeoff clearances build it: the runway and the circuit direction together.
+        [Theory]
+        [InlineData("cleared for takeoff runway two six, left hand circuits", true)]
+        [InlineData("cleared for takeoff runway 26, right hand circuits", false)]
+        [InlineData("cleared for takeoff, left hand circuits", false)]
+        public void RunwayAndCircuitDirectionAreReadBackTogether(string readback, bool passes)
+        {
+            var evaluator = new ParseEvaluator();
+            evaluator.NewKeyword("2 6", KeywordParseRule.RunwayExact);
+            evaluator.NewKeyword("left", KeywordParseRule.Exact);
             string parsed = StringUtilities.ParseSpeechTranscription(readback, ScriptableObject.CreateInstance<SpeechConversionTable>());
             Assert.Equal(passes ? EvaluatorResult.Pass : EvaluatorResult.Fail, evaluator.Evaluate(parsed, scene.CommonData.PhoneticAlphabet));
         }

@@ -22,7 +22,7 @@ public class IntersectionManager
             string taxiway = holdShort.Connections.Select(c => c.icao).FirstOrDefault(name => !string.IsNullOrEmpty(name) && !name.Contains("/"));
             int remainingFeet = runwayPath.CalculateRemainingFeetFromPoint(runwayId, holdShort.Position);
             if (taxiway == null || remainingFeet >= runway.lengthFeet * 0.95f || remainingFeet < requiredFeet || points.Any(p => p.taxiwayIcao == taxiway)) { continue; }
-            points.Add(new IntersectionDeparturePoint { taxiwayIcao = taxiway, remainingFeet = remainingFeet });
+            points.Add(new IntersectionDeparturePoint { taxiwayIcao = taxiway, remainingFeet = remainingFeet, holdShortPosition = holdShort.Position });
         }
 
         return points.OrderByDescending(p => p.remainingFeet).ToList();

@@ -43,10 +43,11 @@ namespace AICommunicationSystem
                 TargetAircraft.RunwayIdCrossingsIssued.ToList(),
                 Pathing.TaxiDirection.Outgoing);
             // The backtrack flag is set only when the runway is known, so a missing id leaves the
-            // flag as it was.
+            // flag as it was. An intersection departure enters past the threshold and departs from
+            // there, without a backtrack.
             if (ControllerAI.Airport.runwaysById.TryGetValue(runwayId, out RunwayDetails runwayDetails))
             {
-                aircraftStateFlags.isBacktrackDeparture = taxiReadback.ReturnRunwayBacktrack(runwayDetails, ControllerAI.CommonData.PlayerData);
+                aircraftStateFlags.isBacktrackDeparture = !aircraftStateFlags.isIntersectionDeparture && taxiReadback.ReturnRunwayBacktrack(runwayDetails, ControllerAI.CommonData.PlayerData);
             }
 
             // get readback in group

@@ -114,14 +114,21 @@ namespace Program.Tests
             Assert.Contains("left closed traffic", Say("Holding short runway 24, at or below 1300, altimeter 3001, squawk 1200, N123AB."));
         }
 
+        // Issue 24: the chosen intersection's hold short ends the route, is where the tower takes over and where the aircraft departs.
         [Fact]
-        public void UsIntersectionDepartureIsOfferedAndTaken()
+        public void UsIntersectionDepartureTaxisToTheIntersectionAndDepartsFromIt()
         {
             FlyUs();
             Say("N123AB request intersection departure");
             Assert.Contains("N123AB, runway 24 intersection departure available from B, ", Say("N123AB request taxi for closed traffic"));
-            Assert.Contains("at B", Say("N123AB, request departure from intersection Bravo."));
-            Assert.Equal("B", scene.PlayerAircraft.AircraftStateFlags.intersectionTaxiwayIcao);
+            Assert.Contains("runway 24 at B, taxi via Enter taxiway C, A, B. Intersection departure, 2447 feet available.", Say("N123AB, request departure from intersection Bravo."));
+            Say("Runway 24 at B, taxi via C, A, B, N123AB.");
+            WorldCoordinate end = scene.PlayerAircraft.TaxiReadback.taxiPointPath.Last().WorldCoord;
+            Assert.Equal((33.128813, -117.280499), (Math.Round(end.latitude, 6), Math.Round(end.longitude, 6)));
+            Assert.Contains("contact Palomar Tower 118.6", Say("/place 33.128813 -117.280499"));
+            Say("Palomar Tower 118.6, N123AB.", 2f);
+            Say("/com1 118.600", 2f);
+            Assert.Contains("N123AB, wind 230 at 8, runway 24, cleared for takeoff, make left closed traffic.", Say("N123AB ready for departure"));
         }
 
         [Fact]

@@ -29,6 +29,7 @@ namespace AICommunicationSystem.VFR
             aircraft.AircraftStateFlags.intersectionTaxiwayIcao = point.taxiwayIcao;
             aircraft.AircraftStateFlags.intersectionToraFeet = point.remainingFeet;
             aircraft.AircraftStateFlags.requestedIntersectionIcao = point.taxiwayIcao;
+            aircraft.SetValidatedRunwayEntryPoint(point.holdShortPosition);
             aircraft.AircraftStateFlags.showIntersectionIntentionSubMenu = false;
             return new VFR_IntersectionDepartureRequest(aircraft);
         }

@@ -79,6 +79,7 @@ namespace AICommunicationSystem.VFR
                         flags.intersectionTaxiwayIcao = point.taxiwayIcao;
                         flags.intersectionToraFeet = point.remainingFeet;
                         flags.requestedIntersectionIcao = point.taxiwayIcao;
+                        aircraft.SetValidatedRunwayEntryPoint(point.holdShortPosition);
                         return;
                     }
                 }

@@ -66,6 +66,8 @@ namespace Host
             var radioTitle = EngineHost.CreateAsset<StringEvent>();
             radioTitle.OnEvent += title => Console.WriteLine("[Radio] COM1: " + title);
             EngineHost.SetField(PlayerAircraft, "onSetRadioTitle1", radioTitle);
+            // The model the editor's debug flight draws.
+            EngineHost.SetField(PlayerAircraft, "debugModel", new GameObject("DebugModel"));
             FillAssets(PlayerAircraft);
             player.SetActive(true);
             CommonData.PlayerData.RegisterPlayerAircraft(PlayerAircraft);

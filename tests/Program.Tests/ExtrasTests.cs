@@ -53,8 +53,14 @@ namespace Program.Tests
             Simulator.FlightSimulator.Stop();
             player.simZuluSecondsOfDay = 86390;
             int day = player.simDayOfWeekNum;
+            // The editor's frames run without exceptions (the player's debug flight has its model).
+            var log = new System.IO.StringWriter();
+            System.IO.TextWriter console = Console.Out;
+            Console.SetOut(log);
             for (int i = 0; i < 25; i++)
                 EngineHost.Step(1f);
+            Console.SetOut(console);
+            Assert.DoesNotContain("Exception", log.ToString());
             Assert.Equal((day + 1) % 7, player.simDayOfWeekNum);
             Assert.InRange(player.simZuluSecondsOfDay, 10, 20);
             EngineHost.Quit();

@@ -24,11 +24,12 @@ namespace Host
                 inputEnded = true;
             }) { IsBackground = true };
 
+            // Lines typed while the scene is laid out wait in the queue for the loop.
+            reader.Start();
             // --editor: the program runs as it does in the editor (Application.isEditor).
             EngineHost.IsEditor = Array.IndexOf(args, "--editor") >= 0;
             var scene = Scene.Build();
             Console.WriteLine("Ready. Type /help for the commands, /quit to end.");
-            reader.Start();
 
             EngineHost.RunRealtime(() =>
             {

@@ -73,7 +73,13 @@ namespace Host
             Commands["/metar"] = ("ICAO [METAR...]: the weather service's METAR (given: the service's new observation), fetched again", arg =>
             {
                 string[] p = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
-                string icao = p[0].ToUpperInvariant();
+                Airport airport = p.Length > 0 ? CommonData.AirportData.ReturnAirportByIcao(p[0].ToUpperInvariant()) : null;
+                if (airport == null)
+                {
+                    Console.WriteLine("Usage: /metar ICAO [METAR...], ICAO an airport loaded (by /import)");
+                    return;
+                }
+                string icao = airport.icaoId;
                 if (p.Length > 1)
                 {
                     // The service reads a copy of its data file from then on, the shipped one unchanged.
@@ -81,7 +87,7 @@ namespace Host
                     if (current != metarCopy) WebServices.MetarService.DataFile = metarCopy;
                     File.WriteAllLines(metarCopy, File.ReadAllLines(current).Where(l => !l.StartsWith(icao + " ")).Append(p[1].StartsWith(icao + " ") ? p[1] : icao + " " + p[1]));
                 }
-                OnDownloadMetarForAirport.Invoke(CommonData.AirportData.ReturnAirportByIcao(icao));
+                OnDownloadMetarForAirport.Invoke(airport);
             });
         }
 

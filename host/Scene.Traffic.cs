@@ -99,9 +99,14 @@ namespace Host
             Commands["/zulu"] = ("DAY HH:MM: set the simulator's clock (day 0 = Sunday)", arg =>
             {
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (p.Length < 2 || !int.TryParse(p[0], out int dayOfWeek) || !TimeSpan.TryParseExact(p[1], "hh\\:mm", CultureInfo.InvariantCulture, out TimeSpan time))
+                {
+                    Console.WriteLine("Usage: /zulu DAY HH:MM (day 0 = Sunday)");
+                    return;
+                }
                 DateTime now = Simulator.ZuluTime;
-                DateTime day = now.Date.AddDays(int.Parse(p[0]) - (int)now.DayOfWeek);
-                Simulator.ZuluTime = day + TimeSpan.ParseExact(p[1], "hh\\:mm", CultureInfo.InvariantCulture);
+                DateTime day = now.Date.AddDays(dayOfWeek - (int)now.DayOfWeek);
+                Simulator.ZuluTime = day + time;
             });
             Commands["/fast"] = ("N: run the loop's clock (and the simulator's) N times faster", arg => Time.timeScale = float.Parse(arg, CultureInfo.InvariantCulture));
             Commands["/ai"] = ("the AI aircraft: state, position, and the simulator's objects", arg => PrintTraffic());

@@ -21,7 +21,7 @@ namespace BatcLLM
         public static string ChatCompletionsUrl = "https://api.openai.com/v1/chat/completions";
         public static string Model = "gpt-4o-mini";
 
-        const string commandMatchPrompt = "You match a pilot's radio transmission to the closest command of the list below. Reply with a JSON object only: {\"inputCommand\": the transmission, \"closestMatch\": the command name exactly as listed, \"confidence\": 0 to 1, \"isAQuestionConfidence\": 0 to 1 that the transmission is a question}.\nCommands:\n";
+        const string commandMatchPrompt = "You match a pilot's radio transmission to the closest command of the list below. Reply with a JSON object only: {\"inputCommand\": the transmission, \"closestMatch\": the command name exactly as listed between its quotes, \"confidence\": 0 to 1, \"isAQuestionConfidence\": 0 to 1 that the transmission is a question}.\nCommands:\n";
         const string atcPrompt = "You are an air traffic controller answering a pilot on the radio. Reply in one or two short sentences of standard radio phraseology, as spoken, with no lists or markup. If you do not have the information, say so.\n";
 
         static readonly HttpClient http = new HttpClient();
@@ -40,7 +40,8 @@ namespace BatcLLM
             StringBuilder prompt = new StringBuilder(commandMatchPrompt);
             foreach (var entry in actionsByName)
             {
-                prompt.Append("- ").Append(entry.Key);
+                // The name is quoted: it may hold ": " itself ("Taxi: Departure").
+                prompt.Append("- \"").Append(entry.Key).Append('"');
                 if (!string.IsNullOrEmpty(entry.Value.actionLlmHint))
                 {
                     prompt.Append(": ").Append(entry.Value.actionLlmHint);

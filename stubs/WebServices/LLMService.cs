@@ -52,12 +52,13 @@ namespace WebServices
             List<string> said = Words(transcription);
             var commands = list.Split('\n').Where(l => l.StartsWith("- ")).Select(l =>
             {
+                // - "name": hint, the name quoted as it may hold ": " itself.
                 string entry = l.Substring(2);
-                int colon = entry.IndexOf(": ", StringComparison.Ordinal);
-                string name = colon < 0 ? entry : entry.Substring(0, colon);
+                int colon = entry.IndexOf("\": ", StringComparison.Ordinal);
+                string name = colon < 0 ? entry.Trim('"') : entry.Substring(1, colon - 1);
                 List<string> nameWords = Words(name);
                 int common = nameWords.Intersect(said).Count();
-                return (name, hint: colon < 0 ? "" : entry.Substring(colon + 2), common, confidence: nameWords.Count == 0 ? 0 : (double)common / nameWords.Count);
+                return (name, hint: colon < 0 ? "" : entry.Substring(colon + 3), common, confidence: nameWords.Count == 0 ? 0 : (double)common / nameWords.Count);
             }).ToList();
 
             var best = commands.OrderByDescending(c => c.common).ThenByDescending(c => c.confidence).FirstOrDefault();

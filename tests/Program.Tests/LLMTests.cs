@@ -106,17 +106,17 @@ namespace Program.Tests
             Assert.Equal(said.Single(), entry.responseBody.choices[0].message.content);
         }
 
-        // The menu holds one call the keyword parser cannot match (it wants "with you"); the service's
-        // confidence is the share of the call's ten words said.
+        // The menu holds one call the keyword parser cannot match (it wants "with you"), named with ": " as
+        // "Taxi: Departure" is; the service's confidence is the share of the call's ten words said.
         [Theory]
-        [InlineData("G-BXYZ request further climb due to weather ahead", "Request further climb due to weather ahead on current heading", true)]
-        [InlineData("G-BXYZ request further climb due to weather", "Confirm Request further climb due to weather ahead on current heading", false)]
+        [InlineData("G-BXYZ request further climb due to weather ahead", "Climb: Request further climb due to weather ahead on current heading", true)]
+        [InlineData("G-BXYZ request further climb due to weather", "Confirm Climb: Request further climb due to weather ahead on current heading", false)]
         [InlineData("G-BXYZ request further climb due", "Did Not Copy", false)]
         [InlineData("thank you", "Processing Response", false)]
         public void ClosestCommandIsSubmittedConfirmedOrNotCopied(string call, string display, bool submitted)
         {
             ControllerAI ground = scene.PlayerAircraft.TunedControllerAI;
-            var action = new GenericWithYouAction(scene.PlayerAircraft, scene.CommonData, false, null) { actionName = "Request further climb due to weather ahead on current heading" };
+            var action = new GenericWithYouAction(scene.PlayerAircraft, scene.CommonData, false, null) { actionName = "Climb: Request further climb due to weather ahead on current heading" };
             scene.CommonData.ActionStack.AddRequestAction(action, true);
 
             Call(call, () => log.ToString().Contains("Closest Command Match"));

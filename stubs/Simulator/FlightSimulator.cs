@@ -42,7 +42,8 @@ namespace Simulator
         /// <summary>The clock a new simulator starts at; null for now (tests pin it, so the greetings don't follow the wall clock).</summary>
         public static DateTime? StartZuluTime;
         public DateTime ZuluTime = StartZuluTime ?? DateTime.UtcNow;
-        public int LocalOffsetHours;
+        /// <summary>The time zone of the aircraft's position, as its longitude gives it (15 degrees an hour).</summary>
+        public int LocalOffsetHours => (int)Math.Round(Longitude / 15.0);
 
         public float MagneticHeading => (TrueHeading - MagneticVariation + 360f) % 360f;
         public DateTime LocalTime => ZuluTime.AddHours(LocalOffsetHours);

@@ -107,7 +107,8 @@ namespace Program.Tests
         {
             Fly("YSCN-YSCN.pln", "120.1");
             Call("Camden Tower, G-BXYZ, request join");
-            Assert.EndsWith("Camden Tower, runway 06 in use, pass your message.", LastAtc);
+            // 11:00 UTC is 21:00 at Camden's longitude.
+            Assert.Equal("ATC: G-BXYZ, good evening Camden Tower, runway 06 in use, pass your message.", LastAtc);
             Call("Cessna 172, 10 miles to the south of Camden, altitude 2500FT, inbound, G-BXYZ", 8f);
             Assert.StartsWith("ATC: G-BXYZ, join left downwind, runway 06", LastAtc);
         }

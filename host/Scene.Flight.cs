@@ -126,6 +126,7 @@ namespace Host
         {
             FlightPlan plan = PlayerAircraft.FlightPlan;
             Console.WriteLine($"{plan.planCallsign} {plan.planAircraftType} {plan.planFlightRules} {plan.planDepartureIcao} {plan.planDepartRunway} -> {plan.planDestinationIcao} {plan.planDestRunway}, cruise {plan.planCruiseLevelFeet} ft");
+            Console.WriteLine("Route: " + string.Join(", ", plan.route.Waypoints.Select(w => $"{w.nameId} {w.plannedAlt} ft")));
             Console.WriteLine($"Gate: {PlayerAircraft.AircraftData.AtGate?.GateNameNumberInternal ?? "none"}, COM1: {CommonData.PlayerData.comm1Value} {PlayerAircraft.TunedControllerAI?.CommDetails.commNameTitle ?? "nothing tuned"}");
             foreach (Airport airport in CommonData.AirportData.Airports)
             {

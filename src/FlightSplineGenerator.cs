@@ -1011,8 +1011,9 @@ public static class FlightSplineGenerator
         }
 
         // By default the last waypoint is skipped, because the landing points take its place at
-        // the runway; the cruise window keeps it only when the slice holds no arrival.
-        var count = dropLastWaypoint ? waypoints.Count - 1 : waypoints.Count;
+        // the runway; the cruise window keeps it only when the slice holds no arrival. A route fix
+        // is never at the runway: a plan that ends on one (a VFR plan, no approach) keeps it.
+        var count = dropLastWaypoint && !(waypoints.Count > 0 && waypoints[^1].isRoute) ? waypoints.Count - 1 : waypoints.Count;
         for (int i = 0; i < count; i++)
         {
             var w = waypoints[i];

@@ -749,6 +749,8 @@ public class MsfsFlightPlanImporter : MonoBehaviour
 
         // Initialize flight plan (no SID/STAR for VFR)
         flightPlan.InitializeFlightPlan(departIcao, destIcao, departureAirport.region, destinationAirport.region, departureAirport);
+        // The PLN's fixes become the plan's route, as traffic's do, before any spline is built from it.
+        FlightPlanParser.ExtractRouteData(flightPlan.planRouteRaw, aircraft, commonData);
 
         // ===== Step 9: Tune frequencies =====
         this.SetUIValue(80, "Reticulating Splines...");

@@ -187,6 +187,7 @@ namespace Program.Tests
             Assert.True(aircraft.WaypointPath.CurrentWaypoint.isApproach || aircraft.WaypointPath.CurrentWaypoint.isVectorBetweenLegs);
         }
 
+        // The plan's route is the PLN's NORLA at its 2500 ft, which the spline flies over at the cruise altitude.
         [Fact]
         public void PlayerSplineIsBuiltAndRegisteredOnceTakeoffIsCleared()
         {
@@ -194,6 +195,7 @@ namespace Program.Tests
             RunUntil(() => scene.PlayerAircraft.AircraftData.AtGate != null);
             EngineHost.Step(1.5f);
             Assert.True(scene.PlayerAircraft.AircraftStateFlags.hasFlightPlan);
+            Assert.Equal(new[] { "NORLA 2500" }, scene.PlayerAircraft.FlightPlan.route.Waypoints.Select(w => $"{w.nameId} {w.plannedAlt}"));
             Assert.DoesNotContain(scene.PlayerFlightSpline.FlightSpline, scene.FlightSplineDB.Splines);
 
             scene.Commands["/takeoffclearance"].run("");
@@ -202,6 +204,8 @@ namespace Program.Tests
             Assert.Contains(spline, scene.FlightSplineDB.Splines);
             Assert.True(spline.ContainsArrival && spline.SplineLength > 0);
             Assert.False(FlightSplineGenerator.IsPathStale(spline, scene.PlayerAircraft));
+            Assert.Equal(new[] { "NORLA" }, spline.WaypointIDs);
+            Assert.InRange(spline.Spline.Max(k => k.Position.y) / 0.1f * 3.28084f, 2490f, 2510f);
         }
 
         [Fact]

@@ -129,7 +129,8 @@ namespace Program.Tests
         {
             FlyAu();
             Assert.Equal(ControllerAI.AIRegion.AU, Region());
-            Assert.Contains("VH-ABC, Camden Ground", Say("VH-ABC request taxi"));
+            // 11:00 UTC is 21:00 at Camden: the reply that greets says good evening.
+            Assert.Matches("VH-ABC, (good evening )?Camden Ground", Say("VH-ABC request taxi"));
             Say("VH-ABC request taxi for VFR departure");
             Say("Taxi to holding point A, runway 06, via C, A, VH-ABC.");
             Say("/place -34.041677 150.679767");

@@ -66,6 +66,8 @@ namespace Host
             var radioTitle = EngineHost.CreateAsset<StringEvent>();
             radioTitle.OnEvent += title => Console.WriteLine("[Radio] COM1: " + title);
             EngineHost.SetField(PlayerAircraft, "onSetRadioTitle1", radioTitle);
+            // The model the editor's debug flight draws.
+            EngineHost.SetField(PlayerAircraft, "debugModel", new GameObject("DebugModel"));
             FillAssets(PlayerAircraft);
             player.SetActive(true);
             CommonData.PlayerData.RegisterPlayerAircraft(PlayerAircraft);
@@ -124,6 +126,7 @@ namespace Host
         {
             FlightPlan plan = PlayerAircraft.FlightPlan;
             Console.WriteLine($"{plan.planCallsign} {plan.planAircraftType} {plan.planFlightRules} {plan.planDepartureIcao} {plan.planDepartRunway} -> {plan.planDestinationIcao} {plan.planDestRunway}, cruise {plan.planCruiseLevelFeet} ft");
+            Console.WriteLine("Route: " + string.Join(", ", plan.route.Waypoints.Select(w => $"{w.nameId} {w.plannedAlt} ft")));
             Console.WriteLine($"Gate: {PlayerAircraft.AircraftData.AtGate?.GateNameNumberInternal ?? "none"}, COM1: {CommonData.PlayerData.comm1Value} {PlayerAircraft.TunedControllerAI?.CommDetails.commNameTitle ?? "nothing tuned"}");
             foreach (Airport airport in CommonData.AirportData.Airports)
             {

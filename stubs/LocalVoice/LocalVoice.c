@@ -1,7 +1,7 @@
 /* Stand-in for the LocalVoice native library (the offline voice engine the program calls through DllImport):
    the same C entry points, speaking through the espeak-ng library at 22050 Hz. Embedded models by resource id:
-   1001 US, 1002 GB, 1007 accents; a speaker id picks a voice variant (an accent for the accents model), the
-   length scale the speaking rate, the noise scale the pitch range. */
+   1001 US, 1002 GB (espeak-ng's en-gb-x-rp: it has no voice named en-gb), 1007 accents; a speaker id picks a
+   voice variant (an accent for the accents model), the length scale the speaking rate, the noise scale the pitch range. */
 #include <espeak-ng/speak_lib.h>
 #include <stdio.h>
 #include <stdlib.h>
@@ -56,7 +56,7 @@ int LocalVoice_InitPhonemizerFromResource(int dictResId, int configResId)
     if (dictResId == 1003 && configResId == 1004)
         phonemeLanguage = "en-us";
     else if (dictResId == 1006 && configResId == 1005)
-        phonemeLanguage = "en-gb";
+        phonemeLanguage = "en-gb-x-rp";
     else
         return -2;
     return 0;
@@ -94,7 +94,7 @@ int LocalVoice_TextToFile(void *handle, const char *text, int sid, float noise, 
     if (model->resId == 1007)
         snprintf(voice, sizeof(voice), "%s", accents[abs(sid) % 5]);
     else
-        snprintf(voice, sizeof(voice), "%s+%s", model->resId == 1002 ? "en-gb" : "en-us", variants[abs(sid) % 12]);
+        snprintf(voice, sizeof(voice), "%s+%s", model->resId == 1002 ? "en-gb-x-rp" : "en-us", variants[abs(sid) % 12]);
     if (espeak_SetVoiceByName(voice) != EE_OK)
         return -4;
     espeak_SetParameter(espeakRATE, (int)(espeakRATE_NORMAL / length), 0);

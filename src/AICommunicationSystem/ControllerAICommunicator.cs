@@ -281,6 +281,8 @@ namespace AICommunicationSystem
         {
             if (phrase == null || string.IsNullOrEmpty(phrase.text)) return false;
 
+            // A failed transmission's speech error is cleared here, so it holds back no later one.
+            controllerAI.SpeechError.SetValue(false);
             bool isAtc = type == SpeechTransmission.TransmissionType.ATC;
             Aircraft speaker = CommunicatingAircraft;
             ControllerVoices.ControllerCharacter character = isAtc ? controllerAI.Character : speaker.ReturnCharacter();

@@ -79,7 +79,7 @@ public class AirportInstance : MonoBehaviour
     }
 
     /// <summary>
-    /// A new ATIS cycle: the next information letter is current.
+    /// A new ATIS cycle: the next information letter is current, read from the new observation.
     /// </summary>
     public void NewAtisCycle()
     {
@@ -88,6 +88,7 @@ public class AirportInstance : MonoBehaviour
         Airport.atisInformationLetter = alphabet[Airport.atisInformationIndex].letter;
         Airport.atisInformationPhonetic = alphabet[Airport.atisInformationIndex].code;
         Airport.atisInformationTime = TimeSpan.FromSeconds(CommonData.PlayerData.simZuluSecondsOfDay).ToString(@"hh\:mm");
+        Airport.GenerateAtis(CommonData);
         NewAtisReady = true;
     }
 

@@ -51,9 +51,10 @@ public class AirportLoader : MonoBehaviour
         airport.PruneFrequenciesNotTunable();
         airport.PruneDuplicateFrequencies();
         airport.SetPreferredFrequencies();
-        // The ATIS letter of the airport's information cycle (index 0: Alpha until an update advances it).
+        // The ATIS letter and time of the airport's information cycle (index 0: Alpha, from now, until an update advances it).
         airport.atisInformationLetter = commonData.PhoneticAlphabet.AlphabetData[airport.atisInformationIndex].letter;
         airport.atisInformationPhonetic = commonData.PhoneticAlphabet.AlphabetData[airport.atisInformationIndex].code;
+        airport.atisInformationTime = System.TimeSpan.FromSeconds(commonData.PlayerData.simZuluSecondsOfDay).ToString(@"hh\:mm");
         airportInstance.SyncAirport(airport, commonData);
         commonData.AirportData.Airports.Add(airport);
         commonData.AirportData.AirportsByIcao[icao] = airport;

@@ -86,11 +86,12 @@ namespace Host
                 EngineHost.SetField(controller, "OnSpeechRecognized", onSpeechRecognized);
                 EngineHost.SetField(controller, "OnAutoTuneRadio", onAutoTuneRadio);
                 EngineHost.SetField(controller, "OnTuneRadioAnimation", onTuneRadioAnimation);
-                // A center has no airport, so no ATIS.
-                if (frequency != Frequency.Center) EngineHost.SetField(controller, "AtisSpeechEngine", AtisSpeechEngine);
+                // The ATIS controller reads its airport's ATIS to the player registered with it.
+                if (frequency == Frequency.ATIS) EngineHost.SetField(controller, "AtisSpeechEngine", AtisSpeechEngine);
                 EngineHost.SetField(controller, "OnControllerVoiceRequest", OnControllerVoiceRequest);
                 prefabs.Add(new FrequencyManager.ControllerFrequency(frequency, controller));
             }
+            Prefab(Frequency.ATIS, new List<AITaskBase>());
             Prefab(Frequency.Clearance, clearanceTasks);
             Prefab(Frequency.Ground, groundTasks);
             Prefab(Frequency.Tower, towerTasks, proxyGround, proxyApproach);

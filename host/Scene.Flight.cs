@@ -101,6 +101,7 @@ namespace Host
                 Simulator.Title = p.Length > 3 ? p[3] : "";
             });
             Commands["/com1"] = ("mhz: tune COM1", arg => Simulator.SetCom1Mhz(arg));
+            Commands["/com2"] = ("mhz: tune COM2 (an airport's ATIS of the flight plan)", arg => Simulator.SetCom2Mhz(arg));
             Commands["/import"] = ("path: import a .PLN flight plan", arg => ImportFlightPlan(arg));
             Commands["/flight"] = ("the flight as the panels show it: plan, runways, gate, COM1 and each airport's ATIS", arg => PrintFlight());
         }

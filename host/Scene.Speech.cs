@@ -60,22 +60,29 @@ namespace Host
             var tts = new GameObject("EdgeReadAloudTTS");
             tts.AddComponent<EdgeReadAloudTTS>();
 
-            SpeechGenerator = BuildSpeechGenerator("SpeechGenerator", false);
+            SpeechGenerator = BuildSpeechGenerator(new GameObject("SpeechGenerator"), false);
             RadioMixer = SpeechGenerator.GetComponent<AudioSource>().outputAudioMixerGroup.audioMixer;
 
-            var atis = new GameObject("AtisSpeechEngine");
-            atis.SetActive(false);
-            AtisSpeechEngine = atis.AddComponent<AtisSpeechEngine>();
-            EngineHost.SetField(AtisSpeechEngine, "speechGenerator", BuildSpeechGenerator("AtisSpeechGenerator", true));
-            EngineHost.SetField(AtisSpeechEngine, "character", usVoices.Controllers[0]);
-            atis.SetActive(true);
+            // The ATIS reader, a prefab with its own proxy speech generator: the ATIS controllers read through
+            // the scene's copy (COM1), the player aircraft makes one of its own for COM2.
+            GameObject atisPrefab = EngineHost.CreatePrefab("ATIS");
+            SpeechGenerator atisGenerator = BuildSpeechGenerator(atisPrefab, true);
+            AtisSpeechEngine atisReader = atisPrefab.AddComponent<AtisSpeechEngine>();
+            EngineHost.SetField(atisReader, "speechGenerator", atisGenerator);
+            EngineHost.SetField(atisReader, "onControllerVoiceRequest", OnControllerVoiceRequest);
+            atisPrefab.AddComponent<SpeechConsole>().Watch(null, atisGenerator, ControllerVoiceQuality, TrafficVoiceQuality, "ATIS");
+            AtisSpeechEngine = UnityEngine.Object.Instantiate(atisReader);
+            EngineHost.SetField(PlayerAircraft, "atisProxyPrefab", atisReader);
+            var radioTitle2 = EngineHost.CreateAsset<StringEvent>();
+            radioTitle2.OnEvent += title => Console.WriteLine("[Radio] COM2: " + title);
+            EngineHost.SetField(PlayerAircraft, "onSetRadioTitle2", radioTitle2);
 
             var debug = new GameObject("DebugSpeechOutputter");
             debug.SetActive(false);
             EngineHost.SetField(debug.AddComponent<DebugSpeechOutputter>(), "onGenerateSpeechRequest", OnGenerateSpeechRequest);
             EngineHost.SetField(debug.GetComponent<DebugSpeechOutputter>(), "textBox", debug.AddComponent<TextMeshProUGUI>());
             SpeechConsole = debug.AddComponent<SpeechConsole>();
-            SpeechConsole.Watch(OnGenerateSpeechRequest, SpeechGenerator, ControllerVoiceQuality, TrafficVoiceQuality);
+            SpeechConsole.Watch(OnGenerateSpeechRequest, SpeechGenerator, ControllerVoiceQuality, TrafficVoiceQuality, null);
             debug.SetActive(true);
 
             Commands["/voice"] = ("speech quality of controllers and traffic: off|basic|premium|local", arg =>
@@ -101,9 +108,8 @@ namespace Host
                 UI.TransmissionLogType.ATC, 0, CommonData.PlayerData.PlayerWorldCoord, 50f, true, null, false, true, "", 1, true, 0, false, 0f));
         }
 
-        SpeechGenerator BuildSpeechGenerator(string name, bool isProxy)
+        SpeechGenerator BuildSpeechGenerator(GameObject go, bool isProxy)
         {
-            var go = new GameObject(name);
             go.SetActive(false);
             SpeechGenerator generator = go.AddComponent<SpeechGenerator>();
             var comm1 = new AudioMixerGroup { name = "Comm1", audioMixer = new AudioMixer { name = "RadioMixer" } };
@@ -166,8 +172,6 @@ namespace Host
             return generator;
         }
 
-        ControllerCharacterSet usVoices;
-
         /// <summary>The voice sets: controllers by airport, area code and accent map; pilots by airline and registration prefix; the auto-respond voices.</summary>
         void BuildVoices()
         {
@@ -180,7 +184,7 @@ namespace Host
             ControllerCharacter usPilot = Voice("US Pilot", Region.USA, "en-US-AndrewNeural", "en-US-AndrewNeural", null, LocalVoiceModelType.US, 8, 12);
             ControllerCharacter ukPilot = Voice("UK Pilot", Region.UK, "en-GB-ThomasNeural", "en-GB-ThomasNeural", null, LocalVoiceModelType.GB, 4, 6);
 
-            usVoices = Set("US", ControllerVoiceQuality, 0, new[] { "K", "C", "P" }, usMale, usFemale);
+            ControllerCharacterSet usVoices = Set("US", ControllerVoiceQuality, 0, new[] { "K", "C", "P" }, usMale, usFemale);
             ControllerCharacterSet ukVoices = Set("UK", ControllerVoiceQuality, 1, new[] { "EG" }, ukMale, ukFemale);
             ControllerCharacterSet irishVoices = Set("Ireland", ControllerVoiceQuality, 2, new[] { "EI" }, irish);
             ControllerCharacterSet australianVoices = Set("Australia", ControllerVoiceQuality, 3, new[] { "Y" }, australian);

@@ -7,26 +7,30 @@ namespace Host
 {
     /// <summary>
     /// Prints each spoken phrase, and the audio file the speech generator made of it with the clip's length.
+    /// A proxy generator (the ATIS reader's), which takes no requests by event, is watched for what it reads.
     /// </summary>
     public class SpeechConsole : MonoBehaviour
     {
-        SpeechTransmissionEvent onGenerateSpeechRequest;
+        [SerializeField] SpeechTransmissionEvent onGenerateSpeechRequest;
+        [SerializeField] SpeechGenerator generator;
+        [SerializeField] VoiceQualityValue controllerQuality;
+        [SerializeField] VoiceQualityValue trafficQuality;
+        [SerializeField] string label;
         AudioSource playbackSource;
         AudioClip lastClip;
-        VoiceQualityValue controllerQuality;
-        VoiceQualityValue trafficQuality;
         SpeechTransmission pending;
 
         public SpeechTransmission LastRequest { get; private set; }
         public string LastAudioPath { get; private set; }
         public float LastAudioSeconds { get; private set; }
 
-        public void Watch(SpeechTransmissionEvent requests, SpeechGenerator generator, VoiceQualityValue controllerQuality, VoiceQualityValue trafficQuality)
+        public void Watch(SpeechTransmissionEvent requests, SpeechGenerator generator, VoiceQualityValue controllerQuality, VoiceQualityValue trafficQuality, string label)
         {
             onGenerateSpeechRequest = requests;
-            playbackSource = (AudioSource)typeof(SpeechGenerator).GetField("playbackSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(generator);
+            this.generator = generator;
             this.controllerQuality = controllerQuality;
             this.trafficQuality = trafficQuality;
+            this.label = label;
         }
 
         void Print(SpeechTransmission request)
@@ -34,11 +38,14 @@ namespace Host
             pending = LastRequest = request;
             LastAudioPath = null;
             LastAudioSeconds = 0f;
-            Console.WriteLine($"{request.transmissionType}: {request.textSpeakPhrase.text}" + (request.character ? $"  [voice: {request.character.name}]" : ""));
+            Console.WriteLine($"{label ?? request.transmissionType.ToString()}: {request.textSpeakPhrase.text}" + (request.character ? $"  [voice: {request.character.name}]" : ""));
         }
 
         void Update()
         {
+            if (onGenerateSpeechRequest == null && generator.CurrentSpeechRequest != null && generator.CurrentSpeechRequest != LastRequest)
+                Print(generator.CurrentSpeechRequest);
+            playbackSource ??= (AudioSource)typeof(SpeechGenerator).GetField("playbackSource", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic).GetValue(generator);
             if (pending == null || playbackSource.clip == lastClip || playbackSource.clip == null)
                 return;
             lastClip = playbackSource.clip;
@@ -52,12 +59,12 @@ namespace Host
 
         void OnEnable()
         {
-            onGenerateSpeechRequest.OnEvent += Print;
+            if (onGenerateSpeechRequest != null) onGenerateSpeechRequest.OnEvent += Print;
         }
 
         void OnDisable()
         {
-            onGenerateSpeechRequest.OnEvent -= Print;
+            if (onGenerateSpeechRequest != null) onGenerateSpeechRequest.OnEvent -= Print;
         }
     }
 }

@@ -16,6 +16,7 @@ public class ServerCommunicator : Singleton<ServerCommunicator>
     [SerializeField] private StringEvent onTryTuneFrequency;
 
     private string tunedCom1;
+    private string tunedCom2;
 
     public bool IsSimConnected { get; private set; }
 
@@ -56,6 +57,12 @@ public class ServerCommunicator : Singleton<ServerCommunicator>
             onTryTuneFrequency.Invoke(tunedCom1);
         }
         playerData.comm2On = sim.Com2Power;
+        // A new COM2 frequency in the simulator tunes the player's secondary ATIS.
+        if (playerData.playerAircraft != null && sim.Com2Mhz != tunedCom2)
+        {
+            tunedCom2 = sim.Com2Mhz;
+            playerData.playerAircraft.TryTuneSecondaryAtis(tunedCom2);
+        }
         playerData.ambientWindDirection = sim.WindDirection;
         playerData.ambientWindVelocity = sim.WindVelocity;
 

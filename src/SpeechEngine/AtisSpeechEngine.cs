@@ -9,7 +9,7 @@ using UnityEngine;
 public class AtisSpeechEngine : MonoBehaviour
 {
     [SerializeField] private SpeechGenerator speechGenerator;
-    [SerializeField] private ControllerCharacter character;
+    [SerializeField] private ControllerVoiceRequestEvent onControllerVoiceRequest;
     [SerializeField] private float repeatPauseSeconds = 2f;
 
     private Coroutine atisRoutine;
@@ -36,12 +36,18 @@ public class AtisSpeechEngine : MonoBehaviour
         Airport airport = commonData.AirportData.ReturnAirportByIcao(airportIcao);
         if (airport == null) yield break;
 
+        // The ATIS is read from the airport's METAR, which may still be on its way.
+        while (string.IsNullOrEmpty(airport.metar) || airport.metarUpdating) yield return null;
         if (string.IsNullOrEmpty(airport.atis?.speak)) airport.GenerateAtis(commonData);
+
+        // The airport's voice, chosen as its controllers' voices are.
+        ControllerCharacter character = onControllerVoiceRequest.Invoke(airport.areaCode, worldCoord, airport.icaoId);
+        int speaker = Random.Range(character.LocalVoiceIndexMinMax.x, character.LocalVoiceIndexMinMax.y);
 
         do
         {
             SpeechTransmission transmission = new SpeechTransmission(new TextSpeakPhrase(airport.atis.text, airport.atis.speak),
-                SpeechTransmission.TransmissionType.ATC, character, character.LocalVoiceIndexMinMax.x, UI.TransmissionLogType.ATC,
+                SpeechTransmission.TransmissionType.ATC, character, speaker, UI.TransmissionLogType.ATC,
                 0, worldCoord, 0f, false, null, false, false, "", 0, false, 0, true, 0f);
             yield return speechGenerator.InvokeSpeechAudioAsync(transmission);
             yield return new WaitForSeconds(repeatPauseSeconds);

@@ -35,6 +35,7 @@ namespace Simulator
         public bool Com1Power = true;
         public bool Com2Power = true;
         public int Com1Hz = 122800000;
+        public int Com2Hz = 122800000;
         public float Com1Volume = 1f;
         public string Transponder = "7000";
         public float WindDirection;
@@ -52,6 +53,10 @@ namespace Simulator
         public void SetCom1Hz(int hz) => Com1Hz = hz;
 
         public void SetCom1Mhz(string mhz) => Com1Hz = (int)Math.Round(double.Parse(mhz, CultureInfo.InvariantCulture) * 1000000.0);
+
+        public string Com2Mhz => (Com2Hz / 1000000.0).ToString("0.000", CultureInfo.InvariantCulture);
+
+        public void SetCom2Mhz(string mhz) => Com2Hz = (int)Math.Round(double.Parse(mhz, CultureInfo.InvariantCulture) * 1000000.0);
 
         /// <summary>The AI objects the program created (traffic and tugs), by object id, as last given.</summary>
         public readonly System.Collections.Generic.Dictionary<int, SimObject> Objects = new System.Collections.Generic.Dictionary<int, SimObject>();

@@ -141,7 +141,7 @@ namespace Host
             EngineHost.SetField(generator, "comm1Group", comm1);
             EngineHost.SetField(generator, "sfx_clickStart", Source(0.1f, false));
             EngineHost.SetField(generator, "sfx_clickEnd", Source(0.1f, false));
-            EngineHost.SetField(generator, "chatterBucket", Bucket(3));
+            EngineHost.SetField(generator, "chatterBucket", Bucket(4));
             EngineHost.SetField(generator, "lightPropBucket", Bucket(2));
             EngineHost.SetField(generator, "turboPropBucket", Bucket(2));
             EngineHost.SetField(generator, "jetBucket", Bucket(2));

@@ -90,6 +90,30 @@ namespace Program.Tests
             Assert.Equal("Request Taxi", scene.RequestSubmitted.Value);
         }
 
+        [Fact]
+        public void AControllerThatDrawsTheLastChatterSourceIsHeardAndGoesOn()
+        {
+            // Ground controllers made afresh until one draws the last of the background chatter sources.
+            while (Tuned.BackgroundChatterIndex != 3)
+            {
+                scene.FrequencyManager.UnregisterController(Tuned);
+                Call("/com1 121.5", 0.2f);
+                Call("/com1 121.96", 0.2f);
+            }
+            Call("/voice basic", 0f);
+            foreach ((string call, string reply) in new[] { ("G-BXYZ request taxi", "Bournemouth Ground"), ("G-BXYZ request taxi for circuits", "taxi to holding point A, runway 26") })
+            {
+                said.Clear();
+                Call(call);
+                // Heard to its end, then the controller awaits the next call.
+                RunUntil(() => said.Count > 0 && scene.SpeechConsole.LastAudioPath != null && !scene.SpeechGenerator.IsRunningSpeechRoutine);
+                Run(3f);
+                Assert.Contains(reply, said.Single());
+                Assert.EndsWith(".mp3", scene.SpeechConsole.LastAudioPath);
+                Assert.False(scene.SpeechPlaying.Value);
+            }
+        }
+
         [Theory]
         [InlineData(KeywordParseRule.Exact, "hold short", "taxi via alpha, hold short runway 26", true)]
         [InlineData(KeywordParseRule.Exact, "hold short", "taxi via alpha", false)]

@@ -56,14 +56,19 @@ namespace AICommunicationSystem
         }
 
         /// <summary>
-        /// The player picked one of the offered readbacks: it is said and taken as read back.
+        /// The player picked one of the offered readbacks: it is said, taken as read back, and its
+        /// words are what the pilot said.
         /// </summary>
         public void SubmitPlayerAction(Aircraft aircraft, Communication communication, PlayerAction playerAction, bool doNotGenerateSpeech)
         {
             if (awaitedReadback == null || aircraft != CommunicatingAircraft || !awaitedReadback.actions.Contains(playerAction)) return;
 
             if (communication is PlayerAutoCommunication auto)
-                Speak(auto.transmission.ReturnRandomPhrase(), SpeechTransmission.TransmissionType.Player, doNotGenerateSpeech);
+            {
+                TextSpeakPhrase phrase = auto.transmission.ReturnRandomPhrase();
+                Speak(phrase, SpeechTransmission.TransmissionType.Player, doNotGenerateSpeech);
+                if (phrase != null) commonData.SpeechTranscription.SetTranscription(StringUtilities.ParseSpeechTranscription(phrase.text, transcriptionErrorConverter));
+            }
             readbackAction = playerAction;
         }
 

@@ -36,13 +36,11 @@ namespace AICommunicationSystem
         private string readbackTranscription;
         private PlayerAction readbackAction;
         private string playerRequestTranscription;
-        private readonly List<System.Action> replacedCompletions = new List<System.Action>();
 
         public void Initialize(Script script, Aircraft aircraft, CommunicationType communicationType, bool doNotGenerateSpeech)
         {
             if (routine != null) StopCoroutine(routine);
             this.script = script;
-            replacedCompletions.Clear();
             this.communicationType = communicationType;
             this.doNotGenerateSpeech = doNotGenerateSpeech;
             CommunicatingAircraft = aircraft;
@@ -171,29 +169,19 @@ namespace AICommunicationSystem
             Complete(true);
         }
 
-        // A pushed script takes the place of the rest of the running one; the replaced script still
-        // completes, once, before it (a script pushed again by its own generator is the same one).
+        // A pushed script takes the place of the rest of the running one and of its completion (an
+        // alternative clearance replaces the one offered); a pushed script with nothing to say (an
+        // evaluator that found nothing to change) leaves the completion to the one it came from.
         private void PushScript(ScriptGenerator generator)
         {
-            if (script?.OnScriptComplete != null && !replacedCompletions.Contains(script.OnScriptComplete))
-                replacedCompletions.Add(script.OnScriptComplete);
-            script = generator.GenerateScript() ?? new Script(null);
+            Script pushed = generator.GenerateScript() ?? new Script(null);
+            if (pushed.communications.Count == 0) pushed.SetOnScriptComplete(script.OnScriptComplete);
+            script = pushed;
         }
 
         private void Complete(bool pushScriptComplete)
         {
             Script finished = script;
-            if (pushScriptComplete && replacedCompletions.Count > 0)
-            {
-                List<System.Action> completions = replacedCompletions.Where(c => !c.Equals(finished.OnScriptComplete)).ToList();
-                System.Action own = finished.OnScriptComplete;
-                finished.SetOnScriptComplete(() =>
-                {
-                    foreach (System.Action completion in completions) completion();
-                    own?.Invoke();
-                });
-            }
-            replacedCompletions.Clear();
             string heard = playerRequestTranscription;
             routine = null;
             script = null;

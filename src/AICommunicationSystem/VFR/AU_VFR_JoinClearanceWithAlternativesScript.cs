@@ -120,6 +120,7 @@ namespace AICommunicationSystem.VFR
                 "Request straight-in approach, " + callsignSpoken + ".");
             action.cacheTranscription = true;
             evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+            evaluator.NewKeyword("straight", KeywordParseRule.Exact);
         }
 
         private void BuildStraightInClearance(Script script, CommonData commonData, Airport currentAirport,
@@ -161,6 +162,7 @@ namespace AICommunicationSystem.VFR
                 "Request downwind join, " + callsignSpoken + ".");
             action.cacheTranscription = true;
             evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+            evaluator.NewKeyword("downwind", KeywordParseRule.Exact);
         }
 
         /// <summary>

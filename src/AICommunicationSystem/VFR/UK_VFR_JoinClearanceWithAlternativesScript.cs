@@ -246,12 +246,14 @@ public class UK_VFR_JoinClearanceWithAlternativesScript : ScriptGenerator
             "Request overhead join, " + callsignSpoken + ".");
         action.cacheTranscription = true;
         evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+        evaluator.NewKeyword("overhead", KeywordParseRule.Exact);
         
         action = pilotComm.NewAction(TargetAircraft, commonData, "Request Straight-In", true,
             $"Request straight-in approach, {callsignText}.",
             "Request straight-in approach, " + callsignSpoken + ".");
         action.cacheTranscription = true;
         evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+        evaluator.NewKeyword("straight", KeywordParseRule.Exact);
     }
     
     private void BuildOverheadClearance(Script script, CommonData commonData, Airport currentAirport,
@@ -343,12 +345,14 @@ public class UK_VFR_JoinClearanceWithAlternativesScript : ScriptGenerator
             "Request downwind join, " + callsignSpoken + ".");
         action.cacheTranscription = true;
         evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+        evaluator.NewKeyword("downwind", KeywordParseRule.Exact);
         
         action = pilotComm.NewAction(TargetAircraft, commonData, "Request Straight-In", true,
             $"Request straight-in approach, {callsignText}.",
             "Request straight-in approach, " + callsignSpoken + ".");
         action.cacheTranscription = true;
         evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+        evaluator.NewKeyword("straight", KeywordParseRule.Exact);
     }
     
     private void BuildStraightInClearance(Script script, CommonData commonData, Airport currentAirport,
@@ -439,12 +443,14 @@ public class UK_VFR_JoinClearanceWithAlternativesScript : ScriptGenerator
             "Request downwind join, " + callsignSpoken + ".");
         action.cacheTranscription = true;
         evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+        evaluator.NewKeyword("downwind", KeywordParseRule.Exact);
         
         action = pilotComm.NewAction(TargetAircraft, commonData, "Request Overhead Join", true,
             $"Request overhead join, {callsignText}.",
             "Request overhead join, " + callsignSpoken + ".");
         action.cacheTranscription = true;
         evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+        evaluator.NewKeyword("overhead", KeywordParseRule.Exact);
     }
     
     /// <summary>

@@ -87,6 +87,7 @@ namespace AICommunicationSystem.VFR
                 $"{alternative}, {callsignText}.", $"{alternative}, {callsignSpoken}.");
             action.cacheTranscription = true;
             evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+            evaluator.NewKeyword(assignedJoinType == VFRJoinType.StraightIn ? "downwind" : "straight", KeywordParseRule.Exact);
 
             if (!checkRequest)
             {

@@ -2,21 +2,11 @@ using System.Collections.Generic;
 
 namespace AICommunicationSystem.VFR
 {
-    public class US_VFR_ReportDownwindScript : VFR_ReportCircuitLegScriptBase
+    public class US_VFR_ReportDownwindScript : VFR_CircuitSequenceScriptBase
     {
         public US_VFR_ReportDownwindScript(Aircraft targetAircraft, ControllerAI controllerAI, bool isProxy, bool skipCallsignCheck, bool hasReportedIntentions = false)
-            : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck, hasReportedIntentions)
+            : base(targetAircraft, controllerAI, isProxy, skipCallsignCheck, hasReportedIntentions, ", report final", "")
         {
-        }
-
-        protected override TextSpeakPhrase GetCallsignVerificationPhrase()
-        {
-            return new TextSpeakPhrase("Aircraft on downwind, say callsign.");
-        }
-
-        protected override bool ValidateIntention(Aircraft aircraft, List<string> cachedWords)
-        {
-            return ParseIntention(aircraft, cachedWords);
         }
 
         /// <summary>
@@ -56,53 +46,27 @@ namespace AICommunicationSystem.VFR
         }
 
         /// <summary>
-        /// Number one with a free runway is cleared at once; with traffic ahead the pilot is told
-        /// to follow it and report it in sight, and the clearance comes with the sighting.
+        /// With traffic ahead the pilot is told to follow it and report it in sight, and the
+        /// clearance comes with the sighting; otherwise the sequence as the other regions give it,
+        /// the clearance coming with the final report.
         /// </summary>
         protected override void BuildCircuitLegCommunication(Script script, CommonData commonData,
             IfrSequencingDecision decision, string trafficInfo, int queuePos, string numberText, string followTraffic,
             string runwayId, TextSpeakPhrase tsRunway)
         {
-            string text;
-            string readback;
-            if (decision == IfrSequencingDecision.RunwayOccupied)
+            if (decision == IfrSequencingDecision.RunwayOccupied || (decision != IfrSequencingDecision.FollowIfr && queuePos <= 1))
             {
-                pendingExtend = true;
-                text = $"extend downwind, {trafficInfo}, I will call your base.";
-                readback = "Extend downwind";
-            }
-            else if (decision == IfrSequencingDecision.FollowIfr || queuePos > 1)
-            {
-                pendingTrafficInSight = true;
-                pendingSequencedClearance = true;
-                string traffic = decision == IfrSequencingDecision.FollowIfr ? "follow the " + trafficInfo
-                    : string.IsNullOrEmpty(followTraffic) ? "follow the traffic" : followTraffic;
-                numberText = StringUtilities.NumberToWords(decision == IfrSequencingDecision.FollowIfr ? queuePos + 1 : queuePos);
-                text = $"number {numberText}, {traffic}, report traffic in sight.";
-                readback = $"Number {numberText}, looking for the traffic";
-            }
-            else
-            {
-                pendingDirectClearance = true;
-                pendingVfrPriority = decision == IfrSequencingDecision.VfrPriority;
-                string clearance = ScriptCommon.GetVFRIntentionClearanceText(TargetAircraft.AircraftStateFlags.vfrLandingIntention);
-                string wind = ScriptCommon.ReturnWindAtAirport(ControllerAI.Airport, commonData);
-                wind = string.IsNullOrEmpty(wind) ? "" : wind.Replace("000", "360") + ", ";
-                text = $"{wind}runway {{0}}, {clearance}.";
-                readback = $"Runway {{0}}, {clearance}";
-                atcComm = script.NewAtcCommunication();
-                atcComm.transmission.NewPhrase($"{callsignText}, " + string.Format(text, tsRunway.text), $"{callsignSpoken}, " + string.Format(text, tsRunway.speak));
-                atcComm.infoBoxItemData.NewInfoBoxItem("Clearance", StringUtilities.CapitalizeFirstInSentence(clearance));
-                atcComm.infoBoxItemData.NewInfoBoxItem("Cleared for Landing", tsRunway.text);
-                atcComm.infoBoxItemData.additive = false;
-                pilotComm = script.NewPilotCommunication();
-                action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
-                    string.Format(readback, tsRunway.text) + $", {callsignText}.", string.Format(readback, tsRunway.speak) + $", {callsignSpoken}.");
-                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Join);
-                evaluator.NewKeyword(tsRunway.speak ?? "", KeywordParseRule.RunwayExact);
-                evaluator.atcResponse.NewPhrase("confirm runway " + tsRunway.text, "confirm runway " + tsRunway.speak);
+                base.BuildCircuitLegCommunication(script, commonData, decision, trafficInfo, queuePos, numberText, followTraffic, runwayId, tsRunway);
                 return;
             }
+
+            pendingTrafficInSight = true;
+            pendingSequencedClearance = true;
+            string traffic = decision == IfrSequencingDecision.FollowIfr ? "follow the " + trafficInfo
+                : string.IsNullOrEmpty(followTraffic) ? "follow the traffic" : followTraffic;
+            numberText = StringUtilities.NumberToWords(decision == IfrSequencingDecision.FollowIfr ? queuePos + 1 : queuePos);
+            string text = $"number {numberText}, {traffic}, report traffic in sight.";
+            string readback = $"Number {numberText}, looking for the traffic";
 
             atcComm = script.NewAtcCommunication();
             atcComm.transmission.NewPhrase($"{callsignText}, {text}", $"{callsignSpoken}, {text}");
@@ -111,19 +75,6 @@ namespace AICommunicationSystem.VFR
                 $"{readback}, {callsignText}.", $"{readback}, {callsignSpoken}.");
             action.cacheTranscription = true;
             evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
-        }
-
-        /// <summary>
-        /// A clearance given on downwind puts the aircraft in its landing phase, as a final report would.
-        /// </summary>
-        protected override void OnCircuitLegScriptComplete()
-        {
-            if (!pendingDirectClearance) return;
-            AircraftStateFlags flags = TargetAircraft.AircraftStateFlags;
-            flags.hasReportedFinal = true;
-            flags.isLandingPhase = true;
-            flags.hasLandingClearance = true;
-            ControllerAI.TryRefreshActions(TargetAircraft);
         }
     }
 }

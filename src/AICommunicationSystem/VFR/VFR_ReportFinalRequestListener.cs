@@ -24,6 +24,8 @@ namespace AICommunicationSystem.VFR
                 {
                     // Ensure landing intention is set (defaults to FullStop if not specified earlier)
                     AircraftStateFlags flags = aircraft.AircraftStateFlags;
+                    // The pilot's call may name the intention ("final, touch and go").
+                    if (aircraft.IsPlayer) US_VFR_ReportDownwindScript.ParseIntention(aircraft, atcAI.CommonData.SpeechTranscription.Words);
                     // With no stated intention, full stop is assumed, and both current and last
                     // intention are set so later phases read the same value.
                     if (flags.vfrLandingIntention == AircraftStateFlags.VFRLandingIntention.None)
@@ -95,9 +97,6 @@ namespace AICommunicationSystem.VFR
             if (aircraft.AircraftData.IsOnGround) return null;
             if (!atcAI.ReturnIsAircraftAtThisAirport(aircraft)) return null;
             if (!aircraft.AircraftStateFlags.hasVFRClearance) return null;
-            // US closed-traffic aircraft do not get this final report action.
-            if (atcAI.VFRAIRegion == ControllerAI.AIRegion.US
-                && aircraft.AircraftStateFlags.lookingForVFRCircuits) return null;
             // Final can be reported only after circuit intentions and before final has been
             // reported. It is hidden while extending downwind or orbiting, as those hold the
             // aircraft off final.

@@ -64,7 +64,7 @@ namespace AICommunicationSystem.VFR
                 action = pilotComm.NewAction(TargetAircraft, commonData, "Readback", true,
                     $"Straight-in runway {tsRunway.text}, report three mile final, {callsignText}.",
                     $"Straight in runway {tsRunway.speak}, report three mile final, {callsignSpoken}.");
-                alternative = "Request left downwind entry";
+                alternative = $"Request {direction} downwind entry";
             }
             else
             {
@@ -83,14 +83,15 @@ namespace AICommunicationSystem.VFR
             evaluator.NewKeyword(tsRunway.speak ?? "", KeywordParseRule.RunwayExact);
             evaluator.atcResponse.NewPhrase("confirm runway " + tsRunway.text, "confirm runway " + tsRunway.speak);
 
-            action = pilotComm.NewAction(TargetAircraft, commonData, alternative, true,
-                $"{alternative}, {callsignText}.", $"{alternative}, {callsignSpoken}.");
-            action.cacheTranscription = true;
-            evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
-            evaluator.NewKeyword(assignedJoinType == VFRJoinType.StraightIn ? "downwind" : "straight", KeywordParseRule.Exact);
-
+            // The other entry is offered once; the clearance given for it is final.
             if (!checkRequest)
             {
+                action = pilotComm.NewAction(TargetAircraft, commonData, alternative, true,
+                    $"{alternative}, {callsignText}.", $"{alternative}, {callsignSpoken}.");
+                action.cacheTranscription = true;
+                evaluator = action.parseEntry.NewEvaluator(true, 0, "", ElementAppendRule.Standalone);
+                evaluator.NewKeyword(assignedJoinType == VFRJoinType.StraightIn ? "downwind" : "straight", KeywordParseRule.Exact);
+
                 var recheck = new US_VFR_JoinClearanceWithAlternativesScript(TargetAircraft, ControllerAI, IsProxy, assignedJoinType);
                 recheck.checkRequest = true;
                 script.NewEvaluatorCommunication(true).pushScriptOnStart = recheck;

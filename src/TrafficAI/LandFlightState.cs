@@ -28,6 +28,9 @@ namespace TrafficAI
             rollSpeed = -1f;
             checkedIn = false;
             Airport destination = aircraft.ReturnDestinationAirport();
+            // On final to the player's airport the arrival is the runway's incoming traffic.
+            if (destination != null && destination.isPlayerAirport)
+                destination.airportInstance.RunwayController.TryAddAircraftToApproaching(Flags.assignedRunway, aircraft);
             CommDetails tower = destination?.ReturnCommDetailsByFrequency(Frequency.Tower, aircraft.FlightPlan.planDestRunway);
             if (tower != null) logicController.TryTuneFrequency(tower.commValue);
             aircraft.AircraftData.SetIsGearDown(true);
@@ -53,6 +56,7 @@ namespace TrafficAI
                 aircraft.AircraftData.SetIsSpoilerSet(true);
                 if (aircraft.AircraftData.InSim) aircraft.AircraftData.TrafficInjector.AircraftSpoilersOn(aircraft);
                 destination.airportInstance.RunwayController.TryRemoveAircraftAssigned(Flags.assignedRunway, aircraft);
+                destination.airportInstance.RunwayController.TryRemoveAircraftApproaching(Flags.assignedRunway, aircraft);
                 EventLogger.Log($"[Traffic] {aircraft.FlightPlan.planCallsign} landed at {destination.icaoId}", true);
                 return;
             }

@@ -1,4 +1,4 @@
--- Nav database for EGHH Bournemouth, EGHI Southampton, KCRQ Palomar and YSCN Camden; the host builds
+-- Nav database for EGHH Bournemouth, EGHI Southampton, KCRQ Palomar (KSAN San Diego for its arrivals) and YSCN Camden; the host builds
 -- StreamingAssets/NavData.sqlite from this script when the database is missing or older.
 --
 -- airport      ident, name, laty, lonx, altitude (ft), mag_var (deg, east +), transition_level (ft)
@@ -164,6 +164,10 @@ INSERT INTO com VALUES ('KCRQ', 'Ground', '121.800', 'Palomar Ground');
 INSERT INTO com VALUES ('KCRQ', 'Tower', '118.600', 'Palomar Tower');
 INSERT INTO com VALUES ('KCRQ', 'Approach', '127.300', 'SoCal Approach');
 
+INSERT INTO airport VALUES ('KSAN', 'San Diego', 32.733600, -117.189700, 17, 11.0, 18000);
+INSERT INTO runway VALUES ('KSAN', '09', '27', 95, 9401, 200, 'ASPHALT', 32.737150, -117.204422, 32.733600, -117.189700, 17);
+INSERT INTO runway VALUES ('KSAN', '27', '09', 275, 9401, 200, 'ASPHALT', 32.730048, -117.174979, 32.733600, -117.189700, 17);
+
 INSERT INTO airport VALUES ('YSCN', 'Camden', -34.040300, 150.687200, 230, 12.5, 11000);
 INSERT INTO runway VALUES ('YSCN', '06', '24', 60, 4593, 98, 'ASPHALT', -34.042191, 150.679963, -34.040300, 150.687200, 230);
 INSERT INTO runway VALUES ('YSCN', '24', '06', 240, 4593, 98, 'ASPHALT', -34.038409, 150.694437, -34.040300, 150.687200, 230);
@@ -206,6 +210,8 @@ INSERT INTO waypoint VALUES ('HHD08', 50.790667, -1.748925);
 INSERT INTO waypoint VALUES ('NORLA', 50.865000, -1.600000);
 INSERT INTO waypoint VALUES ('SOLNT', 50.817396, -1.431494);
 INSERT INTO waypoint VALUES ('FI02', 50.864496, -1.405023);
+INSERT INTO waypoint VALUES ('CRQIA', 33.207252, -116.988707);
+INSERT INTO waypoint VALUES ('CRQFF', 33.156070, -117.178082);
 INSERT INTO vor VALUES ('SAM', 'Southampton', 113.350, 50.955200, -1.344700);
 INSERT INTO vor VALUES ('GWC', 'Goodwood', 114.750, 50.855300, -0.756700);
 INSERT INTO center VALUES ('EGTT', 'London Control', 132.605, 'EGTT', 49.5, 52.5, -4.0, 1.5);
@@ -219,3 +225,6 @@ INSERT INTO procedure_leg VALUES ('EGHI', 'STAR', 'NORLA1S', '', '', '', 2, 'SOL
 INSERT INTO procedure_leg VALUES ('EGHI', 'APPROACH', 'I02', '02', 'SOLNT', 'ILS', 1, 'SOLNT', 50.817396, -1.431494, 'IAF', 'AT', 3000, 0, 0);
 INSERT INTO procedure_leg VALUES ('EGHI', 'APPROACH', 'I02', '02', '', 'ILS', 1, 'FI02', 50.864496, -1.405023, 'FAF', 'AT', 1700, 0, 0);
 INSERT INTO procedure_leg VALUES ('EGHI', 'APPROACH', 'I02', '02', '', 'ILS', 2, 'RW02', 50.942997, -1.360905, 'MAP', 'AT', 94, 0, 0);
+INSERT INTO procedure_leg VALUES ('KCRQ', 'APPROACH', 'R24', '24', 'CRQIA', 'RNAV', 1, 'CRQIA', 33.207252, -116.988707, 'IAF', 'AT', 4000, 0, 0);
+INSERT INTO procedure_leg VALUES ('KCRQ', 'APPROACH', 'R24', '24', '', 'RNAV', 1, 'CRQFF', 33.156070, -117.178082, 'FAF', 'AT', 1900, 0, 0);
+INSERT INTO procedure_leg VALUES ('KCRQ', 'APPROACH', 'R24', '24', '', 'RNAV', 2, 'RW24', 33.130372, -117.272686, 'MAP', 'AT', 381, 0, 0);

@@ -17,17 +17,17 @@ namespace Program.Tests
 
         ControllerAI Tower => scene.PlayerAircraft.TunedControllerAI;
         AircraftStateFlags Flags => scene.PlayerAircraft.AircraftStateFlags;
-        string LastAtc => said.LastOrDefault(s => s.StartsWith("ATC")) ?? "";
+        string LastAtc => said.LastOrDefault(s => s.StartsWith("ATC: G-BXYZ")) ?? "";
 
-        // The region's sample plan, the aircraft airborne 10 nm out (or milesOut), COM1 on the tower.
-        void Fly(string plan, string tower, float milesOut = 10f)
+        // The region's sample plan, the aircraft airborne 10 nm out (or milesOut) to the south (or on bearing), COM1 on the tower.
+        void Fly(string plan, string tower, float milesOut = 10f, double bearing = 180d)
         {
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, plan));
             for (int i = 0; i < 6000 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++)
                 Run(0.1f);
             Run(1f);
             airport = scene.CommonData.AirportData.ReturnAirportByIcao(scene.PlayerAircraft.FlightPlan.planDestinationIcao);
-            WorldCoordinate at = TransformUtilities.WorldCoordProjectionByBearingMeters(airport.WorldCoord, 180d, milesOut * 1852d);
+            WorldCoordinate at = TransformUtilities.WorldCoordProjectionByBearingMeters(airport.WorldCoord, bearing, milesOut * 1852d);
             Call(FormattableString.Invariant($"/place {at.latitude} {at.longitude} 2500 0"), 1f);
             Call("/com1 " + tower, 1f);
         }
@@ -91,6 +91,16 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void PickedPositionReportIsAnsweredAsTheTypedOne()
+        {
+            Fly("EGHH-EGHI.pln", "118.205");
+            Call("/menu Request Join");
+            Call("/menu Inbound for Circuits", 8f);
+            Assert.StartsWith("ATC: G-BXYZ, join left hand downwind, runway 20, ", LastAtc);
+            Assert.True(Flags.lookingForVFRCircuits);
+        }
+
+        [Fact]
         public void UsInboundCallGetsPatternEntry()
         {
             Fly("KCRQ-KCRQ.pln", "118.6");
@@ -113,17 +123,31 @@ namespace Program.Tests
         }
 
         [Fact]
-        public void OverheadJoinReportsOverheadThenDeadsideThenDownwind()
+        public void StraightInChangedToOverheadJoinGoesOnToTheCircuitReportsAndALandingClearance()
         {
-            Joined("EGHH-EGHI.pln", "118.205");
-            Flags.isOverheadJoin = true;
-            Tower.TryRefreshActions(scene.PlayerAircraft);
+            Fly("EGHH-EGHI.pln", "118.205", 8f, 20d);
+            Call("Southampton Tower, G-BXYZ, request join");
+            Call("/menu Inbound for Circuits", 8f);
+            Assert.StartsWith("ATC: G-BXYZ, make straight-in approach, runway 20", LastAtc);
+            Call("Request overhead join, G-BXYZ", 8f);
+            Assert.StartsWith("ATC: G-BXYZ, join overhead runway 20, altitude 2000 feet VFR", LastAtc);
+            Call("/menu Readback");
+            Assert.False(Flags.hasReportedCircuitIntentions);
+
             Call("/menu Report Overhead");
             Assert.Equal("ATC: G-BXYZ, report descending deadside.", LastAtc);
-            Call("Wilco, G-BXYZ");
+            Call("/menu Readback");
             Call("/menu Report Deadside");
             Assert.Equal("ATC: G-BXYZ, join left hand downwind, runway 20, report downwind.", LastAtc);
-            Assert.True(Flags.hasReportedDeadside);
+            Call("/menu Readback");
+            Place(0.5f, 0.8f, airport.vfrCircuitAlt, 180f);
+            Call("/menu Report Downwind", 1f);
+            Call("/menu Downwind: Touch & Go");
+            Assert.Equal("ATC: G-BXYZ, number one, report final.", LastAtc);
+            Call("/menu Readback");
+            Place(-1f, 0f, 400f);
+            Call("/menu Report Final");
+            Assert.Equal("ATC: G-BXYZ, surface wind 210 degrees, 10 knots, runway 20, cleared touch and go.", LastAtc);
         }
 
         [Fact]
@@ -154,13 +178,40 @@ namespace Program.Tests
         [Theory]
         [InlineData("EGHH-EGHI.pln", "118.205", 3f, "extend downwind, Airbus A320 on three mile final, I will call your base.")]
         [InlineData("EGHH-EGHI.pln", "118.205", 5f, "orbit right, Airbus A320 on five mile final, report complete.")]
-        [InlineData("KCRQ-KCRQ.pln", "118.6", 5f, "extend downwind, Airbus A320 on five mile final")]
         [InlineData("YSCN-YSCN.pln", "120.1", 5f, "extend downwind, Airbus A320 on five mile final")]
         public void HoldOnDownwindExtendsOrOrbitsForTheArrival(string plan, string tower, float miles, string instruction)
         {
             Reported(plan, tower);
             Arrival(miles);
             Assert.Contains(instruction, LastAtc);
+        }
+
+        [Fact]
+        public void UsDownwindIsExtendedForTheScheduledArrivalThenClearedOnFinal()
+        {
+            // The schedule's A320 from San Diego (06:30-06:55) comes in over CRQIA for runway 24.
+            scene.Simulator.ZuluTime = scene.Simulator.ZuluTime.Date.AddHours(6).AddMinutes(45);
+            Fly("KCRQ-KCRQ.pln", "118.6");
+            Call("/menu Report Inbound", 1f);
+            Call("/menu Inbound: Pattern Work");
+            Call("/menu Position Report", 8f);
+            Call("/menu Readback");
+            Place(0.5f, 0.8f, airport.vfrCircuitAlt, 180f);
+            Call("/menu Report Downwind", 1f);
+            Call("/menu Downwind: Touch & Go");
+            Assert.Equal("ATC: G-BXYZ, number one, report final.", LastAtc);
+            Call("/menu Readback");
+
+            RunUntil(() => LastAtc.Contains("extend downwind") && scene.CommonData.ActionStack.ResponseActions.Count > 0);
+            Assert.StartsWith("ATC: G-BXYZ, extend downwind, Airbus A320 on ", LastAtc);
+            Call("/menu Readback");
+            RunUntil(() => LastAtc.Contains("turn base") && scene.CommonData.ActionStack.ResponseActions.Count > 0);
+            Call("/menu Readback");
+            // The arrival lands and is told to vacate; the runway is the circuit's again.
+            RunUntil(() => said.Any(l => l.Contains("vacate runway 24")));
+            Place(-1f, 0f, 700f);
+            Call("/menu Report Final");
+            Assert.Equal("ATC: G-BXYZ, wind 230 at 8, runway 24, cleared touch and go.", LastAtc);
         }
 
         [Fact]

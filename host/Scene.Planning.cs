@@ -1,7 +1,4 @@
 using System;
-using System.Collections;
-using System.Collections.Generic;
-using System.Linq;
 using UnityEngine;
 using UnityEngine.Splines;
 
@@ -36,112 +33,11 @@ namespace Host
             EngineHost.SetField(PlayerFlightSpline, "updateInterval", 1f);
             playerSpline.SetActive(true);
 
-            Commands["/takeoffclearance"] = ("the tower's takeoff clearance for the player (as its script completes)", arg =>
-                new AICommunicationSystem.TakeoffClearanceScript(PlayerAircraft, null, false, false, AircraftData.WakeDesignation.Medium).OnScriptComplete());
-            Commands["/ifrplan"] = ("DEP DEST [cruise_ft [type]]: an IFR plan between two airports as AI traffic gets one, with its spline", arg =>
-            {
-                string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                FlightPlanningUtilities.StartCoroutine(BuildIfrPlan(p[0], p[1], p.Length > 2 ? p[2] : "6000", p.Length > 3 ? p[3] : "JET_NARROW", aircraft => PrintPlan(aircraft)));
-            });
             Commands["/splines"] = ("the flight splines in FlightSplineDB", arg =>
             {
                 foreach (FlightSpline spline in FlightSplineDB.Splines)
                     PrintSpline(spline);
             });
-        }
-
-        /// <summary>
-        /// Builds an IFR plan as AI traffic gets one: runways, the SID and STAR for them, the approach,
-        /// the traffic route markers, the join to the approach and the altitude passes; then the flight
-        /// spline from the departure runway. The aircraft is handed over once the spline is built.
-        /// </summary>
-        public IEnumerator BuildIfrPlan(string departureIcao, string destinationIcao, string cruiseFeet, string profile, Action<Aircraft> onBuilt)
-        {
-            foreach (string icao in new[] { departureIcao, destinationIcao })
-            {
-                if (!CommonData.AirportData.ReturnHasAirportLoaded(icao)) OnLoadAirport.Invoke(icao, true, "", true, icao == destinationIcao);
-                while (!CommonData.AirportData.ReturnHasAirportLoaded(icao)) yield return null;
-            }
-            Airport departure = CommonData.AirportData.ReturnAirportByIcao(departureIcao);
-            Airport destination = CommonData.AirportData.ReturnAirportByIcao(destinationIcao);
-
-            var go = new GameObject("IFR_" + departureIcao + destinationIcao);
-            go.SetActive(false);
-            Aircraft aircraft = go.AddComponent<Aircraft>();
-            EngineHost.SetField(aircraft, "commonData", CommonData);
-            go.SetActive(true);
-            aircraft.SetAircraftPerformanceData(CommonData.AircraftPerformance.AircraftPerformanceList.Find(a => a.configId == profile));
-            aircraft.AircraftData.SetIsOnGround(true);
-
-            FlightPlan plan = aircraft.FlightPlan;
-            plan.planCallsign = go.name;
-            plan.planDepartureIcao = departureIcao;
-            plan.planDestinationIcao = destinationIcao;
-            plan.planCruiseLevelFeet = cruiseFeet;
-            plan.planDepartRunway = departure.GetDepartureRunwayForAircraft(aircraft, CommonData.PlayerData);
-            plan.planDestRunway = destination.GetArrivalRunwayForAircraft(aircraft);
-            RunwayDetails runway = departure.runwaysById[plan.planDepartRunway];
-            aircraft.transform.position = aircraft.WorldPosition.SetPositionToWorldCoord(runway.ReturnStartCoord(false));
-            PlanIfrRoute(aircraft, departure, destination);
-
-            yield return FlightSplineGenerator.GenerateFlightSplineCoroutine(aircraft, departure.elevationFeet, false, data =>
-            {
-                var spline = new FlightSpline(data);
-                FlightSplineDB.AddSpline(spline);
-                IfrSplines[aircraft] = spline;
-            });
-            onBuilt(aircraft);
-        }
-
-        /// <summary>
-        /// For the plan's runways: the SID and STAR, the approach, the traffic route markers, the join
-        /// to the approach and the altitude passes.
-        /// </summary>
-        public void PlanIfrRoute(Aircraft aircraft, Airport departure, Airport destination)
-        {
-            FlightPlan plan = aircraft.FlightPlan;
-            string departureIcao = departure.icaoId, destinationIcao = destination.icaoId;
-
-            Sid sid = departure.sids.Find(s => s.runwayTransitions.Exists(t => t.runwayIdentifier == plan.planDepartRunway));
-            if (sid != null)
-            {
-                plan.plannedSid = sid.name;
-                plan.planHasSid = true;
-                ProcedureDataExtractor.GenerateSidBasedOnFlightPlan(plan, CommonData, aircraft.AircraftPerformanceData);
-            }
-            Star star = destination.stars.FirstOrDefault(s => s.runwayTransitions.Count == 0 || s.runwayTransitions.Exists(t => t.runwayIdentifier == plan.planDestRunway));
-            if (star != null)
-            {
-                plan.plannedStar = star.name;
-                plan.planHasStar = true;
-                ProcedureDataExtractor.GenerateStarBasedOnFlightPlan(plan, CommonData);
-            }
-            ProcedureDataExtractor.GenerateApproachFromRunwayFacilities(plan.planDestRunway, plan, destination, CommonData);
-
-            FlightPlanningUtilities utilities = FlightPlanningUtilities;
-            utilities.CreateTrafficRouteWaypoints(plan, departure.WorldCoord, destination.WorldCoord, destination);
-            utilities.PruneErroneousWaypoints(plan, CommonData);
-            utilities.ConnectDestAirportToLastFixInRoute(aircraft, destination, plan);
-            utilities.TrySetAltsAcrossAllFlightSegments(plan, false);
-            utilities.TryCopyAltsFromStartToEndFixes(plan, false);
-            utilities.CalculateSidAltitudes(plan, departure, aircraft.AircraftPerformanceData);
-            utilities.AdjustTODWaypointRouteWaypoints(plan, aircraft.TopOfDescent);
-            plan.InitializeFlightPlan(departureIcao, destinationIcao, departure.region, destination.region, departure);
-        }
-
-        /// <summary>The splines built by /ifrplan, by aircraft.</summary>
-        public readonly Dictionary<Aircraft, FlightSpline> IfrSplines = new Dictionary<Aircraft, FlightSpline>();
-
-        void PrintPlan(Aircraft aircraft)
-        {
-            FlightPlan plan = aircraft.FlightPlan;
-            Console.WriteLine($"[Plan] {plan.planDepartureIcao} {plan.planDepartRunway} -> {plan.planDestinationIcao} {plan.planDestRunway}, SID {plan.plannedSid}, STAR {plan.plannedStar}, approach {plan.approachNameRaw}, cruise {plan.planCruiseLevelFeet} ft, squawk {plan.squawkCode}");
-            foreach (Waypoint w in plan.ReturnCompletePath().Waypoints)
-            {
-                string segment = w.isSid ? "SID" : w.isStar ? "STAR" : w.isApproach ? "APP" : w.isRoute ? "RTE" : "VEC";
-                Console.WriteLine($"[Plan]   {segment,-4} {w.nameId,-16} {w.plannedAlt,6} ft {w.altitudeRestrictionType}");
-            }
-            if (IfrSplines.TryGetValue(aircraft, out FlightSpline spline)) PrintSpline(spline);
         }
 
         static void PrintSpline(FlightSpline spline)

@@ -10,6 +10,7 @@ namespace Host
     public partial class Scene
     {
         public TrafficDataFeeder TrafficFeeder { get; private set; }
+        public AIAircraftManager TrafficManager { get; private set; }
         public GameObject AIAircraftPrefab { get; private set; }
         public IntValue[] TrafficDensity { get; private set; }
 
@@ -31,7 +32,7 @@ namespace Host
 
             var managerObject = new GameObject("AIAircraftManager");
             managerObject.SetActive(false);
-            var manager = managerObject.AddComponent<AIAircraftManager>();
+            var manager = TrafficManager = managerObject.AddComponent<AIAircraftManager>();
             var spawner = managerObject.AddComponent<AIAircraftSpawner>();
             var sequencer = managerObject.AddComponent<AIAircraftSequencer>();
             var injector = managerObject.AddComponent<SimInjector>();

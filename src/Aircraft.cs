@@ -127,6 +127,8 @@ public class Aircraft : MonoBehaviour
         {
             WindEstimator.OnTick(AircraftData, WorldPosition.worldCoord, Time.time);
         }
+        // An IFR flight moves on along its path as it passes each fix.
+        if (AircraftStateFlags.isIfr && !AircraftData.IsOnGround) { WaypointPath.ProgressPath(this, WorldPosition.Position, AircraftData.Altitude, commonData.PlayerData); }
     }
 
     /// <summary>

@@ -1528,7 +1528,7 @@ namespace TrafficAI
             }
         }
 
-        void GenerateSIDFromPosition(Aircraft aircraft, WorldCoordinate depCoord)
+        public void GenerateSIDFromPosition(Aircraft aircraft, WorldCoordinate depCoord)
         {
             string departureRunway = aircraft.FlightPlan.planDepartRunway;
             string planDepartureIcao = aircraft.FlightPlan.planDepartureIcao;
@@ -1629,7 +1629,7 @@ namespace TrafficAI
             }
         }
 
-        void GenerateSTARFromPosition(Aircraft aircraft, WorldCoordinate arrCoord)
+        public void GenerateSTARFromPosition(Aircraft aircraft, WorldCoordinate arrCoord)
         {
             string destinationRunway = aircraft.FlightPlan.planDestRunway;
 

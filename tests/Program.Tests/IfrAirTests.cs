@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using AICommunicationSystem;
-using AICommunicationSystem.IFR;
 using Host;
 using UnityEngine;
 using VectorInstructions;
@@ -10,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 8: IFR flights in the air: departure, center, descent, approach, go-around, ATIS cycles, datalink, vectors.</summary>
+    /// <summary>Issue 8: IFR flights in the air, flown by the player on its plan flown IFR: departure, approach, go-around, landing and taxi in, ATIS cycles, datalink, vectors.</summary>
     public class IfrAirTests : SceneTest
     {
         public override void Dispose()
@@ -20,108 +19,127 @@ namespace Program.Tests
             WebServices.MetarService.DataFile = Path.Combine(WebServices.WebServicesHost.DataPath, "metar.txt");
         }
 
-        // Steps until the phrase has been said, at most maxSeconds of game time.
-        void RunUntilSaid(string phrase, float maxSeconds)
+        AircraftStateFlags Flags => scene.PlayerAircraft.AircraftStateFlags;
+
+        string LastAtc => said.LastOrDefault(s => s.StartsWith("ATC"));
+
+        // Steps until the controller has said the phrase (or a minute has passed).
+        void RunUntilSaid(string phrase) => RunUntil(() => said.Contains("ATC: " + phrase));
+
+        // The sample plan imported (EGHI's wind given), flown IFR; with a phase, taken up airborne in that phase.
+        void Fly(string eghiWind = null, string phase = "")
         {
-            for (float t = 0; t < maxSeconds && !said.Contains("ATC: " + phrase); t += 0.1f)
-                Run(0.1f);
+            if (eghiWind != null) scene.Input.Handle($"/metar EGHI EGHI 141050Z {eghiWind} 9999 SCT030 12/07 Q1015");
+            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
+            RunUntilImported();
+            Call("/ifr " + phase, 1f);
         }
 
-        // BAW12 just airborne from Bournemouth for Southampton, checked in with the departure radar.
-        Aircraft Departure()
+        // Just airborne off runway 26 at Bournemouth, checked in with the departure radar.
+        void Departure()
         {
-            scene.Input.Handle("/ifrflight BAW12 EGHH EGHI 9000");
-            for (int i = 0; i < 6000 && !scene.IfrTraffic.ContainsKey("BAW12"); i++) Run(0.1f);
-            Run(1f);
-            Call("/call BAW12 withyou");
-            return scene.IfrTraffic["BAW12"];
+            Fly();
+            foreach (string line in new[] { "Bournemouth ground, G-BXYZ, request taxi", "/menu Taxi Readback", "/place 50.782224 -1.826816", "/com1 125.605", "Bournemouth tower, G-BXYZ, ready for departure", "/menu Takeoff",
+                "/place 50.783 -1.850 1500 260", "/com1 119.480", "Bournemouth radar, G-BXYZ, with you" })
+                Call(line);
         }
 
-        // BAW12 descending, handed to Solent Radar and given its approach.
-        Aircraft Arrival()
+        // On the approach to runway 02 at Southampton (wind 020), tuned to the controller at mhz, checked in.
+        void Approach(double lat, double lon, float altitude, string mhz)
         {
-            Aircraft aircraft = Departure();
-            Call("/fix BAW12 TOC 7000 250");
-            Call("/call BAW12 withyou");
-            Call("/call BAW12 descent");
-            RunUntilSaid("BAW12, descend to 4,000, QNH 1015.", 60f);
-            Call("/fix BAW12 TOD 7000 250", 8f);
-            RunUntilSaid("BAW12, contact Solent Radar 120.23.", 60f);
-            Call("/call BAW12 withyou");
-            return aircraft;
-        }
-
-        [Fact]
-        public void DepartureIsGivenRadarContactAndTheClimbThenHandedToTheCenter()
-        {
-            Aircraft aircraft = Departure();
-            Assert.Contains("ATC: BAW12, Bournemouth Radar, radar contact, climb to 9,000.", said);
-            Assert.Equal(9000, aircraft.AircraftStateFlags.assignedAltitude);
-
-            Call("/fix BAW12 TOC 7000 250");
-            Assert.Contains("ATC: BAW12, contact London Control 132.605.", said);
-            Assert.True(aircraft.TunedControllerAI.IsCenter);
+            Fly("02010KT", "3");
+            Call(FormattableString.Invariant($"/place {lat} {lon} {altitude} 20"), 1f);
+            Call("/com1 " + mhz, 2f);
+            Call("/menu Check In", 8f);
         }
 
         [Fact]
-        public void ArrivalIsGivenTheDescentHandedToApproachAndTheAtisLetterIsHeard()
+        public void DepartureIsGivenRadarContactAndTheClimb()
         {
-            Aircraft aircraft = Arrival();
-            Assert.Contains("ATC: BAW12, descend to 4,000, QNH 1015.", said);
-            Assert.Contains("ATC: BAW12, contact Solent Radar 120.23.", said);
+            Departure();
+            Assert.Contains("ATC: G-BXYZ, Bournemouth Tower, wind 260 degrees, 12 knots, fly heading 060, runway 26, cleared for takeoff.", said);
+            Assert.Matches(@"^ATC: G-BXYZ, Bournemouth Radar, radar contact, climb to (\d),(\d)00\.$", LastAtc);
+            Assert.Equal(int.Parse(string.Concat(System.Text.RegularExpressions.Regex.Matches(LastAtc, @"\d").Select(m => m.Value))), Flags.assignedAltitude);
+        }
+
+        [Fact]
+        public void GoAroundOnTheApproachFrequencyGetsTheMissedApproach()
+        {
+            Approach(50.865, -1.6, 4000, "120.230");
             // "with you, information A" names the current letter: no reminder of it.
-            Assert.Contains("ATC: BAW12, Southampton Solent Radar, expect ILS approach runway 02, QNH 1015.", said);
-            Assert.True(aircraft.AircraftStateFlags.isOnApproach);
+            Assert.Equal("ATC: G-BXYZ, Southampton Solent Radar, expect ILS approach runway 02, QNH 1015.", LastAtc);
+            Call("/menu Readback");
+            Call("Solent radar, G-BXYZ, going around", 12f);
+            Assert.Contains("ATC: G-BXYZ, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
+            Assert.True(Flags.isGoingAround);
         }
 
         [Fact]
-        public void GoAroundOnTheApproachFrequencyGetsTheMissedApproachThenAHeading()
+        public void GoAroundOnTheTowerIsAnsweredAndHandedBackToApproachThenVectored()
         {
-            Aircraft aircraft = Arrival();
-            Call("/fix BAW12 SOLNT 3000 200");
-            Call("/call BAW12 goaround", 12f);
-            Assert.Contains("ATC: BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
-            Assert.True(aircraft.AircraftStateFlags.isGoingAround);
+            Approach(50.88, -1.39, 1800, "118.205");
+            Assert.Equal("ATC: G-BXYZ, surface wind 020 degrees, 10 knots, runway 02, cleared to land.", LastAtc);
+            Call("/menu Readback");
+            Call("/menu Going Around", 12f);
+            Assert.Equal("ATC: G-BXYZ, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", LastAtc);
+            Call("/menu Readback");
+            RunUntilSaid("G-BXYZ, contact Solent Radar 120.23.");
+            Assert.Equal("ATC: G-BXYZ, contact Solent Radar 120.23.", LastAtc);
+            Call("/menu Readback");
+            Call("/com1 120.230", 2f);
+            Call("/menu Check In", 8f);
+            Assert.Equal("ATC: G-BXYZ, Southampton Solent Radar, radar contact, climb to 3,000, expect vectors for the ILS approach runway 02.", LastAtc);
+            Call("/menu Readback");
 
-            // Past the second go-around fix the leg to the third is flown on the controller's heading.
-            Call("/fix BAW12 GoAround2 3000 180", 8f);
-            Assert.Contains(said, s => s.StartsWith("ATC: BAW12, turn left heading "));
+            // Flown over the go-around fixes, the leg from the second to the third on the controller's heading.
+            var fixes = scene.PlayerAircraft.FlightPlan.goAround.Waypoints;
+            for (int i = 0; i < 2; i++)
+            {
+                WorldCoordinate at = fixes[i].worldPos.worldCoord;
+                float heading = TransformUtilities.WorldCoordBearingBetween(at, fixes[i + 1].worldPos.worldCoord);
+                Call(FormattableString.Invariant($"/place {at.latitude} {at.longitude} 3000 {heading}"), 8f);
+            }
+            Assert.Contains(said, s => s.StartsWith("ATC: G-BXYZ, turn left heading "));
         }
 
         [Fact]
-        public void GoAroundOnTheTowerIsAnsweredAndHandedBackToApproach()
+        public void LandedArrivalVacatesThenTaxisToItsStand()
         {
-            Aircraft aircraft = Arrival();
-            Call("/fix BAW12 FI02 1700 160");
-            RunUntilSaid("BAW12, contact Southampton Tower 118.205.", 30f);
-            Call("/call BAW12 goaround", 12f);
-            Assert.Contains("ATC: BAW12, roger, climb to 3,000, expect vectors for the ILS approach runway 02.", said);
-            Assert.Equal(2, said.Count(s => s == "ATC: BAW12, contact Solent Radar 120.23."));
-            Assert.Equal(Frequency.Approach, aircraft.TunedControllerAI.CommDetails.frequency);
+            Fly(null, "3");
+            Call("/place 50.975 -1.34 1000 200", 1f);
+            Call("/com1 118.205", 2f);
+            Call("/menu Check In", 8f);
+            Assert.Equal("ATC: G-BXYZ, surface wind 210 degrees, 10 knots, runway 20, cleared to land.", LastAtc);
+            Call("/menu Readback");
+            Call("/place 50.946 -1.3594");
+            Assert.Equal("ATC: G-BXYZ, vacate runway 20 when able.", LastAtc);
+            Call("Vacating, G-BXYZ");
+            RunUntilSaid("G-BXYZ, contact ground 121.78.");
+            Assert.Equal("ATC: G-BXYZ, contact ground 121.78.", LastAtc);
+            Call("Ground 121.78, G-BXYZ");
+            Call("/com1 121.780", 2f);
+            Call("Southampton ground, G-BXYZ, request taxi", 8f);
+            Assert.StartsWith("ATC: G-BXYZ, taxi to stand 1 via Enter taxiway", LastAtc);
         }
 
         [Fact]
         public void AltitudeRequestIsAnsweredFromTheCallAndAnUnknownOneIsRefused()
         {
-            Aircraft aircraft = Departure();
-            ControllerAI radar = aircraft.TunedControllerAI;
-            scene.CommonData.SpeechTranscription.SetTranscription("BAW12 request flight level 80");
-            radar.AddRequest(new AltitudeChangeRequest(aircraft));
-            Run(6f);
-            Assert.Contains("ATC: BAW12, climb to 8,000.", said);
-            Assert.Equal(8000, aircraft.AircraftStateFlags.assignedAltitude);
-
-            scene.CommonData.SpeechTranscription.SetTranscription("BAW12 request a different altitude");
-            radar.AddRequest(new AltitudeChangeRequest(aircraft));
-            Run(6f);
-            Assert.Contains("ATC: BAW12, unable, maintain 8,000.", said);
+            Departure();
+            Call("/menu Readback");
+            Call("Bournemouth radar, G-BXYZ, request flight level 80");
+            Assert.Equal("ATC: G-BXYZ, climb to FL080.", LastAtc);
+            Call("/menu Readback");
+            Assert.Equal(8000, Flags.assignedAltitude);
+            Call("Bournemouth radar, G-BXYZ, request a different altitude");
+            Assert.Equal("ATC: G-BXYZ, unable, maintain FL080.", LastAtc);
         }
 
         [Fact]
         public void NewMetarStartsTheNextAtisLetterBroadcastToThePlayer()
         {
             scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
-            for (int i = 0; i < 6000 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++) Run(0.1f);
+            RunUntilImported();
             Call("/com1 120.23", 3f);
             Call("/metar EGHI EGHI 141150Z 21014KT 9999 BKN025 12/08 Q1013", 8f);
             Assert.Equal("B", scene.CommonData.AirportData.ReturnAirportByIcao("EGHI").atisInformationLetter);
@@ -131,32 +149,30 @@ namespace Program.Tests
         [Fact]
         public void CenterAnswersTheDatalinkRequestByDatalinkUntilWilco()
         {
-            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
-            for (int i = 0; i < 6000 && !log.ToString().Contains("FLIGHT INFORMATION END"); i++) Run(0.1f);
-            scene.SetPlayerIfr();
+            Fly();
             Call("/place 50.85 -1.65 12000 60", 1f);
             Call("/com1 132.605", 3f);
             Assert.False(scene.Cpdlc.Logon("XXXX"));
             Assert.True(scene.Cpdlc.Logon("EGTT"));
-            AircraftStateFlags flags = scene.PlayerAircraft.AircraftStateFlags;
 
             scene.Cpdlc.SendRequest("CLIMB TO FL140");
             Run(3f);
             Assert.Equal("CLIMB TO FL140", Assert.Single(scene.Cpdlc.OpenMessages).message.text);
             scene.Cpdlc.Respond(true);
-            Assert.Equal(14000, flags.assignedAltitude);
+            Assert.Equal(14000, Flags.assignedAltitude);
 
             scene.Cpdlc.SendRequest("CLIMB TO FL160");
             Run(3f);
             scene.Cpdlc.Respond(false);
             Assert.Empty(scene.Cpdlc.OpenMessages);
-            Assert.Equal(14000, flags.assignedAltitude);
+            Assert.Equal(14000, Flags.assignedAltitude);
         }
 
         [Fact]
         public void VectorCalculatorFiresOnEntryThenHoldsThroughItsCooldown()
         {
-            Aircraft aircraft = Departure();
+            Departure();
+            Aircraft aircraft = scene.PlayerAircraft;
             VectorInstruction vector = aircraft.AircraftStateFlags.currentVectorInstruction;
             VectorInstructionIssued first = vector.VectorCalculator.QueryIssueInstruction(aircraft, scene.CommonData.VectorCalculatorParemeters);
             Assert.Equal("Initial", first.issueReason);

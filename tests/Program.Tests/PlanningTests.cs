@@ -14,14 +14,9 @@ namespace Program.Tests
 
         FlightPlanningUtilities Planning => scene.FlightPlanningUtilities;
 
-        Aircraft IfrPlan(string cruise = "6000", string profile = "JET_NARROW", string from = "EGHH", string to = "EGHI")
-        {
-            Aircraft aircraft = null;
-            Planning.StartCoroutine(scene.BuildIfrPlan(from, to, cruise, profile, a => aircraft = a));
-            RunUntil(() => aircraft != null);
-            Assert.NotNull(aircraft);
-            return aircraft;
-        }
+        // An IFR flight EGHH to EGHI as the traffic manager plans a scheduled flight spawned on its departure runway.
+        Aircraft IfrPlan(int cruise = 6000, string callsign = "EZY12") =>
+            Spawn(new TrafficAI.TrafficFlightDB { Callsign = callsign, Registration = "G-" + callsign, Type = "A320", OrigIcao = "EGHH", DestIcao = "EGHI", CruiseAlt = cruise }, false);
 
         Waypoint At(double lat, double lon, Waypoint.AltitudeRestriction restriction = Waypoint.AltitudeRestriction.NoRestriction, int lower = 0, int upper = 0)
         {
@@ -55,8 +50,8 @@ namespace Program.Tests
             // Procedure restrictions hold: NORLA at 4000 on the STAR, SOLNT at 3000.
             Assert.Equal(4000, plan.assignedStar.ReturnFirstWaypointInProcedure().plannedAlt);
             Assert.Equal(3000, plan.assignedStar.ReturnLastWaypointInProcedure().plannedAlt);
-            Assert.True(scene.IfrSplines[aircraft].SplineLength > 0);
-            Assert.Contains(scene.IfrSplines[aircraft], scene.FlightSplineDB.Splines);
+            Assert.True(aircraft.AILogicController.FlightSpline.SplineLength > 0);
+            Assert.Contains(aircraft.AILogicController.FlightSpline, scene.FlightSplineDB.Splines);
         }
 
         [Fact]
@@ -91,7 +86,7 @@ namespace Program.Tests
         [Fact]
         public void SidClimbsFromFifteenHundredFeetAboveTheFieldToTheRouteAndStarRaisesCruise()
         {
-            FlightPlan plan = IfrPlan("3000").FlightPlan;
+            FlightPlan plan = IfrPlan(3000).FlightPlan;
             Airport departure = scene.CommonData.AirportData.ReturnAirportByIcao("EGHH");
             List<Waypoint> sid = plan.assignedSid.Path.Waypoints;
             Assert.True(sid[0].plannedAlt >= departure.elevationFeet + 1500 && sid[0].plannedAlt >= 2000);
@@ -196,7 +191,11 @@ namespace Program.Tests
             Assert.True(scene.PlayerAircraft.AircraftStateFlags.hasFlightPlan);
             Assert.DoesNotContain(scene.PlayerFlightSpline.FlightSpline, scene.FlightSplineDB.Splines);
 
-            scene.Commands["/takeoffclearance"].run("");
+            // Taxi to the holding point of runway 26, then the tower's takeoff clearance read back.
+            foreach (string line in new[] { "G-BXYZ request taxi", "G-BXYZ request taxi for circuits", "Taxi to holding point A, runway 26, via A, G-BXYZ.", "/place 50.782224 -1.826816",
+                "Bournemouth Tower 125.605, G-BXYZ.", "/com1 125.605", "G-BXYZ ready for departure", "Hold position, runway 26, left hand circuits, not above 1000 feet, squawk 7000, G-BXYZ." })
+                Call(line);
+            Assert.Contains(said, s => s.Contains("cleared for takeoff"));
             RunUntil(() => scene.FlightSplineDB.Splines.Contains(scene.PlayerFlightSpline.FlightSpline));
             FlightSpline spline = scene.PlayerFlightSpline.FlightSpline;
             Assert.Contains(spline, scene.FlightSplineDB.Splines);
@@ -208,7 +207,7 @@ namespace Program.Tests
         public void LongFlightIsWindowedShortOneHoldsTheArrivalAndAChangedPathIsStale()
         {
             Aircraft shortFlight = IfrPlan();
-            FlightSpline spline = scene.IfrSplines[shortFlight];
+            FlightSpline spline = shortFlight.AILogicController.FlightSpline;
             Assert.True(spline.ContainsArrival);
             Assert.False(FlightSplineGenerator.IsPathStale(spline, shortFlight));
             shortFlight.FlightPlan.route.Waypoints.RemoveAt(0);
@@ -220,9 +219,9 @@ namespace Program.Tests
             SplineWindowConfig.WindowSeconds = 60f;
             try
             {
-                Aircraft windowed = IfrPlan();
-                Assert.False(scene.IfrSplines[windowed].ContainsArrival);
-                Assert.True(scene.IfrSplines[windowed].SplineLength < spline.SplineLength);
+                FlightSpline windowed = IfrPlan(6000, "EZY13").AILogicController.FlightSpline;
+                Assert.False(windowed.ContainsArrival);
+                Assert.True(windowed.SplineLength < spline.SplineLength);
             }
             finally
             {

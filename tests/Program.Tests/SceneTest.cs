@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Host;
 using UnityEngine;
@@ -56,6 +57,19 @@ namespace Program.Tests
             scene.CommonData.PlayerData.playerLongitude = airport.longitude;
             return airport;
         }
+
+        // A scheduled flight handed to the program's traffic manager as the traffic feeder hands one: parked at the
+        // stand nearest its origin coordinates, or spawned on its departure runway; returned once parked or lining up.
+        protected Aircraft Spawn(TrafficAI.TrafficFlightDB flight, bool parked)
+        {
+            scene.TrafficManager.OnInjectAircraftFromTrafficFlight(flight, new TrafficAI.Livery { title = "FSLTL A320 EZY easyJet" }, 0, isParked: parked, isDeparting: !parked);
+            TrafficAI.FlightState state = parked ? TrafficAI.FlightState.Parked : TrafficAI.FlightState.Takeoff;
+            RunUntil(() => Traffic(flight.Callsign)?.AILogicController.CurrentFlightState == state);
+            return Traffic(flight.Callsign);
+        }
+
+        protected static Aircraft Traffic(string callsign) =>
+            UnityEngine.Object.FindObjectsOfType<Aircraft>().FirstOrDefault(a => a.HasLogicController && a.FlightPlan.planCallsign == callsign);
 
         protected void Call(string line, float seconds = 6f)
         {

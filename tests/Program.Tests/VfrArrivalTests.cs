@@ -66,7 +66,7 @@ namespace Program.Tests
             Tower.TryRefreshActions(scene.PlayerAircraft);
         }
 
-        void Arrival(float miles) => Call(FormattableString.Invariant($"/arrival BAW12 {airport.icaoId} {miles}"));
+        void Arrival(float miles) => Call(FormattableString.Invariant($"/arrival BAW12 {airport.icaoId} {miles}"), 12f);
 
         [Fact]
         public void JoinFromBeyondFiftyMilesIsRejected()
@@ -141,7 +141,8 @@ namespace Program.Tests
         public void DownwindReportSequencesBehindCircuitTraffic()
         {
             Joined("EGHH-EGHI.pln", "118.205");
-            Aircraft ahead = scene.AddIfrTraffic("G-ABCD", "EGHI", "EGHI", airport.WorldCoord.latitude, airport.WorldCoord.longitude, "GA_PISTON", 0f);
+            Aircraft ahead = UnityEngine.Object.Instantiate(scene.AIAircraftPrefab).GetComponent<Aircraft>();
+            ahead.transform.position = ahead.WorldPosition.SetPositionToWorldCoord(airport.WorldCoord);
             ahead.AircraftData.SetAirframeName("Piper PA-28");
             airport.airportInstance.CircuitManager.RegisterCircuitAircraft(ahead, "20");
             airport.airportInstance.CircuitManager.RegisterCircuitAircraft(scene.PlayerAircraft, "20");

@@ -107,7 +107,7 @@ namespace Program.Tests
             Say("/place 33.130884 -117.272885");
             Say("Palomar Tower 118.6, N123AB.", 2f);
             Say("/com1 118.600", 2f);
-            scene.AddIfrArrival("SKW1", "KCRQ", 1f, "JET_NARROW").AircraftData.SetAirSpeedKnots(140f);
+            Say("/arrival SKW1 KCRQ 1", 8f);
             Assert.Equal("ATC: N123AB, hold short runway 24. After departure make left closed traffic, at or below 1300, altimeter 3001, squawk 1200.",
                 Say("N123AB ready for departure"));
             // The direction left out of the readback: asked for again.

@@ -45,15 +45,14 @@ namespace AICommunicationSystem.IFR
         }
 
         /// <summary>
-        /// Offered on the ground at this airport before any taxi clearance; an aircraft that is not
-        /// GA needs its pushback or startup first.
+        /// Offered on the ground at this airport before any taxi clearance: to an arrival once landed; to a
+        /// departure that is not GA once it has its pushback or startup.
         /// </summary>
         public override List<PlayerAction> ReturnRequestActions(Aircraft aircraft, ControllerAI atcAI, CommonData commonData)
         {
             AircraftStateFlags flags = aircraft.AircraftStateFlags;
-            if (flags.hasDescentInstruction || flags.isLandingPhase || flags.hasTaxiInstructions) return null;
-            if (!aircraft.AircraftData.IsOnGround || !atcAI.ReturnIsAircraftAtThisAirport(aircraft)) return null;
-            if (!aircraft.AircraftPerformanceData.isGA && !flags.hasPushbackClearance) return null;
+            if (flags.hasTaxiInstructions || !aircraft.AircraftData.IsOnGround || !atcAI.ReturnIsAircraftAtThisAirport(aircraft)) return null;
+            if (flags.isLandingPhase ? !flags.hasLanded : flags.hasDescentInstruction || !aircraft.AircraftPerformanceData.isGA && !flags.hasPushbackClearance) return null;
 
             return new List<PlayerAction> { new TaxiToRunwayRequestAction(aircraft, commonData) };
         }

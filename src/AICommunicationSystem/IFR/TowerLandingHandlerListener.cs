@@ -54,12 +54,14 @@ namespace AICommunicationSystem.IFR
         }
 
         /// <summary>
-        /// The check-in, offered to an airborne IFR arrival in its landing phase that has not called yet.
+        /// The check-in, offered to an airborne IFR arrival in its landing phase that has not called yet; once cleared to land, the go-around.
         /// </summary>
         public override List<PlayerAction> ReturnRequestActions(Aircraft aircraft, ControllerAI atcAI, CommonData commonData)
         {
             AircraftStateFlags flags = aircraft.AircraftStateFlags;
-            if (!flags.isIfr || !flags.isLandingPhase || flags.hasLandingClearance || aircraft.AircraftData.IsOnGround || atcAI.ReturnAircraftAnnounced(aircraft)) return null;
+            if (!flags.isIfr || !flags.isLandingPhase || aircraft.AircraftData.IsOnGround) return null;
+            if (flags.hasLandingClearance) return flags.isGoingAround ? null : new List<PlayerAction> { new GoAroundRequestAction(aircraft, commonData) };
+            if (atcAI.ReturnAircraftAnnounced(aircraft)) return null;
             return new List<PlayerAction> { new GenericWithYouAction(aircraft, commonData, false, string.Empty) };
         }
     }

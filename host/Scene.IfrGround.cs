@@ -31,9 +31,9 @@ namespace Host
         }
 
         /// <summary>
-        /// The player's imported plan flown IFR, as a plan the first commit has no source for would come: the SID and
-        /// STAR picked as traffic's are (toward the route's first and last fix, else the other airport), the rest
-        /// planned as the program plans the player's again when its runways change.
+        /// The player's imported plan flown IFR (the first commit has no source for a player's IFR plan): the SID and
+        /// STAR picked as the traffic manager picks traffic's, toward the route's first and last fix (else the other
+        /// airport); the rest planned as the program plans the player's again when its runways change.
         /// </summary>
         public void SetPlayerIfr()
         {

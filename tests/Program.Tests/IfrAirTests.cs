@@ -58,8 +58,10 @@ namespace Program.Tests
         {
             Departure();
             Assert.Contains("ATC: G-BXYZ, Bournemouth Tower, wind 260 degrees, 12 knots, fly heading 060, runway 26, cleared for takeoff.", said);
-            Assert.Matches(@"^ATC: G-BXYZ, Bournemouth Radar, radar contact, climb to (\d),(\d)00\.$", LastAtc);
-            Assert.Equal(int.Parse(string.Concat(System.Text.RegularExpressions.Regex.Matches(LastAtc, @"\d").Select(m => m.Value))), Flags.assignedAltitude);
+            // The climb: the cruise level or the altitude already given, the higher.
+            var climb = System.Text.RegularExpressions.Regex.Match(LastAtc, @"^ATC: G-BXYZ, Bournemouth Radar, radar contact, climb to (\d),(\d00)\.$");
+            Assert.True(climb.Success, LastAtc);
+            Assert.Equal(int.Parse(climb.Groups[1].Value + climb.Groups[2].Value), Flags.assignedAltitude);
         }
 
         [Fact]

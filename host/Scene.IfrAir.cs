@@ -39,19 +39,24 @@ namespace Host
             Commands["/metar"] = ("ICAO [METAR...]: the weather service's METAR (given: the service's new observation), fetched again", arg =>
             {
                 string[] p = arg.Split(' ', 2, StringSplitOptions.RemoveEmptyEntries);
-                Airport airport = p.Length > 0 ? CommonData.AirportData.ReturnAirportByIcao(p[0].ToUpperInvariant()) : null;
-                if (airport == null)
+                if (p.Length == 0)
                 {
-                    Console.WriteLine("Usage: /metar ICAO [METAR...], ICAO an airport loaded (by /import)");
+                    Console.WriteLine("Usage: /metar ICAO [METAR...]");
                     return;
                 }
-                string icao = airport.icaoId;
+                string icao = p[0].ToUpperInvariant();
                 if (p.Length > 1)
                 {
                     // The service reads a copy of its data file from then on, the shipped one unchanged.
                     string current = WebServices.MetarService.DataFile;
                     if (current != metarCopy) WebServices.MetarService.DataFile = metarCopy;
                     File.WriteAllLines(metarCopy, File.ReadAllLines(current).Where(l => !l.StartsWith(icao + " ")).Append(p[1].StartsWith(icao + " ") ? p[1] : icao + " " + p[1]));
+                }
+                Airport airport = CommonData.AirportData.ReturnAirportByIcao(icao);
+                if (airport == null)
+                {
+                    Console.WriteLine(p.Length > 1 ? $"{icao} is not loaded: its airport fetches the new observation when it loads." : "Usage: /metar ICAO [METAR...], ICAO an airport loaded (by /import)");
+                    return;
                 }
                 OnDownloadMetarForAirport.Invoke(airport);
             });

@@ -129,6 +129,9 @@ namespace Program.Tests
         {
             Departure();
             Call("/menu Readback");
+            // The sample plan cruises at 2,500 ft: the radar gives the arrival runway first.
+            RunUntilSaid("G-BXYZ, expect runway 20.");
+            Call("/menu Readback");
             Call("Bournemouth radar, G-BXYZ, request flight level 80");
             Assert.Equal("ATC: G-BXYZ, climb to FL080.", LastAtc);
             Call("/menu Readback");

@@ -2629,12 +2629,12 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
     }
 
     /// <summary>
-    /// Skipped while the player has locked runway regeneration, unless the runway update itself is
-    /// skipped.
+    /// While the player has locked runway regeneration the runway stays; the departure path is
+    /// still built (the takeoff clearance takes its heading from it).
     /// </summary>
     public void SetupDepartureRegeneration(Airport airport, Aircraft aircraft, bool skipRunwayUpdate = false, bool ignoreRunwayLength = false)
     {
-        if (aircraft.CommonData.LockRunwayRegeneration.Value && !skipRunwayUpdate) return;
+        skipRunwayUpdate |= aircraft.CommonData.LockRunwayRegeneration.Value;
 
         RegenerateDeparturePlan(airport, aircraft, commonData, skipRunwayUpdate, ignoreRunwayLength);
 

@@ -45,25 +45,29 @@ namespace Program.Tests
             Call(FormattableString.Invariant($"/place {at.latitude} {at.longitude}{alt}"));
         }
 
-        // Joined on downwind as the join clearance leaves the aircraft.
-        void Joined(string plan, string tower, AircraftStateFlags.VFRLandingIntention intention = AircraftStateFlags.VFRLandingIntention.None)
+        // Joined through the tower (the region's join calls picked from the toolbar, the clearance read back), then on downwind.
+        void Joined(string plan, string tower)
         {
             Fly(plan, tower);
-            Flags.assignedRunway = airport.GetArrivalRunwayForAircraft(scene.PlayerAircraft);
-            Tower.AnnounceAircraft(scene.PlayerAircraft);
-            Flags.SetVFRCircuitActive(Flags.assignedRunway);
-            airport.airportInstance.CircuitManager.RegisterCircuitAircraft(scene.PlayerAircraft, Flags.assignedRunway);
-            Flags.vfrLandingIntention = Flags.lastVfrLandingIntention = intention;
+            string[] calls = plan switch
+            {
+                "KCRQ-KCRQ.pln" => new[] { "Report Inbound", "Inbound: Pattern Work", "Position Report" },
+                "YSCN-YSCN.pln" => new[] { "Request Join", "Readback" },
+                _ => new[] { "Request Join", "Inbound for Circuits" },
+            };
+            foreach (string call in calls)
+                Call("/menu " + call, 8f);
+            Call("/menu Readback");
             Place(0.5f, 0.8f, airport.vfrCircuitAlt, 180f);
-            Tower.TryRefreshActions(scene.PlayerAircraft);
         }
 
-        // Intentions given on downwind, so the hold listener may act.
+        // Downwind reported with the intention (touch and go) and the sequence read back, so the hold listener may act.
         void Reported(string plan, string tower)
         {
-            Joined(plan, tower, AircraftStateFlags.VFRLandingIntention.TouchAndGo);
-            Flags.hasReportedCircuitIntentions = true;
-            Tower.TryRefreshActions(scene.PlayerAircraft);
+            Joined(plan, tower);
+            Call("/menu Report Downwind", 1f);
+            Call("/menu Downwind: Touch & Go");
+            Call("/menu Readback");
         }
 
         void Arrival(float miles) => Call(FormattableString.Invariant($"/arrival BAW12 {airport.icaoId} {miles}"), 12f);

@@ -197,16 +197,8 @@ namespace Program.Tests
         {
             // The schedule's A320 from San Diego (06:30-06:55) comes in over CRQIA for runway 24.
             scene.Simulator.ZuluTime = scene.Simulator.ZuluTime.Date.AddHours(6).AddMinutes(45);
-            Fly("KCRQ-KCRQ.pln", "118.6");
-            Call("/menu Report Inbound", 1f);
-            Call("/menu Inbound: Pattern Work");
-            Call("/menu Position Report", 8f);
-            Call("/menu Readback");
-            Place(0.5f, 0.8f, airport.vfrCircuitAlt, 180f);
-            Call("/menu Report Downwind", 1f);
-            Call("/menu Downwind: Touch & Go");
-            Assert.Equal("ATC: G-BXYZ, number one, report final.", LastAtc);
-            Call("/menu Readback");
+            Reported("KCRQ-KCRQ.pln", "118.6");
+            Assert.Contains("ATC: G-BXYZ, number one, report final.", said);
 
             RunUntil(() => LastAtc.Contains("extend downwind") && scene.CommonData.ActionStack.ResponseActions.Count > 0);
             Assert.StartsWith("ATC: G-BXYZ, extend downwind, Airbus A320 on ", LastAtc);

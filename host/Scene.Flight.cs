@@ -16,6 +16,8 @@ namespace Host
         public AirportEvent OnDownloadMetarForAirport { get; private set; }
         public VoidEvent OnInitializeTrafficDataFeeder { get; private set; }
         public GameObject ImporterPrefab { get; private set; }
+        /// <summary>COM1's title as the player aircraft raises it on each tune.</summary>
+        public StringEvent OnSetRadioTitle1 { get; private set; }
 
         partial void BuildAirports();
 
@@ -63,9 +65,9 @@ namespace Host
             EngineHost.SetField(PlayerAircraft, "actionStack", CommonData.ActionStack);
             EngineHost.SetField(PlayerAircraft, "onFrequencyRequestByComm", CommonData.OnFrequencyRequestByComm);
             EngineHost.SetField(PlayerAircraft, "lockSpeechFile", CommonData.LockSpeechFile);
-            var radioTitle = EngineHost.CreateAsset<StringEvent>();
-            radioTitle.OnEvent += title => Console.WriteLine("[Radio] COM1: " + title);
-            EngineHost.SetField(PlayerAircraft, "onSetRadioTitle1", radioTitle);
+            OnSetRadioTitle1 = EngineHost.CreateAsset<StringEvent>();
+            OnSetRadioTitle1.OnEvent += title => Console.WriteLine("[Radio] COM1: " + title);
+            EngineHost.SetField(PlayerAircraft, "onSetRadioTitle1", OnSetRadioTitle1);
             // The model the editor's debug flight draws.
             EngineHost.SetField(PlayerAircraft, "debugModel", new GameObject("DebugModel"));
             FillAssets(PlayerAircraft);

@@ -36,7 +36,7 @@ namespace Host
             // The transmission log feeds the toolbar's ATC log.
             OnLogCommunication.OnEvent += (text, logType, toPlayer) => ToolbarServer.AddLogMessage(logType.ToString(), text, toPlayer);
             // COM1's title shows the tuned facility, and the toolbar's call list follows the player's action stack.
-            ((StringEvent)typeof(PlayerAircraft).GetField("onSetRadioTitle1", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(PlayerAircraft)).OnEvent += ToolbarServer.UpdateFacility;
+            OnSetRadioTitle1.OnEvent += ToolbarServer.UpdateFacility;
             CommonData.ActionStack.OnActionsUpdated += () => ToolbarServer.UpdateActions(PlayerAircraft.ReturnActionsToolbar());
             ToolbarServer.StartServer();
 

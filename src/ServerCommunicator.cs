@@ -44,7 +44,10 @@ public class ServerCommunicator : Singleton<ServerCommunicator>
         playerData.magneticHeading = sim.MagneticHeading;
         playerData.airspeedKnots = sim.AirspeedKnots;
         playerData.groundVelocity = sim.GroundSpeedKnots;
+        // Liftoff and touchdown change the calls the tuned controller offers.
+        bool groundSwitched = playerData.isOnGround != sim.OnGround;
         playerData.isOnGround = sim.OnGround;
+        if (groundSwitched && playerData.playerAircraft != null && playerData.playerAircraft.TunedControllerAI) { playerData.playerAircraft.TunedControllerAI.TryRefreshActionsByRegistration(); }
         playerData.areEnginesRunning = sim.EnginesRunning;
         playerData.transponderValue = sim.Transponder;
         playerData.comm1On = sim.Com1Power;

@@ -71,13 +71,13 @@ namespace AICommunicationSystem
                     return letters.Contains(Squash(keyword.keyword))
                         || (!string.IsNullOrEmpty(keyword.keywordValue) && letters.Contains(Squash(keyword.keywordValue)));
                 case KeywordParseRule.TaxiExact:
-                    // The route's taxiway letters ("B, A1" or "Bravo, Alpha" gives "ba") said in order as taxiway names,
-                    // right after "via" when the readback says it, so a holding point's name is not taken for the route.
+                    // The route's taxiway letters ("B, A1" or "Bravo, Alpha" gives "ba") said in order as taxiway names, and
+                    // no more, right after "via" when the readback says it, so a holding point's name is not taken for the route.
                     string route = string.Concat(Regex.Matches(Spell(keyword.keyword, alphabet), @"\b[A-Z]{1,2}\d*\b").Select(m => StringUtilities.ExtractTaxiwayPrefix(m.Value))).ToLower();
                     List<string> words = Regex.Split(Spell(text, alphabet).Trim(), @"[\s,.]+").ToList();
                     int via = words.FindIndex(w => w.Equals("via", StringComparison.OrdinalIgnoreCase));
-                    IEnumerable<int> starts = via >= 0 ? new[] { via + 1 } : Enumerable.Range(0, words.Count);
-                    return route.Length > 0 && starts.Any(start => TaxiwayLetters(words.Skip(start)).StartsWith(route, StringComparison.Ordinal));
+                    IEnumerable<int> starts = via >= 0 ? new[] { via + 1 } : Enumerable.Range(0, words.Count).Where(i => i == 0 || TaxiwayLetters(words.Skip(i - 1).Take(1)) == "");
+                    return route.Length > 0 && starts.Any(start => TaxiwayLetters(words.Skip(start)) == route);
                 default:
                     return Squash(text).Contains(Squash(keyword.keyword));
             }

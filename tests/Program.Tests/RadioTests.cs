@@ -128,6 +128,8 @@ namespace Program.Tests
         [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway A", "runway two six via bravo", false)]
         [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway A", "runway two six, hotel", false)]
         [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway A", "holding point A, runway 26, via B", false)]
+        [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway A, B", "runway two six via Alpha Bravo Charlie", false)]
+        [InlineData(KeywordParseRule.TaxiExact, "Enter taxiway B", "runway two six, alpha bravo", false)]
         [InlineData(KeywordParseRule.CallsignExactAlphabetic, "G-BXYZ", "golf bravo x-ray yankee zulu", true)]
         [InlineData(KeywordParseRule.CallsignExactAlphabetic, "G-BXYZ", "golf bravo x-ray", false)]
         public void ReadbackKeywordRules(KeywordParseRule rule, string keyword, string readback, bool passes)

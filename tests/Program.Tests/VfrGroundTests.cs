@@ -70,8 +70,7 @@ namespace Program.Tests
             Assert.Contains("G-BXYZ, Bournemouth Tower, wind 260 degrees, 12 knots, runway 26, cleared for takeoff, left hand circuits.", takeoff);
             Say("Cleared for takeoff runway 26, left hand circuits, G-BXYZ.");
             Say("/place 50.790000 -1.780000 1500 260");
-            // Nothing refreshes the calls on liftoff; the toolbar's list is rebuilt as a click would.
-            scene.PlayerAircraft.RefreshRequestActions(scene.PlayerAircraft.TunedControllerAI);
+            // Liftoff rebuilds the offered calls: the first typed one is answered.
             Assert.Contains("cleared to leave the Bournemouth control zone, not above 2000 feet VFR", Say("G-BXYZ, leaving the Bournemouth control zone, request frequency change."));
             Assert.False(scene.PlayerAircraft.AircraftStateFlags.hasVFRClearance);
         }
@@ -92,7 +91,6 @@ namespace Program.Tests
             Assert.Contains("Negative, N123AB, runway 24, cleared for takeoff, make left closed traffic.", Say("Cleared for takeoff runway 6, right closed traffic, N123AB."));
             Say("Cleared for takeoff runway 24, left closed traffic, N123AB.");
             Say("/place 33.140000 -117.300000 1300 240");
-            scene.PlayerAircraft.RefreshRequestActions(scene.PlayerAircraft.TunedControllerAI);
             Assert.Contains("N123AB, ", Say("N123AB, request frequency change."));
             Assert.Contains("frequency change approved", string.Join("\n", said.TakeLast(2)));
         }

@@ -17,7 +17,12 @@ namespace Host
             Commands["/arrival"] = ("CALLSIGN ICAO nm [TYPE]: an IFR arrival (default an A320) on final nm out to ICAO's arrival runway, cleared to land by the tower; 0 nm: it has landed and gone", arg =>
             {
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                Aircraft aircraft = AddIfrArrival(p[0], p[1], float.Parse(p[2], CultureInfo.InvariantCulture), p.Length > 3 ? p[3] : "A320");
+                if (p.Length < 3 || CommonData.AirportData.ReturnAirportByIcao(p[1]) == null || !float.TryParse(p[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float miles))
+                {
+                    Console.WriteLine("Usage: /arrival CALLSIGN ICAO nm [TYPE], ICAO an airport loaded (by /import)");
+                    return;
+                }
+                Aircraft aircraft = AddIfrArrival(p[0], p[1], miles, p.Length > 3 ? p[3] : "A320");
                 Console.WriteLine(aircraft ? $"[Traffic] {p[0]} {p[2]} nm final runway {aircraft.AircraftStateFlags.assignedRunway}" : $"[Traffic] {p[0]} has landed");
             });
         }

@@ -90,8 +90,14 @@ namespace Host
             Commands["/place"] = ("lat lon [alt_ft hdg_true]: place the aircraft, on the ground unless alt is given", arg =>
             {
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                Simulator.Latitude = double.Parse(p[0], CultureInfo.InvariantCulture);
-                Simulator.Longitude = double.Parse(p[1], CultureInfo.InvariantCulture);
+                if (p.Length < 2 || !double.TryParse(p[0], NumberStyles.Float, CultureInfo.InvariantCulture, out double latitude)
+                    || !double.TryParse(p[1], NumberStyles.Float, CultureInfo.InvariantCulture, out double longitude))
+                {
+                    Console.WriteLine("Usage: /place lat lon [alt_ft hdg_true]");
+                    return;
+                }
+                Simulator.Latitude = latitude;
+                Simulator.Longitude = longitude;
                 Simulator.OnGround = p.Length < 3;
                 if (p.Length > 2) Simulator.AltitudeFeet = float.Parse(p[2], CultureInfo.InvariantCulture);
                 if (p.Length > 3) Simulator.TrueHeading = float.Parse(p[3], CultureInfo.InvariantCulture);
@@ -99,13 +105,26 @@ namespace Host
             Commands["/identity"] = ("atcId atcModel atcType [title...]: the aircraft's identity as the simulator reports it", arg =>
             {
                 string[] p = arg.Split(' ', 4, StringSplitOptions.RemoveEmptyEntries);
+                if (p.Length == 0)
+                {
+                    Console.WriteLine("Usage: /identity atcId atcModel atcType [title...]");
+                    return;
+                }
                 Simulator.AtcId = p[0];
                 Simulator.AtcModel = p.Length > 1 ? p[1] : "";
                 Simulator.AtcType = p.Length > 2 ? p[2] : "";
                 Simulator.Title = p.Length > 3 ? p[3] : "";
             });
-            Commands["/com1"] = ("mhz: tune COM1", arg => Simulator.SetCom1Mhz(arg));
-            Commands["/com2"] = ("mhz: tune COM2 (an airport's ATIS of the flight plan)", arg => Simulator.SetCom2Mhz(arg));
+            Commands["/com1"] = ("mhz: tune COM1", arg =>
+            {
+                if (double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) Simulator.SetCom1Mhz(arg);
+                else Console.WriteLine("Usage: /com1 mhz");
+            });
+            Commands["/com2"] = ("mhz: tune COM2 (an airport's ATIS of the flight plan)", arg =>
+            {
+                if (double.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out _)) Simulator.SetCom2Mhz(arg);
+                else Console.WriteLine("Usage: /com2 mhz");
+            });
             Commands["/import"] = ("path: import a .PLN flight plan", arg => ImportFlightPlan(arg));
             Commands["/flight"] = ("the flight as the panels show it: plan, runways, gate, COM1 and each airport's ATIS", arg => PrintFlight());
         }

@@ -28,6 +28,11 @@ namespace Host
             Commands["/cpdlc"] = ("logon CODE|request TEXT|wilco|unable|logoff: the player's datalink (request: an altitude, e.g. CLIMB TO FL140)", arg =>
             {
                 string[] p = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                if (p.Length == 0)
+                {
+                    Console.WriteLine("Usage: /cpdlc logon CODE|request TEXT|wilco|unable|logoff");
+                    return;
+                }
                 switch (p[0])
                 {
                     case "request": Cpdlc.SendRequest(string.Join(" ", p.Skip(1))); break;

@@ -25,6 +25,11 @@ namespace Host
             });
             Commands["/ifr"] = ("[1|2|3]: the player's imported flight plan flown IFR (the import files it VFR); 1|2|3: the flight taken up airborne, at cruise or on the approach, as the program's flight phase setting takes it up", arg =>
             {
+                if (!PlayerAircraft.AircraftStateFlags.hasFlightPlan)
+                {
+                    Console.WriteLine("Usage: /ifr [1|2|3], after /import");
+                    return;
+                }
                 if (!PlayerAircraft.AircraftStateFlags.isIfr) SetPlayerIfr();
                 if (int.TryParse(arg, out int phase)) global::FlightPlanningUtilities.SetFlightPhase(PlayerAircraft, phase, CommonData);
             });

@@ -109,7 +109,11 @@ namespace Host
                 DateTime day = now.Date.AddDays(dayOfWeek - (int)now.DayOfWeek);
                 Simulator.ZuluTime = day + time;
             });
-            Commands["/fast"] = ("N: run the loop's clock (and the simulator's) N times faster", arg => Time.timeScale = float.Parse(arg, CultureInfo.InvariantCulture));
+            Commands["/fast"] = ("N: run the loop's clock (and the simulator's) N times faster", arg =>
+            {
+                if (float.TryParse(arg, NumberStyles.Float, CultureInfo.InvariantCulture, out float scale)) Time.timeScale = scale;
+                else Console.WriteLine("Usage: /fast N");
+            });
             Commands["/ai"] = ("the AI aircraft: state, position, and the simulator's objects", arg => PrintTraffic());
             new GameObject("SimClock").AddComponent<SimClock>().simulator = Simulator;
         }

@@ -343,10 +343,9 @@ public class AirportGateController : MonoBehaviour, IAirportController
 			return;
 
 		//can safely remove here as this is as the last thing after departure
-		if (selectedGate.IsOccupied)
+		if (selectedGate.IsOccupied && selectedGate.ParkedAircraft != commonData.PlayerData.playerAircraft)
 		{
-			// Whatever is parked here is removed, even the player aircraft itself on a repeat
-			// call.
+			// Whatever else is parked here is removed; the player aircraft itself stays on a repeat call.
 			selectedGate.ParkedAircraft.Remove(true);
 		}
 

@@ -42,6 +42,21 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void ASecondImportLeavesCom1FollowingTheSimulator()
+        {
+            ControllerAI ground = Tuned;
+            scene.ImportFlightPlan(Path.Combine(Application.streamingAssetsPath, "EGHH-EGHI.pln"));
+            RunUntil(() => log.ToString().Split("FLIGHT INFORMATION END").Length > 2);
+            Run(1f);
+
+            Call("/com1 125.605", 0.5f);
+            Assert.Equal("ControllerAI_EGHH_Tower_125.605", Tuned.name);
+            Assert.False(ground.IsPlayerRegistered);
+            Call("/com1 121.96", 0.5f);
+            Assert.Same(ground, Tuned);
+        }
+
+        [Fact]
         public void TaxiCallIsMatchedToTheMenuAndHandedToTheController()
         {
             scene.Input.Handle("Bournemouth ground, G-BXYZ, request taxi");

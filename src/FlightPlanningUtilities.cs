@@ -2403,6 +2403,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         aircraft.FlightPlan.plannedSidX = newPlan.plannedSidX;
         aircraft.FlightPlan.planHasSid = newPlan.planHasSid;
         aircraft.FlightPlan.route = newPlan.route;
+        aircraft.FlightPlan.planHasRoute = newPlan.planHasRoute;
         aircraft.FlightPlan.lastInSidIsFirstInRoute = newPlan.lastInSidIsFirstInRoute;
         aircraft.FlightPlan.lastInSidIsFirstInApproach = newPlan.lastInSidIsFirstInApproach;
 

@@ -105,6 +105,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void StarPlanIsFlownToTheIlsClearanceWithoutAnException()
+        {
+            // Runway 02's STAR begins at the plan's one fix: the program drops that route, as it does traffic's.
+            Fly("02010KT", "1");
+            FlightPlan plan = scene.PlayerAircraft.FlightPlan;
+            Assert.Equal("NORLA1S", plan.plannedStar);
+            Assert.False(plan.planHasRoute || plan.route.HasWaypoints);
+            foreach (string line in new[] { "/place 50.783 -1.850 1500 260", "/com1 119.480", "Bournemouth radar, G-BXYZ, with you", "/menu Readback",
+                "/place 50.86 -1.62 4000 60", "/com1 132.605", "London control, G-BXYZ, with you", "/menu Readback", "G-BXYZ, ready for descent" })
+                Call(line);
+            Assert.Equal("ATC: G-BXYZ, descend via STAR to 3,000, QNH 1015.", LastAtc);
+            foreach (string line in new[] { "/menu Readback", "/com1 120.230", "/menu Check In" })
+                Call(line);
+            Assert.Equal("ATC: G-BXYZ, Southampton Solent Radar, expect ILS approach runway 02, QNH 1015.", LastAtc);
+            foreach (string line in new[] { "/menu Readback", "/place 50.864 -1.598 3000 110", "/place 50.845 -1.53 3000 110", "/place 50.83 -1.47 3000 110" })
+                Call(line);
+            Assert.Equal("ATC: G-BXYZ, proceed direct SOLNT, cross SOLNT at 3,000, cleared ILS approach runway 02.", LastAtc);
+            Assert.DoesNotContain("Exception", log.ToString());
+        }
+
+        [Fact]
         public void LandedArrivalVacatesThenTaxisToItsStand()
         {
             Fly(null, "3");

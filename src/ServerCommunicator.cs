@@ -36,6 +36,10 @@ public class ServerCommunicator : Singleton<ServerCommunicator>
 
         playerData.simIs2024 = sim.Is2024;
         playerData.simIsActive = sim.InFlight;
+        // The player is the local world's origin: what is held in engine space follows it as it moves (a floating origin).
+        Vector3 originShift = TransformUtilities.TransformCoord(playerData.PlayerWorldCoord, new WorldCoordinate(sim.Latitude, sim.Longitude));
+        if (originShift != Vector3.zero)
+            foreach (TrafficAI.TrafficSplineController traffic in FindObjectsOfType<TrafficAI.TrafficSplineController>()) traffic.ShiftOrigin(originShift);
         playerData.playerLatitude = sim.Latitude;
         playerData.playerLongitude = sim.Longitude;
         playerData.altitude = sim.AltitudeFeet;

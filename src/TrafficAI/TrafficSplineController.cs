@@ -55,6 +55,21 @@ namespace TrafficAI
             SplineLerpT = 0f;
         }
 
+        /// <summary>
+        /// Follows the local world's origin when the player moves: the aircraft (its tug with it), its path and its runway entry point move by shift.
+        /// </summary>
+        public void ShiftOrigin(Vector3 shift)
+        {
+            transform.position += shift;
+            if (Aircraft.ValidatedRunwayEntryPoint != Vector3.zero) Aircraft.SetValidatedRunwayEntryPoint(Aircraft.ValidatedRunwayEntryPoint + shift);
+            for (int i = 0; i < SplinePath?.Count; i++)
+            {
+                BezierKnot knot = SplinePath[i];
+                knot.Position += (float3)shift;
+                SplinePath[i] = knot;
+            }
+        }
+
         public Vector3 OnTickLookAhead()
         {
             if (SplinePath == null || splineLength <= 0f) return Aircraft.FrontWheelPosition;

@@ -91,6 +91,28 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void DepartureHoldingShortKeepsItsPlaceWhenThePlayerMovesAndIsCleared()
+        {
+            ImportAndRun(60f, () => Find("EZY45RT"));
+            Aircraft departure = Find("EZY45RT");
+            for (float t = 0; t < 1200f && !(departure.AircraftStateFlags.isWaitingRunwayHoldShort && departure.AILogicController.VelocityController.IsStopped); t += 0.25f)
+                Step();
+            WorldCoordinate held = departure.WorldPosition.worldCoord;
+            double movedWhenCleared = -1;
+            scene.OnGenerateSpeechRequest.OnEvent += t =>
+            {
+                if (movedWhenCleared < 0 && t.textSpeakPhrase.text.Contains("45RT") && t.textSpeakPhrase.text.Contains("cleared for takeoff"))
+                    movedWhenCleared = TransformUtilities.DistanceMeters(held, departure.WorldPosition.worldCoord);
+            };
+            // The player moves some 2 km north of its stand while the departure holds short.
+            scene.Input.Handle("/place 50.798 -1.854781");
+            for (float t = 0; t < 300f && movedWhenCleared < 0; t += 0.25f)
+                Step();
+
+            Assert.InRange(movedWhenCleared, 0d, 5d);
+        }
+
+        [Fact]
         public void ArrivalCallsInLandsTaxisToItsGateAndTurnsAround()
         {
             ImportAndRun(60f, () => Find("EZY81KA") && Find("EZY81KA").AILogicController.CurrentFlightState == FlightState.Flight);

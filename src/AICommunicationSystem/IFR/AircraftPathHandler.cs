@@ -160,10 +160,9 @@ namespace AICommunicationSystem.IFR
                          aircraftPath.CurrentWaypoint.nameId == lastPointInPlan.nameId)) 
                         // if we're at the last waypoint before the descent shit
                     {
-                        // The runway-lock test reads the player aircraft's plan, not this
-                        // aircraft's, so a locked player runway stops reassignment for every
-                        // aircraft.
-                        if (!atcAI.CommonData.PlayerData.playerAircraft.FlightPlan.lockRunwayAssignment && aircraft.FlightPlan != null)
+                        // The runway-lock test reads this aircraft's own plan, so a locked runway
+                        // stops reassignment only for that aircraft.
+                        if (aircraft.FlightPlan != null && !aircraft.FlightPlan.lockRunwayAssignment)
                         {
                             aircraft.FlightPlan.GetAndValidateDestRunway(aircraft, atcAI.CommonData,
                                 out bool runwayWasAssigned);

@@ -74,6 +74,7 @@ namespace AICommunicationSystem.IFR
             if (flags.isGoingAround)
             {
                 //Tell aircraft to go around
+                flags.givenRadarContact = true;
 
                 var goAroundScript = new TraconGoAroundWithYouScript(aircraft, atcAI, isProxy, false);
                 return (true, goAroundScript);

@@ -143,13 +143,13 @@ namespace AICommunicationSystem.VFR
                 {
                     new VFR_ArrivalIntentionAction(aircraft, commonData,
                         VFR_ArrivalIntentionAction.ArrivalIntention.Parking,
-                        "Taxi to Parking", 1, "for circuits"),
+                        "Taxi to Parking", 1, "to parking"),
                     new VFR_ArrivalIntentionAction(aircraft, commonData,
                         VFR_ArrivalIntentionAction.ArrivalIntention.Circuits,
                         circuitWorkLabel, 2, circuitWorkReadback),
                     new VFR_ArrivalIntentionAction(aircraft, commonData,
                         VFR_ArrivalIntentionAction.ArrivalIntention.Departure,
-                        "VFR Departure", 3, "for circuits"),
+                        "VFR Departure", 3, "for VFR departure"),
                     new VFR_CancelSubMenuAction(aircraft, commonData)
                 };
             }

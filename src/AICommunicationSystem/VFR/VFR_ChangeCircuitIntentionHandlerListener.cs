@@ -61,9 +61,8 @@ namespace AICommunicationSystem.VFR
         {
             AircraftStateFlags flags = aircraft.AircraftStateFlags;
             List<string> words = commonData.SpeechTranscription.Words;
-            // If the current transcription is empty, the previous one is used. If both are empty,
-            // the flags are left unchanged.
-            if (words.Count == 0) words = commonData.SpeechTranscription.LastWords;
+            // If the current transcription is empty, the flags are left unchanged: the previous one
+            // belongs to an earlier call.
             if (words.Count == 0) return;
 
             string joined = string.Join(" ", words).ToLower();

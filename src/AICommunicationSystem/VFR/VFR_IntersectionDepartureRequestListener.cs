@@ -173,7 +173,7 @@ namespace AICommunicationSystem.VFR
                     new VFR_IntersectionIntentionAction(
                         aircraft, commonData,
                         VFR_IntersectionIntentionAction.IntersectionIntention.Departure,
-                        "Intersection: Departure", 2, "for circuits"),
+                        "Intersection: Departure", 2, "for VFR departure"),
                     new VFR_CancelSubMenuAction(aircraft, commonData)
                 };
             }

@@ -59,6 +59,7 @@ namespace AICommunicationSystem.VFR
                 var callsignToConfirm = GetCallsignVerificationPhrase();
                 verifyEval.pushScriptOnStart = new GenericVerifyCallsignEvaluatorScript(
                     TargetAircraft, ControllerAI, IsProxy, this, callsignToConfirm);
+                return script;
             }
 
             // Falls back to LastWords when the current transcription is empty.

@@ -153,7 +153,7 @@ namespace AICommunicationSystem.VFR
                     new VFR_TaxiIntentionAction(
                         aircraft, commonData,
                         VFR_TaxiIntentionAction.TaxiIntention.Departure,
-                        "Taxi: Departure", 2, "for circuits"),
+                        "Taxi: Departure", 2, "for VFR departure"),
                     new VFR_CancelSubMenuAction(aircraft, commonData)
                 };
             }

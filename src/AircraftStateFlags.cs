@@ -732,6 +732,10 @@ public class AircraftStateFlags
         {
             return FlightState.TaxiIn;
         }
+        else if (isLandingPhase && hasLanded)
+        {
+            return FlightState.Landing;
+        }
         else if (isLandingPhase && !hasLanded)
         {
             return FlightState.Approach;

@@ -2,6 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using UnityEngine;
 
@@ -719,9 +720,11 @@ public class Airport {
                     }
                 }
 
-                // RemoveAll's count is added to the index to skip ahead. This also relies on the
-                // list shrinking, so a change to either part affects which duplicates get visited.
-                index += duplicates.RemoveAll(c => c.commValue == duplicate.commValue);
+                // The index is moved back by the entries removed at or before it, so the next
+                // remaining entry in the shrunken list is visited next.
+                int removedUpToIndex = duplicates.Take(index + 1).Count(c => c.commValue == duplicate.commValue);
+                duplicates.RemoveAll(c => c.commValue == duplicate.commValue);
+                index -= removedUpToIndex;
             } else {
                 // A duplicate whose type has other comms is removed outright.
                 RemoveComm(duplicate);
@@ -751,7 +754,7 @@ public class Airport {
         FrequencyCenter frequencyCenter = AirspaceData.GetFrequencyCenter(WorldCoord, 0d);
         string centerFrequency = "0.000";
         if (!frequencyCenter.IsEmpty) {
-            centerFrequency = StringUtilities.TrimFrequency(frequencyCenter.Frequency.ToString());
+            centerFrequency = StringUtilities.TrimFrequency(frequencyCenter.Frequency.ToString(CultureInfo.InvariantCulture));
         }
 
         for (int i = comms.Count - 1; i >= 0; i--) {
@@ -776,7 +779,7 @@ public class Airport {
     /// </summary>
     public void PruneFrequenciesNotTunable() {
         for (int i = comms.Count - 1; i >= 0; i--) {
-            if (!(float.Parse(comms[i].commValue) < 137f) || !(float.Parse(comms[i].commValue) >= 118f)) {
+            if (!(float.Parse(comms[i].commValue, CultureInfo.InvariantCulture) < 137f) || !(float.Parse(comms[i].commValue, CultureInfo.InvariantCulture) >= 118f)) {
                 comms.RemoveAt(i);
             }
         }
@@ -1105,16 +1108,15 @@ public class Airport {
             return (ApproachType.Undefined, ApproachType.Undefined);
         }
 
-        int fieldElevation = elevationFeet;
         if (string.IsNullOrEmpty(metar) || metar == "FAILED") {
             EventLogger.Log("[METAR] Trying to assign approach type to airport " + icaoId + ", but no metar data exists.", true);
             return (ApproachType.Procedure, ApproachType.Procedure);
         }
 
         bool isIcaoRegion = region == Phraseology.ICAO;
-        // The ceiling is converted from the parsed value to height above the field, with a floor
-        // of 0. For example, BKN030 at a 1000 ft field gives 2000.
-        ceilingFeet = Mathf.Max(ceilingFeet - fieldElevation, 0);
+        // The parsed layer is already height above the field and is kept with a floor of 0. For
+        // example, BKN030 gives 3000.
+        ceilingFeet = Mathf.Max(ceilingFeet, 0);
         // Visual needs at least 8 miles or 8 km with a ceiling above 4000 ft, or a clear sky. ICAO
         // regions still issue procedure clearances in visual conditions.
         if (((visibilityMiles >= 8 || visibilityKms >= 8) && ceilingFeet > 4000) || isClearSky) {

@@ -292,8 +292,8 @@ public class AirportGateController : MonoBehaviour, IAirportController
 		{
 			int matched;
 			// The dry run uses justReturnGate, so nothing is parked or moved. forceRemove is still
-			// set, so an AI aircraft that already holds the matched gate can be removed during
-			// classification.
+			// set, so a gate held by an AI aircraft can still match, but that aircraft is not
+			// removed during classification.
 			GateDetails g = AssignGateByPositionTraffic(aircraft, commonData, false, false, candidate, out matched, forceRemove: true, justReturnGate: true, compareIsAccurate: true);
 			// matched is 0 when nothing matched. Lower phases are better: 1 is the tight match
 			// near the requested position, and 6 is any gate of a suitable size anywhere at the
@@ -720,7 +720,8 @@ public class AirportGateController : MonoBehaviour, IAirportController
 					if(gateSelected.ParkedAircraft == aircraft) //could happen if located at an airline gate but is assigned to that gate and will not move to a gate with air
 						return null;
 					
-					gateSelected.ParkedAircraft.Remove(true);
+					if (!justReturnGate)
+						gateSelected.ParkedAircraft.Remove(true);
 				}
 			}
 		}

@@ -55,6 +55,13 @@ namespace ControllerVoices
 				? useControllers.Sum(useControllers => useControllers.SelectionWeightEleven)
 				: useControllers.Sum(useControllers => useControllers.SelectionWeight);
 
+			int lastWeight = lastCharacterSelection != null && useControllers.Contains(lastCharacterSelection)
+				? (elevenLabsMode ? lastCharacterSelection.SelectionWeightEleven : lastCharacterSelection.SelectionWeight)
+				: 0;
+			bool skipLast = poolWeight - lastWeight > 0;
+			if (skipLast)
+				poolWeight -= lastWeight;
+
 			// Throws if Controllers is empty. It is also the result when the pool or its weights
 			// are empty.
 			ControllerCharacter returnController = Controllers[0];
@@ -67,9 +74,9 @@ namespace ControllerVoices
 
 			foreach (ControllerCharacter useController in useControllers)
 			{
-				// The last pick's weight is still counted in poolWeight but never subtracted, so a
-				// high roll can run through the loop and end on Controllers[0].
-				if (useController == lastCharacterSelection)
+				// The last pick's weight is left out of poolWeight when it is skipped, so the roll
+				// always lands on one of the remaining characters.
+				if (skipLast && useController == lastCharacterSelection)
 					continue;
 
 				int weight = elevenLabsMode ? useController.SelectionWeightEleven : useController.SelectionWeight;

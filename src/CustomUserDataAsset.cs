@@ -415,22 +415,30 @@ public class CustomUserDataAsset : ScriptableObject
 
         EventLogger.Log($"CSVReader reading file: {filepath}. There are {lines.Length} lines in the file ");
 
-        // Top-altitude lines are plain text: ICAO, procedure key, altitude. A repeated procedure
-        // key for one airport makes Add throw.
+        // Top-altitude lines are plain text: ICAO, procedure key, altitude. Only the first
+        // altitude of a repeated procedure key for one airport is kept.
         foreach (string line in lines)
         {
             string[] elements = line.Split(',');
 
+            if (elements.Length < 3 || !int.TryParse(elements[2], out int altitude))
+            {
+                continue;
+            }
+
             string icao = elements[0];
             if (topAltitudeTable.ContainsKey(icao))
             {
-                topAltitudeTable[icao].procedureAltitude.Add(elements[1], int.Parse(elements[2]));
+                if (!topAltitudeTable[icao].procedureAltitude.ContainsKey(elements[1]))
+                {
+                    topAltitudeTable[icao].procedureAltitude.Add(elements[1], altitude);
+                }
             }
             else
             {
                 var topAlts = new TopAltitude()
                 {
-                    procedureAltitude = new() { { elements[1], int.Parse(elements[2]) } }
+                    procedureAltitude = new() { { elements[1], altitude } }
                 };
                 topAltitudeTable.Add(elements[0], topAlts);
             }

@@ -1257,8 +1257,8 @@ public static class FlightSplineGenerator
             var current = flightPoints[i];
 
             var dirNext = (flightPoints[i + 1].Position - current.Position).normalized;
-            // dirPrev runs from the previous point to this one, so a straight line gives an angle
-            // of 0, not 180.
+            // dirPrev runs from this point back to the previous one, so a straight line gives an
+            // angle of 180 and is kept; only a point the path doubles back at is pruned.
             var dirPrev = (flightPoints[i - 1].Position - flightPoints[i].Position).normalized;
             if (!current.IsFixed && Vector3.Angle(dirPrev, dirNext) < maximumPruneAngle)
             {
@@ -1338,8 +1338,8 @@ public static class FlightSplineGenerator
         var linearDirToUse = alignIn ? math.normalize(knot.Position - inPos) : math.normalize(outPos - knot.Position);
         knot.Rotation = quaternion.LookRotation(linearDirToUse, math.up());
 
-        knot.TangentOut = tangentDefaultLength * tension;
-        knot.TangentIn = tangentDefaultLength * tension;
+        knot.TangentOut = math.forward() * (tangentDefaultLength * tension);
+        knot.TangentIn = math.forward() * (tangentDefaultLength * tension);
 
         return knot;
     }

@@ -840,9 +840,9 @@ public class MsfsFlightPlanImporter : MonoBehaviour
         this.onDisplayError.Invoke(message, fatal, false);
         flightPlan.ResetFlightPlan();
         aircraft.AircraftStateFlags.hasFlightPlan = false;
-        // This resets the error flag to false rather than setting it. After a failure the only
-        // signals left are the displayed error and the cleared download flags.
-        this.errorOccurredState.SetValue(false);
+        // This sets the error flag so that observers know the import failed, alongside the
+        // displayed error and the cleared download flags.
+        this.errorOccurredState.SetValue(true);
         micDisabledState.SetValue(false);
         isFlightplanDownloading.SetValue(false);
         isFlightplanDownloaded.SetValue(false);

@@ -48,6 +48,11 @@ public class PlayerActionController : MonoBehaviour
         {
             if (StringUtilities.ReturnIsLLMQuestion(transcription))
             {
+                if (playerAircraft.TunedControllerAI == null)
+                {
+                    speechTranscription.ClearTranscription(); // Clear the transcription if there is no tuned controller AI
+                    return;
+                }
                 requestSubmitted.SetValue("Pilot Request");
                 playerAircraft.TunedControllerAI.StartParseLLMRequest(); // Ask LLM question, dont go through best fit parsing
                 return;
@@ -166,7 +171,7 @@ public class PlayerActionController : MonoBehaviour
 
             // Questions (question confidence 0.8 or more) skip direct submission and fall through
             // to the LLM question path.
-            if (closestMatch != null && match.closestMatch != somethingElseNotInThisList && match.isAQuestionConfidence < 0.8f)
+            if (closestMatch != null && match.closestMatch != somethingElseNotInThisList && match.closestMatch != acknowledgementOrSignoff && match.isAQuestionConfidence < 0.8f)
             {
                 if (match.confidence >= 0.7f)
                 {

@@ -1332,10 +1332,8 @@ public static partial class StringUtilities
             speakInterpret = WordConverter.ConvertPhoneticToLetters(speakInterpret);
         }
 
-        // Pads lone taxiway letters with a "1" so the spoken string carries a designator. Letters
-        // A to J are matched only with a space on both sides or at the very end. From K onward the
-        // Replace has no trailing space, so it also rewrites any word that starts with that letter
-        // after a space, and the EndsWith check that follows then never matches.
+        // Pads lone taxiway letters with a "1" so the spoken string carries a designator. Each
+        // letter is matched only with a space on both sides or at the very end.
         speakInterpret = speakInterpret.Replace(" A ", " A1 ");
         if (speakInterpret.EndsWith(" A")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " A1";
         speakInterpret = speakInterpret.Replace(" B ", " B1 ");
@@ -1354,31 +1352,31 @@ public static partial class StringUtilities
         if (speakInterpret.EndsWith(" H")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " H1";
         speakInterpret = speakInterpret.Replace(" J ", " J1 ");
         if (speakInterpret.EndsWith(" J")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " J1";
-        // This has no trailing space, unlike the A to J replacements above. " K" inside a longer
-        // word such as " Kilo" is rewritten too.
-        speakInterpret = speakInterpret.Replace(" K", " K1");
+        // Uses a trailing space like the A to J replacements above, so " K" inside a longer word
+        // such as " Kilo" is left alone.
+        speakInterpret = speakInterpret.Replace(" K ", " K1 ");
         if (speakInterpret.EndsWith(" K")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " K1";
-        speakInterpret = speakInterpret.Replace(" L", " L1");
+        speakInterpret = speakInterpret.Replace(" L ", " L1 ");
         if (speakInterpret.EndsWith(" L")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " L1";
-        speakInterpret = speakInterpret.Replace(" M", " M1");
+        speakInterpret = speakInterpret.Replace(" M ", " M1 ");
         if (speakInterpret.EndsWith(" M")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " M1";
-        speakInterpret = speakInterpret.Replace(" N", " N1");
+        speakInterpret = speakInterpret.Replace(" N ", " N1 ");
         if (speakInterpret.EndsWith(" N")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " N1";
-        speakInterpret = speakInterpret.Replace(" P", " P1");
+        speakInterpret = speakInterpret.Replace(" P ", " P1 ");
         if (speakInterpret.EndsWith(" P")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " P1";
-        speakInterpret = speakInterpret.Replace(" R", " R1");
+        speakInterpret = speakInterpret.Replace(" R ", " R1 ");
         if (speakInterpret.EndsWith(" R")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " R1";
-        speakInterpret = speakInterpret.Replace(" S", " S1");
+        speakInterpret = speakInterpret.Replace(" S ", " S1 ");
         if (speakInterpret.EndsWith(" S")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " S1";
-        speakInterpret = speakInterpret.Replace(" T", " T1");
+        speakInterpret = speakInterpret.Replace(" T ", " T1 ");
         if (speakInterpret.EndsWith(" T")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " T1";
-        speakInterpret = speakInterpret.Replace(" V", " V1");
+        speakInterpret = speakInterpret.Replace(" V ", " V1 ");
         if (speakInterpret.EndsWith(" V")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " V1";
-        speakInterpret = speakInterpret.Replace(" W", " W1");
+        speakInterpret = speakInterpret.Replace(" W ", " W1 ");
         if (speakInterpret.EndsWith(" W")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " W1";
-        speakInterpret = speakInterpret.Replace(" Y", " Y1");
+        speakInterpret = speakInterpret.Replace(" Y ", " Y1 ");
         if (speakInterpret.EndsWith(" Y")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " Y1";
-        speakInterpret = speakInterpret.Replace(" Z", " Z1");
+        speakInterpret = speakInterpret.Replace(" Z ", " Z1 ");
         if (speakInterpret.EndsWith(" Z")) speakInterpret = speakInterpret.Substring(0, speakInterpret.Length - 2) + " Z1";
 
         speakSb.Append(speakInterpret);
@@ -2632,9 +2630,9 @@ public static partial class StringUtilities
             returnString = GetQNHFromMetar(metar);
         }
 
-        // Tries the other region's format only when the first lookup is empty and an altimeter
+        // Tries the other region's format only when the first lookup is empty and the other
         // group exists.
-        if (string.IsNullOrEmpty(returnString) && !string.IsNullOrEmpty(GetAltimeterFromMetar(metar, addDecimal)))
+        if (string.IsNullOrEmpty(returnString) && !string.IsNullOrEmpty(region == Phraseology.FAA ? GetQNHFromMetar(metar) : GetAltimeterFromMetar(metar, addDecimal)))
         {
             returnRegion = region == Phraseology.FAA ? Phraseology.ICAO : Phraseology.FAA;
             returnString = region == Phraseology.FAA ? GetQNHFromMetar(metar) : GetAltimeterFromMetar(metar, addDecimal);
@@ -3921,7 +3919,7 @@ public static partial class StringUtilities
                 if (!float.TryParse(wordWithoutFirstCharacter, out var qnhFullTest))
                 {
                     wordWithoutFirstCharacter = "29.92";
-                    qnhFullTest = 29.92f;
+                    qnhFullTest = 2992f;
                 }
 
                 resultTextString.Append(wordWithoutFirstCharacter ?? "");
@@ -3930,8 +3928,9 @@ public static partial class StringUtilities
                 resultString.Append(" ");
                 llmMetarData.QNH = wordWithoutFirstCharacter;
 
-                // Converts inches of mercury to hectopascals. 29.92 × 33.8639 gives about 1013.21.
-                var inHgConv = qnhFullTest * 33.8639f;
+                // Converts hundredths of inches of mercury to hectopascals. 2992 / 100 × 33.8639
+                // gives about 1013.21.
+                var inHgConv = qnhFullTest / 100f * 33.8639f;
                 llmMetarData.altimeterConverted = inHgConv.ToString("F2");
                 continue;
             }

@@ -447,7 +447,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
                 }
                 
                 //send data
-                Send(stringToSend + "]");
+                Send(stringToSend.TrimEnd(',') + "]");
             }
             else if (e.Data == "datis")
             {

@@ -983,6 +983,7 @@ namespace TrafficAI
             {
                 // We have nothing, abort injection
                 EventLogger.Log($"[Traffic] {aircraft.gameObject.name} has no SID, Route or STAR. Aborting injection.", false);
+                RemoveAircraft(aircraft, true);
                 yield break;
             }
 
@@ -1004,6 +1005,7 @@ namespace TrafficAI
             if (!Singleton<FlightPlanningUtilities>.main.ConnectDestAirportToLastFixInRoute(aircraft, destAirport,  aircraft.FlightPlan))
             {
                 EventLogger.Log($"[Traffic] Aircraft {aircraft.gameObject.name} would cause fatal in ConnectDestAirportToLastFixInRoute", true);
+                RemoveAircraft(aircraft, true);
                 yield break;
             }
             
@@ -1135,7 +1137,7 @@ namespace TrafficAI
             }
 
             // Guard against duplicate registration of an aircraft with the same tail number
-            if (ActiveAircraft.Any(a => a.AircraftData.TailNumber == aircraftDefinition.Registration))
+            if (ActiveAircraft.Any(a => a.AircraftData.TailNumber == aircraftDefinition.Registration.Replace("-", "")))
             {
                 EventLogger.Log("Duplicate Aircraft " + aircraftId + " " + aircraftDefinition.Registration + " added to block list!", false);
                 CleanUpInsertTryLists(aircraftId);
@@ -1190,8 +1192,7 @@ namespace TrafficAI
             newAircraft.AircraftData.DefineAircraftInjectorManager(this, simInjector);
 
             // Hyphens are stripped before the registration is stored, so tail-number comparisons
-            // use the stripped form. The duplicate check above ran on the unstripped definition
-            // value.
+            // use the stripped form. The duplicate check above also compared the stripped form.
             aircraftDefinition.Registration = aircraftDefinition.Registration.Replace("-", "");
             newAircraft.AircraftData.SetTailNumber(aircraftDefinition.Registration);
 
@@ -1373,20 +1374,18 @@ namespace TrafficAI
                     {
                         // The reference aircraft's park position is taken from the side of its
                         // plan that touches this airport. If its destination is this airport, that
-                        // is its destination park position. Note that this line reads the
-                        // departure side instead, while the destination block below reads the
-                        // matching side.
+                        // is its destination park position, as in the destination block below.
                         if (typeMatch[0].FlightPlan.planDestinationIcao ==  depAirport.icaoId)
-                            newAircraft.FlightPlan.TrafficDepartureParkPosition = typeMatch[0].FlightPlan.TrafficDepartureParkPosition;
-                        else
                             newAircraft.FlightPlan.TrafficDepartureParkPosition = typeMatch[0].FlightPlan.TrafficDestinationParkPosition;
+                        else
+                            newAircraft.FlightPlan.TrafficDepartureParkPosition = typeMatch[0].FlightPlan.TrafficDepartureParkPosition;
                     }
                     else if (callsignTypeMatch.Count > 0)
                     {
                         if (callsignTypeMatch[0].FlightPlan.planDestinationIcao ==  depAirport.icaoId)
-                            newAircraft.FlightPlan.TrafficDepartureParkPosition = callsignTypeMatch[0].FlightPlan.TrafficDepartureParkPosition;
-                        else
                             newAircraft.FlightPlan.TrafficDepartureParkPosition = callsignTypeMatch[0].FlightPlan.TrafficDestinationParkPosition;
+                        else
+                            newAircraft.FlightPlan.TrafficDepartureParkPosition = callsignTypeMatch[0].FlightPlan.TrafficDepartureParkPosition;
                     }
                     else
                     {

@@ -683,7 +683,7 @@ namespace TrafficAI
                 // The distance in metres is used directly as the modifier, clamped from the
                 // profile minimum up to 1, so the aircraft slows within the last metre.
                 speedModifier = Mathf.Clamp(
-                    Vector3.Distance(aircraft.transform.position, currentPoint.Position),
+                    Vector3.Distance(aircraft.transform.position, TaxiPath[0].Position),
                     logicController.TaxiProfile.MinSpeedModifierIntoGateByDistance, 1f);
             }
 

@@ -38,8 +38,8 @@ namespace TrafficAI
             var stopped = Mathf.Approximately(CurrentSpeed, 0f);
             var noComms = logicController.DebugIgnoreComms || !Flags.lineupAndWaitInstruction;
             // Only tries to consume the completion signal when a lineup instruction exists; with
-            // no instruction it counts as complete right away.
-            var commsComplete = (Flags.lineupAndWaitInstruction && Flags.trafficCommunicationStarted && logicController.ReturnAndConsumeCommunicationComplete()) || !Flags.lineupAndWaitInstruction;
+            // no instruction, or with comms ignored, it counts as complete right away.
+            var commsComplete = (Flags.lineupAndWaitInstruction && Flags.trafficCommunicationStarted && logicController.ReturnAndConsumeCommunicationComplete()) || noComms;
             
             waitingTime += Time.deltaTime;
             

@@ -463,14 +463,14 @@ namespace TrafficAI
                             flightCoord = TransformUtilities.LerpWorldCoordsDouble(
                                 new WorldCoordinate(currentLeg.MIDLat, currentLeg.MIDLon),
                                 new WorldCoordinate(currentLeg.DestLat, currentLeg.DestLon),
-                                (legProgress - 0.5) / 2);
+                                (legProgress - 0.5) * 2);
                         }
                         else
                         {
                             flightCoord = TransformUtilities.LerpWorldCoordsDouble(
                                 new WorldCoordinate(currentLeg.OrigLat, currentLeg.OrigLon),
                                 new WorldCoordinate(currentLeg.MIDLat, currentLeg.MIDLon),
-                                legProgress / 2);
+                                legProgress * 2);
                         }
 
                         var distanceFromPlayerToTraffic = TransformUtilities.WorldCoordDistanceMilesFloat(flightCoord, commonData.PlayerData.PlayerWorldCoord);
@@ -486,7 +486,7 @@ namespace TrafficAI
                         // Rebuild waypoints from the route when raw waypoints are missing
                         if (currentLeg.Route != "" && currentLeg.RawWaypointList.Count == 0)
                         {
-                            aiAircraftManager.GetWorldCoordsForRoute(currentLeg.Route, currentLeg.OrigLat, currentLeg.OrigLon, currentLeg.DestLat, currentLeg.DestLon);
+                            currentLeg.RawWaypointList = aiAircraftManager.GetWorldCoordsForRoute(currentLeg.Route, currentLeg.OrigLat, currentLeg.OrigLon, currentLeg.DestLat, currentLeg.DestLon);
                         }
 
                         // Use the position along the actual route when waypoints are available
@@ -764,6 +764,13 @@ namespace TrafficAI
             if (isTrafficDataFailed)
             {
                 EventLogger.Log("Traffic data failed to load!", true);
+                if (appendTrafficData)
+                {
+                    // Data from earlier loads is kept, so traffic continues to run on it and the
+                    // error that says traffic will not be displayed is not shown
+                    isTrafficDataFailed = false;
+                    isTrafficDataLoaded = true;
+                }
             }
 
             isInitialized = true;

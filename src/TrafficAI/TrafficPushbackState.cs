@@ -164,7 +164,7 @@ namespace TrafficAI
                         false);
 
                     // Only consider paths with hold short markers
-                    if (result.targetRunwayHasHoldShort)
+                    if (result != null && result.targetRunwayHasHoldShort)
                     {
                         // Calculate total path cost (g-cost at the final hold short node).
                         TaxiPoint node = result.ReturnFinalHoldShortInPath(departRunway);
@@ -219,7 +219,7 @@ namespace TrafficAI
                         true,
                         TaxiPathCalculator.PathingSearchType.DirectionAndAngle,
                         false);
-                    foundValidPath = taxiReadback.targetRunwayHasHoldShort;
+                    foundValidPath = taxiReadback != null && taxiReadback.targetRunwayHasHoldShort;
                     if (foundValidPath) chosenEntryPoint = terminus;
                     EventLogger.Log($"[Pushback] {name} rwy={departRunway} FALLBACK (no entry points) hasHoldShort={foundValidPath}");
                 }
@@ -245,7 +245,7 @@ namespace TrafficAI
                             true,
                             TaxiPathCalculator.PathingSearchType.DirectionAndAngle,
                             false);
-                        foundValidPath = taxiReadback.targetRunwayHasHoldShort;
+                        foundValidPath = taxiReadback != null && taxiReadback.targetRunwayHasHoldShort;
                         if (foundValidPath) chosenEntryPoint = extendedTerminus;
                         EventLogger.Log($"[Pushback] {name} rwy={departRunway} SECONDARY FALLBACK (interior terminus) hasHoldShort={foundValidPath}");
                     }

@@ -233,11 +233,15 @@ public class TrafficMapHandler : MonoBehaviour
 
     private void OnSimlinkInstanceDiscovered(object sender, ServiceInstanceDiscoveryEventArgs e)
     {
-        var srv = e.Message.Answers.OfType<SRVRecord>().FirstOrDefault()
-               ?? e.Message.AdditionalRecords.OfType<SRVRecord>().FirstOrDefault();
+        if (e.ServiceInstanceName == null
+            || e.ServiceInstanceName.ToString().IndexOf("._simlink._tcp.", StringComparison.OrdinalIgnoreCase) < 0)
+            return;
+
+        var srv = e.Message.Answers.OfType<SRVRecord>().FirstOrDefault(r => r.Name.Equals(e.ServiceInstanceName))
+               ?? e.Message.AdditionalRecords.OfType<SRVRecord>().FirstOrDefault(r => r.Name.Equals(e.ServiceInstanceName));
         if (srv == null) return;
 
-        string host = e.Message.AdditionalRecords.OfType<ARecord>().FirstOrDefault()?.Address.ToString()
+        string host = e.Message.AdditionalRecords.OfType<ARecord>().FirstOrDefault(a => a.Name.Equals(srv.Target))?.Address.ToString()
                    ?? srv.Target.ToString().TrimEnd('.');
 
         mdnsDiscoveredHost = host;

@@ -3263,8 +3263,9 @@ public static partial class StringUtilities
             return string.Empty;
         }
 
-        // float.Parse uses the current culture and throws on invalid input.
-        return float.Parse(frequencyIn).ToString("0.000");
+        // Frequencies are written with a decimal point whatever the system's culture; invalid
+        // input throws.
+        return float.Parse(frequencyIn, System.Globalization.CultureInfo.InvariantCulture).ToString("0.000", System.Globalization.CultureInfo.InvariantCulture);
     }
 
     public static (AirportATIS, LLMFormattedMetar) ParseMetarToAtis(string metar, int cycle, string atisTime, List<int> notices, Airport airport, PhoneticAlphabet alphabet, CommonData commonData)

@@ -107,6 +107,12 @@ namespace Program.Tests
             Assert.StartsWith("Frequencies: [{\"freq\":\"121.950\",\"name\":\"Bournemouth Ground\",\"type\":\"Ground\"}", frequencies);
             Assert.DoesNotContain("London Control", frequencies);
             Assert.Contains("\"type\":\"Center\",\"cpdlc\":", frequencies);
+
+            // Outside every center the list ends with the airport's last comm.
+            scene.Input.Handle("/place 33.1283 -117.2803");
+            Until(() => scene.PlayerAircraft.WorldPosition.worldCoord.latitude < 40);
+            client.Send("frequencies");
+            Assert.EndsWith("\"type\":\"Ground\"}]", client.WaitFor(m => m.StartsWith("Frequencies: ")));
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using Host;
 using Pathing;
@@ -37,6 +38,12 @@ namespace Program.Tests
             Assert.Null(scene.CommonData.AirportData.ReturnAirportByIcao("EGLL"));
             Assert.Equal(44, TerrainWrapper.GetElevation(airport.WorldCoord));
             Assert.Equal("London Control", AirspaceData.GetFrequencyCenter(airport.WorldCoord, 0d).CallSign);
+
+            // A decimal comma in the system's culture keeps the airport's frequencies.
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try { Assert.Equal("121.960", Load("EGHH").comms.Single(c => c.frequency == Frequency.Ground).commValue); }
+            finally { CultureInfo.CurrentCulture = culture; }
         }
 
         [Fact]

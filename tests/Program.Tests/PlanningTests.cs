@@ -52,6 +52,14 @@ namespace Program.Tests
             Assert.Equal(3000, plan.assignedStar.ReturnLastWaypointInProcedure().plannedAlt);
             Assert.True(aircraft.AILogicController.FlightSpline.SplineLength > 0);
             Assert.Contains(aircraft.AILogicController.FlightSpline, scene.FlightSplineDB.Splines);
+            // A Continuous knot (route leg, cruise end) points along its leg to or from a neighbour.
+            UnityEngine.Splines.Spline path = aircraft.AILogicController.FlightSpline.Spline;
+            Assert.All(Enumerable.Range(1, path.Count - 2).Where(i => path.GetTangentMode(i) == UnityEngine.Splines.TangentMode.Continuous), i =>
+            {
+                Vector3 tangent = (Vector3)Unity.Mathematics.math.mul(path[i].Rotation, path[i].TangentOut);
+                float Bend(Vector3 leg) => leg.sqrMagnitude < 0.01f ? 180f : Vector3.Angle(tangent, leg);
+                Assert.InRange(Mathf.Min(Bend(path[i + 1].Position - path[i].Position), Bend(path[i].Position - path[i - 1].Position)), 0f, 20f);
+            });
         }
 
         [Fact]

@@ -110,6 +110,8 @@ namespace Program.Tests
                 Say("N123AB ready for departure"));
             // The direction left out of the readback: asked for again.
             Assert.Contains("left closed traffic", Say("Holding short runway 24, at or below 1300, altimeter 3001, squawk 1200, N123AB."));
+            // The language model's weather gets the altimeter of 30.01 inHg in hectopascals.
+            Assert.Equal("1016.26", scene.CommonData.AirportData.AirportsByIcao["KCRQ"].llmMetarData.altimeterConverted);
         }
 
         // Issue 24: the chosen intersection's hold short ends the route, is where the tower takes over and where the aircraft departs.

@@ -385,7 +385,7 @@ namespace AICommunicationSystem.IFR
             float conflictRadius,
             float windowSeconds)
         {
-            // bestEta is the shortest distance along the path, in metres from the aircraft's
+            // bestEta is the shortest distance along the path, in Unity units from the aircraft's
             // current position, at which the path comes within conflictRadius of any arc sample.
             float bestEta = float.MaxValue;
             bool found = false;
@@ -426,8 +426,8 @@ namespace AICommunicationSystem.IFR
             if (bestEta <= conflictRadius)
                 return true;
 
-            // Knots times 0.5144 gives metres per second; the further 0.1 factor scales this down,
-            // so 20 kt becomes about 1.03 m/s and 60 s covers about 62 m.
+            // Knots times 0.5144 gives metres per second; the further 0.1 turns that into Unity units
+            // (10 m each), the units of bestEta, so 20 kt is about 1.03 units/s and 60 s covers about 617 m.
             float myMs = aircraft.AircraftData.GroundSpeedKnots * 0.5144f * 0.1f;
             // An aircraft that is practically stopped is treated as never reaching the arc within
             // the window.

@@ -117,11 +117,19 @@ namespace Program.Tests
         {
             ImportAndRun(60f, () => Find("EZY81KA") && Find("EZY81KA").AILogicController.CurrentFlightState == FlightState.Flight);
             Assert.True(Find("EZY81KA").AircraftData.Altitude > 3000f);
+            var states = new HashSet<AircraftStateFlags.FlightState>();
             for (float t = 0; t < 1500f && !Find("EZY82KA"); t += 0.25f)
+            {
                 Step();
+                Aircraft arrival = Find("EZY81KA");
+                if (arrival)
+                    states.Add(arrival.AircraftStateFlags.ReturnFlightState(arrival.AircraftData));
+            }
 
             foreach (string call in new[] { "ready for", "with you", "visual approach runway 20", "cleared to land", "vacate runway 20", "contact ground", "taxi to stand" })
                 Assert.True(said.Any(s => s.Contains(call)), call + " not said: " + string.Join(" | ", said.Where(s => s.Contains("81KA"))));
+            // Between touchdown and its taxi clearance it reads as landing.
+            Assert.Contains(AircraftStateFlags.FlightState.Landing, states);
             // Parked at its gate, it turns around onto the registration's next leg.
             Aircraft next = Find("EZY82KA");
             Assert.Equal(FlightState.Parked, next.AILogicController.CurrentFlightState);

@@ -3,7 +3,7 @@ using UnityEngine;
 
 namespace Host
 {
-    /// <summary>Issue 4: the airport loader and the airport prefab it instantiates for each loaded airport.</summary>
+    /// <summary>The airport loader and the airport prefab it instantiates for each loaded airport.</summary>
     public partial class Scene
     {
         public GameObject AirportPrefab { get; private set; }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Host
 {
-    /// <summary>Issue 10: an IFR arrival on final, in its approach phase and cleared to land as the program has one, for the circuit to hold for.</summary>
+    /// <summary>An IFR arrival on final, in its approach phase and cleared to land as the program has one, for the circuit to hold for.</summary>
     public partial class Scene
     {
         readonly Dictionary<string, Aircraft> arrivals = new Dictionary<string, Aircraft>(StringComparer.OrdinalIgnoreCase);

@@ -9,7 +9,7 @@ using UnityEngine;
 
 namespace Host
 {
-    /// <summary>Issue 5: the frequency manager with a controller prefab per frequency, their tasks, and the pilot's side of the radio.</summary>
+    /// <summary>The frequency manager with a controller prefab per frequency, their tasks, and the pilot's side of the radio.</summary>
     public partial class Scene
     {
         public FrequencyManager FrequencyManager { get; private set; }

@@ -9,7 +9,7 @@ using UnityEngine.UI;
 
 namespace Host
 {
-    /// <summary>Issue 15: the imported tables, the editor's debug clock and the easter eggs on the UI canvas.</summary>
+    /// <summary>The imported tables, the editor's debug clock and the easter eggs on the UI canvas.</summary>
     public partial class Scene
     {
         public DonutSpawner DonutSpawner { get; private set; }

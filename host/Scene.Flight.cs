@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Host
 {
-    /// <summary>Issue 4: the simulator's side, the SimConnect link, the player aircraft and the flight import.</summary>
+    /// <summary>The simulator's side, the SimConnect link, the player aircraft and the flight import.</summary>
     public partial class Scene
     {
         public FlightSimulator Simulator { get; private set; }

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace Host
 {
     /// <summary>
-    /// Issue 8: the player's datalink (CPDLC) and the weather service's METAR fetched again (a new ATIS cycle).
+    /// The player's datalink (CPDLC) and the weather service's METAR fetched again (a new ATIS cycle).
     /// </summary>
     public partial class Scene
     {

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace Host
 {
     /// <summary>
-    /// Issue 7: the player's plan flown IFR, and the ground-services add-on (stubs/GSX) that takes the pushback.
+    /// The player's plan flown IFR, and the ground-services add-on (stubs/GSX) that takes the pushback.
     /// </summary>
     public partial class Scene
     {

@@ -4,7 +4,7 @@ using UnityEngine.Splines;
 
 namespace Host
 {
-    /// <summary>Issue 6: flight planning, the vector path builder, the flight splines and the performance table.</summary>
+    /// <summary>Flight planning, the vector path builder, the flight splines and the performance table.</summary>
     public partial class Scene
     {
         public FlightPlanningUtilities FlightPlanningUtilities { get; private set; }

@@ -5,7 +5,7 @@ using UnityEngine;
 
 namespace Host
 {
-    /// <summary>Issue 13: the toolbar's WebSocket server and the traffic map's server with its Simlink feed.</summary>
+    /// <summary>The toolbar's WebSocket server and the traffic map's server with its Simlink feed.</summary>
     public partial class Scene
     {
         public ToolbarServer ToolbarServer { get; private set; }

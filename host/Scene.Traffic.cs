@@ -6,7 +6,7 @@ using UnityEngine;
 
 namespace Host
 {
-    /// <summary>Issue 11: AI traffic: the schedule feeder, the aircraft manager and spawner, the AI aircraft prefab and the simulator injector.</summary>
+    /// <summary>AI traffic: the schedule feeder, the aircraft manager and spawner, the AI aircraft prefab and the simulator injector.</summary>
     public partial class Scene
     {
         public TrafficDataFeeder TrafficFeeder { get; private set; }

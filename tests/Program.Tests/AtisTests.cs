@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 21: the ATIS heard on COM1 and COM2, and a new observation read in the next one.</summary>
+    /// <summary>The ATIS heard on COM1 and COM2, and a new observation read in the next one.</summary>
     public class AtisTests : SceneTest
     {
         // The sample VFR flight, parked at Bournemouth, COM1 on the ground frequency.

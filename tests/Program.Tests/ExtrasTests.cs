@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 15: the imported tables, the editor's debug clock, the donuts and the Christmas decorations.</summary>
+    /// <summary>The imported tables, the editor's debug clock, the donuts and the Christmas decorations.</summary>
     public class ExtrasTests : IDisposable
     {
         public void Dispose()

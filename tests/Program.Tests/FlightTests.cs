@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 4: the .PLN import through the simulator stand-in, the airports' active runways, ATIS and gates.</summary>
+    /// <summary>The .PLN import through the simulator stand-in, the airports' active runways, ATIS and gates.</summary>
     public class FlightTests : SceneTest
     {
         public FlightTests() => EngineHost.Step(0.1f);

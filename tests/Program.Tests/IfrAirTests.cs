@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 8: IFR flights in the air, flown by the player on its plan flown IFR: departure, approach, go-around, landing and taxi in, ATIS cycles, datalink, vectors.</summary>
+    /// <summary>IFR flights in the air, flown by the player on its plan flown IFR: departure, approach, go-around, landing and taxi in, ATIS cycles, datalink, vectors.</summary>
     public class IfrAirTests : SceneTest
     {
         public override void Dispose()

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 7: IFR startup and pushback, taxi clearance, runway crossing and the tower's departure decisions, for the player on its plan flown IFR beside traffic the program spawns.</summary>
+    /// <summary>IFR startup and pushback, taxi clearance, runway crossing and the tower's departure decisions, for the player on its plan flown IFR beside traffic the program spawns.</summary>
     public class IfrGroundTests : SceneTest
     {
         // EGHI: stands 1 and 2 off taxiway B; the GA ramp west of runway 02/20, taxiway C crossing it at W2 - R2 - H2.

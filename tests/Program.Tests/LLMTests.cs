@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 14: free questions answered by the language model with its tools, and the closest-command fallback.</summary>
+    /// <summary>Free questions answered by the language model with its tools, and the closest-command fallback.</summary>
     public class LLMTests : IDisposable
     {
         readonly Scene scene = Scene.Build();

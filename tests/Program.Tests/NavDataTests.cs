@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 4: airports from the nav database, their taxi graph and taxi routes.</summary>
+    /// <summary>Airports from the nav database, their taxi graph and taxi routes.</summary>
     public class NavDataTests : SceneTest
     {
 

@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 6: flight planning over the shipped nav data (EGHH -> EGHI) and the flight path splines.</summary>
+    /// <summary>Flight planning over the shipped nav data (EGHH -> EGHI) and the flight path splines.</summary>
     public class PlanningTests : SceneTest
     {
         public PlanningTests() => EngineHost.Step(0.1f);

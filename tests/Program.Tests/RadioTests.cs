@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 5: tuning, the pilot's calls through the keyword parser, the controllers' scripts and readback checks.</summary>
+    /// <summary>Tuning, the pilot's calls through the keyword parser, the controllers' scripts and readback checks.</summary>
     public class RadioTests : SceneTest
     {
 

@@ -18,7 +18,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 13: the toolbar server, the traffic map server and the Simlink feed, through WebSocket clients on free ports.</summary>
+    /// <summary>The toolbar server, the traffic map server and the Simlink feed, through WebSocket clients on free ports.</summary>
     public class ServersTests : IDisposable
     {
         readonly Scene scene;

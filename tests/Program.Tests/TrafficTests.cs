@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 11: AI traffic from the schedule: spawned at the player's airports, injected into the simulator, moved through its states.</summary>
+    /// <summary>AI traffic from the schedule: spawned at the player's airports, injected into the simulator, moved through its states.</summary>
     public class TrafficTests : SceneTest
     {
         public TrafficTests()

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 10: VFR arrivals and circuits at EGHI (UK), KCRQ (US) and YSCN (AU), through the tower's tasks.</summary>
+    /// <summary>VFR arrivals and circuits at EGHI (UK), KCRQ (US) and YSCN (AU), through the tower's tasks.</summary>
     public class VfrArrivalTests : SceneTest
     {
         Airport airport;

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Program.Tests
 {
-    /// <summary>Issue 9: VFR taxi, ground to tower, ready for departure, takeoff and frequency change, per region.</summary>
+    /// <summary>VFR taxi, ground to tower, ready for departure, takeoff and frequency change, per region.</summary>
     public class VfrGroundTests : SceneTest
     {
 
@@ -114,7 +114,7 @@ namespace Program.Tests
             Assert.Equal("1016.26", scene.CommonData.AirportData.AirportsByIcao["KCRQ"].llmMetarData.altimeterConverted);
         }
 
-        // Issue 24: the chosen intersection's hold short ends the route, is where the tower takes over and where the aircraft departs.
+        // The chosen intersection's hold short ends the route, is where the tower takes over and where the aircraft departs.
         [Fact]
         public void UsIntersectionDepartureTaxisToTheIntersectionAndDepartsFromIt()
         {

@@ -419,7 +419,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
                     Singleton<ToolbarServer>.main.SetAutoTune(value);
                 }
             }
-            else if (e.Data == "frequencies") // returns Freqencies List<av<string, string, string>> and/or Center aw<string, string, string> values freq, facility name, 'Center' as JSON serializable lists
+            else if (e.Data == "frequencies") // returns Freqencies List<ToolbarFrequencyEntry<string, string, string>> and/or Center ToolbarCenterEntry<string, string, string> values freq, facility name, 'Center' as JSON serializable lists
             {
                 Aircraft aircraft = Singleton<ToolbarServer>.main.GetPlayerAircraft();
                 Airport airport = aircraft.ReturnClosestAirport(); //used to grab facility frequencies
@@ -433,7 +433,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
                     Frequency freq = comm.frequency;
                     if (freq == Frequency.Center) continue;
                     
-                    av<string, string, string> message = new av<string, string, string>(comm.commValue, comm.commName, freq.ToString());
+                    ToolbarFrequencyEntry<string, string, string> message = new ToolbarFrequencyEntry<string, string, string>(comm.commValue, comm.commName, freq.ToString());
                     stringToSend += JsonConvert.SerializeObject(message) + ",";
                 }
                 
@@ -441,7 +441,7 @@ public class ToolbarServer : Singleton<ToolbarServer>
                 FrequencyCenter center = AirspaceData.GetFrequencyCenter(aircraft.WorldPosition.worldCoord, 0d);
                 if (!center.IsEmpty)
                 {
-                    aw<string, string, string, string> cent = new aw<string, string, string, string>(center.Frequency.ToString(), center.RemoteName, "Center", (center.CpdlcLogonCode ?? ""));
+                    ToolbarCenterEntry<string, string, string, string> cent = new ToolbarCenterEntry<string, string, string, string>(center.Frequency.ToString(), center.RemoteName, "Center", (center.CpdlcLogonCode ?? ""));
                     // There is no comma before Center because it is always the last item.
                     stringToSend += JsonConvert.SerializeObject(cent);
                 }

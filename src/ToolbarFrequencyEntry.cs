@@ -1,13 +1,13 @@
 /// <summary>
 /// A frequency entry sent to the toolbar as JSON: frequency, facility name, facility type.
 /// </summary>
-public class av<T1, T2, T3>
+public class ToolbarFrequencyEntry<T1, T2, T3>
 {
     public T1 freq { get; }
     public T2 name { get; }
     public T3 type { get; }
 
-    public av(T1 freq, T2 name, T3 type)
+    public ToolbarFrequencyEntry(T1 freq, T2 name, T3 type)
     {
         this.freq = freq;
         this.name = name;

@@ -506,7 +506,7 @@ public class Airport {
             float elevationChange = (float)(runway.altitudeEnd - runway.altitudeStart);
             // Slope is a rise over run in feet per foot. For example, a 30 ft rise over 3000 ft
             // gives 0.01.
-            runway.slope = elevationChange / (float)runway.lengthFeet;
+            runway.slope = elevationChange / runway.lengthFeet;
         }
     }
 

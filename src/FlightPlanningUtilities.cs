@@ -256,7 +256,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             Waypoint waypoint = flightPlan.assignedApproach.Waypoints[i];
             if (waypoint.isRunway)
             {
-                waypoint.plannedAlt = (int)airport.elevationFeet;
+                waypoint.plannedAlt = airport.elevationFeet;
                 flightPlan.assignedApproach.Waypoints[i] = waypoint;
             }
         }
@@ -428,7 +428,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         waypointToc.isInFlightPlan = true;
         waypointToc.isRoute = true;
         // All markers sit at the cruise level rounded to the nearest thousand feet.
-        waypointToc.plannedAlt = (int)(int.Parse(flightPlan.planCruiseLevelFeet)).RoundToNearestThousand();
+        waypointToc.plannedAlt = int.Parse(flightPlan.planCruiseLevelFeet).RoundToNearestThousand();
         waypointToc.SetName("TOC", "Top of Climb", commonData);
         waypointToc.isTrafficTrackingWaypoint = true;
         flightPlan.route.Waypoints.Add(waypointToc);
@@ -437,7 +437,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         Waypoint waypointMiddle = new Waypoint(wpMiddle, true);
         waypointMiddle.isInFlightPlan = true;
         waypointMiddle.isRoute = true;
-        waypointMiddle.plannedAlt = (int)(int.Parse(flightPlan.planCruiseLevelFeet)).RoundToNearestThousand();
+        waypointMiddle.plannedAlt = int.Parse(flightPlan.planCruiseLevelFeet).RoundToNearestThousand();
         waypointMiddle.SetName("MID", "Mid Traffic Cruise", commonData);
         waypointMiddle.isTrafficTrackingWaypoint = true;
         flightPlan.route.Waypoints.Add(waypointMiddle);
@@ -446,7 +446,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         Waypoint waypointTod = new Waypoint(wpTod, true);
         waypointTod.isInFlightPlan = true;
         waypointTod.isRoute = true;
-        waypointTod.plannedAlt = (int)(int.Parse(flightPlan.planCruiseLevelFeet)).RoundToNearestThousand();
+        waypointTod.plannedAlt = int.Parse(flightPlan.planCruiseLevelFeet).RoundToNearestThousand();
         waypointTod.SetName("TOD", "Top of Descent", commonData);
         waypointTod.isTrafficTrackingWaypoint = true;
         flightPlan.route.Waypoints.Add(waypointTod);
@@ -463,7 +463,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             Waypoint waypointExtension = new Waypoint(new WorldPosition(extensionPos, commonData.PlayerData), true);
             waypointExtension.isInFlightPlan = true;
             waypointExtension.isRoute = true;
-            waypointExtension.plannedAlt = (int)(int.Parse(flightPlan.planCruiseLevelFeet)).RoundToNearestThousand();
+            waypointExtension.plannedAlt = int.Parse(flightPlan.planCruiseLevelFeet).RoundToNearestThousand();
             waypointExtension.SetName("EXT", "Extension for Traffic", commonData);
             waypointExtension.isTrafficTrackingWaypoint = true;
             flightPlan.route.Waypoints.Add(waypointExtension);
@@ -484,7 +484,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         int todIndex = flightPlan.route.Waypoints.FindIndex(aWaypoint => aWaypoint.nameId == "TOD");
         Waypoint waypointTod = flightPlan.route.Waypoints[todIndex];
         waypointTod.worldPos = calculatedTOD;
-        waypointTod.plannedAlt = (int)(int.Parse(flightPlan.planCruiseLevelFeet)).RoundToNearestThousand();
+        waypointTod.plannedAlt = int.Parse(flightPlan.planCruiseLevelFeet).RoundToNearestThousand();
         flightPlan.route.Waypoints[todIndex] = waypointTod;
     }
 
@@ -530,12 +530,12 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         }
         else
         {
-            maxAlt = (int)int.Parse(flightPlan.planCruiseLevelFeet);
+            maxAlt = int.Parse(flightPlan.planCruiseLevelFeet);
         }
 
         // Safety clamp
         if (maxAlt <= startAlt)
-            maxAlt = (int)int.Parse(flightPlan.planCruiseLevelFeet);
+            maxAlt = int.Parse(flightPlan.planCruiseLevelFeet);
 
         flightPlan.assignedSid.Path.CalculateClimbAltitudesOnPath(startAlt, maxAlt, performanceData, departureRunwayCoord);
     }
@@ -792,7 +792,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         // Kept out of the AI traffic spline because it is a ground point on the runway.
         runwayWaypoint.excludeFromAITrafficSpline = true;
         runwayWaypoint.groundElevation = TerrainWrapper.GetElevation(runwayWorldPosition.worldCoord);
-        runwayWaypoint.plannedAlt = (int)departureAirport.elevationFeet;
+        runwayWaypoint.plannedAlt = departureAirport.elevationFeet;
         waypoints.Add(runwayWaypoint);
 
         // Best Vector
@@ -805,7 +805,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         waypointVector1.isDepartureVector = true;
         waypointVector1.isRoute = true;
         waypointVector1.groundElevation = TerrainWrapper.GetElevation(newCoord.worldCoord);
-        waypointVector1.plannedAlt = (int)departureAirport.elevationFeet + (int)TakeoffExtraPointAltFeet;
+        waypointVector1.plannedAlt = departureAirport.elevationFeet + (int)TakeoffExtraPointAltFeet;
         waypoints.Add(waypointVector1);
 
         // --- Vector 2 --- Point at the FIX

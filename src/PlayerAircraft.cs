@@ -838,7 +838,7 @@ public class PlayerAircraft : Aircraft
             float currentAltitude = playerData.altitude;
             // Vertical speed is in feet per minute, so dividing by 60 gives feet per second. For
             // example, 1800 fpm moves 30 ft per second toward the target without overshooting.
-            currentAltitude = Mathf.MoveTowards(currentAltitude, playerData.ClimbToAltitude, Time.deltaTime * ((float)playerData.VerticalSpeedFpm / 60));
+            currentAltitude = Mathf.MoveTowards(currentAltitude, playerData.ClimbToAltitude, Time.deltaTime * (playerData.VerticalSpeedFpm / 60));
             playerData.altitude = currentAltitude;
             playerData.pressureAltitude = currentAltitude;
         }
@@ -854,7 +854,7 @@ public class PlayerAircraft : Aircraft
                 }
             }
 
-            float planeSpeed = Mathf.Max((float)playerData.airspeedKnots, 60f);
+            float planeSpeed = Mathf.Max(playerData.airspeedKnots, 60f);
             // This is a standard-rate style turn formula: degrees per second = 1091 * tan(bank) /
             // knots. At 25 degrees of bank and 120 knots that is 1091 * 0.466 / 120, about 4.2
             // degrees per second. Speed is floored at 60 knots so that low or zero airspeed cannot

@@ -118,7 +118,7 @@ namespace TrafficAI
             // and the minimum progress clamp below applies.
             float taxiSpeedUnitsPerSec = TaxiSpeedKnots * KnotsToMetersPerSec;
             // Example: 340 s elapsed gives 100 s taxiing, 514.4 units along the path.
-            float taxiSec = (float)elapsedSec - PreTaxiOffsetSeconds;
+            float taxiSec = elapsedSec - PreTaxiOffsetSeconds;
             float targetDistUnits = Mathf.Max(0f, taxiSec) * taxiSpeedUnitsPerSec;
             // Compared before the clamp to minDist, so an aircraft that would have finished
             // taxiing is skipped rather than moved back.

@@ -908,13 +908,13 @@ namespace TrafficAI
                 // A negative lower bound wraps to the end of the week. Example: -3600 gives
                 // 601200..604800.
                 jsonString.Append($",\"low_end\":{(doAppendLower ? TimeConstants.OneWeekInSeconds + lowerSimZuluSeconds : TimeConstants.OneWeekInSeconds)}");
-                jsonString.Append($",\"high_end\":{(int)TimeConstants.OneWeekInSeconds}");
+                jsonString.Append($",\"high_end\":{TimeConstants.OneWeekInSeconds}");
 
                 jsonString.Append($",\"orig\":\"{orig}\"");
                 jsonString.Append($",\"dest\":\"{dest}\"");
 
                 jsonString.Append($",\"low_end_player\":{(doAppendLowerPlayer ? TimeConstants.OneWeekInSeconds + lowerSimZuluSecondsPlayer : TimeConstants.OneWeekInSeconds)}");
-                jsonString.Append($",\"high_end_player\":{(int)TimeConstants.OneWeekInSeconds}");
+                jsonString.Append($",\"high_end_player\":{TimeConstants.OneWeekInSeconds}");
 
                 jsonString.Append($"}}");
 
@@ -948,9 +948,9 @@ namespace TrafficAI
                     ctdFlights.Add(flight);
                 }
                 // If aircraft insert while data is still being refreshed, flights may not have all update and need to allow depart as if from start of previous week
-                if (flight.OrigZuluSecs > flight.DestZuluSecs + (int)TimeConstants.OneDayInSeconds && simSecondsInWeek < TimeConstants.OneDayInSeconds)
+                if (flight.OrigZuluSecs > flight.DestZuluSecs + TimeConstants.OneDayInSeconds && simSecondsInWeek < TimeConstants.OneDayInSeconds)
                 {
-                    flight.OrigZuluSecs = flight.OrigZuluSecs - (int)TimeConstants.OneWeekInSeconds;
+                    flight.OrigZuluSecs = flight.OrigZuluSecs - TimeConstants.OneWeekInSeconds;
                 }
             }
 
@@ -1141,7 +1141,7 @@ namespace TrafficAI
         private bool IsZuluInFuture(int zuluSecs, int nowZuluSecs)
         {
             var zuluSeconds = (zuluSecs - nowZuluSecs) % TimeConstants.OneWeekInSeconds;
-            if (zuluSeconds < 0) zuluSeconds += (int)TimeConstants.OneWeekInSeconds;
+            if (zuluSeconds < 0) zuluSeconds += TimeConstants.OneWeekInSeconds;
             // Exactly now, or half a week or more ahead, counts as not in the future. Example: a
             // value 1 s ahead is future, and one 4 days ahead is not.
             return zuluSeconds > 0 && zuluSeconds < TrafficSpawnConstants.HalfWeekInSeconds;
@@ -1153,7 +1153,7 @@ namespace TrafficAI
         private bool IsZuluPastWithin(int zuluSecs, int nowZuluSecs, int windowSecs)
         {
             var elapsed = (nowZuluSecs - zuluSecs) % TimeConstants.OneWeekInSeconds;
-            if (elapsed < 0) elapsed += (int)TimeConstants.OneWeekInSeconds;
+            if (elapsed < 0) elapsed += TimeConstants.OneWeekInSeconds;
             // The window excludes exactly now and includes its upper bound. Example: with window
             // 960, an event 960 s ago matches and one 961 s ago does not.
             return elapsed > 0 && elapsed <= windowSecs;
@@ -1165,10 +1165,10 @@ namespace TrafficAI
         private int WrapKey(int zuluSecs, int pivotZuluSecs)
         {
             var adjustedZuluSeconds = zuluSecs - pivotZuluSecs;
-            adjustedZuluSeconds %= (int)TimeConstants.OneWeekInSeconds;
+            adjustedZuluSeconds %= TimeConstants.OneWeekInSeconds;
             if (adjustedZuluSeconds < 0)
             {
-                adjustedZuluSeconds += (int)TimeConstants.OneWeekInSeconds;
+                adjustedZuluSeconds += TimeConstants.OneWeekInSeconds;
             }
             return adjustedZuluSeconds;
         }

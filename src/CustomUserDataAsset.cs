@@ -214,8 +214,7 @@ public class CustomUserDataAsset : ScriptableObject
                 try
                 {
                     string replacementTAG = nounPronunciationTable[match.Value.ToLower()];
-                    string matchWithCaseSensitive = WordConverter.MatchCase(match.Value, replacementTAG);
-                    return matchWithCaseSensitive;
+                    return WordConverter.MatchCase(match.Value, replacementTAG);
                 }
                 catch(Exception e)
                 {

@@ -49,8 +49,7 @@ public static class FlatCurvatureUtility
             // Returns 0 when the tangent is almost zero, such as a vertical segment or doubled
             // control points. max(…,0) keeps rounding from passing a small negative number to
             // sqrt.
-            float flatCurvature = den > math.FLT_MIN_NORMAL ? math.sqrt(math.max(crossTerm, 0f)) / den : 0f;
-            return flatCurvature;
+            return den > math.FLT_MIN_NORMAL ? math.sqrt(math.max(crossTerm, 0f)) / den : 0f;
         }
 
         /// <summary>

@@ -1206,8 +1206,7 @@ public static partial class StringUtilities
         string textString = taxiRoute.text + taxiWaypoints.text;
         string speakString = taxiRoute.speak + taxiWaypoints.speak;
 
-        var ts = new TextSpeakPhrase(textString, speakString);
-        return ts;
+        return new TextSpeakPhrase(textString, speakString);
     }
 
     public static TextSpeakPhrase ParseTaxiRoute(TaxiReadback taxiReadback, CommonData commonData)

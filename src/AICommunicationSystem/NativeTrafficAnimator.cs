@@ -269,8 +269,7 @@ namespace AICommunicationSystem
 
             // Passed by ref as one struct, so the whole aircraft state goes across in a single
             // call per tick.
-            var res = wrapper.UpdateNativeTrafficState(simObjectId, ref state);
-            return res;
+            return wrapper.UpdateNativeTrafficState(simObjectId, ref state);
         }
     }
 }

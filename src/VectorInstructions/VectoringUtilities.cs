@@ -18,8 +18,7 @@ namespace VectorInstructions
             float dot = Vector3.Dot(forwardDir, dirToTarget);
             // A dot product of 1 (facing the target) maps to 0, and -1 (facing away) maps to 2. A
             // right angle gives 1.
-            float angle = Mathf.Lerp(2, 0, (dot + 1f) / 2f);
-            return angle;
+            return Mathf.Lerp(2, 0, (dot + 1f) / 2f);
         }
 
         /// <summary>

@@ -40,15 +40,15 @@ public class DebugTimeManager : MonoBehaviour
 
         // The double modulo keeps negative offsets in range, e.g. 3600 zulu with offset -5 gives
         // (3600-18000)%86400 = -14400, then +86400 = 72000.
-        playerData.simLocalSecondsOfDay = ((playerData.simZuluSecondsOfDay + playerData.LocalTimeZoneOffset * 3600) % 86400 + 86400) % 86400;
+        playerData.simLocalSecondsOfDay = ((playerData.simZuluSecondsOfDay + playerData.LocalTimeZoneOffset * TimeConstants.OneHourInSeconds) % TimeConstants.OneDayInSeconds + TimeConstants.OneDayInSeconds) % TimeConstants.OneDayInSeconds;
 
-        playerData.SetZuluHours(playerData.simZuluSecondsOfDay / 3600);
-        playerData.SetZuluMins((playerData.simZuluSecondsOfDay % 3600) / 60);
+        playerData.SetZuluHours(playerData.simZuluSecondsOfDay / TimeConstants.OneHourInSeconds);
+        playerData.SetZuluMins((playerData.simZuluSecondsOfDay % TimeConstants.OneHourInSeconds) / 60);
 
         playerData.timeOfDay = StringUtilities.MapDaySecondsToTimeOfDay(playerData.simLocalSecondsOfDay);
 
         // Day wrap-around logic
-        if (playerData.simZuluSecondsOfDay >= 86400)
+        if (playerData.simZuluSecondsOfDay >= TimeConstants.OneDayInSeconds)
         {
             playerData.simZuluSecondsOfDay = 0;
 
@@ -64,7 +64,7 @@ public class DebugTimeManager : MonoBehaviour
         }
 
         // Update traffic seconds (based on day of the week and Zulu time)
-        playerData.SetTrafficSeconds(playerData.simDayOfWeekNum * 86400 + playerData.simZuluSecondsOfDay);
+        playerData.SetTrafficSeconds(playerData.simDayOfWeekNum * TimeConstants.OneDayInSeconds + playerData.simZuluSecondsOfDay);
     }
 
     void Start()
@@ -91,6 +91,6 @@ public class DebugTimeManager : MonoBehaviour
         playerData.SetZuluHours(startZuluHour);
         playerData.SetZuluMins(startZuluMin);
 
-        playerData.SetTrafficSeconds(playerData.simDayOfWeekNum * 86400 + playerData.simZuluSecondsOfDay);
+        playerData.SetTrafficSeconds(playerData.simDayOfWeekNum * TimeConstants.OneDayInSeconds + playerData.simZuluSecondsOfDay);
     }
 }

@@ -82,7 +82,7 @@ public class ServerCommunicator : Singleton<ServerCommunicator>
         playerData.SetZuluHours(zulu.Hour);
         playerData.SetZuluMins(zulu.Minute);
         playerData.timeOfDay = StringUtilities.MapDaySecondsToTimeOfDay(playerData.simLocalSecondsOfDay);
-        playerData.SetTrafficSeconds(playerData.simDayOfWeekNum * 86400 + playerData.simZuluSecondsOfDay);
+        playerData.SetTrafficSeconds(playerData.simDayOfWeekNum * TimeConstants.OneDayInSeconds + playerData.simZuluSecondsOfDay);
     }
 
     public void SetCommFrequency(string comm)

@@ -95,11 +95,11 @@ public static partial class StringUtilities
         // stay negative.
         if(zuluSeconds < 0)
         {
-            zuluSeconds = 604800 + zuluSeconds;
+            zuluSeconds = TimeConstants.OneWeekInSeconds + zuluSeconds;
         }
         // DivRem returns the day index (0 = first day of the week) and the seconds into that day.
         // After the negative wrap above, -3600 becomes 601200, which is day 6 at 23:00.
-        var dayOfWeek = Math.DivRem(zuluSeconds, 86400, out var secondsInDay);
+        var dayOfWeek = Math.DivRem(zuluSeconds, TimeConstants.OneDayInSeconds, out var secondsInDay);
         
         // Only a day index of exactly 8 is folded to 0. Day 7 (values from 604800 up to 691199)
         // passes through unchanged to the enum cast.
@@ -121,9 +121,9 @@ public static partial class StringUtilities
     {
         // Double modulo keeps the result in 0..604799 for any sign. For example, -1 becomes
         // 604799.
-        zuluSeconds = (zuluSeconds % 604800 + 604800) % 604800;
-        int dayOfWeek = zuluSeconds / 86400;
-        int timeOfDaySeconds = zuluSeconds % 86400;
+        zuluSeconds = (zuluSeconds % TimeConstants.OneWeekInSeconds + TimeConstants.OneWeekInSeconds) % TimeConstants.OneWeekInSeconds;
+        int dayOfWeek = zuluSeconds / TimeConstants.OneDayInSeconds;
+        int timeOfDaySeconds = zuluSeconds % TimeConstants.OneDayInSeconds;
 
         int currentDayOfWeek = (int)utcNow.DayOfWeek;
 
@@ -4286,7 +4286,7 @@ public static partial class StringUtilities
 
     public static TimeOfDay MapDaySecondsToTimeOfDay(int secondsInDay)
     {
-        int hour = secondsInDay / 3600;
+        int hour = secondsInDay / TimeConstants.OneHourInSeconds;
 
         // Hours outside 0 to 23 fall back to Day. Evening covers 18:00 to 01:59.
         if (hour < 0 || hour > 23)

@@ -231,7 +231,7 @@ namespace AICommunicationSystem
                     }
                     // Time for the arrival to reach the threshold. nm is reduced by 1 for lineup
                     // spacing, so 6 nm at 150 kt gives 5/150 × 3600 = 120 s.
-                    float arrivalTimeSeconds = (distToThreshold / ias) * 3600f;
+                    float arrivalTimeSeconds = (distToThreshold / ias) * TimeConstants.OneHourInSeconds;
                     int takeoffNeeded = aircraft.AircraftPerformanceData.takeoff.expectedRunwayOccupancySeconds;
                     // Margin here is occupancy + 15 s. With 45 s occupancy, 120 s is enough, but
                     // an arrival at 50 s or less holds the clearance.
@@ -377,7 +377,7 @@ namespace AICommunicationSystem
                                 result.CanProceed = false;
                                 return result;
                             }
-                            float arrivalTimeSeconds = (distToThreshold / lineupIas) * 3600f;
+                            float arrivalTimeSeconds = (distToThreshold / lineupIas) * TimeConstants.OneHourInSeconds;
                             int takeoffOccupancySeconds = aircraft.AircraftPerformanceData.takeoff.expectedRunwayOccupancySeconds;
                             // Lineup needs a wider margin (occupancy + 60 s) than the takeoff
                             // checks (+15 s and +30 s), because the aircraft would sit on the
@@ -515,7 +515,7 @@ namespace AICommunicationSystem
                         result.CanProceed = false;
                         return result;
                     }
-                    float arrivalTimeSeconds = (distToThreshold / ias) * 3600f;
+                    float arrivalTimeSeconds = (distToThreshold / ias) * TimeConstants.OneHourInSeconds;
                     int takeoffOccupancySeconds = aircraft.AircraftPerformanceData.takeoff.expectedRunwayOccupancySeconds;
                     // Takeoff margin is occupancy + 30 s. With 45 s occupancy, an arrival 75 s out
                     // or less holds the aircraft.

@@ -292,19 +292,19 @@ namespace TrafficAI
             // Week-relative clock: day of week times 86400 plus zulu seconds of day, minus the
             // scheduled departure, wrapped into one week of 604800 seconds. For example, day 2 at
             // 3600 s with departure 172000 gives 172800 + 3600 - 172000 = 4400 s into the flight.
-            float CurrentTime = (commonData.PlayerData.simDayOfWeekNum * 86400 + commonData.PlayerData.simZuluSecondsOfDay - aircraft.AircraftData.zuluDepartTimeSeconds) % (604800);
+            float CurrentTime = (commonData.PlayerData.simDayOfWeekNum * TimeConstants.OneDayInSeconds + commonData.PlayerData.simZuluSecondsOfDay - aircraft.AircraftData.zuluDepartTimeSeconds) % TimeConstants.OneWeekInSeconds;
 
             // C# % keeps the sign of the dividend, so a departure later in the week than "now"
             // gives a negative remainder. Adding one week maps it back into 0..604799, e.g. -1000
             // becomes 603800.
-            if (CurrentTime < 0) CurrentTime += (604800);
+            if (CurrentTime < 0) CurrentTime += TimeConstants.OneWeekInSeconds;
 
             // Block time is wrapped the same way, so a flight that crosses the end of the week
             // still has a positive duration. For example, depart 604000 and arrive 2000 gives
             // -602000, which becomes 2800 s.
-            float flightTime = (aircraft.AircraftData.zuluArrivalTimeSeconds - aircraft.AircraftData.zuluDepartTimeSeconds) % (604800);
+            float flightTime = (aircraft.AircraftData.zuluArrivalTimeSeconds - aircraft.AircraftData.zuluDepartTimeSeconds) % TimeConstants.OneWeekInSeconds;
 
-            if (flightTime < 0) flightTime += (604800);
+            if (flightTime < 0) flightTime += TimeConstants.OneWeekInSeconds;
             
             // A zero block time (arrival equal to departure) would divide by zero, so it returns
             // 0. The result is not clamped, so it exceeds 1 once the scheduled arrival time has
@@ -751,7 +751,7 @@ namespace TrafficAI
 
             if (isMidTaxiInjection)
             {
-                int currentZuluSeconds = (commonData.PlayerData.simDayOfWeekNum * 86400) + commonData.PlayerData.simZuluSecondsOfDay;
+                int currentZuluSeconds = (commonData.PlayerData.simDayOfWeekNum * TimeConstants.OneDayInSeconds) + commonData.PlayerData.simZuluSecondsOfDay;
                 // A successful mid-taxi placement turns the lights on and skips the IFR clearance
                 // state. On failure the id is marked as skipped and the aircraft removed without
                 // going on the block list, so it can come back as a normal parked aircraft.

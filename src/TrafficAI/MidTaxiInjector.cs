@@ -104,8 +104,8 @@ namespace TrafficAI
             }
 
             // Sim-time elapsed since scheduled departure, wrapped to one week.
-            int elapsedSec = (simZuluSecs - departureZuluSecs) % 604800;
-            if (elapsedSec < 0) elapsedSec += 604800;
+            int elapsedSec = (simZuluSecs - departureZuluSecs) % TimeConstants.OneWeekInSeconds;
+            if (elapsedSec < 0) elapsedSec += TimeConstants.OneWeekInSeconds;
             // Zero elapsed time (sim equals scheduled departure) is treated as not yet departed.
             if (elapsedSec <= 0)
             {

@@ -237,7 +237,7 @@ namespace AICommunicationSystem.IFR
                                 // Seconds to the end of the current segment, multiplied by
                                 // Time.timeScale; e.g. 10 miles at 300 kt is 120 s. A zero
                                 // distance or speed gives 0 and avoids a divide by zero.
-                                float timeToFly = (distanceToSegment > 0f && gs > 0f ? (distanceToSegment / gs) * 3600f : 0f) * Time.timeScale;
+                                float timeToFly = (distanceToSegment > 0f && gs > 0f ? (distanceToSegment / gs) * TimeConstants.OneHourInSeconds : 0f) * Time.timeScale;
                                 stateFlags.leavingStarInstructionTime = Time.time + timeToFly;
                                 stateFlags.hasApproachChanged = false;
                                 return (true, mergeLegScript, aircraft);

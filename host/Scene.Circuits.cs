@@ -60,7 +60,7 @@ namespace Host
             RunwayDetails runway = airport.runwaysById[aircraft.FlightPlan.planDestRunway];
             float bearing = TransformUtilities.WorldCoordBearingBetween(runway.ReturnLandCoord(), runway.ReturnEndCoord());
             aircraft.transform.position = aircraft.WorldPosition.SetPositionToWorldCoord(
-                TransformUtilities.WorldCoordProjectionByBearingMeters(runway.ReturnLandCoord(), bearing + 180f, miles * 1852f));
+                TransformUtilities.WorldCoordProjectionByBearingMeters(runway.ReturnLandCoord(), bearing + 180f, miles * Constants.NmToMeters));
             aircraft.AircraftData.SetIsOnGround(false);
             aircraft.AircraftData.SetAltitude(airport.elevationFeet + miles * 318f);
             aircraft.AircraftData.SetHeadingTrue(bearing);

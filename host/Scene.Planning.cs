@@ -46,11 +46,11 @@ namespace Host
             Spline s = spline.Spline;
             s.TryGetFloatData("horizontalSpeed", out SplineData<float> speed);
             s.TryGetFloatData("verticalSpeed", out SplineData<float> vertical);
-            Console.WriteLine($"[Spline] {s.Count} knots, {spline.SplineLength / 0.1f / 1852f:F1} nm, arrival={spline.ContainsArrival}, waypoints={string.Join(" ", spline.WaypointIDs)}");
+            Console.WriteLine($"[Spline] {s.Count} knots, {spline.SplineLength / 0.1f / Constants.NmToMeters:F1} nm, arrival={spline.ContainsArrival}, waypoints={string.Join(" ", spline.WaypointIDs)}");
             for (int i = 0; i < s.Count; i++)
             {
                 Vector3 knot = s[i].Position;
-                Console.WriteLine($"[Spline]   knot {i,2}: alt {knot.y / 0.1f * 3.28084f,6:F0} ft, speed {speed[i].Value / 0.514444f,5:F0} kt, vs {vertical[i].Value * 196.85f,6:F0} fpm");
+                Console.WriteLine($"[Spline]   knot {i,2}: alt {knot.y / 0.1f * 3.28084f,6:F0} ft, speed {speed[i].Value / TransformUtilities.KnotsToMeterPerSecond,5:F0} kt, vs {vertical[i].Value * 196.85f,6:F0} fpm");
             }
         }
 

@@ -168,7 +168,7 @@ public class Airport {
     /// Picks the circuit side away from terrain that reaches within 500 ft of circuit altitude, sampled 1nm either side of the runway.
     /// </summary>
     private string ResolveTerrainCircuitDirection(RunwayDetails runway) {
-        const float offsetMeters = 1852.0f; // 1nm
+        const float offsetMeters = Constants.NmToMeters; // 1nm
         float runwayHeading = (float)runway.magneticBearingDegrees;
         // Bearings are perpendicular to the runway. For example, heading 030 gives 300 for the
         // left side and 120 for the right side.

@@ -458,7 +458,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
 
             // Places the extension point 5 nm (5 × 1852 m) from the destination, measured from the
             // destination toward the TOD side.
-            Vector3 extensionPos = TransformUtilities.ReturnPositionOffsetFromPointByRadius(destinationCoord.Position, wpTod.Position, 5 * 1852);
+            Vector3 extensionPos = TransformUtilities.ReturnPositionOffsetFromPointByRadius(destinationCoord.Position, wpTod.Position, 5 * Constants.NmToMeters);
 
             Waypoint waypointExtension = new Waypoint(new WorldPosition(extensionPos, commonData.PlayerData), true);
             waypointExtension.isInFlightPlan = true;

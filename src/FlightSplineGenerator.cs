@@ -149,7 +149,7 @@ public static class FlightSplineGenerator
                 && commonData.AirportData.AirportsByIcao.TryGetValue(aircraft.FlightPlan.planDestinationIcao, out var dest))
             {
                 // Trigger the slide when the remaining distance drops below the arrival window.
-                float minTriggerNm = SplineWindowConfig.WindowSeconds * SplineWindowConfig.ArrivalTriggerMultiplier * 240f / 1852f;
+                float minTriggerNm = SplineWindowConfig.WindowSeconds * SplineWindowConfig.ArrivalTriggerMultiplier * 240f / Constants.NmToMeters;
                 double distMiles = TransformUtilities.WorldCoordDistanceMilesFloat(
                     aircraft.WorldPosition.worldCoord, dest.WorldCoord);
                 if (distMiles <= minTriggerNm) return true;
@@ -160,7 +160,7 @@ public static class FlightSplineGenerator
         if (!spline.IsEmpty && !spline.ContainsArrival && spline.SplineT > 0.5f)
         {
             // SplineLength is in unity units: / 0.1 gives metres, / 1852 gives nautical miles.
-            float lengthNm = spline.SplineLength / 0.1f / 1852f;
+            float lengthNm = spline.SplineLength / 0.1f / Constants.NmToMeters;
             if (lengthNm > minWindowSlideLengthNm)
                 return true;
         }
@@ -259,7 +259,7 @@ public static class FlightSplineGenerator
             // Falls back to 240 m/s when the performance data gives no usable cruise speed; 240 is
             // also the speed behind the trigger distance in IsPathStale.
             float cruiseMps = cruisePerf.horizontalSpeed > 1f ? cruisePerf.horizontalSpeed : 240f;
-            float estimatedSeconds = (totalNm * 1852f) / cruiseMps;
+            float estimatedSeconds = (totalNm * Constants.NmToMeters) / cruiseMps;
 
             // Only flights longer than the arrival-trigger window are sliced. Shorter ones get the
             // whole path, including arrival and landing.

@@ -1038,7 +1038,7 @@ namespace TrafficAI
             var playerMidPoint2 = new Vector2(playerMidPointPt.x, playerMidPointPt.z);
 
             // The crossing tolerance is the spawn radius in miles times 1852 times 6.
-            var trafficCrossed = (commonData.PlayerData.altitude > 19200f ? 300f : 145f) * 1852f * 6f;
+            var trafficCrossed = (commonData.PlayerData.altitude > 19200f ? 300f : 145f) * Constants.NmToMeters * 6f;
 
             foreach (var plan in trafficFlightByRegistrations)
             {

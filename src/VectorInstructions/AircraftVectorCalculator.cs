@@ -93,7 +93,7 @@ namespace VectorInstructions
 
             // Distance to target in nautical miles
             float distToTargetM = Vector3.Distance(currentPos, targetPos) / 0.1f;//so we can convert meters into nm for vectors types in nautical miles
-            float distToTargetNm = distToTargetM / 1852f;
+            float distToTargetNm = distToTargetM / Constants.NmToMeters;
 
             // 3. Wind-corrected heading for the pilot to fly
             float groundSpeedKnots = aircraft.AircraftData.AirSpeedKnots;

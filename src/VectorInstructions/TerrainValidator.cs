@@ -60,7 +60,7 @@ namespace VectorInstructions
             // itself. For 10 NM that gives 20 samples, and the last one lands at exactly 10 NM.
             int sampleCount = Mathf.CeilToInt(lookAheadNm / ScanIntervalNm);
             // 1852 metres per nautical mile, so each step is 926 m.
-            float metersPerStep = 1852f * ScanIntervalNm;
+            float metersPerStep = Constants.NmToMeters * ScanIntervalNm;
 
             for (int step = 1; step <= sampleCount; step++)
             {

@@ -130,7 +130,7 @@ namespace AICommunicationSystem.IFR
                     // POP THE APPROACH BACK IN
                     if (flightPlan.planHasApproach)
                     {
-                        aircraft.WaypointPath.PopulatePath(aircraft.FlightPlan.route.Waypoints, true);
+                        aircraft.WaypointPath.PopulatePath(aircraft.FlightPlan.assignedApproach.Waypoints, true);
                     } else if (flightPlan.planHasStar)
                     {
                         aircraft.WaypointPath.PopulatePath(aircraft.FlightPlan.assignedStar.Path.Waypoints, true);

@@ -1527,9 +1527,7 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
         }
         else
         {
-            // alt2 - alt1 is negative when descending. The clamp turns the result into 0, so a
-            // descent leg gets no extra length from the altitude change.
-            calculatedDist = Mathf.Max(AltitudeUtilities.ReturnMilesForDescent(alt2 - alt1, 3f), 0); // We clamp so it's not a negative distance
+            calculatedDist = Mathf.Max(AltitudeUtilities.ReturnMilesForDescent(alt1 - alt2, 3f), 0); // We clamp so it's not a negative distance
         }
         // Scene units are 0.1 of a metre-scale distance. For example, 10 nm gives 10 × 1852 × 0.1
         // = 1852 units.
@@ -2278,9 +2276,8 @@ public class FlightPlanningUtilities : Singleton<FlightPlanningUtilities>
             Waypoint firstAppWpt = newPlan.assignedApproach.ReturnFirstWaypointInPath(false);
             if (lastStarWpt.nameId == firstAppWpt.nameId)
             {
-                // The STAR/approach joint fix takes the player aircraft's current altitude,
-                // whichever aircraft is being regenerated.
-                newPlan.assignedStar.UpdatePlannedAltWaypoint(lastStarWpt.nameId, (int)commonData.PlayerData.playerAircraft.AircraftData.Altitude);
+                // The STAR/approach joint fix takes the regenerated aircraft's current altitude.
+                newPlan.assignedStar.UpdatePlannedAltWaypoint(lastStarWpt.nameId, (int)aircraft.AircraftData.Altitude);
             }
         }
 

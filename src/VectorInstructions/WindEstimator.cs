@@ -150,7 +150,7 @@ namespace VectorInstructions
             float requiredHeading = NormalizeAngle(desiredTrackTrue - (crabAngleRad * Mathf.Rad2Deg));
 
             // Required TAS accounting for wind component along track
-            float windAlong = -(smoothedWindKnots.x * Mathf.Sin(trackRad) + smoothedWindKnots.y * Mathf.Cos(trackRad));
+            float windAlong = smoothedWindKnots.x * Mathf.Sin(trackRad) + smoothedWindKnots.y * Mathf.Cos(trackRad);
             // The result is clamped at 0 so a strong tailwind never yields a negative airspeed.
             float requiredTAS = Mathf.Max(tasKnots * Mathf.Cos(crabAngleRad) - windAlong, 0f);
 

@@ -228,6 +228,9 @@ namespace Program.Tests
             // To hold a northbound track the heading is turned left, into the wind, by about asin(20/200).
             (float heading, _) = estimator.ComputeWindCorrectedHeading(360f, 200f);
             Assert.InRange(heading, 352f, 356f);
+            // Eastbound the wind is behind: 20 kt less through the air keeps the same ground speed.
+            (_, float airspeed) = estimator.ComputeWindCorrectedHeading(90f, 200f);
+            Assert.InRange(airspeed, 178f, 182f);
         }
     }
 }

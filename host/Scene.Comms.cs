@@ -146,7 +146,7 @@ namespace Host
                     // A sub-menu expander opens as a toolbar click does.
                     PlayerAction expander = PlayerAircraft.ReturnActionsToolbar().Find(a => a.actionName == arg && a.isSubMenuExpander);
                     if (expander == null)
-                        PlayerAircraft.SubmitPlayerActionString(arg, false);
+                        PlayerAircraft.SubmitPlayerActionString(arg, true);
                     else
                     {
                         expander.OnSubMenuExpand();

@@ -81,22 +81,21 @@ public class PlayerAircraft : Aircraft
 
     public void RefreshRequestActions(AICommunicationSystem.ControllerAI controllerAI)
     {
-        actionStack.ClearRequestActions();
         List<AICommunicationSystem.PlayerAction> actions = controllerAI.ReturnPlayerRequestFromTasks(this);
 
         if(actions == null || actions.Count == 0)
         {
+            actionStack.ClearRequestActions();
             return;
         }
 
-        // The same action set is not pushed again, but the request actions were already cleared at
-        // the top. An unchanged set therefore leaves the stack empty until cachedActions differs.
-        if (ObjectUtilities.ListsAreEqualIgnoreOrder(cachedActions, actions)) { return; }
+        // The same action set is not pushed again while the stack still holds it.
+        if (actionStack.HasRequestActions && ObjectUtilities.ListsAreEqualIgnoreOrder(cachedActions, actions)) { return; }
 
         // A copy is stored so that later changes to the list returned by the controller cannot
         // make the equality check pass wrongly.
         cachedActions = actions.ToList();
-        actionStack.AddRequestActions(actions, false);
+        actionStack.AddRequestActions(actions, true);
     }
 
     public void SetAnnounceOnFrequencyChange(bool state)
@@ -120,6 +119,7 @@ public class PlayerAircraft : Aircraft
             {
                 TunedControllerAI.UnregisterAircraft(this);
             }
+            TunedControllerAI = null;
             return;
         }
 
@@ -240,13 +240,14 @@ public class PlayerAircraft : Aircraft
         {
             yield return new WaitForSeconds(1f);
         }
-        while (!TunedControllerAI.RadioCommsReady)
+        while (TunedControllerAI != null && !TunedControllerAI.RadioCommsReady)
         {
             yield return null;
         }
 
-        // Re-checked after waiting, because the aircraft may have been announced during the wait.
-        if(TunedControllerAI.ReturnAircraftAnnounced(this))
+        // Re-checked after waiting, because the aircraft may have been announced, or the radio
+        // retuned to no controller, during the wait.
+        if(TunedControllerAI == null || TunedControllerAI.ReturnAircraftAnnounced(this))
         {
             announceSelfRunning = false;
             announceOnFrequencyChange = false;
@@ -399,7 +400,7 @@ public class PlayerAircraft : Aircraft
             {
                 if (actionStack.ResponseActions[i].actionName == actionName)
                 {
-                    SubmitPlayerAction(actionStack.ResponseActions[i], generateVoice);
+                    SubmitPlayerAction(actionStack.ResponseActions[i], !generateVoice);
                     return;
                 }
             }
@@ -410,7 +411,7 @@ public class PlayerAircraft : Aircraft
             {
                 if (actionStack.RequestActions[i].actionName == actionName)
                 {
-                    SubmitPlayerAction(actionStack.RequestActions[i], generateVoice);
+                    SubmitPlayerAction(actionStack.RequestActions[i], !generateVoice);
                     return;
                 }
             }

@@ -105,6 +105,27 @@ namespace Program.Tests
         }
 
         [Fact]
+        public void AutoRespondChecksInOnAHandoffAfterAnEarlierOneWasRetunedAwayBeforeItsCall()
+        {
+            Fly("02010KT", "3");
+            Call("/place 50.865 -1.6 4000 20", 1f);
+            Call("/com1 118.205", 2f);
+            scene.CommonData.AutoRespond.SetValue(true);
+            scene.CommonData.AutoTuneRadio.SetValue(true);
+            ControllerAI tower = scene.PlayerAircraft.TunedControllerAI;
+            said.Clear();
+            // Handed to the radar, then retuned to Guard while the check-in waits its second.
+            tower.TryAutoTuneRadio(scene.PlayerAircraft, "120.230");
+            Run(0.5f);
+            Call("/com1 121.5", 3f);
+            Assert.Empty(said);
+
+            tower.TryAutoTuneRadio(scene.PlayerAircraft, "120.230");
+            Run(5f);
+            Assert.Equal("Player: G-BXYZ, with you, information A.", said.First());
+        }
+
+        [Fact]
         public void StarPlanIsFlownToTheIlsClearanceWithoutAnException()
         {
             // Runway 02's STAR begins at the plan's one fix: the program drops that route, as it does traffic's.

@@ -39,6 +39,13 @@ namespace Program.Tests
             Call("/com1 121.96", 0.5f);
             Assert.Same(ground, Tuned);
             Assert.Contains(scene.PlayerAircraft.ReturnActionsToolbar(), a => a.actionName == "Request Taxi");
+
+            // With the cockpit's COM1 switched off the radio is dead: no controller stays tuned.
+            scene.CommonData.CockpitRadioControls.SetValue(true);
+            scene.Simulator.Com1Power = false;
+            Call("/com1 125.605", 0.5f);
+            Assert.Null(Tuned);
+            Assert.False(ground.IsPlayerRegistered);
         }
 
         [Fact]
@@ -103,6 +110,16 @@ namespace Program.Tests
             Call("/menu Request Taxi", 3f);
             Assert.Equal("Player: G-BXYZ, request taxi.", said.First());
             Assert.Equal("Request Taxi", scene.RequestSubmitted.Value);
+        }
+
+        [Fact]
+        public void APickWithoutVoiceIsLoggedForThePilotAndOnlyTheAnswerIsSpoken()
+        {
+            Call("/voice basic", 0f);
+            scene.PlayerAircraft.SubmitPlayerActionString("Request Taxi", false);
+            RunUntil(() => said.Count > 1 && scene.SpeechConsole.LastAudioPath != null && !scene.SpeechGenerator.IsRunningSpeechRoutine);
+            Assert.Equal("Player: G-BXYZ, request taxi.", said.First());
+            Assert.Single(log.ToString().Split('\n'), line => line.Contains("audio:"));
         }
 
         [Fact]

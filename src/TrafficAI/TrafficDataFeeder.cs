@@ -175,7 +175,13 @@ namespace TrafficAI
                 return true;
             }
 
-            foreach (var trafficFlightByRegistration in trafficFlightByRegistrations.ToList())
+            List<TrafficFlightByRegistration> flightGroups;
+            // The groups are copied under the lock, because the main thread regroups them after a
+            // load while this runs on a worker thread.
+            lock (trafficQueueLock)
+                flightGroups = trafficFlightByRegistrations.ToList();
+
+            foreach (var trafficFlightByRegistration in flightGroups)
             {
             // The group must touch this airport on some leg. Groups already queued, or with no
             // livery, carry IgnoreFlightGroup, and they are skipped until reset or until their
@@ -420,7 +426,11 @@ namespace TrafficAI
                 return !IsZuluInFuture(f.OrigZuluSecs, simZuluSeconds) && IsZuluInFuture(f.DestZuluSecs, simZuluSeconds);
             }
 
-            foreach (var trafficFlightByRegistration in trafficFlightByRegistrations.ToList())
+            List<TrafficFlightByRegistration> flightGroups;
+            lock (trafficQueueLock)
+                flightGroups = trafficFlightByRegistrations.ToList();
+
+            foreach (var trafficFlightByRegistration in flightGroups)
             {
             if (!trafficFlightByRegistration.VisitsPlayerAirport && !trafficFlightByRegistration.IgnoreFlightGroup)
             {
@@ -1186,7 +1196,8 @@ namespace TrafficAI
         // Group flights again by aircraft registration
         public void GroupFlightsByRegistration(int simSecondsInWeek)
         {
-            trafficFlightByRegistrations.Clear();
+            lock (trafficQueueLock)
+                trafficFlightByRegistrations.Clear();
 
             // Dictionary for fast access, the dictionary is only used to speed up the search  
             var dict = new Dictionary<string, TrafficFlightByRegistration>(StringComparer.OrdinalIgnoreCase);
@@ -1225,9 +1236,10 @@ namespace TrafficAI
 
             // Groups are in ordinal registration order, so the scan order in the request passes is
             // stable.
-            trafficFlightByRegistrations.AddRange(
-            dict.Values.OrderBy(g => g.Registration, StringComparer.Ordinal)
-            );
+            lock (trafficQueueLock)
+                trafficFlightByRegistrations.AddRange(
+                dict.Values.OrderBy(g => g.Registration, StringComparer.Ordinal)
+                );
         }
 
         public void CheckTurnaround(Aircraft anAircraft)
@@ -1487,7 +1499,8 @@ namespace TrafficAI
             isInitialized = false;
             firstTrafficInjectionCycle = true;
             trafficFlights.Clear();
-            trafficFlightByRegistrations.Clear();
+            lock (trafficQueueLock)
+                trafficFlightByRegistrations.Clear();
             secondsOfLoadedData = -1;
             secondsOfLoadedDataPlayer = -1;
             lastTrafficDataLoad = -1;
@@ -1636,7 +1649,7 @@ namespace TrafficAI
                 try
                 {
                     // The airport and enroute scans run on a worker thread, which is why queue
-                    // access is locked. They still read Unity-side shared data.
+                    // and flight group access is locked. They still read Unity-side shared data.
                     await Task.Run(() =>
                     {
                         RequestAirportTraffic(orignAirport);
